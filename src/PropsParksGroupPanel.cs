@@ -1,0 +1,66 @@
+using UnityEngine;
+
+using ColossalFramework;
+using ColossalFramework.UI;
+
+public sealed class PropsParksGroupPanel : GeneratedGroupPanel
+{
+	public override ItemClass.Service service
+	{
+		get
+		{
+			return ItemClass.Service.None;
+		}
+	}
+
+	protected override bool IsServiceValid(PrefabInfo info)
+	{
+		return true;
+	}
+
+	public override GroupFilter groupFilter
+	{
+		get
+		{
+			return GroupFilter.Prop;
+		}
+	}
+
+	/// <summary>
+	/// Every group's order is looked up with this panel's own name rather than the group name.
+	/// </summary>
+	protected override bool CustomRefreshPanel()
+	{		
+		CreateGroupItem(new GroupInfo("PropsParksPlaygrounds", GetCategoryOrder(this.name), "Props"), "PROPS_CATEGORY");
+		CreateGroupItem(new GroupInfo("PropsParksFlowersAndPlants", GetCategoryOrder(this.name), "Props"), "PROPS_CATEGORY");
+		CreateGroupItem(new GroupInfo("PropsParksParkEquipment", GetCategoryOrder(this.name), "Props"), "PROPS_CATEGORY");
+		CreateGroupItem(new GroupInfo("PropsParksFountains", GetCategoryOrder(this.name), "Props"), "PROPS_CATEGORY");
+
+		return true;
+	}
+
+	/// <summary>
+	/// Gives each park prop group its position, from 0 to 3. Unlisted names return int.MaxValue, so
+	/// they sort last.
+	/// </summary>
+	protected override int GetCategoryOrder(string name)
+	{
+		switch(name)
+		{
+			case "PropsParksPlaygrounds":
+				return 0;
+
+			case "PropsParksFlowersAndPlants":
+				return 1;
+
+			case "PropsParksParkEquipment":
+				return 2;
+
+			case "PropsParksFountains":
+				return 3;
+
+			default:
+				return int.MaxValue;
+		}
+	}
+}
