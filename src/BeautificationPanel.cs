@@ -100,7 +100,7 @@ public sealed class BeautificationPanel : GeneratedScrollPanel
     public override void RefreshPanel()
     {
         base.RefreshPanel();
-        this.PopulateAssets(GeneratedScrollPanel.AssetFilter.Builtin | GeneratedScrollPanel.AssetFilter.Workshop | GeneratedScrollPanel.AssetFilter.MapTheme | GeneratedScrollPanel.AssetFilter.Assigned | GeneratedScrollPanel.AssetFilter.AssetEditor);
+        this.PopulateAssets(GeneratedScrollPanel.AssetFilter.All);
 
         // Refresh DLC badges if in AssetEditor mode.
         if (ToolsModifierControl.toolController.m_mode.IsFlagSet(ItemClass.Availability.AssetEditor))

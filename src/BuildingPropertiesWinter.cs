@@ -42,7 +42,7 @@ public class BuildingPropertiesWinter : BuildingProperties
 		if (Application.isPlaying)
 		{
 			LoadingManager instance = Singleton<LoadingManager>.instance;
-			instance.m_simulationDataReady = (LoadingManager.SimulationDataReadyHandler)Delegate.Combine(instance.m_simulationDataReady, new LoadingManager.SimulationDataReadyHandler(SimulationDataReady));
+			instance.m_simulationDataReady += new LoadingManager.SimulationDataReadyHandler(SimulationDataReady);
 			Singleton<LoadingManager>.instance.QueueLoadingAction(this.GenerateSnow());
 		}
 	}
@@ -52,7 +52,7 @@ public class BuildingPropertiesWinter : BuildingProperties
 		if (Application.isPlaying)
 		{
 			LoadingManager instance = Singleton<LoadingManager>.instance;
-			instance.m_simulationDataReady = (LoadingManager.SimulationDataReadyHandler)Delegate.Remove(instance.m_simulationDataReady, new LoadingManager.SimulationDataReadyHandler(SimulationDataReady));
+			instance.m_simulationDataReady -= new LoadingManager.SimulationDataReadyHandler(SimulationDataReady);
 			if (this.m_snowMaterial != null)
 			{
 				UnityEngine.Object.Destroy(this.m_snowMaterial);

@@ -186,7 +186,7 @@ public class CameraWrapper : ICamera{
 
 	//BUILDING FOLLOWING
 	public ushort GetRandomBuilding (Service service, SubService subService, Level level){
-		return m_Controller.GetRandomBuilding (service, subService, level);
+		return m_Controller.GetRandomBuilding ((ItemClass.Service)service, (ItemClass.SubService)subService, (ItemClass.Level)level);
 	}
 
 	public ushort GetBuildingWithName (string name){
@@ -244,7 +244,7 @@ public class CameraWrapper : ICamera{
 
 	//VEHICLE FOLLOWING
 	public ushort GetRandomVehicle (Service service, SubService subService, Level level){
-		return m_Controller.GetRandomVehicle (service, subService, level);
+		return m_Controller.GetRandomVehicle ((ItemClass.Service)service, (ItemClass.SubService)subService, (ItemClass.Level)level);
 	}
 
 	public ushort GetVehicleWithName (string name){

@@ -33,8 +33,8 @@ public class CategoryContentPanel : UICustomControl
     bool m_DontRequestDetails;
 
     UIDropDown m_SortBy;
-    Comparison<CategoryContentPanel.EntryData> m_SortImpl;
-    private static readonly Dictionary<string, Comparison<EntryData>> m_SortTypeToImplDict = new Dictionary<string, Comparison<CategoryContentPanel.EntryData>>
+    Comparison<EntryData> m_SortImpl;
+    private static readonly Dictionary<string, Comparison<EntryData>> m_SortTypeToImplDict = new Dictionary<string, Comparison<EntryData>>
     {
         {"PANEL_SORT_NAME", EntryData.SortByName},
         {"PANEL_SORT_AUTHOR", EntryData.SortByAuthor},

@@ -1021,7 +1021,7 @@ public class DeveloperUI : MonoBehaviour
                     break;
 
                 var buildingInfo = PrefabCollection<T>.GetLoaded(i);
-                ImportAsset importAsset = new ImportAssetBuilding(buildingInfo.gameObject);
+                ImportAsset importAsset = new ImportAssetBuilding(buildingInfo.gameObject, null, false);
                 importAsset.ImportDefault();
                 importAsset.FinalizeImport();
                 toolController.m_editPrefabInfo = importAsset.Object.GetComponent<PrefabInfo>();

@@ -130,35 +130,35 @@ public partial class DistrictManager : SimulationManagerBase<DistrictManager, Di
 
 	private Material m_areaMaterial;
 
-	private int ID_DistrictsA1;
+	private static int ID_DistrictsA1;
 
-	private int ID_DistrictsA2;
+	private static int ID_DistrictsA2;
 
-	private int ID_DistrictsB1;
+	private static int ID_DistrictsB1;
 
-	private int ID_DistrictsB2;
+	private static int ID_DistrictsB2;
 
-	private int ID_EdgeColorA;
+	private static int ID_EdgeColorA;
 
-	private int ID_AreaColorA;
+	private static int ID_AreaColorA;
 
-	private int ID_EdgeColorB;
+	private static int ID_EdgeColorB;
 
-	private int ID_AreaColorB;
+	private static int ID_AreaColorB;
 
-	private int ID_ColorR;
+	private static int ID_ColorR;
 
-	private int ID_ColorG;
+	private static int ID_ColorG;
 
-	private int ID_ColorB;
+	private static int ID_ColorB;
 
-	private int ID_ColorA;
+	private static int ID_ColorA;
 
-	private int ID_DistrictMapping;
+	private static int ID_DistrictMapping;
 
-	private int ID_Highlight1;
+	private static int ID_Highlight1;
 
-	private int ID_Highlight2;
+	private static int ID_Highlight2;
 
 	private uint m_districtPoliciesSet;
 

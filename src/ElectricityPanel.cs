@@ -20,7 +20,7 @@ public sealed class ElectricityPanel : GeneratedScrollPanel
 	public override void RefreshPanel()
 	{
 		base.RefreshPanel();
-		PopulateAssets(AssetFilter.Road | AssetFilter.Building);
+		PopulateAssets(AssetFilter.Net | AssetFilter.Building);
 	}
 
     protected override void OnButtonClicked(UIComponent comp)

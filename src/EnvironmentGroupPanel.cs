@@ -45,6 +45,6 @@ public sealed class EnvironmentGroupPanel : GeneratedGroupPanel
     {
         // Props, trees, plazas, unique buildings, roads and fences are all gathered into the
         // environment groups.
-        get { return GeneratedGroupPanel.GroupFilter.Prop | GeneratedGroupPanel.GroupFilter.Tree | GeneratedGroupPanel.GroupFilter.Plaza | GeneratedGroupPanel.GroupFilter.Unique | GeneratedGroupPanel.GroupFilter.Road | GeneratedGroupPanel.GroupFilter.Fence; }
+        get { return GeneratedGroupPanel.GroupFilter.Prop | GeneratedGroupPanel.GroupFilter.Tree | GeneratedGroupPanel.GroupFilter.Building | GeneratedGroupPanel.GroupFilter.Net; }
     }
 }

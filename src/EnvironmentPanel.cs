@@ -97,7 +97,7 @@ public sealed class EnvironmentPanel : GeneratedScrollPanel
             }
         }
 
-        PopulateAssets(AssetFilter.Decoration, ItemsSort, false);
+        PopulateAssets(AssetFilter.Building | AssetFilter.Net | AssetFilter.Prop, ItemsSort, false);
 
         // DLC badges are refreshed only while the tool controller's mode includes the map editor.
         if ((ToolsModifierControl.toolController.m_mode & ItemClass.Availability.MapEditor) != ItemClass.Availability.None)

@@ -99,7 +99,7 @@ public class GarbageInfoViewPanel : InfoViewPanel
 		{
 			this.m_LandfillMeter.value = 0f;
 		}
-		this.m_IncineratorMeter.value = (float)InfoViewPanel.GetPercentage(incinerationCapacity, garbageAccumulation);
+		this.m_IncineratorMeter.value = (float)base.GetPercentage(incinerationCapacity, garbageAccumulation);
 		// Shows the slider's value unrounded, so a fraction such as 33.33333 can appear in the
 		// label.
 		this.m_LandfillUsage.text = Locale.Get("INFO_GARBAGE_LANDFILL") + " - " + this.m_LandfillMeter.value + "%";

@@ -28,7 +28,7 @@ public sealed class GarbagePanel : GeneratedScrollPanel
 	public override void RefreshPanel()
 	{
 		base.RefreshPanel();
-		PopulateAssets(AssetFilter.Road | AssetFilter.Building);
+		PopulateAssets(AssetFilter.Net | AssetFilter.Building);
 	}
 
     protected override void OnButtonClicked(UIComponent comp)

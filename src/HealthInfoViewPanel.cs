@@ -102,7 +102,7 @@ public class HealthInfoViewPanel : InfoViewPanel
 				healCapacity = Singleton<DistrictManager>.instance.m_districts.m_buffer[0].GetHealCapacity();
 				sickCount = Singleton<DistrictManager>.instance.m_districts.m_buffer[0].GetSickCount();
 			}
-			this.m_HealthcareMeter.value = (float)InfoViewPanel.GetPercentage(healCapacity, sickCount);
+			this.m_HealthcareMeter.value = (float)base.GetPercentage(healCapacity, sickCount);
 			this.m_Sicks.text = StringUtils.SafeFormat(Locale.Get("INFO_HEALTH_SICKS"), sickCount);
 			this.m_HealCapacity.text = StringUtils.SafeFormat(Locale.Get("INFO_HEALTH_HEALCAPACITY"), healCapacity);
 			if (Singleton<DistrictManager>.exists)
@@ -134,7 +134,7 @@ public class HealthInfoViewPanel : InfoViewPanel
 			{
 				this.m_CemetaryMeter.value = 0f;
 			}
-			this.m_DeathcareMeter.value = (float)InfoViewPanel.GetPercentage(cremateCapacity, deadCount);
+			this.m_DeathcareMeter.value = (float)base.GetPercentage(cremateCapacity, deadCount);
 			this.m_Deads.text = StringUtils.SafeFormat(Locale.Get("INFO_HEALTH_DEADS"), deadAmount);
 			this.m_CemetaryCapacity.text = StringUtils.SafeFormat(Locale.Get("INFO_HEALTH_CEMETARYCAPACITY"), deadCapacity);
 			this.m_CrematoriumCapacity.text = StringUtils.SafeFormat(Locale.Get("INFO_HEALTH_CREMATORIUMCAPACITY"), cremateCapacity);

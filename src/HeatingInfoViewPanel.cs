@@ -54,7 +54,7 @@ public class HeatingInfoViewPanel : InfoViewPanel
 		}
 		// The meter uses the raw figures; the labels below divide by 1000 using integer division,
 		// so 1999 shows as 1 and anything under 1000 shows as 0.
-		this.m_HeatingMeter.value = (float)InfoViewPanel.GetPercentage(heatingCapacity, heatingConsumption);
+		this.m_HeatingMeter.value = (float)base.GetPercentage(heatingCapacity, heatingConsumption);
 		this.m_Consumption.text = StringUtils.SafeFormat(Locale.Get("INFO_HEATING_CONSUMPTION"), heatingConsumption / 1000);
 		this.m_Production.text = StringUtils.SafeFormat(Locale.Get("INFO_HEATING_PRODUCTION"), heatingCapacity / 1000);
 	}

@@ -465,7 +465,7 @@ public class InfoPanel : ToolsModifierControl
 			if (Singleton<DistrictManager>.exists)
 			{
 				// Index 0 of the district buffer is read as the whole-city happiness.
-				m_HappinessIcon.Check((int)Singleton<DistrictManager>.instance.m_districts.m_buffer[0].m_finalHappiness);
+				m_HappinessIcon.Check(Singleton<DistrictManager>.instance.m_districts.m_buffer[0].m_finalHappiness);
 			}
 			// When there is no district manager, the last computed icon is returned unchanged.
 			return m_HappinessIcon.result;

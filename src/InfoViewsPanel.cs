@@ -130,7 +130,7 @@ public abstract class InfoViewsPanel : ToolsModifierControl
                 SavedBool savedBool = new SavedBool(text, Settings.userGameState, defaultValue: true);
                 if (savedBool)
                 {
-                    ToolsModifierControl.advisorPanel.Show(text, icon, spriteName, 0f, useStaticType: false, pauseGame: true);
+                    ToolsModifierControl.advisorPanel.Show(text, icon, spriteName, 0f, dontUpdate: false, hasAudio: true);
                     savedBool.value = false;
                 }
                 else

@@ -30,7 +30,7 @@ public class LandscapingGroupPanel : GeneratedGroupPanel
     {
         get
         {
-            return GroupFilter.Building | GroupFilter.Fence | GroupFilter.Net | GroupFilter.Positioned | GroupFilter.Prop | GroupFilter.Tree;
+            return GroupFilter.Building | GroupFilter.Net | GroupFilter.Prop | GroupFilter.Tree;
         }
     }
 

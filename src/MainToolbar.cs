@@ -327,7 +327,7 @@ public abstract class MainToolbar : GeneratedPanel
 		return sprite;
 	}
 
-	protected UIButton SpawnButtonEntry(UITabstrip strip, string name, string localeID, string spriteBase, bool enabled)
+	protected UIButton SpawnButtonEntry(UITabstrip strip, string name, string localeID, string spriteBase = "ToolbarIcon", bool enabled = true)
 	{
 		return SpawnButtonEntry(strip, name, localeID, null, spriteBase, enabled);
 	}
@@ -337,7 +337,7 @@ public abstract class MainToolbar : GeneratedPanel
 		return SpawnButtonEntry(strip, name, localeID, unlockText, spriteBase, enabled, false);
 	}
 
-	protected UIButton SpawnSubEntry(UITabstrip strip, string name, string localeID, string unlockText, string spriteBase, bool enabled)
+	protected UIButton SpawnSubEntry(UITabstrip strip, string name, string localeID, string unlockText = null, string spriteBase = "ToolbarIcon", bool enabled = true)
 	{
 		string groupPanelName = name + "Group";
 		// The group panel type is found by name, e.g. name "Roads" looks up "RoadsGroupPanel". If

@@ -112,9 +112,9 @@ public class PopulationInfoViewPanel : InfoViewPanel {
                         UISprite colorAdults = Find<UISprite>("AdultsColor");
                         UISprite colorSeniors = Find<UISprite>("SeniorsColor");
 
-                        colorFamilies.color = InfoManager.instance.m_properties.m_modeProperties[(int)InfoManager.InfoMode.NewPopulation].m_activeColor;
-                        colorAdults.color = InfoManager.instance.m_properties.m_modeProperties[(int)InfoManager.InfoMode.NewPopulation].m_activeColorB;
-                        colorSeniors.color = InfoManager.instance.m_properties.m_modeProperties[(int)InfoManager.InfoMode.NewPopulation].m_negativeColor;
+                        colorFamilies.color = InfoManager.instance.m_properties.m_modeProperties[(int)InfoManager.InfoMode.Density].m_activeColor;
+                        colorAdults.color = InfoManager.instance.m_properties.m_modeProperties[(int)InfoManager.InfoMode.Density].m_activeColorB;
+                        colorSeniors.color = InfoManager.instance.m_properties.m_modeProperties[(int)InfoManager.InfoMode.Density].m_negativeColor;
                     }
                 } else {
                     return;

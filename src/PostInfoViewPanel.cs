@@ -20,13 +20,13 @@ public class PostInfoViewPanel : InfoViewPanel {
                     UISprite colorHigh = Find<UISprite>("ColorInactive");
                     UITextureSprite coverageGradient = Find<UITextureSprite>("CoverageGradient");
 
-                    colorLow.color = InfoManager.instance.m_properties.m_modeProperties[(int)InfoManager.InfoMode.PostalCoverage].m_activeColor;
-                    colorHigh.color = InfoManager.instance.m_properties.m_modeProperties[(int)InfoManager.InfoMode.PostalCoverage].m_inactiveColor;
+                    colorLow.color = InfoManager.instance.m_properties.m_modeProperties[(int)InfoManager.InfoMode.Post].m_activeColor;
+                    colorHigh.color = InfoManager.instance.m_properties.m_modeProperties[(int)InfoManager.InfoMode.Post].m_inactiveColor;
 
                     // Material slot _ColorB takes the target colour and _ColorA the negative
                     // colour of the postal-coverage mode.
-                    coverageGradient.renderMaterial.SetColor("_ColorB", InfoManager.instance.m_properties.m_modeProperties[(int)InfoManager.InfoMode.PostalCoverage].m_targetColor);
-                    coverageGradient.renderMaterial.SetColor("_ColorA", InfoManager.instance.m_properties.m_modeProperties[(int)InfoManager.InfoMode.PostalCoverage].m_negativeColor);
+                    coverageGradient.renderMaterial.SetColor("_ColorB", InfoManager.instance.m_properties.m_modeProperties[(int)InfoManager.InfoMode.Post].m_targetColor);
+                    coverageGradient.renderMaterial.SetColor("_ColorA", InfoManager.instance.m_properties.m_modeProperties[(int)InfoManager.InfoMode.Post].m_negativeColor);
 
                     m_initialized = true;
                 }

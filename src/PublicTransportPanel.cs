@@ -77,7 +77,7 @@ public sealed class PublicTransportPanel : GeneratedScrollPanel
         base.RefreshPanel();
         // Buildings, roads and transport lines are all added, then ordered with
         // ItemsTypeReverseSort.
-        this.PopulateAssets(AssetFilter.Building | AssetFilter.Road | AssetFilter.Transport, new Comparison<PrefabInfo>(this.ItemsTypeReverseSort));
+        this.PopulateAssets(AssetFilter.Building | AssetFilter.Net | AssetFilter.Transport, new Comparison<PrefabInfo>(this.ItemsTypeReverseSort));
     }
 
     /// <summary>

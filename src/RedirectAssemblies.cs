@@ -296,7 +296,7 @@ public class LoadingWrapper : ILoading
 		{
 			try
 			{
-				m_LoadingExtensions[i].OnLevelLoaded(mode);
+				m_LoadingExtensions[i].OnLevelLoaded((LoadMode)mode);
 			}
 			catch (Exception e)
 			{

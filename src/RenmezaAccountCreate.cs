@@ -6,7 +6,7 @@ using ColossalFramework.Globalization;
 using UnityEngine;
 using ColossalFramework;
 
-public class RenmezaAccountCreate : RenmezaAccountModalPanelBase
+public class ParadoxAccountCreate : ParadoxAccountModalPanelBase
 {
     public static string emailTemplate;
     public static string landingUrl;

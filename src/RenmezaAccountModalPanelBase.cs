@@ -3,7 +3,7 @@ using ColossalFramework.Plugins;
 using ColossalFramework.PlatformServices;
 using UnityEngine;
 
-public class RenmezaAccountModalPanelBase : UICustomControl
+public class ParadoxAccountModalPanelBase : UICustomControl
 {
     private UISprite captionSprite;
 

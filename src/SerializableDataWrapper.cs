@@ -274,7 +274,7 @@ public class SerializableDataWrapper : ISerializableData
 						m_updateMode = SimulationManager.UpdateMode.LoadGame
 					};
 					// Saves that carry a published file id are loaded with achievements disabled.
-					if (package.GetPublishedFileID() != PlatformServices.PublishedFileId.invalid)
+					if (package.GetPublishedFileID() != ColossalFramework.PlatformServices.PublishedFileId.invalid)
 					{
 						simulationMetaData.m_disableAchievements = SimulationMetaData.MetaBool.True;
 					}

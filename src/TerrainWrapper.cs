@@ -187,13 +187,13 @@ public class TerrainWrapper : ITerrain
 			{
 				for (int l = 0; l < num3; l++)
 				{
-					TerrainModify.UpdateArea(heightX + (l * heightWidth + num3 - 1) / num3, heightZ + (k * heightLength + num4 - 1) / num4, heightX + ((l + 1) * heightWidth + num3 - 1) / num3, heightZ + ((k + 1) * heightLength + num4 - 1) / num4, heights: true, water: false, resources: false);
+					TerrainModify.UpdateArea(heightX + (l * heightWidth + num3 - 1) / num3, heightZ + (k * heightLength + num4 - 1) / num4, heightX + ((l + 1) * heightWidth + num3 - 1) / num3, heightZ + ((k + 1) * heightLength + num4 - 1) / num4, heights: true, surface: false, zones: false);
 				}
 			}
 		}
 		else
 		{
-			TerrainModify.UpdateArea(heightX, heightZ, heightX + heightWidth, heightZ + heightLength, heights: true, water: false, resources: false);
+			TerrainModify.UpdateArea(heightX, heightZ, heightX + heightWidth, heightZ + heightLength, heights: true, surface: false, zones: false);
 		}
 	}
 

@@ -214,7 +214,7 @@ public class TsunamiAI : FloodBaseAI
 			// Any old wave is released before a new sea location is searched for.
 			if (data.m_waveIndex != 0)
 			{
-				Singleton<TerrainManager>.instance.WaterSimulation.ReleaseWaterWave((int)data.m_waveIndex);
+				Singleton<TerrainManager>.instance.WaterSimulation.ReleaseWaterWave(data.m_waveIndex);
 				data.m_waveIndex = 0;
 			}
 			WaterWave waveData;

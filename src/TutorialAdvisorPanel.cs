@@ -75,7 +75,7 @@ public class TutorialAdvisorPanel : UICustomControl
 			LoadingManager instance = Singleton<LoadingManager>.instance;
 			// Subscribed on enable and removed on disable so a disabled panel gets no load
 			// callbacks.
-			instance.m_levelLoaded = (LoadingManager.LevelLoadedHandler)System.Delegate.Combine(instance.m_levelLoaded, new LoadingManager.LevelLoadedHandler(OnLevelLoaded));
+			instance.m_levelLoaded += new LoadingManager.LevelLoadedHandler(OnLevelLoaded);
 		}
 		LocaleManager.eventLocaleChanged += new LocaleManager.LocaleChangedHandler(OnLocaleChanged);
 	}
@@ -85,7 +85,7 @@ public class TutorialAdvisorPanel : UICustomControl
 		if (Singleton<LoadingManager>.exists)
 		{
 			LoadingManager instance = Singleton<LoadingManager>.instance;
-			instance.m_levelLoaded = (LoadingManager.LevelLoadedHandler)System.Delegate.Remove(instance.m_levelLoaded, new LoadingManager.LevelLoadedHandler(OnLevelLoaded));
+			instance.m_levelLoaded -= new LoadingManager.LevelLoadedHandler(OnLevelLoaded);
 		}
 		LocaleManager.eventLocaleChanged -= new LocaleManager.LocaleChangedHandler(OnLocaleChanged);
 	}

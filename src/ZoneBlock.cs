@@ -1085,7 +1085,7 @@ public struct ZoneBlock
 					Vector2 cornerD = blockPos + colStart + rowEnd;
 					// The last four values are the run's extent in cell units measured from the
 					// far edges. Example: columns 1..2 give 2 and 3.
-					TerrainModify.ApplyQuad(cornerA, cornerB, cornerC, cornerD, zone, isOccupied, this.m_angle, reference, columnDir, rowDir, (float)(4 - k), (float)(4 - startColumn), (float)(4 - i), (float)(4 - startRow));
+					TerrainModify.ApplyQuad(cornerA, cornerB, cornerC, cornerD, zone, isOccupied, this.m_angle, reference, columnDir, rowDir, 4 - k, 4 - startColumn, 4 - i, 4 - startRow);
 				}
 			}
 		}

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-namespace TrafficManager {
 	/// <summary>
 	/// Holds disaster assets and settings. ExecuteInEditMode lets the Unity editor run Awake, but
 	/// the isPlaying checks below keep manager calls to play mode.
@@ -75,4 +74,3 @@ namespace TrafficManager {
 			yield return 0;
 		}
 	}
-}

@@ -8,10 +8,9 @@ using System.Collections.Generic;
 using ColossalFramework.Plugins;
 using ColossalFramework.Threading;
 using UnityEngine;
-using MyDisasterTool = TrafficManager.DisasterTool;
+using MyDisasterTool = DisasterTool;
 
 
-namespace TrafficManager {
 	/// <summary>
 	/// Places disasters where the cursor points. Raycasting and validation run on the simulation
 	/// thread, input and rendering on the main thread, and cached fields carry the result between
@@ -360,4 +359,3 @@ namespace TrafficManager {
 			return m_placementErrors;
 		}
 	}
-}

@@ -1,0 +1,8 @@
+using System;
+using ColossalFramework;
+using UnityEngine;
+
+// A bicycle, ridden by a citizen.
+public class BicycleAI : VehicleAI
+{
+}

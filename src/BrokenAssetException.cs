@@ -1,0 +1,9 @@
+using System;
+
+// Reports, after loading, the assets that failed to load.
+public class BrokenAssetException : Exception
+{
+	public BrokenAssetException(string message) : base(message)
+	{
+	}
+}

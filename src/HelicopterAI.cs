@@ -1,0 +1,8 @@
+using System;
+using ColossalFramework;
+using UnityEngine;
+
+// A helicopter.
+public class HelicopterAI : VehicleAI
+{
+}

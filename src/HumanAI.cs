@@ -1,0 +1,131 @@
+using System;
+using ColossalFramework;
+using ColossalFramework.Math;
+using UnityEngine;
+
+// People: they walk from their source building to their target building and end their trip
+// there.
+public class HumanAI : CitizenAI
+{
+	// Metres per simulation step at a normal walk.
+	public float m_walkSpeed = 1.5f;
+
+	public virtual void EnterParkArea(ushort instanceID, ref CitizenInstance citizenData, byte park, ushort gateID)
+	{
+	}
+
+	public override void SetTarget(ushort instanceID, ref CitizenInstance data, ushort targetIndex, bool targetIsNode)
+	{
+		base.SetTarget(instanceID, ref data, targetIndex, targetIsNode);
+		if (!StartPathFind(instanceID, ref data))
+		{
+			data.Unspawn(instanceID);
+		}
+	}
+
+	// Sets where the walk goes: the door of the target building. False when there is nowhere to
+	// go.
+	protected virtual bool StartPathFind(ushort instanceID, ref CitizenInstance citizenData)
+	{
+		ushort target = citizenData.m_targetBuilding;
+		if (target == 0)
+		{
+			return false;
+		}
+		BuildingManager buildingManager = Singleton<BuildingManager>.instance;
+		BuildingInfo info = buildingManager.m_buildings.m_buffer[target].Info;
+		Randomizer randomizer = new Randomizer((int)instanceID << 8 | citizenData.m_targetSeed);
+		Vector3 position;
+		Vector3 door;
+		Vector2 direction;
+		CitizenInstance.Flags specialFlags;
+		info.m_buildingAI.CalculateUnspawnPosition(target, ref buildingManager.m_buildings.m_buffer[target], ref randomizer, m_info, instanceID, out position, out door, out direction, out specialFlags);
+		citizenData.m_targetPos = new Vector4(position.x, position.y, position.z, 1f);
+		return true;
+	}
+
+	// Called on reaching the target; true ends the trip and the instance goes inside.
+	protected virtual bool ArriveAtTarget(ushort instanceID, ref CitizenInstance citizenData)
+	{
+		return true;
+	}
+
+	// Picks a new spot at the target building when the instance hangs around there.
+	protected virtual void SwitchBuildingTargetPos(ushort instanceID, ref CitizenInstance citizenData)
+	{
+	}
+
+	// The way to the target changed (its building moved): it is worked out again.
+	protected void InvalidPath(ushort instanceID, ref CitizenInstance citizenData)
+	{
+		if (citizenData.m_path != 0)
+		{
+			Singleton<PathManager>.instance.ReleasePath(citizenData.m_path);
+			citizenData.m_path = 0u;
+		}
+		if (!StartPathFind(instanceID, ref citizenData))
+		{
+			citizenData.Unspawn(instanceID);
+		}
+	}
+
+	public override void ReleaseInstance(ushort instanceID, ref CitizenInstance data)
+	{
+		if (data.m_path != 0)
+		{
+			Singleton<PathManager>.instance.ReleasePath(data.m_path);
+			data.m_path = 0u;
+		}
+		base.ReleaseInstance(instanceID, ref data);
+	}
+
+	public override void SimulationStep(ushort instanceID, ref CitizenInstance data, Vector3 physicsLodRefPos)
+	{
+		if ((data.m_flags & CitizenInstance.Flags.Character) == CitizenInstance.Flags.None && data.m_targetBuilding != 0)
+		{
+			data.Spawn(instanceID);
+		}
+		base.SimulationStep(instanceID, ref data, physicsLodRefPos);
+	}
+
+	// Walks straight to the target position; there the trip ends or the instance hangs around.
+	public override void SimulationStep(ushort instanceID, ref CitizenInstance citizenData, ref CitizenInstance.Frame frameData, bool lodPhysics)
+	{
+		Vector3 target = citizenData.m_targetPos;
+		Vector3 delta = target - frameData.m_position;
+		delta.y = 0f;
+		float distance = delta.magnitude;
+		if (distance <= m_walkSpeed)
+		{
+			frameData.m_position = new Vector3(target.x, frameData.m_position.y, target.z);
+			frameData.m_velocity = Vector3.zero;
+			if (ArriveAtTarget(instanceID, ref citizenData))
+			{
+				Singleton<CitizenManager>.instance.ReleaseCitizenInstance(instanceID);
+			}
+			else
+			{
+				SwitchBuildingTargetPos(instanceID, ref citizenData);
+			}
+			return;
+		}
+		Vector3 velocity = delta * (m_walkSpeed / distance);
+		if (!lodPhysics)
+		{
+			Vector3 push = Vector3.zero;
+			float divider = 0f;
+			CheckCollisions(instanceID, ref citizenData, frameData.m_position, frameData.m_position + velocity, citizenData.m_targetBuilding, ref push, ref divider);
+			if (divider > 0.01f)
+			{
+				velocity += Vector3.ClampMagnitude(push / divider, m_walkSpeed * 0.5f);
+			}
+		}
+		frameData.m_velocity = velocity;
+		frameData.m_position += velocity;
+		frameData.m_position.y = Singleton<TerrainManager>.instance.SampleDetailHeight(frameData.m_position);
+		if (velocity.sqrMagnitude > 0.01f)
+		{
+			frameData.m_rotation = Quaternion.LookRotation(velocity);
+		}
+	}
+}

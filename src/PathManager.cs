@@ -1,0 +1,369 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using ColossalFramework;
+using ColossalFramework.IO;
+using ColossalFramework.Math;
+using UnityEngine;
+
+// Finds routes over the road network: a path is asked for between two lane positions, queued, and
+// worked out on the simulation step as the shortest chain of segments whose lanes allow the lane
+// and vehicle types asked for. A route is stored in a chain of path units of twelve positions.
+public class PathManager : SimulationManagerBase<PathManager, PathProperties>, ISimulationManager
+{
+	public const int MAX_PATHUNIT_COUNT = 262144;
+	public const int POSITIONS_PER_UNIT = 12;
+	public const byte FLAG_CREATED = 1;
+	public const byte FLAG_QUEUED = 2;
+	public const byte FLAG_READY = 4;
+	public const byte FLAG_FAILED = 8;
+
+	private struct PathRequest
+	{
+		public uint m_unit;
+		public PathUnit.Position m_startPosA;
+		public PathUnit.Position m_startPosB;
+		public PathUnit.Position m_endPosA;
+		public PathUnit.Position m_endPosB;
+		public NetInfo.LaneType m_laneTypes;
+		public VehicleInfo.VehicleType m_vehicleTypes;
+		public float m_maxLength;
+	}
+
+	[NonSerialized]
+	public Array32<PathUnit> m_pathUnits;
+	[NonSerialized]
+	public int m_pathUnitCount;
+
+	private Queue<PathRequest> m_queue;
+	private object m_queueLock;
+	private volatile int m_pendingCount;
+	private float[] m_nodeDistance;
+	private ushort[] m_nodeFrom;
+
+	protected override void Awake()
+	{
+		base.Awake();
+		m_pathUnits = new Array32<PathUnit>(MAX_PATHUNIT_COUNT);
+		m_queue = new Queue<PathRequest>();
+		m_queueLock = new object();
+		m_nodeDistance = new float[NetManager.MAX_NODE_COUNT];
+		m_nodeFrom = new ushort[NetManager.MAX_NODE_COUNT];
+		uint reserved;
+		m_pathUnits.CreateItem(out reserved);
+	}
+
+	// The closest lane of the service to the position within maxDistance, and the second closest on
+	// another segment; false when there is none.
+	public static bool FindPathPosition(Vector3 position, ItemClass.Service service, NetInfo.LaneType laneType, VehicleInfo.VehicleType vehicleType, bool allowUnderground, bool requireConnect, float maxDistance, out PathUnit.Position pathPosA, out PathUnit.Position pathPosB, out float distanceSqrA, out float distanceSqrB)
+	{
+		pathPosA = default(PathUnit.Position);
+		pathPosB = default(PathUnit.Position);
+		distanceSqrA = 1E+10f;
+		distanceSqrB = 1E+10f;
+		NetManager nets = Singleton<NetManager>.instance;
+		int minX = Mathf.Max((int)((position.x - maxDistance) / NetManager.NODEGRID_CELL_SIZE + NetManager.NODEGRID_RESOLUTION * 0.5f), 0);
+		int minZ = Mathf.Max((int)((position.z - maxDistance) / NetManager.NODEGRID_CELL_SIZE + NetManager.NODEGRID_RESOLUTION * 0.5f), 0);
+		int maxX = Mathf.Min((int)((position.x + maxDistance) / NetManager.NODEGRID_CELL_SIZE + NetManager.NODEGRID_RESOLUTION * 0.5f), NetManager.NODEGRID_RESOLUTION - 1);
+		int maxZ = Mathf.Min((int)((position.z + maxDistance) / NetManager.NODEGRID_CELL_SIZE + NetManager.NODEGRID_RESOLUTION * 0.5f), NetManager.NODEGRID_RESOLUTION - 1);
+		bool found = false;
+		for (int z = minZ; z <= maxZ; z++)
+		{
+			for (int x = minX; x <= maxX; x++)
+			{
+				ushort segment = nets.m_segmentGrid[z * NetManager.NODEGRID_RESOLUTION + x];
+				int count = 0;
+				while (segment != 0)
+				{
+					NetInfo info = nets.m_segments.m_buffer[segment].Info;
+					if (info != null && (info.m_class.m_service == service || service == ItemClass.Service.None) && (nets.m_segments.m_buffer[segment].m_flags & (NetSegment.Flags.Created | NetSegment.Flags.Deleted)) == NetSegment.Flags.Created && (allowUnderground || !info.m_netAI.IsUnderground()))
+					{
+						Vector3 positionA;
+						int laneIndexA;
+						float laneOffsetA;
+						Vector3 positionB;
+						int laneIndexB;
+						float laneOffsetB;
+						if (nets.m_segments.m_buffer[segment].GetClosestLanePosition(position, laneType, vehicleType, VehicleInfo.VehicleType.None, requireConnect, out positionA, out laneIndexA, out laneOffsetA, out positionB, out laneIndexB, out laneOffsetB))
+						{
+							float distance = Vector3.SqrMagnitude(position - positionA);
+							if (distance < maxDistance * maxDistance)
+							{
+								PathUnit.Position pathPos = default(PathUnit.Position);
+								pathPos.m_segment = segment;
+								pathPos.m_lane = (byte)laneIndexA;
+								pathPos.m_offset = (byte)Mathf.Clamp(Mathf.RoundToInt(laneOffsetA * 255f), 0, 255);
+								if (distance < distanceSqrA)
+								{
+									pathPosB = pathPosA;
+									distanceSqrB = distanceSqrA;
+									pathPosA = pathPos;
+									distanceSqrA = distance;
+								}
+								else if (distance < distanceSqrB)
+								{
+									pathPosB = pathPos;
+									distanceSqrB = distance;
+								}
+								found = true;
+							}
+						}
+					}
+					segment = nets.m_segments.m_buffer[segment].m_nextGridSegment;
+					if (++count > NetManager.MAX_SEGMENT_COUNT)
+					{
+						break;
+					}
+				}
+			}
+		}
+		return found;
+	}
+
+	// The id of the position's lane: its segment's lane list walked to the lane index.
+	public static uint GetLaneID(PathUnit.Position pathPos)
+	{
+		NetManager nets = Singleton<NetManager>.instance;
+		uint lane = nets.m_segments.m_buffer[pathPos.m_segment].m_lanes;
+		for (int i = 0; i < pathPos.m_lane && lane != 0; i++)
+		{
+			lane = nets.m_lanes.m_buffer[lane].m_nextLane;
+		}
+		return lane;
+	}
+
+	public bool CreatePath(out uint unit, ref Randomizer randomizer, uint buildIndex, PathUnit.Position startPosA, PathUnit.Position startPosB, PathUnit.Position endPosA, PathUnit.Position endPosB, NetInfo.LaneType laneTypes, VehicleInfo.VehicleType vehicleTypes, float maxLength)
+	{
+		if (!m_pathUnits.CreateItem(out unit, ref randomizer))
+		{
+			unit = 0u;
+			return false;
+		}
+		PathUnit data = default(PathUnit);
+		data.m_pathFindFlags = FLAG_CREATED | FLAG_QUEUED;
+		data.m_buildIndex = buildIndex;
+		data.m_referenceCount = 1;
+		m_pathUnits.m_buffer[unit] = data;
+		m_pathUnitCount = (int)(m_pathUnits.ItemCount() - 1);
+		PathRequest request = default(PathRequest);
+		request.m_unit = unit;
+		request.m_startPosA = startPosA;
+		request.m_startPosB = startPosB;
+		request.m_endPosA = endPosA;
+		request.m_endPosB = endPosB;
+		request.m_laneTypes = laneTypes;
+		request.m_vehicleTypes = vehicleTypes;
+		request.m_maxLength = maxLength;
+		lock (m_queueLock)
+		{
+			m_queue.Enqueue(request);
+			m_pendingCount = m_queue.Count;
+		}
+		return true;
+	}
+
+	// Drops one reference; the chain of units is freed with the last one.
+	public void ReleasePath(uint unit)
+	{
+		if (unit == 0 || m_pathUnits.m_buffer[unit].m_pathFindFlags == 0)
+		{
+			return;
+		}
+		if (m_pathUnits.m_buffer[unit].m_referenceCount > 1)
+		{
+			m_pathUnits.m_buffer[unit].m_referenceCount--;
+			return;
+		}
+		int count = 0;
+		while (unit != 0)
+		{
+			uint next = m_pathUnits.m_buffer[unit].m_nextPathUnit;
+			m_pathUnits.m_buffer[unit] = default(PathUnit);
+			m_pathUnits.ReleaseItem(unit);
+			unit = next;
+			if (++count > MAX_PATHUNIT_COUNT)
+			{
+				CODebugBase<LogChannel>.Error(LogChannel.Core, "Invalid list detected!\n" + Environment.StackTrace);
+				break;
+			}
+		}
+		m_pathUnitCount = (int)(m_pathUnits.ItemCount() - 1);
+	}
+
+	// Blocks until every queued path is worked out, running them here when the simulation is idle.
+	public void WaitForAllPaths()
+	{
+		while (m_pendingCount != 0 && !Singleton<SimulationManager>.instance.Terminated)
+		{
+			ProcessQueue(int.MaxValue);
+		}
+	}
+
+	private void ProcessQueue(int maxCount)
+	{
+		for (int i = 0; i < maxCount; i++)
+		{
+			PathRequest request;
+			lock (m_queueLock)
+			{
+				if (m_queue.Count == 0)
+				{
+					m_pendingCount = 0;
+					return;
+				}
+				request = m_queue.Dequeue();
+				m_pendingCount = m_queue.Count;
+			}
+			if ((m_pathUnits.m_buffer[request.m_unit].m_pathFindFlags & FLAG_QUEUED) != 0)
+			{
+				FindPath(request);
+			}
+		}
+	}
+
+	private static bool Allows(NetInfo info, NetInfo.LaneType laneTypes, VehicleInfo.VehicleType vehicleTypes)
+	{
+		return info != null && (info.m_laneTypes & laneTypes) != 0 && (vehicleTypes == VehicleInfo.VehicleType.None || (info.m_vehicleTypes & vehicleTypes) != 0);
+	}
+
+	// Shortest road distance from the start segment's nodes to the end segment's nodes, then the
+	// segments on the way are written out from start to end.
+	private void FindPath(PathRequest request)
+	{
+		NetManager nets = Singleton<NetManager>.instance;
+		ushort startSegment = request.m_startPosA.m_segment;
+		ushort endSegment = request.m_endPosA.m_segment;
+		List<PathUnit.Position> route = new List<PathUnit.Position>();
+		bool found = false;
+		if (startSegment != 0 && endSegment != 0)
+		{
+			if (startSegment == endSegment)
+			{
+				route.Add(request.m_startPosA);
+				found = true;
+			}
+			else
+			{
+				for (int i = 0; i < m_nodeDistance.Length; i++)
+				{
+					m_nodeDistance[i] = float.MaxValue;
+					m_nodeFrom[i] = 0;
+				}
+				PriorityQueue<ushort, float> queue = new PriorityQueue<ushort, float>();
+				ushort[] startNodes = { nets.m_segments.m_buffer[startSegment].m_startNode, nets.m_segments.m_buffer[startSegment].m_endNode };
+				for (int n = 0; n < 2; n++)
+				{
+					m_nodeDistance[startNodes[n]] = 0f;
+					m_nodeFrom[startNodes[n]] = startSegment;
+					queue.Enqueue(startNodes[n], 0f);
+				}
+				ushort endNodeA = nets.m_segments.m_buffer[endSegment].m_startNode;
+				ushort endNodeB = nets.m_segments.m_buffer[endSegment].m_endNode;
+				ushort reached = 0;
+				while (queue.Count != 0)
+				{
+					ushort node;
+					float distance;
+					queue.TryDequeue(out node, out distance);
+					if (distance > m_nodeDistance[node])
+					{
+						continue;
+					}
+					if (node == endNodeA || node == endNodeB)
+					{
+						reached = node;
+						break;
+					}
+					for (int s = 0; s < 8; s++)
+					{
+						ushort segment = nets.m_nodes.m_buffer[node].GetSegment(s);
+						if (segment == 0 || !Allows(nets.m_segments.m_buffer[segment].Info, request.m_laneTypes, request.m_vehicleTypes))
+						{
+							continue;
+						}
+						ushort other = nets.m_segments.m_buffer[segment].GetOtherNode(node);
+						float next = distance + nets.m_segments.m_buffer[segment].m_averageLength;
+						if (next < m_nodeDistance[other] && (request.m_maxLength <= 0f || next <= request.m_maxLength))
+						{
+							m_nodeDistance[other] = next;
+							m_nodeFrom[other] = segment;
+							queue.Enqueue(other, next);
+						}
+					}
+				}
+				if (reached != 0)
+				{
+					found = true;
+					route.Add(request.m_endPosA);
+					ushort node = reached;
+					int guard = 0;
+					while (m_nodeFrom[node] != startSegment && guard++ < NetManager.MAX_NODE_COUNT)
+					{
+						ushort segment = m_nodeFrom[node];
+						PathUnit.Position position = default(PathUnit.Position);
+						position.m_segment = segment;
+						position.m_offset = (byte)((nets.m_segments.m_buffer[segment].m_startNode == node) ? 0 : 255);
+						route.Add(position);
+						node = nets.m_segments.m_buffer[segment].GetOtherNode(node);
+					}
+					route.Add(request.m_startPosA);
+					route.Reverse();
+				}
+			}
+		}
+		WriteRoute(request.m_unit, route, found);
+	}
+
+	private void WriteRoute(uint firstUnit, List<PathUnit.Position> route, bool found)
+	{
+		if (!found)
+		{
+			m_pathUnits.m_buffer[firstUnit].m_pathFindFlags = FLAG_CREATED | FLAG_FAILED;
+			return;
+		}
+		uint unit = firstUnit;
+		int index = 0;
+		for (int i = 0; i < route.Count; i++)
+		{
+			if (index == POSITIONS_PER_UNIT)
+			{
+				uint next;
+				if (!m_pathUnits.CreateItem(out next))
+				{
+					m_pathUnits.m_buffer[firstUnit].m_pathFindFlags = FLAG_CREATED | FLAG_FAILED;
+					return;
+				}
+				m_pathUnits.m_buffer[next] = default(PathUnit);
+				m_pathUnits.m_buffer[next].m_pathFindFlags = FLAG_CREATED | FLAG_READY;
+				m_pathUnits.m_buffer[unit].m_nextPathUnit = next;
+				unit = next;
+				index = 0;
+			}
+			m_pathUnits.m_buffer[unit].SetPosition(index++, route[i]);
+			m_pathUnits.m_buffer[unit].m_positionCount = (byte)index;
+		}
+		m_pathUnits.m_buffer[firstUnit].m_pathFindFlags = FLAG_CREATED | FLAG_READY;
+		m_pathUnitCount = (int)(m_pathUnits.ItemCount() - 1);
+	}
+
+	protected override void SimulationStepImpl(int subStep)
+	{
+		// A step works out at most 64 paths, so a burst of requests spreads over several frames.
+		ProcessQueue(64);
+	}
+
+	string ISimulationManager.GetName()
+	{
+		return GetName();
+	}
+
+	ThreadProfiler ISimulationManager.GetSimulationProfiler()
+	{
+		return GetSimulationProfiler();
+	}
+
+	void ISimulationManager.SimulationStep(int subStep)
+	{
+		SimulationStep(subStep);
+	}
+}

@@ -1,0 +1,8 @@
+using System;
+using ColossalFramework;
+using ColossalFramework.IO;
+using UnityEngine;
+
+public class RadioChannelInfo : PrefabInfo
+{
+}

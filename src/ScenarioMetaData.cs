@@ -1,0 +1,9 @@
+using System;
+using ColossalFramework;
+using ColossalFramework.IO;
+using ColossalFramework.Packaging;
+using UnityEngine;
+
+public class ScenarioMetaData : MetaData
+{
+}
