@@ -1,3 +1,4 @@
+using ColossalFramework;
 using ColossalFramework.IO;
 using System;
 using System.Collections;

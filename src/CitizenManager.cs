@@ -8,7 +8,7 @@ using UnityEngine;
 
 // Owns the people and animals: the citizens, the units that hold five citizens each for a building's
 // homes, jobs, visitors, students or a vehicle's passengers, and the instances walking the world,
-// with their names. Steps each living instance every 16 frames and each citizen every 4096 frames.
+// with their names. Steps each living instance every 16 frames.
 public class CitizenManager : SimulationManagerBase<CitizenManager, CitizenProperties>, ISimulationManager, IRenderableManager, IAudibleManager
 {
 	public const int MAX_CITIZEN_COUNT = 1048576;
@@ -377,19 +377,6 @@ public class CitizenManager : SimulationManagerBase<CitizenManager, CitizenPrope
 				if (info != null)
 				{
 					info.m_citizenAI.SimulationStep((ushort)i, ref m_instances.m_buffer[i], physicsLodRefPos);
-				}
-			}
-		}
-		int citizenStep = MAX_CITIZEN_COUNT >> 12;
-		int citizenStart = (int)(frame & 4095) * citizenStep;
-		for (int j = citizenStart; j < citizenStart + citizenStep; j++)
-		{
-			if ((m_citizens.m_buffer[j].m_flags & Citizen.Flags.Created) != 0)
-			{
-				CitizenInfo info = m_citizens.m_buffer[j].GetCitizenInfo((uint)j);
-				if (info != null)
-				{
-					info.m_citizenAI.SimulationStep((uint)j, ref m_citizens.m_buffer[j]);
 				}
 			}
 		}

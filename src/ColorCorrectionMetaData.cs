@@ -1,9 +1,9 @@
 using System;
-using ColossalFramework;
-using ColossalFramework.IO;
 using ColossalFramework.Packaging;
 using UnityEngine;
 
+// A colour correction lookup table asset.
 public class ColorCorrectionMetaData : MetaData
 {
+	public string name;
 }

@@ -122,7 +122,7 @@ public class DamPowerHouseAI : PowerPlantAI
 				// The target is stored as height times 64 in 16 bits, so heights above about
 				// 1023.98 saturate at 65535.
 				waterSource.m_target = (ushort)Mathf.Clamp(Mathf.RoundToInt(target * 64f), 0, 65535);
-				int result = waterSource.m_flow * 4;
+				int result = (int)waterSource.m_flow * 4;
 				return result;
 			}
 			finally

@@ -1,3 +1,4 @@
+using ColossalFramework;
 using ColossalFramework.DataBinding;
 using ColossalFramework.Globalization;
 using ColossalFramework.UI;

@@ -44,6 +44,51 @@ public class HumanAI : CitizenAI
 		return true;
 	}
 
+	// Starts a path search from startPos to endPos on the pedestrian lanes (plus the vehicle's
+	// lanes when a vehicle is given, and transport lanes when enableTransport is set); the
+	// instance heads for endPos. Without ignoreCost a way longer than three times the straight
+	// distance is refused. False when no lane is near both ends or no path unit is free.
+	protected bool StartPathFind(ushort instanceID, ref CitizenInstance citizenData, Vector3 startPos, Vector3 endPos, VehicleInfo vehicleInfo, bool enableTransport, bool ignoreCost)
+	{
+		NetInfo.LaneType laneTypes = NetInfo.LaneType.Pedestrian;
+		VehicleInfo.VehicleType vehicleTypes = VehicleInfo.VehicleType.None;
+		if (vehicleInfo != null)
+		{
+			laneTypes |= NetInfo.LaneType.Vehicle;
+			vehicleTypes |= vehicleInfo.m_vehicleType;
+		}
+		if (enableTransport)
+		{
+			laneTypes |= NetInfo.LaneType.TransportVehicle;
+		}
+		PathUnit.Position startPosA;
+		PathUnit.Position startPosB;
+		PathUnit.Position endPosA;
+		PathUnit.Position endPosB;
+		float startDistanceA;
+		float startDistanceB;
+		float endDistanceA;
+		float endDistanceB;
+		if (!PathManager.FindPathPosition(startPos, ItemClass.Service.None, NetInfo.LaneType.Pedestrian, VehicleInfo.VehicleType.None, false, false, 32f, out startPosA, out startPosB, out startDistanceA, out startDistanceB) || !PathManager.FindPathPosition(endPos, ItemClass.Service.None, NetInfo.LaneType.Pedestrian, VehicleInfo.VehicleType.None, false, false, 32f, out endPosA, out endPosB, out endDistanceA, out endDistanceB))
+		{
+			return false;
+		}
+		float maxLength = ignoreCost ? 0f : Vector3.Distance(startPos, endPos) * 3f;
+		SimulationManager simulationManager = Singleton<SimulationManager>.instance;
+		uint path;
+		if (!Singleton<PathManager>.instance.CreatePath(out path, ref simulationManager.m_randomizer, simulationManager.m_currentBuildIndex, startPosA, startPosB, endPosA, endPosB, laneTypes, vehicleTypes, maxLength))
+		{
+			return false;
+		}
+		if (citizenData.m_path != 0)
+		{
+			Singleton<PathManager>.instance.ReleasePath(citizenData.m_path);
+		}
+		citizenData.m_path = path;
+		citizenData.m_targetPos = new Vector4(endPos.x, endPos.y, endPos.z, 1f);
+		return true;
+	}
+
 	// Called on reaching the target; true ends the trip and the instance goes inside.
 	protected virtual bool ArriveAtTarget(ushort instanceID, ref CitizenInstance citizenData)
 	{

@@ -338,7 +338,7 @@ public class LoadPanel : LoadSavePanelBase<SaveGameMetaData>
 				try
 				{
 					SaveGameMetaData metaData = item.Instantiate<SaveGameMetaData>();
-					AddToListing(item.name, metaData.timeStamp, item, metaData, addEmpty: true);
+					AddToListing(item.name, metaData.timeStamp, item, metaData, addTimeStamp: true);
 				}
 				catch (Exception ex)
 				{
@@ -432,7 +432,7 @@ public class LoadPanel : LoadSavePanelBase<SaveGameMetaData>
 
 	private void CheckForDisasterActivation()
 	{
-		SavedBool hasSetDisastersOnOff = new SavedBool(Settings.hasSetDisastersOnOff, Settings.gameSettingsFile, forceUpdate: false);
+		SavedBool hasSetDisastersOnOff = new SavedBool(Settings.hasSetDisastersOnOff, Settings.gameSettingsFile, defaultValue: false, forceUpdate: false);
 		// Disaster owners who have never chosen a random-disasters setting are asked once; either
 		// answer stores the choice and then loads.
 		if (!hasSetDisastersOnOff.value && SteamHelper.IsDLCOwned(SteamHelper.DLC.NaturalDisastersDLC))

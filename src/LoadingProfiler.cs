@@ -1,3 +1,4 @@
+using ColossalFramework;
 using System;
 using UnityEngine;
 using ColossalFramework.IO;

@@ -1,3 +1,4 @@
+using ColossalFramework;
 using ColossalFramework.Globalization;
 
 public static class LocaleFormatter

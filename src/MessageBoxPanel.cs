@@ -1,3 +1,4 @@
+using ColossalFramework;
 using ColossalFramework.Globalization;
 using ColossalFramework.UI;
 using UnityEngine;

@@ -1,8 +1,10 @@
 using System;
-using ColossalFramework;
-using ColossalFramework.IO;
-using UnityEngine;
 
+// A chirper message of an event: its text keys, one picked at random.
+[Serializable]
 public class MessageInfo
 {
+	public string m_firstID1;
+
+	public string m_firstID2;
 }

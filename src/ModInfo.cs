@@ -1,8 +1,7 @@
-using System;
-using ColossalFramework;
-using ColossalFramework.IO;
-using UnityEngine;
-
+// A mod (or asset) a save or asset was made with.
 public class ModInfo
 {
+	public string modName;
+
+	public ulong modWorkshopID;
 }

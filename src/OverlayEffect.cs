@@ -53,6 +53,13 @@ public class OverlayEffect : MonoBehaviour
 	[NonSerialized]
 	public bool m_tooltipMode;
 
+	// When the player last took a screenshot (SnapshotTool); the image flashes white and
+	// fades back over the following half second.
+	[NonSerialized]
+	public DateTime m_lastScreenshotTimestamp = DateTime.MinValue;
+
+	private const float kScreenshotFlashSeconds = 0.5f;
+
 	private readonly FastList<Shape> m_shapes = new FastList<Shape>();
 
 	public void DrawCircle(RenderManager.CameraInfo cameraInfo, Color color, Vector3 center, float size, float minY, float maxY, bool renderLimits, bool alphaBlend)
@@ -123,5 +130,12 @@ public class OverlayEffect : MonoBehaviour
 			}
 		}
 		m_shapes.Clear();
+		float since = (float)(DateTime.Now - m_lastScreenshotTimestamp).TotalSeconds;
+		if (since >= 0f && since < kScreenshotFlashSeconds && (object)m_shapeMaterial != null)
+		{
+			m_shapeMaterial.color = new Color(1f, 1f, 1f, 1f - since / kScreenshotFlashSeconds);
+			m_shapeMaterial.mainTexture = null;
+			Graphics.Blit(source, destination, m_shapeMaterial, 1);
+		}
 	}
 }

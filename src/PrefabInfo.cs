@@ -88,6 +88,49 @@ public class PrefabInfo : MonoBehaviour
 	{
 	}
 
+	// Gives each filter its own copy of its mesh.
+	protected void EditorInstantiateMeshFilterProperties(MeshFilter[] filters)
+	{
+		if (filters == null)
+		{
+			return;
+		}
+		for (int i = 0; i < filters.Length; i++)
+		{
+			if (filters[i] != null && filters[i].sharedMesh != null)
+			{
+				filters[i].sharedMesh = UnityEngine.Object.Instantiate<Mesh>(filters[i].sharedMesh);
+			}
+		}
+	}
+
+	// Gives each renderer its own copies of its materials.
+	protected void EditorInstantiateRendererProperties(Renderer[] renderers)
+	{
+		if (renderers == null)
+		{
+			return;
+		}
+		for (int i = 0; i < renderers.Length; i++)
+		{
+			if (renderers[i] == null)
+			{
+				continue;
+			}
+			Material[] materials = renderers[i].sharedMaterials;
+			if (materials == null)
+			{
+				continue;
+			}
+			Material[] copies = new Material[materials.Length];
+			for (int j = 0; j < materials.Length; j++)
+			{
+				copies[j] = materials[j] != null ? UnityEngine.Object.Instantiate<Material>(materials[j]) : null;
+			}
+			renderers[i].sharedMaterials = copies;
+		}
+	}
+
 	public virtual PrefabAI GetAI()
 	{
 		return null;

@@ -2,6 +2,7 @@ using System.Collections;
 using System.Threading;
 using UnityEngine;
 using ColossalFramework;
+using ColossalFramework.Math;
 using ColossalFramework.IO;
 
 public class RenderManager : SimulationManagerBase<RenderManager, RenderProperties>, ISimulationManager, IRenderableManager

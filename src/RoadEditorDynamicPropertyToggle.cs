@@ -1,3 +1,4 @@
+using ColossalFramework;
 using ColossalFramework.UI;
 using UnityEngine;
 

@@ -1,9 +1,129 @@
 using System;
-using ColossalFramework;
-using ColossalFramework.IO;
 using ColossalFramework.Packaging;
 using UnityEngine;
+using ColossalFramework.IO;
 
+// The description saved beside a scenario: the map part, the city it starts from, and its
+// encoded win and losing conditions.
 public class ScenarioMetaData : MetaData
 {
+	public string scenarioName;
+
+	public string scenarioDescription;
+
+	public string cityName;
+
+	public string population;
+
+	public string cash;
+
+	public bool achievementsDisabled;
+
+	public bool invertTraffic;
+
+	public byte[] winConditions;
+
+	public byte[] losingConditions;
+
+	public ModInfo[] assets;
+
+	public string environment;
+
+	public string mapThemeRef;
+
+	public DateTime timeStamp;
+
+	public Package.Asset imageRef;
+
+	public Package.Asset steamPreviewRef;
+
+	public bool builtin;
+
+	public bool isPublished;
+
+	public int publishedHash;
+
+	public ModInfo[] mods;
+
+	// The share of the map that can be built on, in percent.
+	public int buildableArea;
+
+	public uint fertileLandAmount;
+
+	public uint forestAmount;
+
+	public uint oilAmount;
+
+	public uint oreAmount;
+
+	public uint waterAmount;
+
+	public float maxResourceAmount;
+
+	public int incomingRoads;
+
+	public int outgoingRoads;
+
+	public int incomingTrainTracks;
+
+	public int outgoingTrainTracks;
+
+	public int incomingShipPath;
+
+	public int outgoingShipPath;
+
+	public int incomingPlanePath;
+
+	public int outgoingPlanePath;
+
+	public override DateTime getTimeStamp
+	{
+		get
+		{
+			return timeStamp;
+		}
+	}
+
+	public override int getBuildableArea
+	{
+		get
+		{
+			return buildableArea;
+		}
+	}
+
+	public override string getPopulation
+	{
+		get
+		{
+			return population;
+		}
+	}
+
+	public override string getEnvironment
+	{
+		get
+		{
+			return environment;
+		}
+	}
+
+	public override bool getBuiltin
+	{
+		get
+		{
+			return builtin;
+		}
+	}
+
+	public bool IsBuiltinScenario(string packagePath)
+	{
+		return IsBuiltinPath(packagePath);
+	}
+
+	// Maps and scenarios that come with the game lie in the game's content folder.
+	private static bool IsBuiltinPath(string packagePath)
+	{
+		return !string.IsNullOrEmpty(packagePath) && packagePath.StartsWith(DataLocation.gameContentPath, StringComparison.OrdinalIgnoreCase);
+	}
 }

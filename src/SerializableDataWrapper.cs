@@ -278,7 +278,7 @@ public class SerializableDataWrapper : ISerializableData
 					{
 						simulationMetaData.m_disableAchievements = SimulationMetaData.MetaBool.True;
 					}
-					Singleton<LoadingManager>.instance.LoadLevel(saveGameMetaData.assetRef, "Game", "InGame", simulationMetaData, editorMode: false);
+					Singleton<LoadingManager>.instance.LoadLevel(saveGameMetaData.assetRef, "Game", "InGame", simulationMetaData, forceEnvironmentReload: false);
 					return true;
 				}
 			}

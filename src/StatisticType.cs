@@ -1,8 +1,40 @@
-using System;
-using ColossalFramework;
-using ColossalFramework.IO;
-using UnityEngine;
-
+// The statistics StatisticsManager keeps; a value is the statistic's index in its table.
 public enum StatisticType
 {
+	None,
+	PlayerMoney,
+	PlayerDebt,
+	CityValue,
+	ServiceIncome,
+	ServiceExpenses,
+	CityHappiness,
+	CitizenHappiness,
+	CitizenHealth,
+	BirthRate,
+	DeathRate,
+	MoveRate,
+	EducatedCount,
+	StudentCount,
+	EligibleWorkers,
+	Unemployed,
+	WorkplaceCount,
+	TouristVisits,
+	PassengerCount,
+	CyclistAmount,
+	AbandonedBuildings,
+	BuildingArea,
+	SpecializationArea,
+	ImmaterialResource,
+	NaturalResourcesExtracted,
+	ElectricityCapacity,
+	RenewableElectricity,
+	PollutingElectricity,
+	WaterCapacity,
+	SewageCapacity,
+	IncinerationCapacity,
+	PrisonerAmount,
+	DisasterCount,
+	CasualtyCount,
+	CollapsedCount,
+	DestroyedLength
 }

@@ -19,6 +19,10 @@ public class TexturePicker : UICustomControl
 	[NonSerialized]
 	public Texture selectedTexture;
 
+	// The picked file's pixels, for callers that compress them into the final texture.
+	[NonSerialized]
+	public Image selectedImage;
+
 	private readonly List<string> m_Files = new List<string>();
 
 	private UIListBox m_List;
@@ -31,10 +35,12 @@ public class TexturePicker : UICustomControl
 		return folder;
 	}
 
-	// Opens the list for a sprite of the editor; the caller takes selectedTexture on result 1.
+	// Opens the list for a sprite of the editor; the caller takes selectedTexture (and
+	// selectedImage) on result 1.
 	public void ShowModal(UITextureSprite target, Type type, UIView.ModalPoppedReturnCallback callback)
 	{
 		selectedTexture = null;
+		selectedImage = null;
 		m_Files.Clear();
 		foreach (string extension in Image.GetExtensions(Image.SupportedFileFormat.Any))
 		{
@@ -69,6 +75,7 @@ public class TexturePicker : UICustomControl
 		Texture2D texture = image.CreateTexture();
 		texture.name = Path.GetFileNameWithoutExtension(m_Files[index]);
 		selectedTexture = texture;
+		selectedImage = image;
 		UIView.library.Hide(GetType().Name, 1);
 	}
 

@@ -32,6 +32,8 @@ public struct Vehicle
 		public Vector3 m_velocity;
 
 		public Quaternion m_rotation;
+
+		public float m_angleVelocity;
 	}
 
 	public Frame m_frame0;

@@ -61,14 +61,207 @@ public class VehicleAI : PrefabAI
 		max = 0;
 	}
 
+	// The vehicle belongs to the source building: it is kept in the building's list of own
+	// vehicles (Building.m_ownVehicles, linked through Vehicle.m_nextOwnVehicle).
 	public virtual void SetSource(ushort vehicleID, ref Vehicle data, ushort sourceBuilding)
 	{
+		RemoveSource(vehicleID, ref data);
 		data.m_sourceBuilding = sourceBuilding;
+		AddSource(vehicleID, ref data);
 	}
 
+	// The vehicle heads for the target building: it is kept in the building's list of guest
+	// vehicles (Building.m_guestVehicles, linked through Vehicle.m_nextGuestVehicle).
 	public virtual void SetTarget(ushort vehicleID, ref Vehicle data, ushort targetBuilding)
 	{
+		RemoveTarget(vehicleID, ref data);
 		data.m_targetBuilding = targetBuilding;
+		AddTarget(vehicleID, ref data);
+	}
+
+	// A new vehicle slot was filled by VehicleManager.CreateVehicle. The base has nothing to
+	// set up; source and target are given by the caller through SetSource / SetTarget.
+	public virtual void CreateVehicle(ushort vehicleID, ref Vehicle data)
+	{
+	}
+
+	// The vehicle is being released by VehicleManager.ReleaseVehicle: it leaves the lists of its
+	// buildings and gives its path back.
+	public virtual void ReleaseVehicle(ushort vehicleID, ref Vehicle data)
+	{
+		RemoveSource(vehicleID, ref data);
+		RemoveTarget(vehicleID, ref data);
+		data.m_sourceBuilding = 0;
+		data.m_targetBuilding = 0;
+		if (data.m_path != 0)
+		{
+			Singleton<PathManager>.instance.ReleasePath(data.m_path);
+			data.m_path = 0;
+		}
+	}
+
+	// The vehicle was read from a save. The building lists are not stored (the building loader
+	// clears them), so the vehicle joins them again.
+	public virtual void LoadVehicle(ushort vehicleID, ref Vehicle data)
+	{
+		data.m_nextOwnVehicle = 0;
+		data.m_nextGuestVehicle = 0;
+		AddSource(vehicleID, ref data);
+		AddTarget(vehicleID, ref data);
+	}
+
+	// One simulation step of the vehicle at the front of a chain (every 16 frames). The base
+	// vehicle does not move: each vehicle of the chain keeps its last position, at rest, in the
+	// frame slot of the current step.
+	public virtual void SimulationStep(ushort vehicleID, ref Vehicle data, Vector3 physicsLodRefPos)
+	{
+		uint frameIndex = Singleton<SimulationManager>.instance.m_currentFrameIndex;
+		Vehicle[] vehicles = Singleton<VehicleManager>.instance.m_vehicles.m_buffer;
+		HoldPosition(ref data, frameIndex);
+		ushort trailer = data.m_trailingVehicle;
+		int count = 0;
+		while (trailer != 0)
+		{
+			HoldPosition(ref vehicles[trailer], frameIndex);
+			trailer = vehicles[trailer].m_trailingVehicle;
+			if (++count > 16384)
+			{
+				CODebugBase<LogChannel>.Error(LogChannel.Core, "Invalid list detected!\n" + Environment.StackTrace);
+				break;
+			}
+		}
+	}
+
+	private static void HoldPosition(ref Vehicle data, uint frameIndex)
+	{
+		Vehicle.Frame frame;
+		switch (data.m_lastFrame & 3)
+		{
+		case 0:
+			frame = data.m_frame0;
+			break;
+		case 1:
+			frame = data.m_frame1;
+			break;
+		case 2:
+			frame = data.m_frame2;
+			break;
+		default:
+			frame = data.m_frame3;
+			break;
+		}
+		frame.m_velocity = Vector3.zero;
+		int slot = (int)((frameIndex >> 4) & 3u);
+		switch (slot)
+		{
+		case 0:
+			data.m_frame0 = frame;
+			break;
+		case 1:
+			data.m_frame1 = frame;
+			break;
+		case 2:
+			data.m_frame2 = frame;
+			break;
+		default:
+			data.m_frame3 = frame;
+			break;
+		}
+		data.m_lastFrame = (byte)slot;
+	}
+
+	private static void AddSource(ushort vehicleID, ref Vehicle data)
+	{
+		if (data.m_sourceBuilding == 0)
+		{
+			return;
+		}
+		Building[] buildings = Singleton<BuildingManager>.instance.m_buildings.m_buffer;
+		data.m_nextOwnVehicle = buildings[data.m_sourceBuilding].m_ownVehicles;
+		buildings[data.m_sourceBuilding].m_ownVehicles = vehicleID;
+	}
+
+	private static void AddTarget(ushort vehicleID, ref Vehicle data)
+	{
+		if (data.m_targetBuilding == 0)
+		{
+			return;
+		}
+		Building[] buildings = Singleton<BuildingManager>.instance.m_buildings.m_buffer;
+		data.m_nextGuestVehicle = buildings[data.m_targetBuilding].m_guestVehicles;
+		buildings[data.m_targetBuilding].m_guestVehicles = vehicleID;
+	}
+
+	private static void RemoveSource(ushort vehicleID, ref Vehicle data)
+	{
+		if (data.m_sourceBuilding == 0)
+		{
+			return;
+		}
+		Building[] buildings = Singleton<BuildingManager>.instance.m_buildings.m_buffer;
+		Vehicle[] vehicles = Singleton<VehicleManager>.instance.m_vehicles.m_buffer;
+		ushort previous = 0;
+		ushort current = buildings[data.m_sourceBuilding].m_ownVehicles;
+		int count = 0;
+		while (current != 0)
+		{
+			if (current == vehicleID)
+			{
+				if (previous == 0)
+				{
+					buildings[data.m_sourceBuilding].m_ownVehicles = data.m_nextOwnVehicle;
+				}
+				else
+				{
+					vehicles[previous].m_nextOwnVehicle = data.m_nextOwnVehicle;
+				}
+				break;
+			}
+			previous = current;
+			current = vehicles[current].m_nextOwnVehicle;
+			if (++count > 16384)
+			{
+				CODebugBase<LogChannel>.Error(LogChannel.Core, "Invalid list detected!\n" + Environment.StackTrace);
+				break;
+			}
+		}
+		data.m_nextOwnVehicle = 0;
+	}
+
+	private static void RemoveTarget(ushort vehicleID, ref Vehicle data)
+	{
+		if (data.m_targetBuilding == 0)
+		{
+			return;
+		}
+		Building[] buildings = Singleton<BuildingManager>.instance.m_buildings.m_buffer;
+		Vehicle[] vehicles = Singleton<VehicleManager>.instance.m_vehicles.m_buffer;
+		ushort previous = 0;
+		ushort current = buildings[data.m_targetBuilding].m_guestVehicles;
+		int count = 0;
+		while (current != 0)
+		{
+			if (current == vehicleID)
+			{
+				if (previous == 0)
+				{
+					buildings[data.m_targetBuilding].m_guestVehicles = data.m_nextGuestVehicle;
+				}
+				else
+				{
+					vehicles[previous].m_nextGuestVehicle = data.m_nextGuestVehicle;
+				}
+				break;
+			}
+			previous = current;
+			current = vehicles[current].m_nextGuestVehicle;
+			if (++count > 16384)
+			{
+				CODebugBase<LogChannel>.Error(LogChannel.Core, "Invalid list detected!\n" + Environment.StackTrace);
+				break;
+			}
+		}
+		data.m_nextGuestVehicle = 0;
 	}
 
 	// A transfer matched this vehicle with an offer: it takes the material and heads for the

@@ -50,6 +50,7 @@ namespace UnityEngine
 		private static DateTime s_lastFrameEnd;
 
 		internal static Scene activeScene = Scene.Create("");
+		internal static readonly List<Scene> loadedScenes = new List<Scene>();
 		internal static readonly Scene dontDestroyOnLoadScene = Scene.Create("DontDestroyOnLoad");
 		private static Scene? s_loadingScene;
 		internal static Scene sceneForNewObjects { get { return s_loadingScene ?? activeScene; } }
@@ -545,7 +546,11 @@ namespace UnityEngine
 				return;
 			}
 			if (mode == LoadSceneMode.Single)
+			{
 				activeScene = scene;
+				loadedScenes.Clear();
+			}
+			loadedScenes.Add(scene);
 		}
 
 		// ---- quit ----

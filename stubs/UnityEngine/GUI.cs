@@ -131,6 +131,10 @@ namespace UnityEngine
 		public static void Label(Rect position, string text, GUIStyle style)
 		{
 		}
+		public static void DrawTexture(Rect position, Texture image)
+		{
+		}
+
 		public static void Box(Rect position, GUIContent content, GUIStyle style)
 		{
 		}

@@ -49,12 +49,14 @@ namespace UnityEngine
 	public static class Input
 	{
 		public static bool anyKey { get { return false; } }
+		public static bool anyKeyDown { get { return false; } }
 		public static Vector3 mousePosition { get { return Vector3.zero; } }
 		public static IMECompositionMode imeCompositionMode { get; set; }
 
 		public static bool GetKey(KeyCode key) { return false; }
 		public static bool GetKeyDown(KeyCode key) { return false; }
 		public static bool GetKeyUp(KeyCode key) { return false; }
+		public static bool GetMouseButtonDown(int button) { return false; }
 		public static float GetAxis(string axisName) { return 0f; }
 	}
 

@@ -27,6 +27,7 @@ namespace UnityEngine.SceneManagement
 		public int handle { get { return m_Handle; } }
 		public string name { get { lock (s_names) return s_names[m_Handle]; } }
 		public bool IsValid() { return m_Handle != 0; }
+		public bool isLoaded { get { return Engine.loadedScenes.Contains(this); } }
 
 		public static bool operator ==(Scene a, Scene b) { return a.m_Handle == b.m_Handle; }
 		public static bool operator !=(Scene a, Scene b) { return a.m_Handle != b.m_Handle; }
@@ -37,6 +38,8 @@ namespace UnityEngine.SceneManagement
 	public static class SceneManager
 	{
 		public static Scene GetActiveScene() { return Engine.activeScene; }
+
+		public static Scene GetSceneByName(string name) { return Engine.loadedScenes.Find(s => s.name == name); }
 
 		// The load runs at the start of the next frame, as in the engine.
 		public static void LoadScene(string sceneName) { LoadScene(sceneName, LoadSceneMode.Single); }

@@ -402,9 +402,25 @@ namespace UnityEngine
 			m_width = width;
 			m_height = height;
 			this.depth = depth;
+			m_pixels = new Color32[width * height * depth];
 		}
 
+		private Color32[] m_pixels;
+
 		public int depth { get; private set; }
+
+		public void SetPixels32(Color32[] colors)
+		{
+			if (colors.Length != m_pixels.Length)
+			{
+				throw new ArgumentException("Texture3D.SetPixels32: size of data to be filled was larger than the size of the texture");
+			}
+			Array.Copy(colors, m_pixels, colors.Length);
+		}
+
+		public void Apply()
+		{
+		}
 	}
 
 	public class Cubemap : Texture

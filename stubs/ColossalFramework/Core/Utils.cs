@@ -145,6 +145,18 @@ namespace ColossalFramework
 
 	public static class StringExtensions
 	{
+		public static string SafeFormat(this string format, params object[] args)
+		{
+			return StringUtils.SafeFormat(format, args);
+		}
+
+		// The enum value of that name; an unknown name gives the enum's default.
+		public static T GetEnumByName<T>(this string name) where T : struct, Enum
+		{
+			T value;
+			return Enum.TryParse(name, out value) ? value : default(T);
+		}
+
 		public static bool IsNullOrWhiteSpace(this string s)
 		{
 			return string.IsNullOrWhiteSpace(s);

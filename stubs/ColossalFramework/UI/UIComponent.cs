@@ -210,6 +210,15 @@ namespace ColossalFramework.UI
 			isVisible = true;
 		}
 
+		public void Show(bool bringToFront)
+		{
+			isVisible = true;
+			if (bringToFront)
+			{
+				BringToFront();
+			}
+		}
+
 		public void Hide()
 		{
 			isVisible = false;
