@@ -15,6 +15,8 @@ public static class Host
 		"LoadingAnimation", "IntroScreen", "IntroScreen2", "MainMenu"
 	};
 
+	private static volatile bool s_quitAsked;
+
 	public static int Main(string[] args)
 	{
 		int frames = -1;
@@ -30,10 +32,11 @@ public static class Host
 				gameArgs.Add(arg);
 			}
 		}
+		// Ctrl+C asks the game to quit, as closing its window would; the frame loop passes it on.
 		Console.CancelKeyPress += delegate (object sender, ConsoleCancelEventArgs e)
 		{
 			e.Cancel = true;
-			Application.Quit();
+			s_quitAsked = true;
 		};
 		Start(gameArgs.ToArray());
 		return Run(frames) ? 0 : 1;
@@ -54,6 +57,11 @@ public static class Host
 	{
 		for (int i = 0; frames < 0 || i < frames; i++)
 		{
+			if (s_quitAsked)
+			{
+				s_quitAsked = false;
+				Application.Quit();
+			}
 			EngineHost.RunFrame();
 			if (EngineHost.quitRequested)
 			{

@@ -652,4 +652,912 @@ public partial class BuildingManager : SimulationManagerBase<BuildingManager, Bu
     private object m_colorUpdateLock;
     private bool m_buildingsRefreshed;
     private bool m_updatingNotifications;
+    // Set while some loaded building's prefab was not bound yet, so the service lists are built
+    // again once it is.
+    private bool m_serviceBuildingsPending;
+
+    public bool CreateBuilding(out ushort building, ref Randomizer randomizer, BuildingInfo info, Vector3 position, float angle, int length, uint buildIndex)
+    {
+        if ((object)info == null || !m_buildings.CreateItem(out building, ref randomizer))
+        {
+            building = 0;
+            return false;
+        }
+        // A length of 0 takes the prefab's own; a zoned lot may be deeper than the model.
+        if (length <= 0)
+        {
+            length = info.m_cellLength;
+        }
+        Building data = default(Building);
+        data.m_flags = Building.Flags.Created;
+        if (info.m_fixedHeight)
+        {
+            data.m_flags |= Building.Flags.FixedHeight;
+        }
+        data.Info = info;
+        data.m_position = position;
+        data.m_angle = angle;
+        data.Width = info.m_cellWidth;
+        data.Length = length;
+        data.m_buildIndex = buildIndex;
+        data.m_level = (byte)Mathf.Max(0, (int)info.m_class.m_level);
+        data.m_buildWaterHeight = (ushort)Mathf.Clamp(Mathf.RoundToInt(position.y * BUILDINGGRID_CELL_SIZE), 0, 65535);
+        m_buildings.m_buffer[building] = data;
+        info.m_buildingAI.CreateBuilding(building, ref m_buildings.m_buffer[building]);
+        InitializeBuilding(building, ref m_buildings.m_buffer[building]);
+        // The next simulation step fits the terrain to the lot and checks the road access.
+        QueueBuildingUpdate(building);
+        RoadCheckNeeded(building);
+        UpdateBuildingRenderer(building, true);
+        UpdateBuildingColors(building);
+        m_buildingCount = (int)(m_buildings.ItemCount() - 1);
+        if (EventBuildingCreated != null)
+        {
+            EventBuildingCreated(building);
+        }
+        return true;
+    }
+
+    // Releases the building with its chain of sub-buildings, which stand only as parts of it.
+    public void ReleaseBuilding(ushort building)
+    {
+        if (building == 0 || m_buildings.m_buffer[building].m_flags == Building.Flags.None)
+        {
+            return;
+        }
+        ushort parent = m_buildings.m_buffer[building].m_parentBuilding;
+        if (parent != 0 && m_buildings.m_buffer[parent].m_subBuilding == building)
+        {
+            m_buildings.m_buffer[parent].m_subBuilding = 0;
+        }
+        ushort sub = m_buildings.m_buffer[building].m_subBuilding;
+        ReleaseBuildingImpl(building);
+        int count = 0;
+        while (sub != 0)
+        {
+            ushort next = m_buildings.m_buffer[sub].m_subBuilding;
+            ReleaseBuildingImpl(sub);
+            sub = next;
+            if (++count > MAX_BUILDING_COUNT)
+            {
+                CODebugBase<LogChannel>.Error(LogChannel.Core, "Invalid list detected!\n" + Environment.StackTrace);
+                break;
+            }
+        }
+    }
+
+    private void ReleaseBuildingImpl(ushort building)
+    {
+        if (m_buildings.m_buffer[building].m_flags == Building.Flags.None)
+        {
+            return;
+        }
+        m_buildings.m_buffer[building].m_flags |= Building.Flags.Deleted;
+        // Listeners still see the building's data.
+        if (EventBuildingReleased != null)
+        {
+            EventBuildingReleased(building);
+        }
+        BuildingInfo info = m_buildings.m_buffer[building].Info;
+        if ((object)info != null)
+        {
+            info.m_buildingAI.ReleaseBuilding(building, ref m_buildings.m_buffer[building]);
+        }
+        InstanceID id = default(InstanceID);
+        id.Building = building;
+        Singleton<InstanceManager>.instance.ReleaseInstance(id);
+        UpdateBuildingRenderer(building, true);
+        Singleton<RenderManager>.instance.ReleaseInstance(building);
+        RemoveFromGrid(building, ref m_buildings.m_buffer[building]);
+        RemoveFromServiceList(building, info);
+        RemoveOutsideConnection(building);
+        m_roadCheckNeeded.Remove(building);
+        m_updatedBuildings[building >> 6] &= ~(1uL << building);
+        // The terrain under the lot is rebuilt without the building.
+        m_buildings.m_buffer[building].UpdateTerrain(true, (object)info == null || info.m_clipTerrain);
+        m_buildings.m_buffer[building].m_flags = Building.Flags.None;
+        m_buildings.m_buffer[building].m_problems = Notification.Problem.None;
+        m_buildings.m_buffer[building].m_parentBuilding = 0;
+        m_buildings.m_buffer[building].m_subBuilding = 0;
+        m_buildings.m_buffer[building].m_eventIndex = 0;
+        m_buildings.ReleaseItem(building);
+        m_buildingCount = (int)(m_buildings.ItemCount() - 1);
+    }
+
+    // Moves the building; its sub-buildings keep their place and turn relative to it. A collapsed
+    // building is rebuilt where it is moved: its fallen sub-buildings go (the rebuild places new
+    // ones) and it stands again.
+    public void RelocateBuilding(ushort building, Vector3 position, float angle)
+    {
+        if (building == 0 || (m_buildings.m_buffer[building].m_flags & (Building.Flags.Created | Building.Flags.Deleted)) != Building.Flags.Created)
+        {
+            return;
+        }
+        Vector3 oldPosition = m_buildings.m_buffer[building].m_position;
+        float oldAngle = m_buildings.m_buffer[building].m_angle;
+        ushort sub = m_buildings.m_buffer[building].m_subBuilding;
+        if ((m_buildings.m_buffer[building].m_flags & Building.Flags.Collapsed) != Building.Flags.None)
+        {
+            if (sub != 0)
+            {
+                m_buildings.m_buffer[building].m_subBuilding = 0;
+                m_buildings.m_buffer[sub].m_parentBuilding = 0;
+                ReleaseBuilding(sub);
+                sub = 0;
+            }
+            Notification.Problem problems = m_buildings.m_buffer[building].m_problems;
+            m_buildings.m_buffer[building].m_flags &= ~(Building.Flags.Collapsed | Building.Flags.Demolishing | Building.Flags.Flooded);
+            m_buildings.m_buffer[building].m_problems = Notification.RemoveProblems(problems, Notification.Problem.StructureDamaged);
+            m_buildings.m_buffer[building].m_levelUpProgress = 0;
+            UpdateNotifications(building, problems, m_buildings.m_buffer[building].m_problems);
+        }
+        MoveBuilding(building, position, angle);
+        Quaternion turn = Quaternion.AngleAxis((angle - oldAngle) * 57.29578f, Vector3.down);
+        int count = 0;
+        while (sub != 0)
+        {
+            Vector3 subPosition = position + turn * (m_buildings.m_buffer[sub].m_position - oldPosition);
+            if ((m_buildings.m_buffer[sub].m_flags & Building.Flags.FixedHeight) == Building.Flags.None)
+            {
+                subPosition.y = Singleton<TerrainManager>.instance.SampleDetailHeight(subPosition);
+            }
+            MoveBuilding(sub, subPosition, m_buildings.m_buffer[sub].m_angle + angle - oldAngle);
+            sub = m_buildings.m_buffer[sub].m_subBuilding;
+            if (++count > MAX_BUILDING_COUNT)
+            {
+                CODebugBase<LogChannel>.Error(LogChannel.Core, "Invalid list detected!\n" + Environment.StackTrace);
+                break;
+            }
+        }
+    }
+
+    private void MoveBuilding(ushort building, Vector3 position, float angle)
+    {
+        BuildingInfo info = m_buildings.m_buffer[building].Info;
+        if ((object)info != null)
+        {
+            info.m_buildingAI.BeginRelocating(building, ref m_buildings.m_buffer[building]);
+        }
+        UpdateBuildingRenderer(building, true);
+        RemoveFromGrid(building, ref m_buildings.m_buffer[building]);
+        // The terrain at the old place is rebuilt without the building.
+        m_buildings.m_buffer[building].UpdateTerrain(true, (object)info == null || info.m_clipTerrain);
+        m_buildings.m_buffer[building].m_position = position;
+        m_buildings.m_buffer[building].m_angle = angle;
+        m_buildings.m_buffer[building].m_buildWaterHeight = (ushort)Mathf.Clamp(Mathf.RoundToInt(position.y * BUILDINGGRID_CELL_SIZE), 0, 65535);
+        AddToGrid(building, ref m_buildings.m_buffer[building]);
+        QueueBuildingUpdate(building);
+        RoadCheckNeeded(building);
+        if ((object)info != null)
+        {
+            info.m_buildingAI.EndRelocating(building, ref m_buildings.m_buffer[building]);
+        }
+        UpdateBuildingRenderer(building, true);
+        UpdateBuildingColors(building);
+        if (EventBuildingRelocated != null)
+        {
+            EventBuildingRelocated(building);
+        }
+    }
+
+    // Gives the building another prefab in place. The old AI lets go of what depends on its
+    // prefab and the new one takes it up, as around a move; the people inside stay.
+    public void UpdateBuildingInfo(ushort building, BuildingInfo info)
+    {
+        if (building == 0 || (object)info == null || m_buildings.m_buffer[building].m_flags == Building.Flags.None)
+        {
+            return;
+        }
+        BuildingInfo oldInfo = m_buildings.m_buffer[building].Info;
+        if (oldInfo == info)
+        {
+            return;
+        }
+        if ((object)oldInfo != null)
+        {
+            oldInfo.m_buildingAI.BeginRelocating(building, ref m_buildings.m_buffer[building]);
+        }
+        UpdateBuildingRenderer(building, true);
+        RemoveFromServiceList(building, oldInfo);
+        m_buildings.m_buffer[building].Info = info;
+        m_buildings.m_buffer[building].Width = info.m_cellWidth;
+        m_buildings.m_buffer[building].Length = info.m_cellLength;
+        m_buildings.m_buffer[building].m_level = (byte)Mathf.Max(0, (int)info.m_class.m_level);
+        AddToServiceList(building, info);
+        QueueBuildingUpdate(building);
+        RoadCheckNeeded(building);
+        info.m_buildingAI.EndRelocating(building, ref m_buildings.m_buffer[building]);
+        UpdateBuildingRenderer(building, true);
+        UpdateBuildingColors(building);
+    }
+
+    // Turns the building into the prefab its AI offers as the next level. The player pays the
+    // new prefab's construction cost (in game mode), unless payCost is false.
+    public bool UpgradeBuilding(ushort building, bool payCost = true)
+    {
+        if (building == 0 || (m_buildings.m_buffer[building].m_flags & (Building.Flags.Created | Building.Flags.Deleted)) != Building.Flags.Created)
+        {
+            return false;
+        }
+        BuildingInfo info = m_buildings.m_buffer[building].Info;
+        if ((object)info == null)
+        {
+            return false;
+        }
+        BuildingInfo upgradeInfo = info.m_buildingAI.GetUpgradeInfo(building, ref m_buildings.m_buffer[building]);
+        if ((object)upgradeInfo == null || upgradeInfo == info)
+        {
+            return false;
+        }
+        if (payCost && (Singleton<ToolManager>.instance.m_properties.m_mode & ItemClass.Availability.Game) != ItemClass.Availability.None)
+        {
+            int cost = upgradeInfo.GetConstructionCost();
+            if (cost != 0 && Singleton<EconomyManager>.instance.FetchResource(EconomyManager.Resource.Construction, cost, upgradeInfo.m_class) != cost)
+            {
+                return false;
+            }
+        }
+        UpdateBuildingInfo(building, upgradeInfo);
+        return true;
+    }
+
+    // Links a building whose data is in place (created or loaded) into the grids and the lists.
+    public void InitializeBuilding(ushort building, ref Building data)
+    {
+        AddToGrid(building, ref data);
+        BuildingInfo info = data.Info;
+        if ((object)info != null)
+        {
+            AddToServiceList(building, info);
+        }
+        else
+        {
+            m_serviceBuildingsPending = true;
+        }
+        if ((data.m_flags & Building.Flags.IncomingOutgoing) != Building.Flags.None)
+        {
+            AddOutsideConnection(building);
+        }
+    }
+
+    private void QueueBuildingUpdate(ushort building)
+    {
+        m_updatedBuildings[building >> 6] |= 1uL << building;
+        m_buildingsUpdated = true;
+    }
+
+    // The fine cell holds the building in a chain through m_nextGridBuilding; the coarse cell (6 x
+    // 6 fine cells, one render group) in a chain through m_nextGridBuilding2.
+    private void GetGridCells(Vector3 position, out int fineIndex, out int coarseIndex)
+    {
+        int x = Mathf.Clamp((int)(position.x / BUILDINGGRID_CELL_SIZE + 135f), 0, BUILDINGGRID_RESOLUTION - 1);
+        int z = Mathf.Clamp((int)(position.z / BUILDINGGRID_CELL_SIZE + 135f), 0, BUILDINGGRID_RESOLUTION - 1);
+        fineIndex = z * BUILDINGGRID_RESOLUTION + x;
+        coarseIndex = z / 6 * 45 + x / 6;
+    }
+
+    private void AddToGrid(ushort building, ref Building data)
+    {
+        int fineIndex;
+        int coarseIndex;
+        GetGridCells(data.m_position, out fineIndex, out coarseIndex);
+        data.m_nextGridBuilding = m_buildingGrid[fineIndex];
+        m_buildingGrid[fineIndex] = building;
+        data.m_nextGridBuilding2 = m_buildingGrid2[coarseIndex];
+        m_buildingGrid2[coarseIndex] = building;
+    }
+
+    private void RemoveFromGrid(ushort building, ref Building data)
+    {
+        int fineIndex;
+        int coarseIndex;
+        GetGridCells(data.m_position, out fineIndex, out coarseIndex);
+        ushort previous = 0;
+        ushort current = m_buildingGrid[fineIndex];
+        int count = 0;
+        while (current != 0)
+        {
+            ushort next = m_buildings.m_buffer[current].m_nextGridBuilding;
+            if (current == building)
+            {
+                if (previous == 0)
+                {
+                    m_buildingGrid[fineIndex] = next;
+                }
+                else
+                {
+                    m_buildings.m_buffer[previous].m_nextGridBuilding = next;
+                }
+                break;
+            }
+            previous = current;
+            current = next;
+            if (++count > MAX_BUILDING_COUNT)
+            {
+                CODebugBase<LogChannel>.Error(LogChannel.Core, "Invalid list detected!\n" + Environment.StackTrace);
+                break;
+            }
+        }
+        data.m_nextGridBuilding = 0;
+        previous = 0;
+        current = m_buildingGrid2[coarseIndex];
+        count = 0;
+        while (current != 0)
+        {
+            ushort next = m_buildings.m_buffer[current].m_nextGridBuilding2;
+            if (current == building)
+            {
+                if (previous == 0)
+                {
+                    m_buildingGrid2[coarseIndex] = next;
+                }
+                else
+                {
+                    m_buildings.m_buffer[previous].m_nextGridBuilding2 = next;
+                }
+                break;
+            }
+            previous = current;
+            current = next;
+            if (++count > MAX_BUILDING_COUNT)
+            {
+                CODebugBase<LogChannel>.Error(LogChannel.Core, "Invalid list detected!\n" + Environment.StackTrace);
+                break;
+            }
+        }
+        data.m_nextGridBuilding2 = 0;
+    }
+
+    private void AddToServiceList(ushort building, BuildingInfo info)
+    {
+        int index = ItemClass.GetPublicServiceIndex(info.m_class.m_service);
+        if (index != -1)
+        {
+            m_serviceBuildings[index].Add(building);
+        }
+    }
+
+    // With no prefab known, the building is looked for in every list.
+    private void RemoveFromServiceList(ushort building, BuildingInfo info)
+    {
+        int index = ((object)info != null) ? ItemClass.GetPublicServiceIndex(info.m_class.m_service) : -1;
+        for (int i = 0; i < m_serviceBuildings.Length; i++)
+        {
+            if (i == index || ((object)info == null))
+            {
+                m_serviceBuildings[i].Remove(building);
+            }
+        }
+    }
+
+    // The live buildings of a city service (Road to Monument); null for any other service.
+    public FastList<ushort> GetServiceBuildings(ItemClass.Service service)
+    {
+        int index = ItemClass.GetPublicServiceIndex(service);
+        if (index == -1)
+        {
+            return null;
+        }
+        if (m_serviceBuildingsPending)
+        {
+            RefreshServiceBuildings();
+        }
+        return m_serviceBuildings[index];
+    }
+
+    // Builds the service lists again from the buffer. Until loading has finished, prefabs may still
+    // be bound later, so the lists are built again on the next call.
+    private void RefreshServiceBuildings()
+    {
+        lock (m_serviceBuildings)
+        {
+            if (!m_serviceBuildingsPending)
+            {
+                return;
+            }
+            for (int i = 0; i < m_serviceBuildings.Length; i++)
+            {
+                m_serviceBuildings[i].Clear();
+            }
+            for (int j = 1; j < MAX_BUILDING_COUNT; j++)
+            {
+                if ((m_buildings.m_buffer[j].m_flags & (Building.Flags.Created | Building.Flags.Deleted)) == Building.Flags.Created)
+                {
+                    BuildingInfo info = m_buildings.m_buffer[j].Info;
+                    if ((object)info != null)
+                    {
+                        AddToServiceList((ushort)j, info);
+                    }
+                }
+            }
+            m_serviceBuildingsPending = !Singleton<LoadingManager>.instance.m_simulationDataLoaded;
+        }
+    }
+
+    private void AddOutsideConnection(ushort building)
+    {
+        while (!Monitor.TryEnter(m_outsideConnections, SimulationManager.SYNCHRONIZE_TIMEOUT))
+        {
+        }
+        try
+        {
+            for (int i = 0; i < m_outsideConnections.m_size; i++)
+            {
+                if (m_outsideConnections.m_buffer[i] == building)
+                {
+                    return;
+                }
+            }
+            m_outsideConnections.Add(building);
+        }
+        finally
+        {
+            Monitor.Exit(m_outsideConnections);
+        }
+    }
+
+    private void RemoveOutsideConnection(ushort building)
+    {
+        while (!Monitor.TryEnter(m_outsideConnections, SimulationManager.SYNCHRONIZE_TIMEOUT))
+        {
+        }
+        try
+        {
+            m_outsideConnections.Remove(building);
+        }
+        finally
+        {
+            Monitor.Exit(m_outsideConnections);
+        }
+    }
+
+    // Counts the outside connections (buildings flagged Incoming and/or Outgoing) of the service;
+    // a sub-service of None counts every sub-service.
+    public void CalculateOutsideConnectionCount(ItemClass.Service service, ItemClass.SubService subService, out int incoming, out int outgoing)
+    {
+        incoming = 0;
+        outgoing = 0;
+        while (!Monitor.TryEnter(m_outsideConnections, SimulationManager.SYNCHRONIZE_TIMEOUT))
+        {
+        }
+        try
+        {
+            for (int i = 0; i < m_outsideConnections.m_size; i++)
+            {
+                ushort building = m_outsideConnections.m_buffer[i];
+                Building.Flags flags = m_buildings.m_buffer[building].m_flags;
+                if ((flags & (Building.Flags.Created | Building.Flags.Deleted)) != Building.Flags.Created)
+                {
+                    continue;
+                }
+                BuildingInfo info = m_buildings.m_buffer[building].Info;
+                if ((object)info == null || info.m_class.m_service != service || (subService != ItemClass.SubService.None && info.m_class.m_subService != subService))
+                {
+                    continue;
+                }
+                if ((flags & Building.Flags.Incoming) != Building.Flags.None)
+                {
+                    incoming++;
+                }
+                if ((flags & Building.Flags.Outgoing) != Building.Flags.None)
+                {
+                    outgoing++;
+                }
+            }
+        }
+        finally
+        {
+            Monitor.Exit(m_outsideConnections);
+        }
+    }
+
+    // Marks the building's render instance for rebuilding and, with updateGroup, the render group
+    // that holds it.
+    public void UpdateBuildingRenderer(ushort building, bool updateGroup)
+    {
+        if (building == 0 || m_buildings.m_buffer[building].m_flags == Building.Flags.None)
+        {
+            return;
+        }
+        RenderManager renderManager = Singleton<RenderManager>.instance;
+        renderManager.UpdateInstance(building);
+        if (updateGroup)
+        {
+            BuildingInfo info = m_buildings.m_buffer[building].Info;
+            if ((object)info != null)
+            {
+                int x;
+                int z;
+                GetRenderGroup(m_buildings.m_buffer[building].m_position, out x, out z);
+                renderManager.UpdateGroup(x, z, info.m_prefabDataLayer);
+            }
+        }
+    }
+
+    private static void GetRenderGroup(Vector3 position, out int x, out int z)
+    {
+        x = Mathf.Clamp((int)(position.x / RenderManager.GROUP_CELL_SIZE + RenderManager.GROUP_RESOLUTION * 0.5f), 0, RenderManager.GROUP_RESOLUTION - 1);
+        z = Mathf.Clamp((int)(position.z / RenderManager.GROUP_CELL_SIZE + RenderManager.GROUP_RESOLUTION * 0.5f), 0, RenderManager.GROUP_RESOLUTION - 1);
+    }
+
+    // The colour map is repainted for the marked range by UpdateColorMap.
+    public void UpdateBuildingColors()
+    {
+        UpdateBuildingColors(0, MAX_BUILDING_COUNT - 1);
+    }
+
+    public void UpdateBuildingColors(ushort building)
+    {
+        UpdateBuildingColors(building, building);
+    }
+
+    public void UpdateBuildingColors(ushort minBuilding, ushort maxBuilding)
+    {
+        while (!Monitor.TryEnter(m_colorUpdateLock, SimulationManager.SYNCHRONIZE_TIMEOUT))
+        {
+        }
+        try
+        {
+            m_colorUpdateMin = Mathf.Min(m_colorUpdateMin, minBuilding);
+            m_colorUpdateMax = Mathf.Max(m_colorUpdateMax, maxBuilding);
+        }
+        finally
+        {
+            Monitor.Exit(m_colorUpdateLock);
+        }
+    }
+
+    // The problem icons are drawn in the notification layer of the building's render group, which
+    // is rebuilt when they change. Problems that appear count for this cycle's summary at once.
+    public void UpdateNotifications(ushort building, Notification.Problem oldProblems, Notification.Problem newProblems)
+    {
+        if (oldProblems == newProblems || building == 0 || m_buildings.m_buffer[building].m_flags == Building.Flags.None)
+        {
+            return;
+        }
+        int x;
+        int z;
+        GetRenderGroup(m_buildings.m_buffer[building].m_position, out x, out z);
+        Singleton<RenderManager>.instance.UpdateGroup(x, z, Singleton<NotificationManager>.instance.m_notificationLayer);
+        m_currentBuildingProblems |= newProblems;
+    }
+
+    // A sub-building is named after the building it belongs to.
+    public string GetBuildingName(ushort building, InstanceID caller)
+    {
+        if (building == 0 || m_buildings.m_buffer[building].m_flags == Building.Flags.None)
+        {
+            return null;
+        }
+        ushort root = Building.FindParentBuilding(building);
+        if (root != 0)
+        {
+            building = root;
+        }
+        if ((m_buildings.m_buffer[building].m_flags & Building.Flags.CustomName) != Building.Flags.None)
+        {
+            InstanceID id = default(InstanceID);
+            id.Building = building;
+            string name = Singleton<InstanceManager>.instance.GetName(id);
+            if (name != null)
+            {
+                return name;
+            }
+        }
+        return GetDefaultBuildingName(building, caller);
+    }
+
+    // The title of the building's prefab.
+    public string GetDefaultBuildingName(ushort building, InstanceID caller)
+    {
+        BuildingInfo info = m_buildings.m_buffer[building].Info;
+        return ((object)info != null) ? info.GetLocalizedTitle() : null;
+    }
+
+    // Yields once: false for building 0 or an empty slot. A sub-building's name is its root's. An
+    // empty name, or the default one, clears the custom name.
+    public System.Collections.Generic.IEnumerator<bool> SetBuildingName(ushort building, string name)
+    {
+        bool result = false;
+        if (building != 0 && m_buildings.m_buffer[building].m_flags != Building.Flags.None)
+        {
+            ushort root = Building.FindParentBuilding(building);
+            if (root != 0)
+            {
+                building = root;
+            }
+            InstanceID id = default(InstanceID);
+            id.Building = building;
+            if (string.IsNullOrEmpty(name) || name == GetDefaultBuildingName(building, InstanceID.Empty))
+            {
+                m_buildings.m_buffer[building].m_flags &= ~Building.Flags.CustomName;
+                Singleton<InstanceManager>.instance.SetName(id, null);
+            }
+            else
+            {
+                m_buildings.m_buffer[building].m_flags |= Building.Flags.CustomName;
+                Singleton<InstanceManager>.instance.SetName(id, name);
+            }
+            result = true;
+        }
+        yield return result;
+    }
+
+    // The lot's corners in world space, in order round the lot.
+    private Quad2 GetLotQuad(ref Building data)
+    {
+        float halfWidth = (float)data.m_width * 4f;
+        float halfLength = (float)data.m_length * 4f;
+        return Quad2.XZ(data.CalculatePosition(new Vector3(0f - halfWidth, 0f, 0f - halfLength)), data.CalculatePosition(new Vector3(0f - halfWidth, 0f, halfLength)), data.CalculatePosition(new Vector3(halfWidth, 0f, halfLength)), data.CalculatePosition(new Vector3(halfWidth, 0f, 0f - halfLength)));
+    }
+
+    public bool OverlapQuad(Quad2 quad, float minY, float maxY, ItemClass.CollisionType collisionType, ItemClass.Layer layers, ushort ignoreBuilding, ushort ignoreNode1, ushort ignoreNode2)
+    {
+        return OverlapQuad(quad, minY, maxY, collisionType, layers, ignoreBuilding, ignoreNode1, ignoreNode2, null);
+    }
+
+    // True when a building of the given layers stands on the quad within the height range (a
+    // building reaches from its base up to its collision height, or else its model's height).
+    // Each one found is also marked in buildingMask (one bit a building) when a mask is given.
+    // The ignored building and the buildings owning an ignored node don't count.
+    public bool OverlapQuad(Quad2 quad, float minY, float maxY, ItemClass.CollisionType collisionType, ItemClass.Layer layers, ushort ignoreBuilding, ushort ignoreNode1, ushort ignoreNode2, ulong[] buildingMask)
+    {
+        Vector2 min = quad.Min();
+        Vector2 max = quad.Max();
+        int minX = Mathf.Max((int)((min.x - 72f) / 64f + 135f), 0);
+        int minZ = Mathf.Max((int)((min.y - 72f) / 64f + 135f), 0);
+        int maxX = Mathf.Min((int)((max.x + 72f) / 64f + 135f), 269);
+        int maxZ = Mathf.Min((int)((max.y + 72f) / 64f + 135f), 269);
+        bool result = false;
+        for (int i = minZ; i <= maxZ; i++)
+        {
+            for (int j = minX; j <= maxX; j++)
+            {
+                ushort building = m_buildingGrid[i * 270 + j];
+                int count = 0;
+                while (building != 0)
+                {
+                    if (building != ignoreBuilding && (m_buildings.m_buffer[building].m_flags & (Building.Flags.Created | Building.Flags.Deleted)) == Building.Flags.Created)
+                    {
+                        BuildingInfo info = m_buildings.m_buffer[building].Info;
+                        if ((object)info != null && (info.m_class.m_layer & layers) != ItemClass.Layer.None && (ignoreNode1 == 0 || !m_buildings.m_buffer[building].ContainsNode(ignoreNode1)) && (ignoreNode2 == 0 || !m_buildings.m_buffer[building].ContainsNode(ignoreNode2)))
+                        {
+                            float baseY = m_buildings.m_buffer[building].m_position.y;
+                            float height = (info.m_collisionHeight > 0f) ? info.m_collisionHeight : info.m_size.y;
+                            if (baseY <= maxY && baseY + height >= minY && GetLotQuad(ref m_buildings.m_buffer[building]).Intersect(quad))
+                            {
+                                if (buildingMask == null)
+                                {
+                                    return true;
+                                }
+                                buildingMask[building >> 6] |= 1uL << building;
+                                result = true;
+                            }
+                        }
+                    }
+                    building = m_buildings.m_buffer[building].m_nextGridBuilding;
+                    if (++count >= MAX_BUILDING_COUNT)
+                    {
+                        CODebugBase<LogChannel>.Error(LogChannel.Core, "Invalid list detected!\n" + Environment.StackTrace);
+                        break;
+                    }
+                }
+            }
+        }
+        return result;
+    }
+
+    // The nearest building to the point within maxDistance (on the ground plane) with the service
+    // and sub-service (None matches any) whose flags hold every required flag and no forbidden one;
+    // 0 when there is none.
+    public ushort FindBuilding(Vector3 pos, float maxDistance, ItemClass.Service service, ItemClass.SubService subService, Building.Flags flagsRequired, Building.Flags flagsForbidden)
+    {
+        int minX = Mathf.Max((int)((pos.x - maxDistance) / 64f + 135f), 0);
+        int minZ = Mathf.Max((int)((pos.z - maxDistance) / 64f + 135f), 0);
+        int maxX = Mathf.Min((int)((pos.x + maxDistance) / 64f + 135f), 269);
+        int maxZ = Mathf.Min((int)((pos.z + maxDistance) / 64f + 135f), 269);
+        ushort result = 0;
+        float bestDistance = maxDistance * maxDistance;
+        for (int i = minZ; i <= maxZ; i++)
+        {
+            for (int j = minX; j <= maxX; j++)
+            {
+                ushort building = m_buildingGrid[i * 270 + j];
+                int count = 0;
+                while (building != 0)
+                {
+                    if ((m_buildings.m_buffer[building].m_flags & (flagsRequired | flagsForbidden)) == flagsRequired)
+                    {
+                        BuildingInfo info = m_buildings.m_buffer[building].Info;
+                        if ((object)info != null && (service == ItemClass.Service.None || info.m_class.m_service == service) && (subService == ItemClass.SubService.None || info.m_class.m_subService == subService))
+                        {
+                            float distance = VectorUtils.LengthSqrXZ(m_buildings.m_buffer[building].m_position - pos);
+                            if (distance < bestDistance)
+                            {
+                                bestDistance = distance;
+                                result = building;
+                            }
+                        }
+                    }
+                    building = m_buildings.m_buffer[building].m_nextGridBuilding;
+                    if (++count >= MAX_BUILDING_COUNT)
+                    {
+                        CODebugBase<LogChannel>.Error(LogChannel.Core, "Invalid list detected!\n" + Environment.StackTrace);
+                        break;
+                    }
+                }
+            }
+        }
+        return result;
+    }
+
+    // The highest roof of the given layers under the point, lowered smoothly to nothing over 16
+    // units outside the lot; 0 when there is none.
+    public float SampleSmoothHeight(Vector3 worldPos, ItemClass.Layer layers)
+    {
+        float result = 0f;
+        int minX = Mathf.Max((int)((worldPos.x - 72f) / 64f + 135f), 0);
+        int minZ = Mathf.Max((int)((worldPos.z - 72f) / 64f + 135f), 0);
+        int maxX = Mathf.Min((int)((worldPos.x + 72f) / 64f + 135f), 269);
+        int maxZ = Mathf.Min((int)((worldPos.z + 72f) / 64f + 135f), 269);
+        for (int i = minZ; i <= maxZ; i++)
+        {
+            for (int j = minX; j <= maxX; j++)
+            {
+                ushort building = m_buildingGrid[i * 270 + j];
+                int count = 0;
+                while (building != 0)
+                {
+                    if ((m_buildings.m_buffer[building].m_flags & (Building.Flags.Created | Building.Flags.Deleted | Building.Flags.Hidden)) == Building.Flags.Created)
+                    {
+                        BuildingInfo info = m_buildings.m_buffer[building].Info;
+                        if ((object)info != null && (info.m_class.m_layer & layers) != ItemClass.Layer.None)
+                        {
+                            Vector3 position = m_buildings.m_buffer[building].m_position;
+                            Quaternion rotation = Quaternion.AngleAxis(m_buildings.m_buffer[building].m_angle * 57.29578f, Vector3.down);
+                            Vector3 local = Quaternion.Inverse(rotation) * (worldPos - position);
+                            float outsideX = Mathf.Abs(local.x) - (float)m_buildings.m_buffer[building].m_width * 4f;
+                            float outsideZ = Mathf.Abs(local.z) - (float)m_buildings.m_buffer[building].m_length * 4f;
+                            float outside = Mathf.Max(Mathf.Max(outsideX, outsideZ), 0f);
+                            if (outside < 16f)
+                            {
+                                result = Mathf.Max(result, position.y + info.m_size.y * (1f - outside / 16f));
+                            }
+                        }
+                    }
+                    building = m_buildings.m_buffer[building].m_nextGridBuilding;
+                    if (++count >= MAX_BUILDING_COUNT)
+                    {
+                        CODebugBase<LogChannel>.Error(LogChannel.Core, "Invalid list detected!\n" + Environment.StackTrace);
+                        break;
+                    }
+                }
+            }
+        }
+        return result;
+    }
+
+    // A car parked on the lot keeps its space only while the building stands and has parking;
+    // otherwise it is taken away.
+    public void UpdateParkingSpaces(ushort building, ref Building data)
+    {
+        BuildingInfo info = data.Info;
+        if ((data.m_flags & (Building.Flags.Created | Building.Flags.Deleted | Building.Flags.Collapsed)) == Building.Flags.Created && (object)info != null && info.m_hasParkingSpaces != VehicleInfo.VehicleType.None)
+        {
+            return;
+        }
+        Quad2 lot = GetLotQuad(ref data);
+        float minY = data.m_position.y - 16f;
+        float maxY = data.m_position.y + Mathf.Max(16f, ((object)info != null) ? info.m_size.y : 0f);
+        VehicleManager vehicleManager = Singleton<VehicleManager>.instance;
+        VehicleParked[] parked = vehicleManager.m_parkedVehicles.m_buffer;
+        for (int i = 1; i < parked.Length; i++)
+        {
+            if ((parked[i].m_flags & 3) == 1)
+            {
+                Vector3 position = parked[i].m_position;
+                if (position.y >= minY && position.y <= maxY && lot.Intersect(VectorUtils.XZ(position)))
+                {
+                    vehicleManager.ReleaseParkedVehicle((ushort)i);
+                }
+            }
+        }
+    }
+
+    // A random prefab for a zoned lot: style 0 draws from every prefab that spawns normally, a
+    // district style (1-based) only from that style's prefabs. Null when none fits.
+    public BuildingInfo GetRandomBuildingInfo(ref Randomizer r, ItemClass.Service service, ItemClass.SubService subService, ItemClass.Level level, int width, int length, BuildingInfo.ZoningMode zoningMode, int style)
+    {
+        if (!m_buildingsRefreshed)
+        {
+            CODebugBase<LogChannel>.Error(LogChannel.Core, "Random buildings not refreshed yet");
+            return null;
+        }
+        // GetAreaIndex only holds lots of 1 to 4 cells each way and levels below 5.
+        if (width < 1 || width > 4 || length < 1 || length > 4 || (int)level < 0 || (int)level > 4 || (ItemClass.GetPrivateSubServiceIndex(subService) == -1 && ItemClass.GetPrivateServiceIndex(service) == -1))
+        {
+            return null;
+        }
+        int areaIndex = GetAreaIndex(service, subService, level, width, length, zoningMode);
+        FastList<ushort> list;
+        if (style > 0)
+        {
+            if (m_styleBuildings == null || style > m_styleBuildings.Length || !m_styleBuildings[style - 1].TryGetValue(areaIndex, out list))
+            {
+                return null;
+            }
+        }
+        else
+        {
+            list = m_areaBuildings[areaIndex];
+        }
+        if (list == null || list.m_size == 0)
+        {
+            return null;
+        }
+        return PrefabCollection<BuildingInfo>.GetPrefab(list.m_buffer[r.Int32((uint)list.m_size)]);
+    }
+
+    // Fills the area lists from the prefabs as ApplyRefreshBuildingsStyles fills a style's: each
+    // zoned prefab goes to its area, then each area also offers the prefabs one cell shorter.
+    private void ApplyRefreshBuildings(BuildingInfo[] infos, ushort[] indices, int style)
+    {
+        for (int i = 0; i < infos.Length; i++)
+        {
+            BuildingInfo buildingInfo = infos[i];
+            if ((object)buildingInfo == null || buildingInfo.m_class.m_service == ItemClass.Service.None || buildingInfo.m_placementStyle != ItemClass.Placement.Automatic || (buildingInfo.m_dontSpawnNormally && style <= 0))
+            {
+                continue;
+            }
+            if (ItemClass.GetPrivateServiceIndex(buildingInfo.m_class.m_service) == -1)
+            {
+                continue;
+            }
+            if (buildingInfo.m_cellWidth < 1 || buildingInfo.m_cellWidth > 4 || buildingInfo.m_cellLength < 1 || buildingInfo.m_cellLength > 4)
+            {
+                ColossalFramework.Threading.ThreadHelper.dispatcher.Dispatch(new Action(delegate
+                {
+                    CODebugBase<LogChannel>.Error(LogChannel.Core, "Invalid size (" + buildingInfo.gameObject.name + "): " + buildingInfo.m_cellWidth + " x " + buildingInfo.m_cellLength, buildingInfo.gameObject);
+                }));
+                continue;
+            }
+            int areaIndex = GetAreaIndex(buildingInfo.m_class.m_service, buildingInfo.m_class.m_subService, buildingInfo.m_class.m_level, buildingInfo.m_cellWidth, buildingInfo.m_cellLength, buildingInfo.m_zoningMode);
+            if (m_areaBuildings[areaIndex] == null)
+            {
+                m_areaBuildings[areaIndex] = new FastList<ushort>();
+            }
+            m_areaBuildings[areaIndex].Add(indices[i]);
+        }
+        // Length runs upward, so the merged lists build up: length 4 ends up with lengths 1 to 4.
+        for (int j = 0; j < 24; j++)
+        {
+            for (int k = 0; k < 5; k++)
+            {
+                for (int l = 0; l < 4; l++)
+                {
+                    for (int m = 1; m < 4; m++)
+                    {
+                        int index = ((j * 5 + k) * 4 + l) * 4 + m;
+                        index *= 2;
+                        FastList<ushort> source = m_areaBuildings[index - 2];
+                        if (source == null)
+                        {
+                            continue;
+                        }
+                        if (m_areaBuildings[index] == null)
+                        {
+                            m_areaBuildings[index] = source;
+                            continue;
+                        }
+                        FastList<ushort> target = m_areaBuildings[index];
+                        for (int n = 0; n < source.m_size; n++)
+                        {
+                            target.Add(source.m_buffer[n]);
+                        }
+                    }
+                }
+            }
+        }
+        m_buildingsRefreshed = true;
+    }
 }

@@ -159,5 +159,7 @@ public class BuildingProperties : MonoBehaviour
 
     public AudioInfo[] m_subServiceSounds;
 
+    public AudioInfo m_fireSound;
+
     public CityNameGroups m_cityNameGroups;
 }

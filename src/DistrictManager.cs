@@ -798,7 +798,7 @@ public partial class DistrictManager : SimulationManagerBase<DistrictManager, Di
 		quad.d = position - vector + vector2;
 		// Each highlight counts as one overlay draw call in the tool statistics.
 		Singleton<ToolManager>.instance.m_drawCallData.m_overlayCalls++;
-		Singleton<RenderManager>.instance.OverlayEffect.DrawQuad(cameraInfo, color, quad, position.y, position.y, render: true, alphaBlend: true);
+		Singleton<RenderManager>.instance.OverlayEffect.DrawQuad(cameraInfo, color, quad, position.y, position.y, renderLimits: true, alphaBlend: true);
 	}
 
 	public void CheckOverlayAlpha(RenderManager.CameraInfo cameraInfo, byte district, ref float alpha) {
@@ -809,5 +809,356 @@ public partial class DistrictManager : SimulationManagerBase<DistrictManager, Di
 		Vector3 nameLocation = m_districts.m_buffer[district].m_nameLocation;
 		Vector2 nameSize = m_districts.m_buffer[district].m_nameSize;
 		CheckOverlayAlpha(cameraInfo, ref alpha, nameLocation, nameSize);
+	}
+
+	// The owner of a cell is its slot 1, the largest share (see ModifyCell).
+	public byte GetDistrict(Vector3 worldPos) {
+		// The grid is 512 cells of 19.2 units centred on the origin, so x = 0 maps to cell 256.
+		int x = Mathf.Clamp((int)(worldPos.x / 19.2f + 256f), 0, 511);
+		int z = Mathf.Clamp((int)(worldPos.z / 19.2f + 256f), 0, 511);
+		return GetDistrict(x, z);
+	}
+
+	public byte GetDistrict(int x, int z) {
+		return m_districtGrid[z * 512 + x].m_district1;
+	}
+
+	public byte GetPark(Vector3 worldPos) {
+		int x = Mathf.Clamp((int)(worldPos.x / 19.2f + 256f), 0, 511);
+		int z = Mathf.Clamp((int)(worldPos.z / 19.2f + 256f), 0, 511);
+		return m_parkGrid[z * 512 + x].m_district1;
+	}
+
+	public byte SampleDistrict(Vector3 worldPos) {
+		return SampleDistrict(worldPos, m_districtGrid);
+	}
+
+	public byte SamplePark(Vector3 worldPos) {
+		return SampleDistrict(worldPos, m_parkGrid);
+	}
+
+	/// <summary>
+	/// Reads the grid the way the overlay reads the area textures, so the result is the area drawn
+	/// under the point, with the same soft edges. Each cell turns its four shares into seven signed
+	/// bit values (SetBitAlphas); these are blended bilinearly between the four cell centres around
+	/// the point, and a bit of the id is set where its blend is above zero.
+	/// </summary>
+	private static byte SampleDistrict(Vector3 worldPos, Cell[] grid) {
+		// Half a cell less than GetDistrict, because the blend runs between cell centres.
+		float fx = worldPos.x / 19.2f + 255.5f;
+		float fz = worldPos.z / 19.2f + 255.5f;
+		int x0 = Mathf.FloorToInt(fx);
+		int z0 = Mathf.FloorToInt(fz);
+		float tx = fx - (float)x0;
+		float tz = fz - (float)z0;
+		float s1 = 0f;
+		float s2 = 0f;
+		float s3 = 0f;
+		float s4 = 0f;
+		float s5 = 0f;
+		float s6 = 0f;
+		float s7 = 0f;
+		for (int i = 0; i < 4; i++) {
+			int x = Mathf.Clamp(x0 + (i & 1), 0, 511);
+			int z = Mathf.Clamp(z0 + (i >> 1), 0, 511);
+			float weight = (((i & 1) != 0) ? tx : (1f - tx)) * (((i >> 1) != 0) ? tz : (1f - tz));
+			Cell cell = grid[z * 512 + x];
+			int b1 = 0;
+			int b2 = 0;
+			int b3 = 0;
+			int b4 = 0;
+			int b5 = 0;
+			int b6 = 0;
+			int b7 = 0;
+			SetBitAlphas(cell.m_district1, cell.m_alpha1, ref b1, ref b2, ref b3, ref b4, ref b5, ref b6, ref b7);
+			SetBitAlphas(cell.m_district2, cell.m_alpha2, ref b1, ref b2, ref b3, ref b4, ref b5, ref b6, ref b7);
+			SetBitAlphas(cell.m_district3, cell.m_alpha3, ref b1, ref b2, ref b3, ref b4, ref b5, ref b6, ref b7);
+			SetBitAlphas(cell.m_district4, cell.m_alpha4, ref b1, ref b2, ref b3, ref b4, ref b5, ref b6, ref b7);
+			s1 += (float)b1 * weight;
+			s2 += (float)b2 * weight;
+			s3 += (float)b3 * weight;
+			s4 += (float)b4 * weight;
+			s5 += (float)b5 * weight;
+			s6 += (float)b6 * weight;
+			s7 += (float)b7 * weight;
+		}
+		int district = 0;
+		if (s1 > 0f) {
+			district |= 1;
+		}
+		if (s2 > 0f) {
+			district |= 2;
+		}
+		if (s3 > 0f) {
+			district |= 4;
+		}
+		if (s4 > 0f) {
+			district |= 8;
+		}
+		if (s5 > 0f) {
+			district |= 16;
+		}
+		if (s6 > 0f) {
+			district |= 32;
+		}
+		if (s7 > 0f) {
+			district |= 64;
+		}
+		return (byte)district;
+	}
+
+	/// <summary>
+	/// Fills m_tempData with each area's label point: the point of the area farthest from its edge.
+	/// The grid is read at every second cell on both axes (256 x 256 points, the cell owner at each).
+	/// A breadth-first pass from the edge points (next to another area or on the map border) gives
+	/// every point its distance to the edge of its area; ties go to the point nearest the area's
+	/// centre. An area with no point gets location 0.
+	/// </summary>
+	private void NamesModified(Cell[] grid) {
+		ushort[] distance = m_distanceBuffer;
+		ushort[] queue = m_indexBuffer;
+		int tail = 0;
+		int[] count = new int[128];
+		int[] sumX = new int[128];
+		int[] sumZ = new int[128];
+		for (int z = 0; z < 256; z++) {
+			for (int x = 0; x < 256; x++) {
+				int index = z * 256 + x;
+				// Point (x, z) is grid cell (2x, 2z): row 2z starts at 2z * 512 = z << 10.
+				byte owner = grid[(z << 10) + (x << 1)].m_district1;
+				count[owner]++;
+				sumX[owner] += x;
+				sumZ[owner] += z;
+				if (x == 0 || z == 0 || x == 255 || z == 255 || grid[(z << 10) + ((x - 1) << 1)].m_district1 != owner || grid[(z << 10) + ((x + 1) << 1)].m_district1 != owner || grid[((z - 1) << 10) + (x << 1)].m_district1 != owner || grid[((z + 1) << 10) + (x << 1)].m_district1 != owner) {
+					distance[index] = 0;
+					queue[tail++] = (ushort)index;
+				}
+				else {
+					distance[index] = ushort.MaxValue;
+				}
+			}
+		}
+		// Each point enters the queue once, so the 65536 entries of the buffer suffice. An unvisited
+		// point next to a visited one has the same owner, since only edge points border another area.
+		for (int head = 0; head < tail; head++) {
+			int index = queue[head];
+			int x = index & 255;
+			int z = index >> 8;
+			ushort next = (ushort)(distance[index] + 1);
+			if (x > 0 && distance[index - 1] == ushort.MaxValue) {
+				distance[index - 1] = next;
+				queue[tail++] = (ushort)(index - 1);
+			}
+			if (x < 255 && distance[index + 1] == ushort.MaxValue) {
+				distance[index + 1] = next;
+				queue[tail++] = (ushort)(index + 1);
+			}
+			if (z > 0 && distance[index - 256] == ushort.MaxValue) {
+				distance[index - 256] = next;
+				queue[tail++] = (ushort)(index - 256);
+			}
+			if (z < 255 && distance[index + 256] == ushort.MaxValue) {
+				distance[index + 256] = next;
+				queue[tail++] = (ushort)(index + 256);
+			}
+		}
+		int[] bestDistance = new int[128];
+		float[] bestCentre = new float[128];
+		for (int i = 0; i < 128; i++) {
+			m_tempData[i].m_bestLocation = 0;
+			bestDistance[i] = -1;
+		}
+		for (int z = 0; z < 256; z++) {
+			for (int x = 0; x < 256; x++) {
+				int index = z * 256 + x;
+				byte owner = grid[(z << 10) + (x << 1)].m_district1;
+				float dx = (float)x - (float)sumX[owner] / (float)count[owner];
+				float dz = (float)z - (float)sumZ[owner] / (float)count[owner];
+				float centre = dx * dx + dz * dz;
+				if (distance[index] > bestDistance[owner] || (distance[index] == bestDistance[owner] && centre < bestCentre[owner])) {
+					bestDistance[owner] = distance[index];
+					bestCentre[owner] = centre;
+					m_tempData[owner].m_bestLocation = (ushort)(x | z << 8);
+				}
+			}
+		}
+	}
+
+	public bool CreateDistrict(out byte district) {
+		if (!m_districts.CreateItem(out district)) {
+			return false;
+		}
+		// A freed slot keeps its old figures, so the entry starts over from empty.
+		District data = default(District);
+		data.m_flags = District.Flags.Created;
+		data.m_randomSeed = Singleton<SimulationManager>.instance.m_randomizer.ULong64();
+		m_districts.m_buffer[district] = data;
+		// The item count includes the reserved entry 0.
+		m_districtCount = (int)m_districts.ItemCount() - 1;
+		return true;
+	}
+
+	public void ReleaseDistrict(byte district) {
+		ReleaseDistrictImplementation(district, ref m_districts.m_buffer[district]);
+	}
+
+	public bool CreatePark(out byte park, DistrictPark.ParkType type, DistrictPark.ParkLevel level) {
+		if (!m_parks.CreateItem(out park)) {
+			return false;
+		}
+		DistrictPark data = default(DistrictPark);
+		data.m_flags = DistrictPark.Flags.Created;
+		data.m_randomSeed = Singleton<SimulationManager>.instance.m_randomizer.ULong64();
+		// 1000 is the neutral ticket price: it neither raises nor lowers visitor demand.
+		data.m_ticketPrice = 1000;
+		m_parks.m_buffer[park] = data;
+		m_parkCount = (int)m_parks.ItemCount() - 1;
+		// Type and level start at None, so this unlocks the milestone of the new type and level.
+		SetParkTypeLevel(park, type, level);
+		if (DistrictPark.IsParkType(type)) {
+			m_parkAreasNotUsed.Disable();
+		}
+		else if (DistrictPark.IsIndustryType(type)) {
+			m_industryAreasNotUsed.Disable();
+		}
+		return true;
+	}
+
+	public void ReleasePark(byte park) {
+		ReleaseParkImplementation(park, ref m_parks.m_buffer[park]);
+	}
+
+	public bool IsDistrictPolicySet(DistrictPolicies.Policies policy, byte district) {
+		return m_districts.m_buffer[district].IsPolicySet(policy);
+	}
+
+	public void SetDistrictPolicy(DistrictPolicies.Policies policy, byte district) {
+		ChangePolicy(district, policy, true);
+	}
+
+	public void UnsetDistrictPolicy(DistrictPolicies.Policies policy, byte district) {
+		ChangePolicy(district, policy, false);
+	}
+
+	// The city's own policies are those of district 0.
+	public bool IsCityPolicySet(DistrictPolicies.Policies policy) {
+		return m_districts.m_buffer[0].IsPolicySet(policy);
+	}
+
+	public void SetCityPolicy(DistrictPolicies.Policies policy) {
+		ChangePolicy(0, policy, true);
+	}
+
+	public void UnsetCityPolicy(DistrictPolicies.Policies policy) {
+		ChangePolicy(0, policy, false);
+	}
+
+	public bool IsParkPolicySet(DistrictPolicies.Policies policy, byte park) {
+		return m_parks.m_buffer[park].IsPolicySet(policy);
+	}
+
+	public void SetParkPolicy(DistrictPolicies.Policies policy, byte park) {
+		m_parks.m_buffer[park].SetPolicy(policy);
+		m_policiesNotUsed.Disable();
+		// Park labels show an icon for each policy set.
+		m_namesModified = true;
+	}
+
+	public void UnsetParkPolicy(DistrictPolicies.Policies policy, byte park) {
+		m_parks.m_buffer[park].UnsetPolicy(policy);
+		m_namesModified = true;
+	}
+
+	/// <summary>
+	/// Sets or clears the policy's bit in the mask of its group (see DistrictPolicies). A district
+	/// has one specialization per zone category (Industry, Commercial, ...), so setting one clears
+	/// the others of its category. Park policies belong to parks and leave a district unchanged.
+	/// </summary>
+	private void ChangePolicy(byte district, DistrictPolicies.Policies policy, bool set) {
+		ref District data = ref m_districts.m_buffer[district];
+		int mask = 1 << ((int)policy & 31);
+		switch ((DistrictPolicies.Types)((int)policy >> 5)) {
+		case DistrictPolicies.Types.Specialization:
+			if (set) {
+				PositionData<DistrictPolicies.Policies>[] category = Utils.GetOrderedEnumData<DistrictPolicies.Policies>(policy.Category());
+				for (int i = 0; i < category.Length; i++) {
+					data.m_specializationPolicies &= (DistrictPolicies.Specialization)(~(1 << ((int)category[i].enumValue & 31)));
+				}
+			}
+			data.m_specializationPolicies = (DistrictPolicies.Specialization)(set ? ((int)data.m_specializationPolicies | mask) : ((int)data.m_specializationPolicies & ~mask));
+			break;
+		case DistrictPolicies.Types.Services:
+			data.m_servicePolicies = (DistrictPolicies.Services)(set ? ((int)data.m_servicePolicies | mask) : ((int)data.m_servicePolicies & ~mask));
+			break;
+		case DistrictPolicies.Types.Taxation:
+			data.m_taxationPolicies = (DistrictPolicies.Taxation)(set ? ((int)data.m_taxationPolicies | mask) : ((int)data.m_taxationPolicies & ~mask));
+			break;
+		case DistrictPolicies.Types.CityPlanning:
+			data.m_cityPlanningPolicies = (DistrictPolicies.CityPlanning)(set ? ((int)data.m_cityPlanningPolicies | mask) : ((int)data.m_cityPlanningPolicies & ~mask));
+			break;
+		case DistrictPolicies.Types.Special:
+			data.m_specialPolicies = (DistrictPolicies.Special)(set ? ((int)data.m_specialPolicies | mask) : ((int)data.m_specialPolicies & ~mask));
+			break;
+		case DistrictPolicies.Types.Event:
+			data.m_eventPolicies = (DistrictPolicies.Event)(set ? ((int)data.m_eventPolicies | mask) : ((int)data.m_eventPolicies & ~mask));
+			break;
+		default:
+			return;
+		}
+		if (set) {
+			m_policiesNotUsed.Disable();
+		}
+		// District labels show an icon for each policy set; district 0 has no label.
+		if (district != 0) {
+			m_namesModified = true;
+		}
+		// The policy overlay colours every cell by whether its district has the highlighted policy.
+		if (m_highlightPolicy != DistrictPolicies.Policies.None) {
+			AreaModified(0, 0, 511, 511, false);
+		}
+	}
+
+	public partial class Data {
+		/// <summary>
+		/// Rebuilds what the save doesn't hold: style indices from the saved style names, each area's
+		/// total alpha from the grids, the counts, and the area textures.
+		/// </summary>
+		public void AfterDeserialize(ColossalFramework.IO.DataSerializer s) {
+			Singleton<LoadingManager>.instance.m_loadingProfilerSimulation.BeginAfterDeserialize(s, "DistrictManager");
+			// The styles come with the custom content, loaded before the essential scenes count as
+			// loaded.
+			Singleton<LoadingManager>.instance.WaitUntilEssentialScenesLoaded();
+			DistrictManager instance = Singleton<DistrictManager>.instance;
+			District[] districts = instance.m_districts.m_buffer;
+			DistrictPark[] parks = instance.m_parks.m_buffer;
+			// Styles are one-based; a saved style no longer loaded leaves the default (0).
+			foreach (KeyValuePair<int, string> item in m_TempStyleMap) {
+				for (int i = 0; i < instance.m_Styles.Length; i++) {
+					if (instance.m_Styles[i].FullName == item.Value) {
+						districts[item.Key].m_Style = (ushort)(i + 1);
+						break;
+					}
+				}
+			}
+			Cell[] districtGrid = instance.m_districtGrid;
+			for (int j = 0; j < districtGrid.Length; j++) {
+				districts[districtGrid[j].m_district1].m_totalAlpha += districtGrid[j].m_alpha1;
+				districts[districtGrid[j].m_district2].m_totalAlpha += districtGrid[j].m_alpha2;
+				districts[districtGrid[j].m_district3].m_totalAlpha += districtGrid[j].m_alpha3;
+				districts[districtGrid[j].m_district4].m_totalAlpha += districtGrid[j].m_alpha4;
+			}
+			Cell[] parkGrid = instance.m_parkGrid;
+			for (int k = 0; k < parkGrid.Length; k++) {
+				parks[parkGrid[k].m_district1].m_totalAlpha += parkGrid[k].m_alpha1;
+				parks[parkGrid[k].m_district2].m_totalAlpha += parkGrid[k].m_alpha2;
+				parks[parkGrid[k].m_district3].m_totalAlpha += parkGrid[k].m_alpha3;
+				parks[parkGrid[k].m_district4].m_totalAlpha += parkGrid[k].m_alpha4;
+			}
+			instance.m_districtCount = (int)instance.m_districts.ItemCount() - 1;
+			instance.m_parkCount = (int)instance.m_parks.ItemCount() - 1;
+			instance.AreaModified(0, 0, 511, 511, true);
+			instance.ParksAreaModified(0, 0, 511, 511, true);
+			Singleton<LoadingManager>.instance.m_loadingProfilerSimulation.EndAfterDeserialize(s, "DistrictManager");
+		}
 	}
 }

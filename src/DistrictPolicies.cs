@@ -27,86 +27,125 @@ public static class DistrictPolicies
 	{
 		None = -1,
 		[EnumPosition("Industry", null, 0)]
+		[EnumPosition(0)]
 		Forest = ((int)Types.Specialization << 5) | 0,
 		[EnumPosition("Industry", null, 1)]
+		[EnumPosition(1)]
 		Farming = ((int)Types.Specialization << 5) | 1,
 		[EnumPosition("Industry", null, 2)]
+		[EnumPosition(2)]
 		Oil = ((int)Types.Specialization << 5) | 2,
 		[EnumPosition("Industry", null, 3)]
+		[EnumPosition(3)]
 		Ore = ((int)Types.Specialization << 5) | 3,
 		[EnumPosition("Commercial", null, 0)]
+		[EnumPosition(4)]
 		Leisure = ((int)Types.Specialization << 5) | 4,
 		[EnumPosition("Commercial", null, 1)]
+		[EnumPosition(5)]
 		Tourist = ((int)Types.Specialization << 5) | 5,
 		[EnumPosition("Commercial", null, 2)]
+		[EnumPosition(6)]
 		Organic = ((int)Types.Specialization << 5) | 6,
 		[EnumPosition("Residential", null, 0)]
+		[EnumPosition(7)]
 		Selfsufficient = ((int)Types.Specialization << 5) | 7,
 		[EnumPosition("Office", null, 0)]
+		[EnumPosition(8)]
 		Hightech = ((int)Types.Specialization << 5) | 8,
 
 		[EnumPosition("Services", null, 0)]
+		[EnumPosition(9)]
 		PowerSaving = ((int)Types.Services << 5) | 0,
 		[EnumPosition("Services", null, 1)]
+		[EnumPosition(10)]
 		WaterSaving = ((int)Types.Services << 5) | 1,
 		[EnumPosition("Services", null, 2)]
+		[EnumPosition(11)]
 		PreferParks = ((int)Types.Services << 5) | 2,
 		[EnumPosition("Services", null, 3)]
+		[EnumPosition(12)]
 		RecreationBoost = ((int)Types.Services << 5) | 3,
 		[EnumPosition("Services", null, 4)]
+		[EnumPosition(13)]
 		NoElectricity = ((int)Types.Services << 5) | 4,
 		[EnumPosition("Services", null, 5)]
+		[EnumPosition(14)]
 		OnlyElectricity = ((int)Types.Services << 5) | 5,
 		[EnumPosition("Services", null, 6)]
+		[EnumPosition(15)]
 		ExtraInsulation = ((int)Types.Services << 5) | 6,
 		[EnumPosition("Services", null, 7)]
+		[EnumPosition(16)]
 		HelicopterPriority = ((int)Types.Services << 5) | 7,
 
 		[EnumPosition("Taxation", null, 0)]
+		[EnumPosition(17)]
 		TaxRaiseResLow = ((int)Types.Taxation << 5) | 0,
 		[EnumPosition("Taxation", null, 1)]
+		[EnumPosition(18)]
 		TaxRaiseResHigh = ((int)Types.Taxation << 5) | 1,
 		[EnumPosition("Taxation", null, 2)]
+		[EnumPosition(19)]
 		TaxRaiseComLow = ((int)Types.Taxation << 5) | 2,
 		[EnumPosition("Taxation", null, 3)]
+		[EnumPosition(20)]
 		TaxRaiseComHigh = ((int)Types.Taxation << 5) | 3,
 		[EnumPosition("Taxation", null, 4)]
+		[EnumPosition(21)]
 		TaxRaiseOffice = ((int)Types.Taxation << 5) | 4,
 		[EnumPosition("Taxation", null, 5)]
+		[EnumPosition(22)]
 		TaxLowerResLow = ((int)Types.Taxation << 5) | 5,
 		[EnumPosition("Taxation", null, 6)]
+		[EnumPosition(23)]
 		TaxLowerResHigh = ((int)Types.Taxation << 5) | 6,
 		[EnumPosition("Taxation", null, 7)]
+		[EnumPosition(24)]
 		TaxLowerComLow = ((int)Types.Taxation << 5) | 7,
 		[EnumPosition("Taxation", null, 8)]
+		[EnumPosition(25)]
 		TaxLowerComHigh = ((int)Types.Taxation << 5) | 8,
 		[EnumPosition("Taxation", null, 9)]
+		[EnumPosition(26)]
 		TaxLowerOffice = ((int)Types.Taxation << 5) | 9,
 		[EnumPosition("Taxation", null, 10)]
+		[EnumPosition(27)]
 		DontTaxLeisure = ((int)Types.Taxation << 5) | 10,
 
 		[EnumPosition("Event", null, 0)]
+		[EnumPosition(28)]
 		PremiumStudio = ((int)Types.Event << 5) | 0,
 		[EnumPosition("Event", null, 1)]
+		[EnumPosition(29)]
 		BandAdvertisement = ((int)Types.Event << 5) | 1,
 		[EnumPosition("Event", null, 2)]
+		[EnumPosition(30)]
 		MatchSecurity = ((int)Types.Event << 5) | 2,
 
 		[EnumPosition("Park", null, 0)]
+		[EnumPosition(31)]
 		ParkAdvertisement = ((int)Types.Park << 5) | 0,
 		[EnumPosition("Park", null, 1)]
+		[EnumPosition(32)]
 		MainPark = ((int)Types.Park << 5) | 1,
 		[EnumPosition("Park", null, 2)]
+		[EnumPosition(33)]
 		NightTours = ((int)Types.Park << 5) | 2,
 		[EnumPosition("Park", null, 3)]
+		[EnumPosition(34)]
 		EvenMoreFun = ((int)Types.Park << 5) | 3,
 		[EnumPosition("Park", null, 4)]
+		[EnumPosition(35)]
 		AnimalEthics = ((int)Types.Park << 5) | 4,
 		[EnumPosition("Park", null, 5)]
+		[EnumPosition(36)]
 		NatureRecycle = ((int)Types.Park << 5) | 5,
 		[EnumPosition("Park", null, 6)]
+		[EnumPosition(37)]
 		FireworksBan = ((int)Types.Park << 5) | 6,
 		[EnumPosition("Park", null, 7)]
+		[EnumPosition(38)]
 		FireworksBoost = ((int)Types.Park << 5) | 7
 	}
 

@@ -89,4 +89,39 @@ public static class HelperExtensions
 	{
 		return (filter & flag) == flag;
 	}
+
+	public static ItemClass.Availability SetFlags(this ItemClass.Availability value, ItemClass.Availability flags)
+	{
+		return value | flags;
+	}
+
+	public static bool IsFlagSet(this AssetEditorRoadUtils.ElevationErrors errors, AssetEditorRoadUtils.ElevationErrors flag)
+	{
+		return (errors & flag) == flag;
+	}
+
+	public static bool IsFlagSet(this VehicleInfo.VehicleType types, VehicleInfo.VehicleType flag)
+	{
+		return (types & flag) == flag;
+	}
+
+	/// <summary>
+	/// The category of the policy's [EnumPosition] attribute (Industry, Services, Park, ...), null
+	/// when it has none.
+	/// </summary>
+	public static string Category(this DistrictPolicies.Policies policy)
+	{
+		System.Reflection.FieldInfo field = typeof(DistrictPolicies.Policies).GetField(policy.ToString());
+		if (field != null)
+		{
+			foreach (EnumPositionAttribute attribute in field.GetCustomAttributes(typeof(EnumPositionAttribute), false))
+			{
+				if (attribute.category != null)
+				{
+					return attribute.category;
+				}
+			}
+		}
+		return null;
+	}
 }

@@ -816,4 +816,230 @@ public class InstanceManager : SimulationManagerBase<InstanceManager, InstancePr
 	{
 		SimulationStep(subStep);
 	}
+
+	/// <summary>
+	/// Where an instance is now, read from its manager's buffers: its position, facing and the size
+	/// of the box it fills. A citizen and an event are found where GetLocation or their building
+	/// puts them. False when the instance does not exist or has no single place (a transport line).
+	/// </summary>
+	public static bool GetPosition(InstanceID id, out Vector3 position, out Quaternion rotation, out Vector3 size)
+	{
+		position = Vector3.zero;
+		rotation = Quaternion.identity;
+		size = Vector3.zero;
+		switch (id.Type)
+		{
+		case InstanceType.Building:
+		{
+			if (!IsValid(id))
+			{
+				return false;
+			}
+			Building[] buildings = Singleton<BuildingManager>.instance.m_buildings.m_buffer;
+			BuildingInfo info = buildings[id.Building].Info;
+			position = buildings[id.Building].m_position;
+			rotation = Quaternion.AngleAxis(buildings[id.Building].m_angle * 57.29578f, Vector3.down);
+			size = new Vector3((float)buildings[id.Building].m_width * 8f, ((object)info != null) ? info.m_size.y : 0f, (float)buildings[id.Building].m_length * 8f);
+			return true;
+		}
+		case InstanceType.Vehicle:
+		{
+			if (!IsValid(id))
+			{
+				return false;
+			}
+			Vehicle[] vehicles = Singleton<VehicleManager>.instance.m_vehicles.m_buffer;
+			// The frame written last; frames are chosen by bits 4-5 of a frame index.
+			Vehicle.Frame frame = vehicles[id.Vehicle].GetFrameData((uint)vehicles[id.Vehicle].m_lastFrame << 4);
+			VehicleInfo info = vehicles[id.Vehicle].Info;
+			position = frame.m_position;
+			rotation = frame.m_rotation;
+			if ((object)info != null && (object)info.m_generatedInfo != null)
+			{
+				size = info.m_generatedInfo.m_size;
+			}
+			return true;
+		}
+		case InstanceType.ParkedVehicle:
+		{
+			if (!IsValid(id))
+			{
+				return false;
+			}
+			VehicleParked[] parked = Singleton<VehicleManager>.instance.m_parkedVehicles.m_buffer;
+			VehicleInfo info = parked[id.ParkedVehicle].Info;
+			position = parked[id.ParkedVehicle].m_position;
+			rotation = parked[id.ParkedVehicle].m_rotation;
+			if ((object)info != null && (object)info.m_generatedInfo != null)
+			{
+				size = info.m_generatedInfo.m_size;
+			}
+			return true;
+		}
+		case InstanceType.CitizenInstance:
+		{
+			if (!IsValid(id))
+			{
+				return false;
+			}
+			CitizenInstance[] instances = Singleton<CitizenManager>.instance.m_instances.m_buffer;
+			CitizenInstance.Frame frame = instances[id.CitizenInstance].GetLastFrameData();
+			CitizenInfo info = instances[id.CitizenInstance].Info;
+			position = frame.m_position;
+			rotation = frame.m_rotation;
+			if ((object)info != null)
+			{
+				size = new Vector3(info.m_radius * 2f, info.m_height, info.m_radius * 2f);
+			}
+			return true;
+		}
+		case InstanceType.Citizen:
+		{
+			if (!IsValid(id))
+			{
+				return false;
+			}
+			InstanceID location = GetLocation(id);
+			if (location.Type == InstanceType.Citizen)
+			{
+				return false;
+			}
+			return GetPosition(location, out position, out rotation, out size);
+		}
+		case InstanceType.NetNode:
+		{
+			if (!IsValid(id))
+			{
+				return false;
+			}
+			NetNode[] nodes = Singleton<NetManager>.instance.m_nodes.m_buffer;
+			NetInfo info = nodes[id.NetNode].Info;
+			position = nodes[id.NetNode].m_position;
+			if ((object)info != null)
+			{
+				size = new Vector3(info.m_halfWidth * 2f, info.m_maxHeight - info.m_minHeight, info.m_halfWidth * 2f);
+			}
+			return true;
+		}
+		case InstanceType.NetSegment:
+		{
+			if (!IsValid(id))
+			{
+				return false;
+			}
+			NetManager netManager = Singleton<NetManager>.instance;
+			NetSegment[] segments = netManager.m_segments.m_buffer;
+			position = segments[id.NetSegment].m_middlePosition;
+			Vector3 direction = netManager.m_nodes.m_buffer[segments[id.NetSegment].m_endNode].m_position - netManager.m_nodes.m_buffer[segments[id.NetSegment].m_startNode].m_position;
+			direction.y = 0f;
+			if (direction.sqrMagnitude > 0.0001f)
+			{
+				rotation = Quaternion.LookRotation(direction);
+			}
+			size = segments[id.NetSegment].m_bounds.size;
+			return true;
+		}
+		case InstanceType.District:
+		{
+			if (!IsValid(id))
+			{
+				return false;
+			}
+			District[] districts = Singleton<DistrictManager>.instance.m_districts.m_buffer;
+			position = districts[id.District].m_nameLocation;
+			size = GetAreaSize(districts[id.District].m_totalAlpha);
+			return true;
+		}
+		case InstanceType.Park:
+		{
+			if (!IsValid(id))
+			{
+				return false;
+			}
+			DistrictPark[] parks = Singleton<DistrictManager>.instance.m_parks.m_buffer;
+			position = parks[id.Park].m_nameLocation;
+			size = GetAreaSize(parks[id.Park].m_totalAlpha);
+			return true;
+		}
+		case InstanceType.Prop:
+		{
+			if (!Singleton<PropManager>.exists)
+			{
+				return false;
+			}
+			PropInstance[] props = Singleton<PropManager>.instance.m_props.m_buffer;
+			if ((props[id.Prop].m_flags & (PropManager.FLAG_CREATED | PropManager.FLAG_DELETED)) != PropManager.FLAG_CREATED)
+			{
+				return false;
+			}
+			PropInfo info = props[id.Prop].Info;
+			position = props[id.Prop].Position;
+			rotation = Quaternion.AngleAxis(props[id.Prop].Angle * 57.29578f, Vector3.down);
+			if ((object)info != null && (object)info.m_generatedInfo != null)
+			{
+				size = info.m_generatedInfo.m_size;
+			}
+			return true;
+		}
+		case InstanceType.Tree:
+		{
+			if (!Singleton<TreeManager>.exists)
+			{
+				return false;
+			}
+			TreeInstance[] trees = Singleton<TreeManager>.instance.m_trees.m_buffer;
+			if ((trees[id.Tree].m_flags & (TreeManager.FLAG_CREATED | TreeManager.FLAG_DELETED)) != TreeManager.FLAG_CREATED)
+			{
+				return false;
+			}
+			TreeInfo info = trees[id.Tree].Info;
+			position = trees[id.Tree].Position;
+			if ((object)info != null && (object)info.m_generatedInfo != null)
+			{
+				size = info.m_generatedInfo.m_size;
+			}
+			return true;
+		}
+		case InstanceType.Event:
+		{
+			// An event takes place at its building.
+			if (!Singleton<EventManager>.exists || id.Event >= Singleton<EventManager>.instance.m_events.m_size)
+			{
+				return false;
+			}
+			EventData data = Singleton<EventManager>.instance.m_events.m_buffer[id.Event];
+			if ((data.m_flags & EventData.Flags.Created) == EventData.Flags.None || data.m_building == 0)
+			{
+				return false;
+			}
+			InstanceID building = default(InstanceID);
+			building.Building = data.m_building;
+			return GetPosition(building, out position, out rotation, out size);
+		}
+		case InstanceType.Disaster:
+		{
+			if (!IsValid(id))
+			{
+				return false;
+			}
+			DisasterData[] disasters = Singleton<DisasterManager>.instance.m_disasters.m_buffer;
+			position = disasters[id.Disaster].m_targetPosition;
+			rotation = Quaternion.AngleAxis(disasters[id.Disaster].m_angle * 57.29578f, Vector3.down);
+			// The disaster's marker: 50 units round its target and 10 high, as DisasterData.RayCast
+			// hits it.
+			size = new Vector3(100f, 10f, 100f);
+			return true;
+		}
+		default:
+			return false;
+		}
+	}
+
+	// A district or park of total alpha a covers a/255 grid cells; the size is a square of that
+	// area, flat.
+	private static Vector3 GetAreaSize(uint totalAlpha)
+	{
+		float side = Mathf.Sqrt((float)totalAlpha / 255f) * DistrictManager.DISTRICTGRID_CELL_SIZE;
+		return new Vector3(side, 0f, side);
+	}
 }

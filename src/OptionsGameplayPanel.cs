@@ -250,7 +250,7 @@ public class OptionsGameplayPanel : UICustomControl
 			}
 			if (Singleton<PopsManager>.exists)
 			{
-				PopsManager.instance.DisasterProbabilityManaged(updateSimulation: true);
+				PopsManager.instance.DisasterProbabilityManaged(instant: true);
 			}
 		}
 	}
@@ -274,7 +274,7 @@ public class OptionsGameplayPanel : UICustomControl
 			{
 				// The enabled toggle passes true to this call while a slider move passes false, so
 				// dragging the slider does not request the same simulation update as toggling.
-				PopsManager.instance.DisasterProbabilityManaged(updateSimulation: false);
+				PopsManager.instance.DisasterProbabilityManaged(instant: false);
 			}
 		}
 	}

@@ -254,7 +254,7 @@ public class RadioPanel : ToolsModifierControl {
 				RadioContentInfo curContentInfo = Singleton<AudioManager>.instance.m_radioContents.m_buffer[curContent].Info;
 				string str;
 				// Show track name if PRILALIO content, otherwise channel name
-				if (curContentInfo.m_contentType == ContentType.PRILALIO) {
+				if (curContentInfo.m_contentType == RadioContentInfo.ContentType.PRILALIO) {
 					str = curContentInfo.GetLocalizedTitle();
 				} else {
 					str = m_selectedStation.GetLocalizedTitle();

@@ -770,4 +770,14 @@ public class RocketLaunchAI : EventAI
         }
         return state;
     }
+
+    // The launch button: a rocket that is ready lifts off now instead of waiting for its start
+    // frame. BeginEvent launches it, since Ready is already set.
+    public void Activate(ushort eventID, ref EventData data)
+    {
+        if ((data.m_flags & (EventData.Flags.Ready | EventData.Flags.Active | EventData.Flags.Completed | EventData.Flags.Cancelled | EventData.Flags.Expired)) == EventData.Flags.Ready)
+        {
+            BeginEvent(eventID, ref data);
+        }
+    }
 }

@@ -541,7 +541,7 @@ public class SaveThemePanel : LoadSavePanelBase<MapThemeMetaData>
 							image.Resize(400, 224);
 							mapThemeMetaData.imageRef = package.AddAsset(mapThemeMetaData.name + "_Snapshot", image, false, (Image.BufferFileFormat)0, false, false);
 						}
-						EnvironmentType environment = Singleton<SimulationManager>.instance.m_metaData.m_environment;
+						string environment = Singleton<SimulationManager>.instance.m_metaData.m_environment;
 						mapThemeMetaData.environment = environment;
 						// Texture reads are dispatched to the main thread because Unity textures
 						// may only be touched there; this worker blocks in WaitAll until all

@@ -36,6 +36,7 @@ namespace UnityEngine
 
 		public void Play(string stateName) { m_stateHash = StringToHash(stateName); }
 		public void Play(int stateNameHash) { m_stateHash = stateNameHash; }
+		public void Play(string stateName, int layer, float normalizedTime) { Play(stateName); }
 
 		public void SetFloat(string name, float value) { m_floats[StringToHash(name)] = value; }
 		public void SetFloat(int id, float value) { m_floats[id] = value; }

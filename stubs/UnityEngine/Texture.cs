@@ -218,6 +218,11 @@ namespace UnityEngine
 			m_format = alpha ? TextureFormat.DXT5 : TextureFormat.DXT1;
 		}
 
+		public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
+		{
+			ReadPixels(source, destX, destY);
+		}
+
 		// Reads from the active render texture; nothing is rendered, so the rectangle reads as cleared.
 		public void ReadPixels(Rect source, int destX, int destY)
 		{

@@ -188,5 +188,19 @@ namespace ColossalFramework
 		{
 			return Enum.GetName(typeof(T), value) ?? value.ToString();
 		}
+
+		// The value's name in the category (its [EnumPosition] name there, else its own name); null when it
+		// has no position in the category.
+		public static string Name<T>(this T value, string category) where T : struct, Enum
+		{
+			foreach (PositionData<T> data in Utils.GetOrderedEnumData<T>(category))
+			{
+				if (EqualityComparer<T>.Default.Equals(data.enumValue, value))
+				{
+					return data.enumName;
+				}
+			}
+			return null;
+		}
 	}
 }

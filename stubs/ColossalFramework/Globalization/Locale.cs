@@ -29,6 +29,16 @@ namespace ColossalFramework.Globalization
 				return obj is Key other && Equals(other);
 			}
 
+			public static bool operator ==(Key a, Key b)
+			{
+				return a.Equals(b);
+			}
+
+			public static bool operator !=(Key a, Key b)
+			{
+				return !a.Equals(b);
+			}
+
 			public override int GetHashCode()
 			{
 				return ((m_Identifier ?? string.Empty).GetHashCode() * 31 + (m_Key ?? string.Empty).GetHashCode()) * 31 + m_Index;

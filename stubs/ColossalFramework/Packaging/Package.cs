@@ -385,7 +385,7 @@ namespace ColossalFramework.Packaging
 			return null;
 		}
 
-		public IEnumerable<Asset> FilterAssets(params AssetType[] types)
+		public Asset[] FilterAssets(params AssetType[] types)
 		{
 			List<Asset> list = new List<Asset>();
 			lock (m_Assets)
@@ -398,7 +398,7 @@ namespace ColossalFramework.Packaging
 					}
 				}
 			}
-			return list;
+			return list.ToArray();
 		}
 
 		public Asset AddAsset(Asset asset)
