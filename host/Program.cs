@@ -74,6 +74,63 @@ public static class Host
 	private static bool LoadScene(string name)
 	{
 		Debug.Log("Scene: " + name);
+		// A level: the game's player scene and the environment's properties scene hold game classes the code
+		// looks up; its loading, prefab and UI scenes hold art and UI prefabs only.
+		if (name == "Game")
+		{
+			CreateGameScene();
+			return true;
+		}
+		if (name.EndsWith("Properties"))
+		{
+			CreatePropertiesScene();
+			return true;
+		}
+		if (name == "InGame" || name.EndsWith("Loading") || name.EndsWith("Loading2") || name.EndsWith("Prefabs"))
+		{
+			return true;
+		}
 		return s_scenes.Contains(name);
+	}
+
+	// The main camera with its controller, the underground camera and the sun, which the managers find by tag, and
+	// the GameController object: the ToolController with the game's tools.
+	private static void CreateGameScene()
+	{
+		GameObject camera = new GameObject("Main Camera");
+		camera.tag = "MainCamera";
+		camera.SetActive(false);
+		camera.AddComponent<Camera>();
+		CameraController cameraController = camera.AddComponent<CameraController>();
+		// The scene's post-effect chains (image effects, which the stand-in doesn't make) are empty.
+		cameraController.m_NormalPostChain = new MonoBehaviour[0];
+		cameraController.m_InfoPostChain = new MonoBehaviour[0];
+		camera.SetActive(true);
+		new GameObject("Underground View").AddComponent<Camera>().tag = "UndergroundView";
+		new GameObject("Main Light").AddComponent<Light>().tag = "MainLight";
+		// ToolController takes the tools beside it in its Awake, so they are added first.
+		GameObject controller = new GameObject("Tool Controller");
+		controller.tag = "GameController";
+		controller.SetActive(false);
+		foreach (Type tool in new[] { typeof(DefaultTool), typeof(NetTool), typeof(BuildingTool), typeof(ZoneTool), typeof(BulldozeTool), typeof(PropTool), typeof(TreeTool), typeof(TransportTool), typeof(DistrictTool), typeof(TerrainTool), typeof(GameAreaTool), typeof(DisasterTool), typeof(CameraTool), typeof(SnapshotTool), typeof(IdleTool) })
+		{
+			controller.AddComponent(tool);
+		}
+		ToolController toolController = controller.AddComponent<ToolController>();
+		// The scene gives the tools' brush material, which ToolController copies, and the brush textures.
+		toolController.m_brushMaterial = new Material((Shader)null);
+		toolController.m_brushes = new Texture2D[0];
+		controller.SetActive(true);
+	}
+
+	// The renderer's properties (it takes the cameras when they come in) and the sky's (the time of day).
+	private static void CreatePropertiesScene()
+	{
+		GameObject properties = new GameObject("Properties");
+		properties.SetActive(false);
+		properties.AddComponent<RenderProperties>().m_groupLayerShaders = new Shader[0];
+		// The scene's serialized ambient colours are the class's own defaults.
+		properties.AddComponent<DayNightProperties>().m_AmbientColor = new DayNightProperties.AmbientColor();
+		properties.SetActive(true);
 	}
 }

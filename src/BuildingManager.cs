@@ -743,6 +743,8 @@ public partial class BuildingManager : SimulationManagerBase<BuildingManager, Bu
         {
             info.m_buildingAI.ReleaseBuilding(building, ref m_buildings.m_buffer[building]);
         }
+        ReleaseNets(building);
+        DetachInstances(building);
         InstanceID id = default(InstanceID);
         id.Building = building;
         Singleton<InstanceManager>.instance.ReleaseInstance(id);
@@ -811,6 +813,75 @@ public partial class BuildingManager : SimulationManagerBase<BuildingManager, Bu
         }
     }
 
+    // The people and vehicles on their way from or to the building lose it; its own vehicles go
+    // with it.
+    private void DetachInstances(ushort building)
+    {
+        CitizenManager citizenManager = Singleton<CitizenManager>.instance;
+        VehicleManager vehicleManager = Singleton<VehicleManager>.instance;
+        int count = 0;
+        ushort instance;
+        while ((instance = m_buildings.m_buffer[building].m_sourceCitizens) != 0 && ++count < CitizenManager.MAX_INSTANCE_COUNT)
+        {
+            citizenManager.m_instances.m_buffer[instance].Info.m_citizenAI.SetSource(instance, ref citizenManager.m_instances.m_buffer[instance], 0);
+        }
+        while ((instance = m_buildings.m_buffer[building].m_targetCitizens) != 0 && ++count < CitizenManager.MAX_INSTANCE_COUNT)
+        {
+            citizenManager.m_instances.m_buffer[instance].Info.m_citizenAI.SetTarget(instance, ref citizenManager.m_instances.m_buffer[instance], 0, false);
+        }
+        ushort vehicle;
+        while ((vehicle = m_buildings.m_buffer[building].m_ownVehicles) != 0 && ++count < CitizenManager.MAX_INSTANCE_COUNT)
+        {
+            vehicleManager.ReleaseVehicle(vehicle);
+        }
+        while ((vehicle = m_buildings.m_buffer[building].m_guestVehicles) != 0 && ++count < CitizenManager.MAX_INSTANCE_COUNT)
+        {
+            vehicleManager.m_vehicles.m_buffer[vehicle].Info.m_vehicleAI.SetTarget(vehicle, ref vehicleManager.m_vehicles.m_buffer[vehicle], 0);
+        }
+        if (count >= CitizenManager.MAX_INSTANCE_COUNT)
+        {
+            CODebugBase<LogChannel>.Error(LogChannel.Core, "Invalid list detected!\n" + Environment.StackTrace);
+        }
+    }
+
+    // Takes away the nets the building carries (its untouchable segments); a node of it that still
+    // joins other nets stays as theirs.
+    private void ReleaseNets(ushort building)
+    {
+        NetManager netManager = Singleton<NetManager>.instance;
+        ushort node = m_buildings.m_buffer[building].m_netNode;
+        m_buildings.m_buffer[building].m_netNode = 0;
+        int nodeCount = 0;
+        while (node != 0)
+        {
+            ushort nextNode = netManager.m_nodes.m_buffer[node].m_nextBuildingNode;
+            netManager.m_nodes.m_buffer[node].m_nextBuildingNode = 0;
+            for (int i = 0; i < 8; i++)
+            {
+                ushort segment = netManager.m_nodes.m_buffer[node].GetSegment(i);
+                if (segment != 0 && (netManager.m_segments.m_buffer[segment].m_flags & NetSegment.Flags.Untouchable) != NetSegment.Flags.None)
+                {
+                    netManager.ReleaseSegment(segment, true);
+                }
+            }
+            if (netManager.m_nodes.m_buffer[node].CountSegments() == 0)
+            {
+                netManager.ReleaseNode(node);
+            }
+            else
+            {
+                netManager.m_nodes.m_buffer[node].m_flags &= ~(NetNode.Flags.Untouchable | NetNode.Flags.Disabled);
+                netManager.UpdateNode(node);
+            }
+            node = nextNode;
+            if (++nodeCount > NetManager.MAX_NODE_COUNT)
+            {
+                CODebugBase<LogChannel>.Error(LogChannel.Core, "Invalid list detected!\n" + Environment.StackTrace);
+                break;
+            }
+        }
+    }
+
     private void MoveBuilding(ushort building, Vector3 position, float angle)
     {
         BuildingInfo info = m_buildings.m_buffer[building].Info;
@@ -819,6 +890,8 @@ public partial class BuildingManager : SimulationManagerBase<BuildingManager, Bu
             info.m_buildingAI.BeginRelocating(building, ref m_buildings.m_buffer[building]);
         }
         UpdateBuildingRenderer(building, true);
+        // The nets the building carries are laid again at the new place.
+        ReleaseNets(building);
         RemoveFromGrid(building, ref m_buildings.m_buffer[building]);
         // The terrain at the old place is rebuilt without the building.
         m_buildings.m_buffer[building].UpdateTerrain(true, (object)info == null || info.m_clipTerrain);
@@ -830,6 +903,7 @@ public partial class BuildingManager : SimulationManagerBase<BuildingManager, Bu
         RoadCheckNeeded(building);
         if ((object)info != null)
         {
+            BuildingDecoration.LoadPaths(info, building, ref m_buildings.m_buffer[building], 0f);
             info.m_buildingAI.EndRelocating(building, ref m_buildings.m_buffer[building]);
         }
         UpdateBuildingRenderer(building, true);
@@ -1030,7 +1104,7 @@ public partial class BuildingManager : SimulationManagerBase<BuildingManager, Bu
         }
     }
 
-    // The live buildings of a city service (Road to Monument); null for any other service.
+    // The live buildings of a city service (Road to PlayerIndustry); null for any other service.
     public FastList<ushort> GetServiceBuildings(ItemClass.Service service)
     {
         int index = ItemClass.GetPublicServiceIndex(service);

@@ -153,6 +153,12 @@ public class BuildingTool : ToolBase
 		{
 			errors |= ToolErrors.TooManyObjects;
 		}
+		// The lot may not overlap another building.
+		Quad3 lot = GetLotQuad(position, angle, info.m_cellWidth, info.m_cellLength);
+		if (!info.m_buildingAI.IgnoreBuildingCollision() && Singleton<BuildingManager>.instance.OverlapQuad(Quad2.XZ(lot), position.y, position.y + info.m_size.y, ItemClass.CollisionType.Terrain, info.m_class.m_layer, (ushort)m_relocate, 0, 0))
+		{
+			errors |= ToolErrors.ObjectCollision;
+		}
 		m_mousePosition = position;
 		m_mouseAngle = angle;
 		m_constructionCost = cost;
@@ -175,6 +181,15 @@ public class BuildingTool : ToolBase
 			if (paid && Singleton<BuildingManager>.instance.CreateBuilding(out building, ref Singleton<SimulationManager>.instance.m_randomizer, info, m_mousePosition, m_mouseAngle, 0, Singleton<SimulationManager>.instance.m_currentBuildIndex))
 			{
 				Singleton<SimulationManager>.instance.m_currentBuildIndex++;
+				// The nets the building carries are laid with it; a piece that is only nets (an
+				// intersection) leaves them behind and goes.
+				BuildingManager buildingManager = Singleton<BuildingManager>.instance;
+				bool works = info.m_buildingAI.WorksAsBuilding();
+				BuildingDecoration.LoadPaths(info, works ? building : (ushort)0, ref buildingManager.m_buildings.m_buffer[building], 0f);
+				if (!works)
+				{
+					buildingManager.ReleaseBuilding(building);
+				}
 				info.m_buildingAI.PlacementSucceeded();
 				DispatchPlacementEffect(info, building, m_mousePosition, m_mouseAngle, info.m_cellWidth, info.m_cellLength, false, false);
 				if (m_placementCompleted != null)
@@ -222,11 +237,16 @@ public class BuildingTool : ToolBase
 		base.RenderOverlay(cameraInfo);
 	}
 
-	private static void DrawFootprint(RenderManager.CameraInfo cameraInfo, Color color, Vector3 position, float angle, int width, int length)
+	private static Quad3 GetLotQuad(Vector3 position, float angle, int width, int length)
 	{
 		Vector3 xDir = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * (width * 4f);
 		Vector3 zDir = new Vector3(xDir.z, 0f, -xDir.x) / Mathf.Max(1f, width * 4f) * (length * 4f);
-		Quad3 quad = new Quad3(position - xDir - zDir, position + xDir - zDir, position + xDir + zDir, position - xDir + zDir);
+		return new Quad3(position - xDir - zDir, position + xDir - zDir, position + xDir + zDir, position - xDir + zDir);
+	}
+
+	private static void DrawFootprint(RenderManager.CameraInfo cameraInfo, Color color, Vector3 position, float angle, int width, int length)
+	{
+		Quad3 quad = GetLotQuad(position, angle, width, length);
 		Singleton<ToolManager>.instance.m_drawCallData.m_overlayCalls++;
 		Singleton<RenderManager>.instance.OverlayEffect.DrawQuad(cameraInfo, color, quad, position.y - 100f, position.y + 100f, false, true);
 	}

@@ -58,6 +58,11 @@ public class DisasterAI : PrefabAI
 			{
 				data.m_flags = (data.m_flags & ~DisasterData.Flags.Clearing) | DisasterData.Flags.Finished;
 				EndDisaster(disasterID, ref data);
+				DisasterWrapper wrapper = Singleton<DisasterManager>.instance.m_DisasterWrapper;
+				if (wrapper != null)
+				{
+					wrapper.OnDisasterFinished(disasterID);
+				}
 			}
 		}
 	}
@@ -70,8 +75,14 @@ public class DisasterAI : PrefabAI
 			return;
 		}
 		data.m_startFrame = Singleton<SimulationManager>.instance.m_currentFrameIndex;
-		data.m_flags |= DisasterData.Flags.Emerging;
+		// The warning phase lasts until the disaster activates.
+		data.m_flags |= DisasterData.Flags.Emerging | DisasterData.Flags.Warning;
 		StartDisaster(disasterID, ref data);
+		DisasterWrapper wrapper = Singleton<DisasterManager>.instance.m_DisasterWrapper;
+		if (wrapper != null)
+		{
+			wrapper.OnDisasterStarted(disasterID);
+		}
 	}
 
 	public void ActivateNow(ushort disasterID, ref DisasterData data)
@@ -80,9 +91,20 @@ public class DisasterAI : PrefabAI
 		{
 			return;
 		}
-		data.m_flags = (data.m_flags & ~DisasterData.Flags.Emerging) | DisasterData.Flags.Active;
+		// Once it has struck, the disaster is due in the next disaster report.
+		data.m_flags = (data.m_flags & ~(DisasterData.Flags.Emerging | DisasterData.Flags.Warning)) | DisasterData.Flags.Active | DisasterData.Flags.UnReported;
 		data.m_activationFrame = Singleton<SimulationManager>.instance.m_currentFrameIndex;
 		ActivateDisaster(disasterID, ref data);
+		if ((data.m_flags & DisasterData.Flags.Detected) != DisasterData.Flags.None)
+		{
+			// The warning is over: the lists of detected disasters show it as striking now.
+			Singleton<DisasterManager>.instance.DetectedDisastersUpdated();
+		}
+		DisasterWrapper wrapper = Singleton<DisasterManager>.instance.m_DisasterWrapper;
+		if (wrapper != null)
+		{
+			wrapper.OnDisasterActivated(disasterID);
+		}
 	}
 
 	public void DeactivateNow(ushort disasterID, ref DisasterData data)
@@ -93,6 +115,11 @@ public class DisasterAI : PrefabAI
 		}
 		data.m_flags = (data.m_flags & ~DisasterData.Flags.Active) | DisasterData.Flags.Clearing;
 		DeactivateDisaster(disasterID, ref data);
+		DisasterWrapper wrapper = Singleton<DisasterManager>.instance.m_DisasterWrapper;
+		if (wrapper != null)
+		{
+			wrapper.OnDisasterDeactivated(disasterID);
+		}
 	}
 
 	protected virtual void StartDisaster(ushort disasterID, ref DisasterData data)

@@ -220,6 +220,15 @@ public static class DisasterHelpers
 		int minZ = Mathf.Max((int)((position.y - outer) / 16f + 540f), 0);
 		int maxX = Mathf.Min((int)((position.x + outer) / 16f + 540f) + 1, 1080);
 		int maxZ = Mathf.Min((int)((position.y + outer) / 16f + 540f) + 1, 1080);
+		// The crater is shaped from the ground around it (sampled two cells beyond its edge), so making it
+		// again on the same spot, as a sinkhole does each step, keeps the same hole.
+		float ground = 0f;
+		for (int i = 0; i < 8; i++)
+		{
+			float angle = i * Mathf.PI * 0.25f;
+			ground += terrainManager.SampleRawHeightSmooth(new Vector3(position.x + Mathf.Cos(angle) * (outer + 32f), 0f, position.y + Mathf.Sin(angle) * (outer + 32f)));
+		}
+		ground *= 0.125f;
 		for (int z = minZ; z <= maxZ; z++)
 		{
 			for (int x = minX; x <= maxX; x++)
@@ -231,12 +240,12 @@ public static class DisasterHelpers
 				if (distance < radius)
 				{
 					float t = distance / radius;
-					heights[index] = (ushort)Mathf.Max(0, heights[index] - Mathf.RoundToInt(depth * (1f - t * t) * 64f));
+					heights[index] = (ushort)Mathf.Clamp(Mathf.Min(heights[index], Mathf.RoundToInt((ground - depth * (1f - t * t)) * 64f)), 0, 65535);
 				}
 				else if (distance < outer)
 				{
 					float t = (distance - radius) / (outer - radius);
-					heights[index] = (ushort)Mathf.Min(65535, heights[index] + Mathf.RoundToInt(depth * 0.2f * (1f - t) * 64f));
+					heights[index] = (ushort)Mathf.Clamp(Mathf.Max(heights[index], Mathf.RoundToInt((ground + depth * 0.2f * (1f - t)) * 64f)), 0, 65535);
 				}
 			}
 		}

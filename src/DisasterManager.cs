@@ -65,7 +65,6 @@ public class DisasterManager : SimulationManagerBase<DisasterManager, DisasterPr
 		bool enabled = new SavedBool(Settings.randomDisastersEnabled, Settings.gameSettingsFile, DefaultSettings.randomDisastersEnabled, true).value;
 		float probability = new SavedFloat(Settings.randomDisastersProbability, Settings.gameSettingsFile, DefaultSettings.randomDisastersProbability, true).value;
 		m_randomDisastersProbability = enabled ? probability : 0f;
-		Singleton<LoadingManager>.instance.m_metaDataReady += CreateRelay;
 		Singleton<LoadingManager>.instance.m_levelUnloaded += ReleaseRelay;
 	}
 
@@ -88,6 +87,33 @@ public class DisasterManager : SimulationManagerBase<DisasterManager, DisasterPr
 		{
 			m_DisasterWrapper.Release();
 			m_DisasterWrapper = null;
+		}
+	}
+
+	// Each disaster's chance to start by itself: the map's setting of that name, else the prefab's own.
+	public override void InitializeProperties(DisasterProperties properties)
+	{
+		base.InitializeProperties(properties);
+		int count = PrefabCollection<DisasterInfo>.LoadedCount();
+		for (int i = 0; i < count; i++)
+		{
+			DisasterInfo info = PrefabCollection<DisasterInfo>.GetLoaded((uint)i);
+			if (info == null)
+			{
+				continue;
+			}
+			info.m_finalRandomProbability = info.m_randomProbability;
+			if (properties.m_disasterSettings != null)
+			{
+				for (int j = 0; j < properties.m_disasterSettings.Length; j++)
+				{
+					if (properties.m_disasterSettings[j].m_disasterName == info.gameObject.name)
+					{
+						info.m_finalRandomProbability = properties.m_disasterSettings[j].m_randomProbability;
+						break;
+					}
+				}
+			}
 		}
 	}
 
@@ -235,7 +261,7 @@ public class DisasterManager : SimulationManagerBase<DisasterManager, DisasterPr
 		DetectedDisastersUpdated();
 	}
 
-	private void DetectedDisastersUpdated()
+	public void DetectedDisastersUpdated()
 	{
 		ThreadHelper.dispatcher.Dispatch(delegate
 		{
@@ -427,6 +453,7 @@ public class DisasterManager : SimulationManagerBase<DisasterManager, DisasterPr
 	public override void UpdateData(SimulationManager.UpdateMode mode)
 	{
 		base.UpdateData(mode);
+		// The relay maps the mod API's disaster types to the loaded prefabs, so it is made once they are bound.
 		CreateRelay();
 	}
 

@@ -242,7 +242,7 @@ public class DisasterWrapper : IDisaster
 
 				if (!string.IsNullOrEmpty(settings.name))
 				{				
-					m_DisasterManager.SetDisasterName(disasterId, settings.name);
+					Singleton<SimulationManager>.instance.AddAction(m_DisasterManager.SetDisasterName(disasterId, settings.name));
 				}
 
 				// Custom disasters are tracked but never started here. The mod has to call
@@ -295,7 +295,7 @@ public class DisasterWrapper : IDisaster
 
 	public void SetDisasterName(ushort disasterID, string name)
 	{
-		m_DisasterManager.SetDisasterName(disasterID, name);
+		Singleton<SimulationManager>.instance.AddAction(m_DisasterManager.SetDisasterName(disasterID, name));
 	}
 
 	public void StartDisaster(ushort disasterID)

@@ -1266,6 +1266,8 @@ public class EconomyManager : SimulationManagerBase<EconomyManager, EconomyPrope
 		// The result comes from the peek before the wrapper may change the amount, so callers get
 		// the affordability answer while cash is reduced by the possibly altered amount.
 		int result = PeekResource(resource, amount);
+		// Only what the peek grants is taken: a purchase refused for want of cash costs nothing.
+		amount = result;
 		m_EconomyWrapper.OnFetchResource(resource, ref amount, service, subService, level);
 		switch (resource)
 		{

@@ -310,8 +310,8 @@ public class GameAreaManager : SimulationManagerBase<GameAreaManager, GameAreaPr
 		return OutOfArea(quad.a.x, quad.a.y) || OutOfArea(quad.b.x, quad.b.y) || OutOfArea(quad.c.x, quad.c.y) || OutOfArea(quad.d.x, quad.d.y);
 	}
 
-	// Moves the point into the rectangle around the playable tiles; false when it was not on a
-	// playable tile.
+	// Moves the point into the rectangle around the playable tiles; false when there is no playable
+	// tile to move it to.
 	public bool ClampPoint(ref Vector3 point)
 	{
 		if (!OutOfArea(point.x, point.z))
@@ -351,7 +351,7 @@ public class GameAreaManager : SimulationManagerBase<GameAreaManager, GameAreaPr
 		}
 		point.x = Mathf.Clamp(point.x, minX, maxX);
 		point.z = Mathf.Clamp(point.z, minZ, maxZ);
-		return false;
+		return true;
 	}
 
 	// The borders jump straight to their target look instead of fading.

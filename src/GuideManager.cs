@@ -49,7 +49,7 @@ public class GuideManager : SimulationManagerBase<GuideManager, GuideController>
 	protected override void Awake()
 	{
 		base.Awake();
-		int count = ItemClass.GetPublicServiceIndex(ItemClass.Service.Monument) + 1;
+		int count = ItemClass.GetPublicServiceIndex(ItemClass.Service.PlayerIndustry) + 1;
 		m_serviceNeeded = new ServiceTypeGuide[count];
 		m_serviceNotUsed = new ServiceTypeGuide[count];
 		m_tutorialMessages = new SavedBool(Settings.tutorialMessages, Settings.gameSettingsFile, DefaultSettings.tutorialMessages, true);

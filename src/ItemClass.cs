@@ -10,74 +10,77 @@ using UnityEngine;
 // public sub-services.
 public class ItemClass : ScriptableObject
 {
+	// The values are those the code indexes by: the economy's statistics keep service n at n - 1 (Residential,
+	// Commercial, Industrial and Office are the taxes, Tourism the tourists' income, Road to Disaster the budget),
+	// and a building count of any service takes Road to Disaster less parks and monuments.
 	public enum Service
 	{
 		None = 0,
 		[EnumPosition("AssetImporter", null, 0)]
-		Residential,
+		Residential = 1,
 		[EnumPosition("AssetImporter", null, 1)]
-		Commercial,
+		Commercial = 2,
 		[EnumPosition("AssetImporter", null, 2)]
-		Industrial,
+		Industrial = 3,
 		[EnumPosition("AssetImporter", null, 3)]
-		Office,
-		Citizen,
-		Tourism,
+		Office = 8,
+		Citizen = 6,
+		Tourism = 7,
 		[EnumPosition("Game", null, 0)]
 		[EnumPosition("Budget", null, 0)]
 		[EnumPosition("Budget2", null, 0)]
 		[EnumPosition("MapEditor", null, 0)]
 		[EnumPosition("AssetImporter", null, 4)]
-		Road,
+		Road = 9,
 		[EnumPosition("Game", null, 1)]
 		[EnumPosition("Budget", null, 1)]
 		[EnumPosition("AssetImporter", null, 5)]
-		Electricity,
+		Electricity = 10,
 		[EnumPosition("Game", null, 2)]
 		[EnumPosition("Budget", null, 2)]
 		[EnumPosition("AssetImporter", null, 6)]
-		Water,
+		Water = 11,
 		[EnumPosition("Game", null, 3)]
 		[EnumPosition("Budget", null, 3)]
 		[EnumPosition("AssetImporter", null, 7)]
-		Garbage,
+		Garbage = 13,
 		[EnumPosition("Game", null, 4)]
 		[EnumPosition("Budget", null, 4)]
 		[EnumPosition("AssetImporter", null, 8)]
-		PlayerIndustry,
+		PlayerIndustry = 21,
 		[EnumPosition("Game", null, 5)]
 		[EnumPosition("Budget", null, 5)]
 		[EnumPosition("AssetImporter", null, 9)]
-		HealthCare,
+		HealthCare = 14,
 		[EnumPosition("Game", null, 6)]
 		[EnumPosition("Budget", null, 6)]
 		[EnumPosition("AssetImporter", null, 10)]
-		FireDepartment,
+		FireDepartment = 15,
 		[EnumPosition("Game", null, 7)]
 		[EnumPosition("Budget", null, 7)]
 		[EnumPosition("AssetImporter", null, 11)]
-		Disaster,
+		Disaster = 20,
 		[EnumPosition("Game", null, 8)]
 		[EnumPosition("Budget", null, 8)]
 		[EnumPosition("AssetImporter", null, 12)]
-		PoliceDepartment,
+		PoliceDepartment = 16,
 		[EnumPosition("Game", null, 9)]
 		[EnumPosition("Budget", null, 9)]
 		[EnumPosition("AssetImporter", null, 13)]
-		Education,
+		Education = 18,
 		[EnumPosition("Game", null, 10)]
 		[EnumPosition("MapEditor", null, 1)]
 		[EnumPosition("AssetImporter", null, 14)]
-		PublicTransport,
+		PublicTransport = 19,
 		[EnumPosition("Game", null, 11)]
 		[EnumPosition("Budget", null, 10)]
 		[EnumPosition("AssetImporter", null, 15)]
-		Beautification,
+		Beautification = 12,
 		[EnumPosition("Game", null, 12)]
 		[EnumPosition("Budget", null, 11)]
 		[EnumPosition("AssetImporter", null, 16)]
-		Monument,
-		Vehicles
+		Monument = 17,
+		Vehicles = 4
 	}
 
 	public enum SubService
@@ -242,22 +245,15 @@ public class ItemClass : ScriptableObject
 
 	public Layer m_layer = Layer.Default;
 
-	// Residential, Commercial, Industrial and Office take private slots 0..3; -1 for the others.
+	// The services up to Office (the zones, and the citizens', tourists' and vehicles' income that the economy keeps
+	// by level) take private slots 0..7; -1 for the others.
 	public static int GetPrivateServiceIndex(Service service)
 	{
-		switch (service)
+		if (service >= Service.Residential && service <= Service.Office)
 		{
-		case Service.Residential:
-			return 0;
-		case Service.Commercial:
-			return 1;
-		case Service.Industrial:
-			return 2;
-		case Service.Office:
-			return 3;
-		default:
-			return -1;
+			return service - Service.Residential;
 		}
+		return -1;
 	}
 
 	// The zoned sub-services take private sub-service slots 0..15; -1 for the others.
@@ -270,10 +266,10 @@ public class ItemClass : ScriptableObject
 		return -1;
 	}
 
-	// The city services take public slots 0..12 in the order Road..Monument; -1 for the others.
+	// The city services take public slots 0..12 in the order Road..PlayerIndustry; -1 for the others.
 	public static int GetPublicServiceIndex(Service service)
 	{
-		if (service >= Service.Road && service <= Service.Monument)
+		if (service >= Service.Road && service <= Service.PlayerIndustry)
 		{
 			return service - Service.Road;
 		}

@@ -28,27 +28,32 @@ public class ManualMilestone : MilestoneInfo
 		m_prefab = prefab;
 	}
 
+	// Passes counted by Unlock that the next check adds, so the unlock manager sees the milestone pass.
+	[NonSerialized]
+	private int m_pendingPasses;
+
 	public void Unlock()
 	{
-		Data data = GetData();
-		data.m_passedCount++;
-		data.m_progress = data.m_passedCount;
-		Recheck();
+		m_pendingPasses++;
+		if (UnlockManager.exists)
+		{
+			UnlockManager.instance.CheckMilestone(this, false, false);
+		}
+		else
+		{
+			CheckPassed(false, false);
+		}
 	}
 
 	public void Relock()
 	{
-		Data data = GetData();
-		data.m_passedCount = 0;
-		data.m_progress = 0L;
-		Recheck();
-	}
-
-	private void Recheck()
-	{
 		if (UnlockManager.exists)
 		{
-			UnlockManager.instance.CheckMilestone(this, false, false);
+			UnlockManager.instance.CheckMilestone(this, false, true);
+		}
+		else
+		{
+			CheckPassed(false, true);
 		}
 	}
 
@@ -78,6 +83,13 @@ public class ManualMilestone : MilestoneInfo
 		{
 			data.m_passedCount = 0;
 			data.m_progress = 0L;
+			m_pendingPasses = 0;
+		}
+		if (m_pendingPasses != 0)
+		{
+			data.m_passedCount += m_pendingPasses;
+			data.m_progress = data.m_passedCount;
+			m_pendingPasses = 0;
 		}
 		return data;
 	}

@@ -178,11 +178,17 @@ public class MessageManager : SimulationManagerBase<MessageManager, MessagePrope
 		return true;
 	}
 
+	// A copy: FastList.ToArray hands out its own buffer, and null when empty.
 	public MessageBase[] GetRecentMessages()
 	{
 		lock (m_recentMessages)
 		{
-			return m_recentMessages.ToArray();
+			MessageBase[] messages = new MessageBase[m_recentMessages.m_size];
+			if (messages.Length != 0)
+			{
+				Array.Copy(m_recentMessages.m_buffer, messages, messages.Length);
+			}
+			return messages;
 		}
 	}
 

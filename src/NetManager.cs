@@ -232,8 +232,10 @@ public class NetManager : SimulationManagerBase<NetManager, NetProperties>, ISim
 		data.m_modifiedIndex = modifiedIndex;
 		m_segments.m_buffer[segment] = data;
 		CalculateSegmentShape(segment);
+		RoadCheckNearbyBuildings(segment);
 		AddSegmentToNode(startNode, segment);
 		AddSegmentToNode(endNode, segment);
+		m_segments.m_buffer[segment].UpdateNameSeed(segment);
 		info.m_netAI.CreateSegment(segment, ref m_segments.m_buffer[segment]);
 		AddToSegmentGrid(segment);
 		UpdateSegment(segment);
@@ -254,6 +256,16 @@ public class NetManager : SimulationManagerBase<NetManager, NetProperties>, ISim
 		{
 			info.m_netAI.ReleaseSegment(segment, ref m_segments.m_buffer[segment]);
 		}
+		// The zoning blocks along the segment go with it.
+		ZoneManager zoneManager = Singleton<ZoneManager>.instance;
+		zoneManager.ReleaseBlock(m_segments.m_buffer[segment].m_blockStartLeft);
+		zoneManager.ReleaseBlock(m_segments.m_buffer[segment].m_blockStartRight);
+		zoneManager.ReleaseBlock(m_segments.m_buffer[segment].m_blockEndLeft);
+		zoneManager.ReleaseBlock(m_segments.m_buffer[segment].m_blockEndRight);
+		m_segments.m_buffer[segment].m_blockStartLeft = 0;
+		m_segments.m_buffer[segment].m_blockStartRight = 0;
+		m_segments.m_buffer[segment].m_blockEndLeft = 0;
+		m_segments.m_buffer[segment].m_blockEndRight = 0;
 		ushort startNode = m_segments.m_buffer[segment].m_startNode;
 		ushort endNode = m_segments.m_buffer[segment].m_endNode;
 		RemoveSegmentFromNode(startNode, segment);
@@ -263,6 +275,7 @@ public class NetManager : SimulationManagerBase<NetManager, NetProperties>, ISim
 		InstanceID id = default(InstanceID);
 		id.NetSegment = segment;
 		Singleton<InstanceManager>.instance.ReleaseInstance(id);
+		RoadCheckNearbyBuildings(segment);
 		RemoveFromSegmentGrid(segment);
 		m_segments.m_buffer[segment].m_flags = NetSegment.Flags.None;
 		m_updatedSegments[segment >> 6] &= ~(1uL << segment);
@@ -271,6 +284,35 @@ public class NetManager : SimulationManagerBase<NetManager, NetProperties>, ISim
 		m_segmentCount = (int)(m_segments.ItemCount() - 1);
 		ReleaseOrUpdateNode(startNode, keepNodes);
 		ReleaseOrUpdateNode(endNode, keepNodes);
+	}
+
+	// The buildings near a segment that comes or goes check their road access again.
+	private void RoadCheckNearbyBuildings(ushort segment)
+	{
+		BuildingManager buildingManager = Singleton<BuildingManager>.instance;
+		Bounds bounds = m_segments.m_buffer[segment].m_bounds;
+		int minX = Mathf.Max((int)((bounds.min.x - 72f) / BuildingManager.BUILDINGGRID_CELL_SIZE + 135f), 0);
+		int minZ = Mathf.Max((int)((bounds.min.z - 72f) / BuildingManager.BUILDINGGRID_CELL_SIZE + 135f), 0);
+		int maxX = Mathf.Min((int)((bounds.max.x + 72f) / BuildingManager.BUILDINGGRID_CELL_SIZE + 135f), BuildingManager.BUILDINGGRID_RESOLUTION - 1);
+		int maxZ = Mathf.Min((int)((bounds.max.z + 72f) / BuildingManager.BUILDINGGRID_CELL_SIZE + 135f), BuildingManager.BUILDINGGRID_RESOLUTION - 1);
+		for (int z = minZ; z <= maxZ; z++)
+		{
+			for (int x = minX; x <= maxX; x++)
+			{
+				ushort building = buildingManager.m_buildingGrid[z * BuildingManager.BUILDINGGRID_RESOLUTION + x];
+				int count = 0;
+				while (building != 0)
+				{
+					buildingManager.RoadCheckNeeded(building);
+					building = buildingManager.m_buildings.m_buffer[building].m_nextGridBuilding;
+					if (++count >= BuildingManager.MAX_BUILDING_COUNT)
+					{
+						CODebugBase<LogChannel>.Error(LogChannel.Core, "Invalid list detected!\n" + Environment.StackTrace);
+						break;
+					}
+				}
+			}
+		}
 	}
 
 	private void ReleaseOrUpdateNode(ushort node, bool keepNodes)

@@ -418,6 +418,10 @@ public class NetTool : ToolBase
 		}
 		SimulationManager simulationManager = Singleton<SimulationManager>.instance;
 		firstNode = startPoint.m_node;
+		if (firstNode == 0 && startPoint.m_segment != 0)
+		{
+			firstNode = SplitSegment(startPoint.m_segment, startPoint.m_position);
+		}
 		if (firstNode == 0 && !netManager.CreateNode(out firstNode, ref simulationManager.m_randomizer, info, startPoint.m_position, simulationManager.m_currentBuildIndex))
 		{
 			return ToolErrors.TooManyObjects;
@@ -429,6 +433,10 @@ public class NetTool : ToolBase
 			return ToolErrors.None;
 		}
 		lastNode = endPoint.m_node;
+		if (lastNode == 0 && endPoint.m_segment != 0)
+		{
+			lastNode = SplitSegment(endPoint.m_segment, endPoint.m_position);
+		}
 		if (lastNode == 0 && !netManager.CreateNode(out lastNode, ref simulationManager.m_randomizer, info, endPoint.m_position, simulationManager.m_currentBuildIndex))
 		{
 			return ToolErrors.TooManyObjects;
@@ -450,5 +458,44 @@ public class NetTool : ToolBase
 		}
 		simulationManager.m_currentBuildIndex++;
 		return ToolErrors.None;
+	}
+
+	// A piece that starts or ends on a segment joins it there: the segment is cut in two at a new
+	// node, which is returned (0 when the segment is gone, belongs to a building, or no node can
+	// be made).
+	private static ushort SplitSegment(ushort segment, Vector3 position)
+	{
+		NetManager netManager = Singleton<NetManager>.instance;
+		SimulationManager simulationManager = Singleton<SimulationManager>.instance;
+		NetSegment data = netManager.m_segments.m_buffer[segment];
+		NetInfo info = data.Info;
+		ushort node;
+		if ((data.m_flags & (NetSegment.Flags.Created | NetSegment.Flags.Untouchable)) != NetSegment.Flags.Created || (object)info == null)
+		{
+			return 0;
+		}
+		Vector3 closest;
+		Vector3 direction;
+		data.GetClosestPositionAndDirection(position, out closest, out direction);
+		if (!netManager.CreateNode(out node, ref simulationManager.m_randomizer, info, closest, simulationManager.m_currentBuildIndex))
+		{
+			return 0;
+		}
+		bool invert = (data.m_flags & NetSegment.Flags.Invert) != NetSegment.Flags.None;
+		string name = ((data.m_flags & NetSegment.Flags.CustomName) != NetSegment.Flags.None) ? netManager.GetSegmentName(segment) : null;
+		netManager.ReleaseSegment(segment, true);
+		ushort[] halves = new ushort[2];
+		netManager.CreateSegment(out halves[0], ref simulationManager.m_randomizer, info, data.m_startNode, node, data.m_startDirection, -direction, data.m_buildIndex, simulationManager.m_currentBuildIndex, invert);
+		netManager.CreateSegment(out halves[1], ref simulationManager.m_randomizer, info, node, data.m_endNode, direction, data.m_endDirection, data.m_buildIndex, simulationManager.m_currentBuildIndex, invert);
+		// Both halves keep the road's name.
+		for (int i = 0; i < halves.Length; i++)
+		{
+			netManager.m_segments.m_buffer[halves[i]].m_nameSeed = data.m_nameSeed;
+			if (name != null)
+			{
+				netManager.SetSegmentNameImpl(halves[i], name);
+			}
+		}
+		return node;
 	}
 }

@@ -95,6 +95,8 @@ public static class SteamHelper
 		switch (dlc)
 		{
 		case DLC.None:
+			// Nothing to own: content without a DLC (e.g. a key binding's appID 0).
+			return true;
 		case DLC.NotAllowed:
 			return false;
 		case DLC.BaseGameDLC:

@@ -99,10 +99,11 @@ public class TaxMilestone : MilestoneInfo
         else
         {
             Int64 progress = 0;
-            // The range starts from the configured bounds and is narrowed by each subtracted
-            // zone's current rate.
-            Int32 minTaxes = m_minTaxes;
-            Int32 maxTaxes = m_maxTaxes;
+            // The range is the configured bounds, or, when zones are subtracted, those bounds around
+            // each subtracted zone's current rate, narrowed by each in turn.
+            Boolean subtract = m_subtractResidential || m_subtractCommercial || m_subtractIndustrial || m_subtractOffice;
+            Int32 minTaxes = subtract ? Int32.MinValue : m_minTaxes;
+            Int32 maxTaxes = subtract ? Int32.MaxValue : m_maxTaxes;
 
             if (m_subtractResidential)
             {

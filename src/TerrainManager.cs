@@ -952,7 +952,11 @@ public class TerrainManager : SimulationManagerBase<TerrainManager, TerrainPrope
 
 	protected override void BeginRenderingImpl(RenderManager.CameraInfo cameraInfo)
 	{
-		// Nothing is drawn; the patches' pending texture areas are taken as done.
+		// Nothing is drawn; the patches' pending texture areas are taken as done, and the water may
+		// fill its patch maps up to the frame this rendering asks for.
+		uint renderingFrame;
+		uint targetFrame;
+		m_waterSimulation.BeginTerrainUpdate(out renderingFrame, out targetFrame);
 		for (int i = 0; i < m_patches.Length; i++)
 		{
 			TerrainPatch patch = m_patches[i];
@@ -969,6 +973,7 @@ public class TerrainManager : SimulationManagerBase<TerrainManager, TerrainPrope
 				Monitor.Exit(patch.m_modifiedLock);
 			}
 		}
+		m_waterSimulation.EndTerrainUpdate(targetFrame);
 	}
 
 	public override void EarlyUpdateData()

@@ -187,10 +187,10 @@ public class UnlockManager : SimulationManagerBase<UnlockManager, UnlockProperti
 		}
 	}
 
-	// The first progression milestone not yet passed, or the last one when all have passed.
+	// The first progression milestone not yet passed, or null when all have passed.
 	public MilestoneInfo GetCurrentMilestone()
 	{
-		if (m_properties == null || m_properties.m_progressionMilestones == null || m_properties.m_progressionMilestones.Length == 0)
+		if (m_properties == null || m_properties.m_progressionMilestones == null)
 		{
 			return null;
 		}
@@ -202,7 +202,7 @@ public class UnlockManager : SimulationManagerBase<UnlockManager, UnlockProperti
 				return milestones[i];
 			}
 		}
-		return milestones[milestones.Length - 1];
+		return null;
 	}
 
 	// Checks the milestone now and returns how many times it has passed; a milestone that passes
@@ -238,6 +238,15 @@ public class UnlockManager : SimulationManagerBase<UnlockManager, UnlockProperti
 		if (handler != null)
 		{
 			handler(info);
+		}
+		// The registered unlocking panel celebrates the milestones that ask for it, on the main thread.
+		UnlockingPanel panel = m_unlockingPanel;
+		if (info.m_openUnlockPanel && panel != null && InGame())
+		{
+			ThreadHelper.dispatcher.Dispatch(delegate
+			{
+				panel.ShowModal();
+			});
 		}
 		QueueMilestonesUpdated();
 	}

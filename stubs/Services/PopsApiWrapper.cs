@@ -191,13 +191,23 @@ namespace PopsApi
 			return End<LegalDocument>(result);
 		}
 
-		// Telemetry is offline: events are dropped here and nothing is sent.
+		// Telemetry is offline: each event handed over is logged through the log callback and dropped; nothing is sent.
 		public void SendTelemetry(string eventName, List<KeyValuePair<string, string>> keyValuePairs)
 		{
+			List<string> pairs = new List<string>();
+			foreach (KeyValuePair<string, string> pair in keyValuePairs)
+			{
+				pairs.Add(pair.Key + "=" + pair.Value);
+			}
+			Log("telemetry " + eventName + " {" + string.Join(", ", pairs) + "} not sent (offline)");
 		}
 
 		public void SendTelemetryMulti(List<TelemetryEntry> entries)
 		{
+			foreach (TelemetryEntry entry in entries)
+			{
+				SendTelemetry(entry.eventName, new List<KeyValuePair<string, string>>(entry.keyValuePairs));
+			}
 		}
 
 		private void Log(string message)

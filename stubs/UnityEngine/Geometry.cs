@@ -197,7 +197,8 @@ namespace UnityEngine
 		// The engine's built-in layers, then the user layers of the project's settings.
 		private static readonly string[] s_layers = {
 			"Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI", null, null,
-			"Buildings", "Citizens", "Vehicles", "Props", "Trees", "WaterPipes", "Offscreen"
+			"Buildings", "Citizens", "Vehicles", "Props", "Trees", "WaterPipes", "Offscreen", "Notifications", "Lights",
+			"LightsFloating", "MetroTunnels"
 		};
 
 		private int m_Mask;

@@ -264,6 +264,7 @@ namespace UnityEngine
 
 	public sealed class MeshFilter : Component
 	{
+		[SerializeField]
 		private Mesh m_mesh;
 		private bool m_meshIsInstance;
 

@@ -49,6 +49,7 @@ namespace UnityEngine
 
 	public class Renderer : Component
 	{
+		[SerializeField]
 		private Material[] m_sharedMaterials = new Material[0];
 
 		public bool enabled { get; set; } = true;

@@ -18,9 +18,9 @@ namespace ColossalFramework.IO
 		void AfterDeserialize(DataSerializer s);
 	}
 
-	// Stream layout: "CODS", mode byte, version (uint32), then the root object or array. An object is a type
-	// reference (shared: the name the first time, its index after) and what its Serialize wrote. After reading,
-	// AfterDeserialize runs on every object read, in reading order.
+	// Stream layout: version (uint32, big-endian: the game reads it before deserializing), "CODS", mode byte, then
+	// the root object or array. An object is a type reference (shared: the name the first time, its index after)
+	// and what its Serialize wrote. After reading, AfterDeserialize runs on every object read, in reading order.
 	public class DataSerializer
 	{
 		public enum Mode
@@ -118,13 +118,15 @@ namespace ColossalFramework.IO
 
 		private void WriteHeader()
 		{
+			m_Writer.Write(new byte[] { (byte)(version >> 24), (byte)(version >> 16), (byte)(version >> 8), (byte)version });
 			m_Writer.Write(kMagic);
 			m_Writer.Write((byte)mode);
-			m_Writer.Write(version);
 		}
 
 		private void ReadHeader(Mode expected)
 		{
+			byte[] v = m_Reader.ReadBytes(4);
+			version = v.Length == 4 ? ((uint)v[0] << 24) | ((uint)v[1] << 16) | ((uint)v[2] << 8) | v[3] : 0u;
 			byte[] magic = m_Reader.ReadBytes(kMagic.Length);
 			if (!magic.SequenceEqual(kMagic))
 			{
@@ -135,7 +137,6 @@ namespace ColossalFramework.IO
 			{
 				throw new InvalidDataException("Data was written in " + mode + " mode, read in " + expected + " mode");
 			}
-			version = m_Reader.ReadUInt32();
 		}
 
 		private void AfterRead()

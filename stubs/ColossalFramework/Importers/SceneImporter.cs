@@ -1,4 +1,4 @@
-// Replacement for the framework library: SceneImporter, which turns a model file (Wavefront OBJ) into a game object with a mesh.
+// Replacement for the framework library: SceneImporter, which turns a model file (Wavefront OBJ) into a game object with a mesh and a material per sub-mesh.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -23,6 +23,8 @@ namespace ColossalFramework.Importers
 			public List<Vector3> normals = new List<Vector3>();
 
 			public List<List<int>> subMeshes = new List<List<int>>();
+
+			public List<string> materials = new List<string>();
 
 			public bool hasNormals;
 		}
@@ -102,6 +104,7 @@ namespace ColossalFramework.Importers
 				case "usemtl":
 					current = new List<int>();
 					data.subMeshes.Add(current);
+					data.materials.Add((p.Length > 1) ? p[1] : data.name);
 					break;
 				case "f":
 				{
@@ -109,6 +112,7 @@ namespace ColossalFramework.Importers
 					{
 						current = new List<int>();
 						data.subMeshes.Add(current);
+						data.materials.Add(data.name);
 					}
 					int[] face = new int[p.Length - 1];
 					for (int i = 1; i < p.Length; i++)
@@ -169,7 +173,12 @@ namespace ColossalFramework.Importers
 			mesh.RecalculateBounds();
 			GameObject gameObject = new GameObject(data.name);
 			gameObject.AddComponent<MeshFilter>().sharedMesh = mesh;
-			gameObject.AddComponent<MeshRenderer>();
+			Material[] materials = new Material[data.materials.Count];
+			for (int i = 0; i < materials.Length; i++)
+			{
+				materials[i] = new Material((Shader)null) { name = data.materials[i] };
+			}
+			gameObject.AddComponent<MeshRenderer>().sharedMaterials = materials;
 			return gameObject;
 		}
 	}

@@ -559,7 +559,7 @@ namespace ColossalFramework.Packaging
 				assets[i].Relocate(offsets[i]);
 			}
 			PackageManager.Add(this);
-			PackageManager.ForcePackagesChanged();
+			PackageManager.PackagesChangedOnMainThread();
 		}
 
 		private void Write(string path)

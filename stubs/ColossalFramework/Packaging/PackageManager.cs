@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using ColossalFramework.IO;
+using ColossalFramework.Threading;
 
 namespace ColossalFramework.Packaging
 {
@@ -265,6 +266,19 @@ namespace ColossalFramework.Packaging
 				{
 					ForceAssetStateChanged();
 				}
+			}
+		}
+
+		// A package saved on a worker thread is told on the main thread, where the listeners refresh the UI.
+		internal static void PackagesChangedOnMainThread()
+		{
+			if (Dispatcher.currentSafe == ThreadHelper.dispatcher)
+			{
+				ForcePackagesChanged();
+			}
+			else
+			{
+				ThreadHelper.dispatcher.Dispatch(ForcePackagesChanged);
 			}
 		}
 

@@ -116,12 +116,13 @@ namespace ColossalFramework.UI
 			}
 		}
 
+		// Not bounded by the items: a panel may pick an index before it fills the list.
 		public int selectedIndex
 		{
 			get { return m_SelectedIndex; }
 			set
 			{
-				value = Mathf.Max(-1, Mathf.Min(value, m_Items.Length - 1));
+				value = Mathf.Max(-1, value);
 				if (m_SelectedIndex != value)
 				{
 					m_SelectedIndex = value;

@@ -1,0 +1,299 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Reflection.Emit;
+using ColossalFramework;
+using ColossalFramework.IO;
+using ColossalFramework.Plugins;
+using ColossalFramework.UI;
+using ICities;
+using UnityEngine;
+using Xunit;
+
+// A mod's disaster extension: it keeps the disaster interface it is given and notes each stage it hears of. The
+// mod assembly the test emits holds the concrete type, so the plugin manager finds it in the mod.
+public abstract class T5DisasterExtension : IDisasterExtension
+{
+	public static IDisaster s_disaster;
+	public static readonly List<string> s_heard = new List<string>();
+
+	public void OnCreated(IDisaster disaster) { s_disaster = disaster; }
+	public void OnReleased() { s_disaster = null; }
+	public void OnDisasterCreated(ushort disasterID) { Hear("Created", disasterID); }
+	public void OnDisasterStarted(ushort disasterID) { Hear("Started", disasterID); }
+	public void OnDisasterDetected(ushort disasterID) { Hear("Detected", disasterID); }
+	public void OnDisasterActivated(ushort disasterID) { Hear("Activated", disasterID); }
+	public void OnDisasterDeactivated(ushort disasterID) { Hear("Deactivated", disasterID); }
+	public void OnDisasterFinished(ushort disasterID) { Hear("Finished", disasterID); }
+
+	private static void Hear(string stage, ushort disasterID)
+	{
+		lock (s_heard)
+		{
+			s_heard.Add(stage + " " + disasterID);
+		}
+	}
+}
+
+public class DisasterTests
+{
+	// The disaster prefabs as a loaded level has them, and the manager's mod relay.
+	private static DisasterManager DisasterWorld()
+	{
+		TerrainTestKit.LoadedMap();
+		if (DisasterManager.FindDisasterInfo<SinkholeAI>() == null)
+		{
+			GameObject holder = new GameObject("T5 Disasters");
+			holder.SetActive(false);
+			UnityEngine.Object.DontDestroyOnLoad(holder);
+			DisasterCollection collection = holder.AddComponent<DisasterCollection>();
+			collection.m_prefabs = new[] { Prefab<ThunderStormAI>(holder, "T5 Thunderstorm"), Prefab<SinkholeAI>(holder, "T5 Sinkhole") };
+			holder.SetActive(true);
+			Assert.True(TestSetup.RunUntil(() => DisasterManager.FindDisasterInfo<SinkholeAI>() != null, 10f));
+			TerrainTestKit.OnSimulation(PrefabCollection<DisasterInfo>.BindPrefabs);
+			// A relay made for an earlier level knows none of these prefabs; a level with them makes its own.
+			if (Singleton<DisasterManager>.instance.m_DisasterWrapper != null)
+			{
+				Singleton<DisasterManager>.instance.m_DisasterWrapper.Release();
+				Singleton<DisasterManager>.instance.m_DisasterWrapper = null;
+			}
+		}
+		DisasterManager disasters = Singleton<DisasterManager>.instance;
+		if (disasters.m_DisasterWrapper == null)
+		{
+			TerrainTestKit.OnSimulation(delegate { disasters.UpdateData(SimulationManager.UpdateMode.NewGameFromMap); });
+		}
+		return disasters;
+	}
+
+	private static DisasterInfo Prefab<T>(GameObject holder, string name) where T : DisasterAI
+	{
+		GameObject prefab = new GameObject(name);
+		prefab.transform.SetParent(holder.transform, false);
+		DisasterInfo info = prefab.AddComponent<DisasterInfo>();
+		prefab.AddComponent<T>();
+		return info;
+	}
+
+	// The live disaster of that kind created last.
+	private static ushort Newest(DisasterManager disasters, DisasterInfo info)
+	{
+		for (int i = disasters.m_disasters.m_size - 1; i > 0; i--)
+		{
+			if ((disasters.m_disasters.m_buffer[i].m_flags & (DisasterData.Flags.Created | DisasterData.Flags.Finished)) == DisasterData.Flags.Created && disasters.m_disasters.m_buffer[i].Info == info)
+			{
+				return (ushort)i;
+			}
+		}
+		return 0;
+	}
+
+	private static void Release(DisasterManager disasters, ushort disaster)
+	{
+		TerrainTestKit.OnSimulation(delegate { disasters.ReleaseDisaster(disaster); });
+	}
+
+	// Placed in the game with the disaster tool, a storm warns (the warning panel lists it as incoming), forces
+	// rain, strikes lightning once active, and when it is over leaves the list and comes up in a report.
+	[Fact]
+	public void StormPlacedInTheGameWarnsRainsStrikesAndIsReportedWhenOver()
+	{
+		DisasterManager disasters = DisasterWorld();
+		WeatherManager weather = Singleton<WeatherManager>.instance;
+		DisasterInfo storm = DisasterManager.FindDisasterInfo<ThunderStormAI>();
+		UIView view = new GameObject("T5 View").AddComponent<UIView>();
+		GameObject templates = new GameObject("T5 Templates");
+		templates.AddComponent<UITemplateManager>();
+		GameObject button = new GameObject("IncomingDisasterButton");
+		button.AddComponent<UIButton>();
+		button.transform.SetParent(templates.transform, false);
+		UIPanel reportUi = TerrainTestKit.Ui((UIPanel)view.AddUIComponent(typeof(UIPanel)), "DisasterReportPanel", "MessageText:UILabel", "OK:UIButton", "ReportListBox:UIListBox");
+		DisasterReportPanel reports = reportUi.gameObject.AddComponent<DisasterReportPanel>();
+		UIPanel warningUi = TerrainTestKit.Ui((UIPanel)view.AddUIComponent(typeof(UIPanel)), "WarningPhasePanel", "PanelOpenClose:UIPanel", "TickerAndInfoViews:UIPanel:PanelOpenClose", "TextScroller:UIScrollablePanel:TickerAndInfoViews", "TickerText:UILabel:TextScroller", "IncomingDisastersPanel:UIPanel:PanelOpenClose", "ReportsButtonPanel:UIPanel:PanelOpenClose", "EvacButton:UIButton:PanelOpenClose");
+		warningUi.gameObject.AddComponent<WarningPhasePanel>();
+		view.gameObject.AddComponent<WeatherProperties>();
+		UILabel ticker = warningUi.Find<UILabel>("TickerText");
+		UIPanel incoming = warningUi.Find<UIPanel>("IncomingDisastersPanel");
+		TerrainTestKit.KeepTime time = new TerrainTestKit.KeepTime();
+		ushort id = 0;
+		try
+		{
+			using (TerrainTestKit.EditorTool<DisasterTool> game = new TerrainTestKit.EditorTool<DisasterTool>(ItemClass.Availability.Game))
+			{
+				game.m_tool.m_prefab = storm;
+				game.m_tool.m_intensity = 60;
+				game.Select();
+				game.Aim(Vector3.zero);
+				game.Mouse(EventType.MouseDown, 0);
+			}
+			Assert.NotNull(weather.m_properties);
+			id = Newest(disasters, storm);
+			Assert.NotEqual(0, id);
+			Func<DisasterData> data = () => disasters.m_disasters.m_buffer[id];
+			DisasterData.Flags started = DisasterData.Flags.SelfTrigger | DisasterData.Flags.Emerging | DisasterData.Flags.Warning | DisasterData.Flags.Significant;
+			Assert.Equal(started, data().m_flags & (started | DisasterData.Flags.Active | DisasterData.Flags.Detected));
+			Assert.Equal(60, data().m_intensity);
+			Assert.Equal(data().m_startFrame + 4096u, data().m_activationFrame);
+
+			// Within the warning time before it strikes: detected, listed as incoming, raining.
+			TerrainTestKit.Simulate((int)(data().m_activationFrame - Singleton<SimulationManager>.instance.m_currentFrameIndex) - 1700, disasters, weather);
+			Assert.Equal(DisasterData.Flags.Detected | DisasterData.Flags.Warning, data().m_flags & (DisasterData.Flags.Detected | DisasterData.Flags.Warning | DisasterData.Flags.Active));
+			Assert.True(TestSetup.RunUntil(() => ticker.text.Contains("WARNINGPANEL_INCOMINGDISASTER"), 5f), ticker.text);
+			Assert.Single(incoming.components);
+			Assert.False(incoming.components[0].isEnabled);
+			Assert.Equal(1f, weather.m_targetRain);
+
+			TerrainTestKit.Simulate(1700 + 600, disasters, weather);
+			Assert.Equal(DisasterData.Flags.Active | DisasterData.Flags.Located, data().m_flags & (DisasterData.Flags.Active | DisasterData.Flags.Located | DisasterData.Flags.Warning | DisasterData.Flags.Emerging));
+			Assert.True(weather.m_lastStrikeFrame > data().m_activationFrame);
+			Assert.True(TestSetup.RunUntil(() => ticker.text.Contains("DISASTERACTIVE"), 5f), ticker.text);
+			Assert.True(incoming.components[0].isEnabled);
+
+			TerrainTestKit.Simulate(4096, disasters, weather);
+			Assert.Equal(DisasterData.Flags.Finished, data().m_flags & (DisasterData.Flags.Active | DisasterData.Flags.Clearing | DisasterData.Flags.Finished | DisasterData.Flags.Detected));
+			Assert.Equal(0f, weather.m_targetRain);
+			Assert.True(TestSetup.RunUntil(() => ticker.text == string.Empty && reports.reportsAvailable, 5f), ticker.text);
+			Assert.Empty(incoming.components);
+		}
+		finally
+		{
+			if (id != 0)
+			{
+				Release(disasters, id);
+			}
+			time.Dispose();
+			UnityEngine.Object.Destroy(view.gameObject);
+			UnityEngine.Object.Destroy(templates);
+			EngineHost.RunFrame();
+		}
+	}
+
+	// A mod creates a sinkhole through the disaster interface and hears of each stage; the hole it digs keeps
+	// its depth while it is dug again step after step.
+	[Fact]
+	public void ModCreatesASinkholeAndHearsEachStage()
+	{
+		DisasterManager disasters = DisasterWorld();
+		TerrainManager terrain = Singleton<TerrainManager>.instance;
+		byte[] original = terrain.GetHeightmap();
+		string folder = Path.Combine(DataLocation.modsPath, "T5DisasterMod");
+		Directory.CreateDirectory(folder);
+		PersistedAssemblyBuilder assembly = new PersistedAssemblyBuilder(new AssemblyName("T5DisasterMod"), typeof(object).Assembly);
+		TypeBuilder type = assembly.DefineDynamicModule("T5DisasterMod").DefineType("T5DisasterMod.Extension", TypeAttributes.Public | TypeAttributes.Class, typeof(T5DisasterExtension));
+		type.DefineDefaultConstructor(MethodAttributes.Public);
+		type.CreateType();
+		assembly.Save(Path.Combine(folder, "T5DisasterMod.dll"));
+		PluginManager plugins = Singleton<PluginManager>.instance;
+		plugins.LoadPlugins();
+		PluginManager.PluginInfo mod = Array.Find(plugins.GetPluginsInfo(), p => p.name == "T5DisasterMod");
+		TerrainTestKit.KeepTime time = new TerrainTestKit.KeepTime();
+		ushort id = 0;
+		try
+		{
+			Assert.Null(T5DisasterExtension.s_disaster);
+			mod.isEnabled = true;
+			Assert.NotNull(T5DisasterExtension.s_disaster);
+			T5DisasterExtension.s_heard.Clear();
+			Vector3 target = TerrainTestKit.Target;
+			float ground = TerrainTestKit.Height(target);
+			TerrainTestKit.OnSimulation(delegate
+			{
+				id = T5DisasterExtension.s_disaster.CreateDisaster(new DisasterSettings { type = DisasterType.Sinkhole, targetX = target.x, targetZ = target.z, intensity = 50, name = "T5 Hole" });
+			});
+			Assert.NotEqual(0, id);
+			TerrainTestKit.Simulate(4096 + 300, disasters);
+			// Intensity 50 digs 50 * 0.5 + 16 units deep.
+			Assert.Equal(ground - 41f, TerrainTestKit.Height(target), 1);
+			TerrainTestKit.Simulate(300, disasters);
+			DisasterSettings settings = T5DisasterExtension.s_disaster.GetDisasterSettings(id);
+			Assert.Equal(DisasterType.Sinkhole, settings.type);
+			Assert.Equal("T5 Hole", settings.name);
+			Assert.Equal(ground, settings.targetY, 1);
+			string[] stages = { "Created", "Started", "Detected", "Activated", "Deactivated", "Finished" };
+			Assert.Equal(Array.ConvertAll(stages, s => s + " " + id), T5DisasterExtension.s_heard.ToArray());
+		}
+		finally
+		{
+			if (id != 0)
+			{
+				Release(disasters, id);
+			}
+			TerrainTestKit.OnSimulation(delegate { terrain.SetHeightMap16(original); });
+			time.Dispose();
+			if (mod != null)
+			{
+				mod.isEnabled = false;
+			}
+			Directory.Delete(folder, true);
+			plugins.LoadPlugins();
+		}
+		Assert.Null(T5DisasterExtension.s_disaster);
+	}
+
+	// With random disasters on in the options, a disaster starts by itself once the cooldown is over, picked
+	// by the odds the map's disaster settings give; turning the option off stops them.
+	[Fact]
+	public void RandomDisasterStartsByTheOptionsAndTheMapsOdds()
+	{
+		DisasterManager disasters = DisasterWorld();
+		DisasterInfo sinkhole = DisasterManager.FindDisasterInfo<SinkholeAI>();
+		DisasterInfo storm = DisasterManager.FindDisasterInfo<ThunderStormAI>();
+		GameObject map = new GameObject("T5 Disaster Properties");
+		map.SetActive(false);
+		DisasterProperties properties = map.AddComponent<DisasterProperties>();
+		properties.m_disasterSettings = new[]
+		{
+			new DisasterProperties.DisasterSettings { m_disasterName = "T5 Thunderstorm", m_randomProbability = 0 },
+			new DisasterProperties.DisasterSettings { m_disasterName = "T5 Sinkhole", m_randomProbability = 100 }
+		};
+		map.SetActive(true);
+		GameObject optionsObject = new GameObject("Options");
+		optionsObject.SetActive(false);
+		OptionsGameplayPanel options = optionsObject.AddComponent<OptionsGameplayPanel>();
+		TerrainTestKit.KeepTime time = new TerrainTestKit.KeepTime();
+		ushort id = 0;
+		try
+		{
+			Assert.True(TestSetup.RunUntil(() => disasters.m_properties == properties, 10f));
+			Assert.Equal(100, sinkhole.m_finalRandomProbability);
+			Assert.Equal(0, storm.m_finalRandomProbability);
+			options.randomDisastersEnabled = true;
+			options.randomDisastersProbability = 1f;
+			Assert.Equal(1f, disasters.m_randomDisastersProbability);
+			using (new TerrainTestKit.EditorTool<DisasterTool>(ItemClass.Availability.Game))
+			{
+				int count = disasters.m_disasterCount;
+				disasters.m_randomDisasterCooldown = DisasterManager.RANDOM_DISASTER_COOLDOWN;
+				for (int i = 0; i < 500 && disasters.m_disasterCount == count; i++)
+				{
+					TerrainTestKit.Simulate(4096, disasters);
+				}
+				id = Newest(disasters, sinkhole);
+				Assert.NotEqual(0, id);
+				DisasterData.Flags flags = DisasterData.Flags.SelfTrigger | DisasterData.Flags.Emerging;
+				Assert.Equal(flags, disasters.m_disasters.m_buffer[id].m_flags & flags);
+				Assert.True(disasters.m_randomDisasterCooldown < 4096);
+				Assert.Equal(0, Newest(disasters, storm));
+
+				options.randomDisastersEnabled = false;
+				Assert.Equal(0f, disasters.m_randomDisastersProbability);
+				Assert.Equal(1f, options.randomDisastersProbability);
+			}
+		}
+		finally
+		{
+			if (id != 0)
+			{
+				Release(disasters, id);
+			}
+			options.randomDisastersProbability = DefaultSettings.randomDisastersProbability;
+			options.randomDisastersEnabled = DefaultSettings.randomDisastersEnabled;
+			time.Dispose();
+			UnityEngine.Object.Destroy(optionsObject);
+			UnityEngine.Object.Destroy(map);
+			EngineHost.RunFrame();
+		}
+		Assert.Null(disasters.m_properties);
+	}
+}

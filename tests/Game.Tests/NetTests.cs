@@ -1,0 +1,157 @@
+using System;
+using ColossalFramework;
+using ColossalFramework.Math;
+using UnityEngine;
+using Xunit;
+
+// Roads laid with the net tool and taken away with the bulldozer, and the buildings that carry roads.
+public class NetTests : CityObjectTests
+{
+	// Laying: two clicks of the net tool build a segment between two new nodes and charge its cost; a third click
+	// goes on from the end node, and the road keeps its name (roads apart get names of their own); the net
+	// manager's step gives the segments their lanes; a piece started on the middle of a segment (after a right click
+	// drops the piece in hand) cuts it and joins it there, the halves keeping the road's name.
+	[Fact]
+	public void NetToolLaysJoinedSegmentsWithLanesAndChargesTheirCost()
+	{
+		NetInfo road = MakeRoad(false);
+		NetManager nm = Singleton<NetManager>.instance;
+		NetTool tool = UseTool<NetTool>();
+		tool.Prefab = road;
+		int segments = nm.m_segmentCount;
+		long cash = m_city.m_economy.LastCashAmount;
+		Assert.Equal(ToolBase.ToolErrors.None, Click(tool, 0f, 400f));
+		Assert.Equal(ToolBase.ToolErrors.None, Click(tool, 80f, 400f));
+		Assert.Equal(ToolBase.ToolErrors.None, Click(tool, 80f, 480f));
+		ushort first = FindSegment(new Vector3(40f, 0f, 400f));
+		ushort second = FindSegment(new Vector3(80f, 0f, 440f));
+		Assert.Equal(segments + 2, nm.m_segmentCount);
+		ushort shared = nm.m_segments.m_buffer[first].m_endNode;
+		Assert.Equal(shared, nm.m_segments.m_buffer[second].m_startNode);
+		Assert.Equal(2, nm.m_nodes.m_buffer[shared].CountSegments());
+		ushort seed = nm.m_segments.m_buffer[first].m_nameSeed;
+		Assert.Equal(seed, nm.m_segments.m_buffer[second].m_nameSeed);
+		CityFixture.Sim(delegate { nm.SimulationStep(0); });
+		Assert.Equal(80f, nm.m_lanes.m_buffer[nm.m_segments.m_buffer[first].m_lanes].m_length, 1f);
+		CityFixture.EndSlot();
+		Assert.Equal(cash - 2 * road.m_netAI.GetConstructionCost(Vector3.zero, new Vector3(80f, 0f, 0f), 0f, 0f), m_city.m_economy.LastCashAmount);
+		ushort[] apart = { LayRoad(road, Ground(-200f, 0f), Ground(-200f, 80f)), LayRoad(road, Ground(-300f, 0f), Ground(-300f, 80f)) };
+		Assert.False(nm.m_segments.m_buffer[apart[0]].m_nameSeed == seed && nm.m_segments.m_buffer[apart[1]].m_nameSeed == seed);
+		segments += 2;
+		CityFixture.Sim(delegate { nm.SetSegmentNameImpl(first, "Main Street"); });
+		Click(tool, 0f, 0f, 1);
+		Assert.Equal(ToolBase.ToolErrors.None, Click(tool, 40f, 400f));
+		Assert.Equal(ToolBase.ToolErrors.None, Click(tool, 40f, 340f));
+		Assert.Equal(NetSegment.Flags.None, nm.m_segments.m_buffer[first].m_flags & NetSegment.Flags.Created);
+		ushort junction = nm.m_segments.m_buffer[FindSegment(new Vector3(40f, 0f, 370f))].m_startNode;
+		Assert.Equal(3, nm.m_nodes.m_buffer[junction].CountSegments());
+		ushort half = FindSegment(new Vector3(20f, 0f, 400f));
+		Assert.Equal("Main Street", nm.GetSegmentName(half));
+		Assert.Equal(seed, nm.m_segments.m_buffer[half].m_nameSeed);
+		Assert.Equal(segments + 4, nm.m_segmentCount);
+	}
+
+	// Bulldozing a road: the segment goes with the nodes it leaves alone and the zoning blocks along it.
+	[Fact]
+	public void BulldozedRoadTakesItsLoneNodesAndZoningBlocksAlong()
+	{
+		NetInfo road = MakeRoad(true);
+		NetManager nm = Singleton<NetManager>.instance;
+		ZoneManager zm = Singleton<ZoneManager>.instance;
+		int nodes = nm.m_nodeCount;
+		int blocks = zm.m_blockCount;
+		ushort segment = LayRoad(road, Ground(-400f, -400f), Ground(-400f, -300f));
+		Assert.True(zm.m_blockCount > blocks);
+		Click(UseTool<BulldozeTool>(), -400f, -350f);
+		Assert.Equal(NetSegment.Flags.None, nm.m_segments.m_buffer[segment].m_flags);
+		Assert.Equal(nodes, nm.m_nodeCount);
+		Assert.Equal(blocks, zm.m_blockCount);
+	}
+
+	// A toll booth carries a piece of road: placing it lays the piece, the price set on the booth becomes the ticket
+	// cost of the piece's car lanes once the booth runs, moving the booth lays the piece anew, and bulldozing the
+	// booth takes the piece away.
+	[Fact]
+	public void TollBoothCarriesItsRoadAndChargesItsPriceOnIt()
+	{
+		NetInfo road = MakeRoad(false);
+		BuildingInfo booth = MakeBuilding<TollBoothAI>(ItemClass.Service.Road, 2, 4, delegate (BuildingInfo b)
+		{
+			b.m_paths = new[] { new BuildingInfo.PathInfo { m_netInfo = road, m_nodes = new[] { new Vector3(0f, 0f, -16f), new Vector3(0f, 0f, 16f) } } };
+		});
+		NetManager nm = Singleton<NetManager>.instance;
+		BuildingManager bm = Singleton<BuildingManager>.instance;
+		BuildingTool tool = UseTool<BuildingTool>();
+		tool.m_prefab = booth;
+		ushort id = 0;
+		tool.m_placementCompleted = delegate (ushort b) { id = b; };
+		int nodes = nm.m_nodeCount;
+		Assert.Equal(ToolBase.ToolErrors.None, Click(tool, 500f, 500f));
+		ushort segment = bm.m_buildings.m_buffer[id].FindSegment(ItemClass.Service.Road, ItemClass.SubService.None, ItemClass.Layer.Default);
+		Assert.Equal(NetSegment.Flags.Untouchable, nm.m_segments.m_buffer[segment].m_flags & NetSegment.Flags.Untouchable);
+		CityFixture.Sim(delegate { nm.SimulationStep(0); });
+		TollBoothAI ai = (TollBoothAI)booth.m_buildingAI;
+		CityFixture.Sim(delegate { ai.SetTollPrice(id, ref bm.m_buildings.m_buffer[id], 125); });
+		Step(id);
+		Step(id);
+		Assert.Equal(120, ai.GetTollPrice(id, ref bm.m_buildings.m_buffer[id]));
+		uint lane = nm.m_segments.m_buffer[segment].m_lanes;
+		byte[] costs = new byte[road.m_lanes.Length];
+		for (int i = 0; i < costs.Length; i++, lane = nm.m_lanes.m_buffer[lane].m_nextLane)
+		{
+			costs[i] = nm.m_lanes.m_buffer[lane].m_ticketCost;
+		}
+		Assert.Equal(new byte[] { 0, 6, 6, 0 }, costs);
+		CityFixture.Sim(delegate { bm.RelocateBuilding(id, Ground(700f, 500f), 0f); });
+		Assert.Equal(NetSegment.Flags.None, nm.m_segments.m_buffer[segment].m_flags);
+		segment = bm.m_buildings.m_buffer[id].FindSegment(ItemClass.Service.Road, ItemClass.SubService.None, ItemClass.Layer.Default);
+		Assert.Equal(700f, nm.m_segments.m_buffer[segment].m_middlePosition.x, 1f);
+		Release(id);
+		Assert.Equal(NetSegment.Flags.None, nm.m_segments.m_buffer[segment].m_flags);
+		Assert.Equal(nodes, nm.m_nodeCount);
+	}
+
+	// An intersection is a building only while it is placed: the building tool lays its roads joined at their shared
+	// node, charges what the roads cost, and no building stays.
+	[Fact]
+	public void IntersectionLeavesItsJoinedRoadsAndChargesTheirCost()
+	{
+		NetInfo road = MakeRoad(false);
+		BuildingInfo crossing = MakeBuilding<IntersectionAI>(ItemClass.Service.Road, 8, 8, delegate (BuildingInfo b)
+		{
+			b.m_paths = new[]
+			{
+				new BuildingInfo.PathInfo { m_netInfo = road, m_nodes = new[] { new Vector3(-32f, 0f, 0f), Vector3.zero, new Vector3(32f, 0f, 0f) } },
+				new BuildingInfo.PathInfo { m_netInfo = road, m_nodes = new[] { new Vector3(0f, 0f, -32f), Vector3.zero, new Vector3(0f, 0f, 32f) } }
+			};
+		});
+		NetManager nm = Singleton<NetManager>.instance;
+		int buildings = Singleton<BuildingManager>.instance.m_buildingCount;
+		int segments = nm.m_segmentCount;
+		long cash = m_city.m_economy.LastCashAmount;
+		BuildingTool tool = UseTool<BuildingTool>();
+		tool.m_prefab = crossing;
+		Assert.Equal(ToolBase.ToolErrors.None, Click(tool, -600f, 600f));
+		Assert.Equal(buildings, Singleton<BuildingManager>.instance.m_buildingCount);
+		Assert.Equal(segments + 4, nm.m_segmentCount);
+		ushort center = nm.m_segments.m_buffer[FindSegment(new Vector3(-616f, 0f, 600f))].m_endNode;
+		Assert.Equal(4, nm.m_nodes.m_buffer[center].CountSegments());
+		Assert.Equal(NetNode.Flags.None, nm.m_nodes.m_buffer[center].m_flags & NetNode.Flags.Untouchable);
+		CityFixture.EndSlot();
+		Assert.Equal(4 * road.m_netAI.GetConstructionCost(Vector3.zero, new Vector3(32f, 0f, 0f), 0f, 0f), crossing.m_buildingAI.GetConstructionCost());
+		Assert.Equal(cash - crossing.m_buildingAI.GetConstructionCost(), m_city.m_economy.LastCashAmount);
+	}
+
+	private static ushort FindSegment(Vector3 position)
+	{
+		NetManager nm = Singleton<NetManager>.instance;
+		for (int i = 1; i < nm.m_segments.m_size; i++)
+		{
+			if (nm.m_segments.m_buffer[i].m_flags != NetSegment.Flags.None && VectorUtils.LengthXZ(nm.m_segments.m_buffer[i].m_middlePosition - position) < 1f)
+			{
+				return (ushort)i;
+			}
+		}
+		return 0;
+	}
+}

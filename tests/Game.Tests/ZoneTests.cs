@@ -1,0 +1,236 @@
+using System.Collections;
+using ColossalFramework;
+using UnityEngine;
+using Xunit;
+
+// The map's land: zoning, buying tiles, natural and immaterial resources, info views.
+public class ZoneTests : System.IDisposable
+{
+	public void Dispose()
+	{
+		DistrictTests.Restore();
+	}
+
+	[Fact]
+	public void ZoningPaintsTheCellsUnderTheBrush()
+	{
+		ZoneTool tool = DistrictTests.UseTool<ZoneTool>();
+		ZoneManager zm = ZoneManager.instance;
+		ushort block = 0;
+		ushort edge = 0;
+		// Blocks of four rows beside a road running along z, as the road AI lays them (angle 0: columns go along x
+		// away from the road, rows along -z); the second lies across the start tile's edge at x = 960.
+		Vector3 position = new Vector3(-200f, 0f, -300f);
+		DistrictTests.Sim(delegate
+		{
+			Assert.True(zm.CreateBlock(out block, ref SimulationManager.instance.m_randomizer, position, 0f, 4, 8, SimulationManager.instance.m_currentBuildIndex));
+			Assert.True(zm.CreateBlock(out edge, ref SimulationManager.instance.m_randomizer, new Vector3(980f, 0f, -300f), 0f, 4, 8, SimulationManager.instance.m_currentBuildIndex));
+			zm.SimulationStep(0);
+		});
+		try
+		{
+			// The cells of four rows and four columns (a byte a row) that can be zoned: only the column within the
+			// owned land on the second block.
+			Assert.Equal(0x0F0F0F0FUL, zm.m_blocks.m_buffer[block].m_valid & 0x0F0F0F0FUL);
+			Assert.Equal(0x01010101UL, zm.m_blocks.m_buffer[edge].m_valid & 0x0F0F0F0FUL);
+			tool.m_zone = ItemClass.Zone.ResidentialLow;
+			tool.m_brushSize = 6f;
+			// The centre of cell (column 0, row 1).
+			Vector3 cell = position + new Vector3(-3.5f * 8f, 0f, 2.5f * 8f);
+			DistrictTests.PointAt(cell);
+			DistrictTests.Step(tool);
+			DistrictTests.Stroke(tool, 0);
+			ZoneBlock data = zm.m_blocks.m_buffer[block];
+			Assert.Equal(ItemClass.Zone.ResidentialLow, data.GetZone(0, 1));
+			Assert.Equal(ItemClass.Zone.Unzoned, data.GetZone(3, 1));
+			Assert.Equal(ItemClass.Zone.Unzoned, data.GetZone(0, 3));
+			DistrictTests.Stroke(tool, 1);
+			Assert.Equal(ItemClass.Zone.Unzoned, zm.m_blocks.m_buffer[block].GetZone(0, 1));
+		}
+		finally
+		{
+			DistrictTests.Sim(delegate
+			{
+				zm.ReleaseBlock(block);
+				zm.ReleaseBlock(edge);
+			});
+		}
+	}
+
+	[Fact]
+	public void BuyingATileTakesItsPriceAndUnlocksIt()
+	{
+		DistrictTests.LevelReady();
+		GameAreaManager gam = GameAreaManager.instance;
+		EconomyManager em = EconomyManager.instance;
+		GameAreaTool tool = DistrictTests.UseTool<GameAreaTool>();
+		GameObject go = new GameObject("Game Area Properties");
+		go.SetActive(false);
+		GameAreaProperties properties = go.AddComponent<GameAreaProperties>();
+		properties.m_baseAreaPrices = new[] { 400000, 600000 };
+		properties.m_buildableAreaPrice = 100000;
+		long price = 0;
+		try
+		{
+			DistrictTests.Sim(delegate
+			{
+				gam.InitializeProperties(properties);
+				gam.UpdateData(SimulationManager.UpdateMode.NewGameFromMap);
+				price = gam.CalculateTilePrice(13);
+				em.StartMoney = price - 1;
+				em.UpdateData(SimulationManager.UpdateMode.NewGameFromMap);
+			});
+			Assert.InRange(price, 400000, 500000);
+			Assert.True(gam.CanUnlock(3, 2));
+			Assert.False(gam.CanUnlock(4, 2));
+			// The tile panel's purchase button: the tool's UnlockArea on the simulation thread.
+			Buy(tool, 13);
+			Assert.False(gam.IsUnlocked(3, 2));
+			Assert.Equal(price - 1, em.InternalCashAmount);
+
+			DistrictTests.Sim(delegate
+			{
+				em.StartMoney = 2 * price;
+				em.UpdateData(SimulationManager.UpdateMode.NewGameFromMap);
+			});
+			Buy(tool, 13);
+			Assert.True(gam.IsUnlocked(3, 2));
+			Assert.Equal(2, gam.m_areaCount);
+			Assert.Equal(price, em.InternalCashAmount);
+			Assert.True(gam.CanUnlock(4, 2));
+			// The next tile costs the next base price.
+			Assert.True(gam.CalculateTilePrice(14) > price);
+		}
+		finally
+		{
+			DistrictTests.Sim(delegate
+			{
+				gam.DestroyProperties(properties);
+				gam.UpdateData(SimulationManager.UpdateMode.NewGameFromMap);
+			});
+			Object.Destroy(go);
+		}
+	}
+
+	private static void Buy(GameAreaTool tool, int index)
+	{
+		AsyncTask task = SimulationManager.instance.AddAction(tool.UnlockArea(index));
+		Assert.True(TestSetup.RunUntil(() => task.completedOrFailed, 10f));
+		Assert.False(task.failed);
+	}
+
+	[Fact]
+	public void NaturalResourcesAreCountedPerTileAndExtracted()
+	{
+		// A game in play: the tool controller in game mode.
+		DistrictTests.UseTool<DefaultTool>();
+		NaturalResourceManager nrm = NaturalResourceManager.instance;
+		SimulationManager sm = SimulationManager.instance;
+		Vector3 p = new Vector3(200f, 0f, 300f);
+		uint oreBefore = 0;
+		uint oreAfter = 0;
+		int fetched = 0;
+		int left = 0;
+		uint frame = sm.m_currentFrameIndex;
+		DistrictTests.Sim(delegate
+		{
+			// What an ore deposit puts in the map; the extractor takes from it.
+			nrm.TryDumpResource(NaturalResourceManager.Resource.Ore, 2000, 2000, p, 40f);
+			int placed = nrm.CountResource(NaturalResourceManager.Resource.Ore, p, 100f);
+			fetched = nrm.TryFetchResource(NaturalResourceManager.Resource.Ore, 100, 100, p, 100f);
+			left = placed - nrm.CountResource(NaturalResourceManager.Resource.Ore, p, 100f);
+			// A full pass over the map (1024 frames) gathers each tile's amounts; the next pass publishes them.
+			uint ore;
+			uint oil;
+			uint forest;
+			uint fertility;
+			uint water;
+			nrm.GetTileResources(2, 2, out oreBefore, out oil, out forest, out fertility, out water);
+			for (uint f = 0; f <= 1024; f++)
+			{
+				sm.m_currentFrameIndex = f;
+				nrm.SimulationStep(1);
+			}
+			nrm.GetTileResources(2, 2, out oreAfter, out oil, out forest, out fertility, out water);
+			sm.m_currentFrameIndex = frame;
+			nrm.TryFetchResource(NaturalResourceManager.Resource.Ore, 100000, 100000, p, 200f);
+		});
+		Assert.True(fetched > 0);
+		Assert.Equal(fetched, left);
+		Assert.True(oreAfter > oreBefore);
+	}
+
+	[Fact]
+	public void ImmaterialResourcesAreReadBackAfterTheirRowIsStepped()
+	{
+		DistrictTests.UseTool<DefaultTool>();
+		ImmaterialResourceManager irm = ImmaterialResourceManager.instance;
+		SimulationManager sm = SimulationManager.instance;
+		// One row of the grid: p on the start tile, q on a tile not bought.
+		Vector3 p = new Vector3(100f, 0f, 100f);
+		Vector3 q = new Vector3(1500f, 0f, 100f);
+		uint row = (uint)(p.z / ImmaterialResourceManager.RESOURCEGRID_CELL_SIZE + 128f);
+		uint frame = sm.m_currentFrameIndex;
+		int health = 0;
+		int landValue = 0;
+		int outside = 0;
+		int after = 0;
+		DistrictTests.Sim(delegate
+		{
+			irm.AddResource(ImmaterialResourceManager.Resource.HealthCare, 100, p, 60f);
+			irm.AddResource(ImmaterialResourceManager.Resource.HealthCare, 100, q, 60f);
+			sm.m_currentFrameIndex = row;
+			irm.SimulationStep(1);
+			irm.CheckLocalResource(ImmaterialResourceManager.Resource.HealthCare, p, out health);
+			irm.CheckLocalResource(ImmaterialResourceManager.Resource.LandValue, p, out landValue);
+			irm.CheckLocalResource(ImmaterialResourceManager.Resource.LandValue, q, out outside);
+			// A source that doesn't add again before the next pass is gone from the map.
+			sm.m_currentFrameIndex = row + 256;
+			irm.SimulationStep(1);
+			irm.CheckLocalResource(ImmaterialResourceManager.Resource.HealthCare, p, out after);
+			sm.m_currentFrameIndex = frame;
+		});
+		Assert.Equal(100, health);
+		Assert.Equal(5, landValue);
+		Assert.Equal(0, outside);
+		Assert.Equal(0, after);
+	}
+
+	[Fact]
+	public void InfoViewsTurnTheirMapsOnAndOff()
+	{
+		DistrictTests.LevelReady();
+		InfoManager im = InfoManager.instance;
+		DistrictManager dm = DistrictManager.instance;
+		ImmaterialResourceManager irm = ImmaterialResourceManager.instance;
+		GameObject go = new GameObject("Immaterial Resource Properties");
+		go.SetActive(false);
+		ImmaterialResourceProperties properties = go.AddComponent<ImmaterialResourceProperties>();
+		properties.m_resourceColors = new Color[ImmaterialResourceManager.RESOURCE_COUNT];
+		irm.InitializeProperties(properties);
+		// The info views panel: the player's choice, which the current tool then leaves alone.
+		ToolBase.OverrideInfoMode = true;
+		try
+		{
+			im.SetCurrentMode(InfoManager.InfoMode.Districts, InfoManager.SubInfoMode.Default);
+			Assert.Equal(InfoManager.InfoMode.Districts, im.NextMode);
+			DistrictTests.ApplyInfoMode();
+			Assert.Equal(InfoManager.InfoMode.Districts, im.CurrentMode);
+			Assert.True(dm.DistrictsInfoVisible);
+			im.SetCurrentMode(InfoManager.InfoMode.LandValue, InfoManager.SubInfoMode.Default);
+			DistrictTests.ApplyInfoMode();
+			Assert.False(dm.DistrictsInfoVisible);
+			Assert.Equal(ImmaterialResourceManager.Resource.LandValue, irm.ResourceMapVisible);
+			im.SetCurrentMode(InfoManager.InfoMode.None, InfoManager.SubInfoMode.Default);
+			DistrictTests.ApplyInfoMode();
+			Assert.Equal(InfoManager.InfoMode.None, im.CurrentMode);
+			Assert.Equal(ImmaterialResourceManager.Resource.None, irm.ResourceMapVisible);
+		}
+		finally
+		{
+			ToolBase.OverrideInfoMode = false;
+			irm.DestroyProperties(properties);
+			Object.Destroy(go);
+		}
+	}
+}
