@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using ColossalFramework;
+using ColossalFramework.UI;
 using UnityEngine;
 
 public static class Host
@@ -123,7 +124,9 @@ public static class Host
 		controller.SetActive(true);
 	}
 
-	// The renderer's properties (it takes the cameras when they come in) and the sky's (the time of day).
+	// The renderer's properties (it takes the cameras when they come in), the sky's (the time of day), and those
+	// whose managers' steps and frames read them: the economy's (no banks), the milestones (none), the districts'
+	// (their names' blank font, atlas and materials) and the weather's, each with the class's own defaults.
 	private static void CreatePropertiesScene()
 	{
 		GameObject properties = new GameObject("Properties");
@@ -131,6 +134,15 @@ public static class Host
 		properties.AddComponent<RenderProperties>().m_groupLayerShaders = new Shader[0];
 		// The scene's serialized ambient colours are the class's own defaults.
 		properties.AddComponent<DayNightProperties>().m_AmbientColor = new DayNightProperties.AmbientColor();
+		properties.AddComponent<EconomyProperties>().m_banks = new EconomyManager.Bank[0];
+		properties.AddComponent<UnlockProperties>();
+		DistrictProperties districts = properties.AddComponent<DistrictProperties>();
+		districts.m_areaMaterial = new Material((Shader)null);
+		districts.m_areaNameFont = properties.AddComponent<UIDynamicFont>();
+		districts.m_areaNameFont.material = new Material((Shader)null);
+		districts.m_areaIconAtlas = ScriptableObject.CreateInstance<UITextureAtlas>();
+		districts.m_areaIconAtlas.material = new Material((Shader)null);
+		properties.AddComponent<WeatherProperties>();
 		properties.SetActive(true);
 	}
 }

@@ -932,12 +932,20 @@ public partial class BuildingManager : SimulationManagerBase<BuildingManager, Bu
             oldInfo.m_buildingAI.BeginRelocating(building, ref m_buildings.m_buffer[building]);
         }
         UpdateBuildingRenderer(building, true);
-        RemoveFromServiceList(building, oldInfo);
+        // A building that keeps its service keeps its place in the list, which a caller may be walking.
+        bool otherService = (object)oldInfo == null || oldInfo.m_class.m_service != info.m_class.m_service;
+        if (otherService)
+        {
+            RemoveFromServiceList(building, oldInfo);
+        }
         m_buildings.m_buffer[building].Info = info;
         m_buildings.m_buffer[building].Width = info.m_cellWidth;
         m_buildings.m_buffer[building].Length = info.m_cellLength;
         m_buildings.m_buffer[building].m_level = (byte)Mathf.Max(0, (int)info.m_class.m_level);
-        AddToServiceList(building, info);
+        if (otherService)
+        {
+            AddToServiceList(building, info);
+        }
         QueueBuildingUpdate(building);
         RoadCheckNeeded(building);
         info.m_buildingAI.EndRelocating(building, ref m_buildings.m_buffer[building]);

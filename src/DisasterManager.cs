@@ -191,6 +191,12 @@ public class DisasterManager : SimulationManagerBase<DisasterManager, DisasterPr
 		data.Info = info;
 		data.m_randomSeed = simulation.m_randomizer.ULong64();
 		m_disasters.m_buffer[disaster] = data;
+		// The disaster owns a group: what it creates or strikes joins it, and the AIs count its members.
+		InstanceID id = default(InstanceID);
+		id.Disaster = disaster;
+		InstanceManager.Group group = new InstanceManager.Group();
+		group.m_ownerInstance = id;
+		Singleton<InstanceManager>.instance.SetGroup(id, group);
 		info.m_disasterAI.CreateDisaster(disaster, ref m_disasters.m_buffer[disaster]);
 		m_disasterCount++;
 		if (m_DisasterWrapper != null)

@@ -1299,6 +1299,8 @@ public class LoadingManager : Singleton<LoadingManager> {
 			Singleton<SimulationManager>.instance.m_metaData.m_environment = "Sunny";
 			Singleton<SimulationManager>.instance.m_metaData.Merge(ngs);
 			CheckMetaData(Singleton<SimulationManager>.instance.m_metaData);
+			// No data is read to anchor the clock, so it is anchored here as SimulationManager.Data does.
+			Singleton<SimulationManager>.instance.m_timeOffsetTicks = Singleton<SimulationManager>.instance.m_metaData.m_currentDateTime.Ticks - Singleton<SimulationManager>.instance.m_currentFrameIndex * Singleton<SimulationManager>.instance.m_timePerFrame.Ticks;
 			m_metaDataLoaded = true;
 		} else {
 			Stream stream = asset.GetStream();

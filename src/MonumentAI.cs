@@ -35,9 +35,18 @@ public class MonumentAI : PlayerBuildingAI
 	// Slot of the building manager's monument effects that this landmark adds to.
 	public int m_effectIndex;
 
+	// The next level's prefab (festival venues go from level 1 to 3), which the player upgrades to
+	// for its cost once its milestone is passed.
+	public BuildingInfo m_upgradeInfo;
+
 	public override bool IsWonder()
 	{
 		return true;
+	}
+
+	public override BuildingInfo GetUpgradeInfo(ushort buildingID, ref Building data)
+	{
+		return m_upgradeInfo;
 	}
 
 	protected override void ProduceGoods(ushort buildingID, ref Building buildingData, ref Building.Frame frameData, int productionRate, int finalProductionRate, ref Citizen.BehaviourData behaviour, int aliveWorkerCount, int totalWorkerCount, int workPlaceCount, int aliveVisitorCount, int totalVisitorCount, int visitPlaceCount)

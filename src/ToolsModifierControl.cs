@@ -197,8 +197,8 @@ public abstract class ToolsModifierControl : UICustomControl
 
 	/// <summary>
 	/// Builds a map from each tool's concrete type to its instance; two tools of the same type
-	/// would make Add throw ArgumentException. If no ToolController is found, m_Tools stays null
-	/// and the next call tries again.
+	/// would make Add throw ArgumentException. If no ToolController is found, m_Tools stays as it
+	/// was and the next call tries again; a destroyed controller (a level left) is collected anew.
 	/// </summary>
 	private static void CollectTools() {
 		if (toolController != null) {
@@ -224,7 +224,7 @@ public abstract class ToolsModifierControl : UICustomControl
 	/// selecting the active tool again does not switch it.
 	/// </summary>
 	public static T SetTool<T>() where T : ToolBase {
-		if (m_Tools == null) {
+		if (m_Tools == null || m_ToolController == null) {
 			CollectTools();
 		}
 		ToolBase tool;
@@ -246,7 +246,7 @@ public abstract class ToolsModifierControl : UICustomControl
 	}
 
 	public static T GetTool<T>() where T : ToolBase {
-		if (m_Tools == null) {
+		if (m_Tools == null || m_ToolController == null) {
 			CollectTools();
 		}
 		ToolBase tool;
@@ -260,7 +260,7 @@ public abstract class ToolsModifierControl : UICustomControl
 	/// Returns null when the current tool is not a T or there is no ToolController.
 	/// </summary>
 	public static T GetCurrentTool<T>() where T : ToolBase {
-		if (m_Tools == null) {
+		if (m_Tools == null || m_ToolController == null) {
 			CollectTools();
 		}
 		if (toolController != null) {

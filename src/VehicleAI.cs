@@ -134,23 +134,14 @@ public class VehicleAI : PrefabAI
 
 	private static void HoldPosition(ref Vehicle data, uint frameIndex)
 	{
-		Vehicle.Frame frame;
-		switch (data.m_lastFrame & 3)
-		{
-		case 0:
-			frame = data.m_frame0;
-			break;
-		case 1:
-			frame = data.m_frame1;
-			break;
-		case 2:
-			frame = data.m_frame2;
-			break;
-		default:
-			frame = data.m_frame3;
-			break;
-		}
+		Vehicle.Frame frame = data.GetFrameData((uint)data.m_lastFrame << 4);
 		frame.m_velocity = Vector3.zero;
+		SetFrame(ref data, frameIndex, frame);
+	}
+
+	// Stores the frame of the step in its slot (bits 4-5 of the frame index) as the last one.
+	protected static void SetFrame(ref Vehicle data, uint frameIndex, Vehicle.Frame frame)
+	{
 		int slot = (int)((frameIndex >> 4) & 3u);
 		switch (slot)
 		{

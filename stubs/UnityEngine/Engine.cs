@@ -48,6 +48,10 @@ namespace UnityEngine
 		internal static bool s_quitCancelled;
 		internal static bool s_quitRequested;
 		private static DateTime s_lastFrameEnd;
+		// The thread that first made an object or ran a frame (the host's or the test's); objects are made and
+		// destroyed on it only, as the engine refuses it elsewhere.
+		private static System.Threading.Thread s_mainThread;
+		private static bool s_initialized;
 
 		internal static Scene activeScene = Scene.Create("");
 		internal static readonly List<Scene> loadedScenes = new List<Scene>();
@@ -59,6 +63,12 @@ namespace UnityEngine
 
 		internal static void RunFrame()
 		{
+			CheckMainThread("RunFrame");
+			if (!s_initialized)
+			{
+				s_initialized = true;
+				RunInitializeOnLoadMethods();
+			}
 			Time.BeginFrame();
 			RunSceneLoads();
 			StartPending();
@@ -92,6 +102,37 @@ namespace UnityEngine
 				RunQuit();
 			Compact();
 			Pace();
+		}
+
+		// Before the first frame: the [RuntimeInitializeOnLoadMethod] methods of the loaded assemblies that use the
+		// engine.
+		private static void RunInitializeOnLoadMethods()
+		{
+			string engine = typeof(Engine).Assembly.GetName().Name;
+			foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+			{
+				if (assembly.IsDynamic || !Array.Exists(assembly.GetReferencedAssemblies(), n => n.Name == engine))
+					continue;
+				Type[] types;
+				try
+				{
+					types = assembly.GetTypes();
+				}
+				catch (ReflectionTypeLoadException e)
+				{
+					types = e.Types;
+				}
+				foreach (Type type in types)
+				{
+					if (type == null)
+						continue;
+					foreach (MethodInfo m in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+					{
+						if (m.GetParameters().Length == 0 && m.IsDefined(typeof(RuntimeInitializeOnLoadMethodAttribute), false))
+							Send(null, m);
+					}
+				}
+			}
 		}
 
 		private static void StartPending()
@@ -146,13 +187,22 @@ namespace UnityEngine
 
 		// ---- registry ----
 
+		internal static void CheckMainThread(string function)
+		{
+			System.Threading.Thread current = System.Threading.Thread.CurrentThread;
+			if ((System.Threading.Interlocked.CompareExchange(ref s_mainThread, current, null) ?? current) != current)
+				throw new UnityException(function + " can only be called from the main thread.\nConstructors and field initializers will be executed from the loading thread when loading a scene.\nDon't use this function in the constructor or field initializers, instead move initialization code to the Awake or Start function.");
+		}
+
 		internal static void Register(GameObject go)
 		{
+			CheckMainThread("Internal_CreateGameObject");
 			s_gameObjects.Add(go);
 		}
 
 		internal static void Register(ScriptableObject so)
 		{
+			CheckMainThread("CreateScriptableObjectInstanceFromType");
 			s_scriptables.Add(so);
 			Messages m = GetMessages(so.GetType());
 			so.m_awakeCalled = true;
@@ -283,6 +333,7 @@ namespace UnityEngine
 
 		internal static Component AddComponent(GameObject go, Type type)
 		{
+			CheckMainThread("AddComponent");
 			if (type == null || !typeof(Component).IsAssignableFrom(type) || type.IsAbstract)
 			{
 				Debug.LogError("AddComponent asking for invalid type " + type);
@@ -361,6 +412,7 @@ namespace UnityEngine
 
 		internal static void QueueDestroy(Object obj, float t)
 		{
+			CheckMainThread("Destroy");
 			if (t > 0f)
 			{
 				s_timedDestroys.Add(new KeyValuePair<Object, float>(obj, Time.time + t));
@@ -390,6 +442,7 @@ namespace UnityEngine
 
 		internal static void DestroyNow(Object obj)
 		{
+			CheckMainThread("DestroyImmediate");
 			if (obj.m_destroyed)
 				return;
 			switch (obj)

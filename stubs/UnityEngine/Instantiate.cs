@@ -19,6 +19,7 @@ namespace UnityEngine
 
 		internal static Object Instantiate(Object original)
 		{
+			CheckMainThread("Internal_CloneSingle");
 			switch (original)
 			{
 			case GameObject go:

@@ -47,10 +47,18 @@ public class DisasterTests
 			GameObject holder = new GameObject("T5 Disasters");
 			holder.SetActive(false);
 			UnityEngine.Object.DontDestroyOnLoad(holder);
+			VehicleCollection vehicles = holder.AddComponent<VehicleCollection>();
+			vehicles.m_prefabs = new[] { VehiclePrefab<MeteorAI>(holder, "T5 Meteor", 2500f), VehiclePrefab<VortexAI>(holder, "T5 Vortex", 30f), VehiclePrefab<VehicleAI>(holder, "T5 Car", 10f) };
 			DisasterCollection collection = holder.AddComponent<DisasterCollection>();
-			collection.m_prefabs = new[] { Prefab<ThunderStormAI>(holder, "T5 Thunderstorm"), Prefab<SinkholeAI>(holder, "T5 Sinkhole") };
+			DisasterInfo meteor = Prefab<MeteorStrikeAI>(holder, "T5 Meteor Strike");
+			meteor.GetComponent<MeteorStrikeAI>().m_meteorInfoSmall = vehicles.m_prefabs[0];
+			meteor.GetComponent<MeteorStrikeAI>().m_meteorInfoLarge = vehicles.m_prefabs[0];
+			DisasterInfo tornado = Prefab<TornadoAI>(holder, "T5 Tornado");
+			tornado.GetComponent<TornadoAI>().m_vortexInfo = vehicles.m_prefabs[1];
+			collection.m_prefabs = new[] { Prefab<ThunderStormAI>(holder, "T5 Thunderstorm"), Prefab<SinkholeAI>(holder, "T5 Sinkhole"), meteor, tornado };
 			holder.SetActive(true);
 			Assert.True(TestSetup.RunUntil(() => DisasterManager.FindDisasterInfo<SinkholeAI>() != null, 10f));
+			TerrainTestKit.OnSimulation(PrefabCollection<VehicleInfo>.BindPrefabs);
 			TerrainTestKit.OnSimulation(PrefabCollection<DisasterInfo>.BindPrefabs);
 			// A relay made for an earlier level knows none of these prefabs; a level with them makes its own.
 			if (Singleton<DisasterManager>.instance.m_DisasterWrapper != null)
@@ -76,6 +84,50 @@ public class DisasterTests
 		return info;
 	}
 
+	private static VehicleInfo VehiclePrefab<T>(GameObject holder, string name, float speed) where T : VehicleAI
+	{
+		GameObject prefab = new GameObject(name);
+		prefab.transform.SetParent(holder.transform, false);
+		VehicleInfo info = prefab.AddComponent<VehicleInfo>();
+		info.m_class = ScriptableObject.CreateInstance<ItemClass>();
+		info.m_generatedInfo = ScriptableObject.CreateInstance<VehicleInfoGen>();
+		info.m_maxSpeed = speed;
+		prefab.AddComponent<T>();
+		return info;
+	}
+
+	// A disaster of that kind starting by itself at the target, as a random one does.
+	private static ushort SelfTrigger<T>(DisasterManager disasters, byte intensity) where T : DisasterAI
+	{
+		ushort id = 0;
+		TerrainTestKit.OnSimulation(delegate
+		{
+			Assert.True(disasters.CreateDisaster(out id, DisasterManager.FindDisasterInfo<T>()));
+			disasters.m_disasters.m_buffer[id].m_targetPosition = TerrainTestKit.Target;
+			disasters.m_disasters.m_buffer[id].m_intensity = intensity;
+			disasters.m_disasters.m_buffer[id].m_flags |= DisasterData.Flags.SelfTrigger;
+			disasters.m_disasters.m_buffer[id].Info.m_disasterAI.StartNow(id, ref disasters.m_disasters.m_buffer[id]);
+		});
+		return id;
+	}
+
+	// The vehicle in the disaster's group (its meteor or vortex), or 0.
+	private static ushort GroupVehicle(ushort disaster)
+	{
+		InstanceID id = InstanceID.Empty;
+		id.Disaster = disaster;
+		FastList<InstanceID> members = new FastList<InstanceID>();
+		InstanceManager.GetAllGroupInstances(id, members);
+		for (int i = 0; i < members.m_size; i++)
+		{
+			if (members.m_buffer[i].Vehicle != 0)
+			{
+				return members.m_buffer[i].Vehicle;
+			}
+		}
+		return 0;
+	}
+
 	// The live disaster of that kind created last.
 	private static ushort Newest(DisasterManager disasters, DisasterInfo info)
 	{
@@ -91,7 +143,11 @@ public class DisasterTests
 
 	private static void Release(DisasterManager disasters, ushort disaster)
 	{
-		TerrainTestKit.OnSimulation(delegate { disasters.ReleaseDisaster(disaster); });
+		TerrainTestKit.OnSimulation(delegate
+		{
+			Singleton<VehicleManager>.instance.ReleaseVehicle(GroupVehicle(disaster));
+			disasters.ReleaseDisaster(disaster);
+		});
 	}
 
 	// Placed in the game with the disaster tool, a storm warns (the warning panel lists it as incoming), forces
@@ -295,5 +351,94 @@ public class DisasterTests
 			EngineHost.RunFrame();
 		}
 		Assert.Null(disasters.m_properties);
+	}
+
+	// A meteor strike sends its meteor from 50 km away straight at the target; the strike activates when it hits,
+	// at the frame it estimated, and the meteor is gone, leaving a crater.
+	[Fact]
+	public void MeteorFallsOnItsTargetAndStrikesWhenDue()
+	{
+		DisasterManager disasters = DisasterWorld();
+		VehicleManager vehicles = Singleton<VehicleManager>.instance;
+		TerrainManager terrain = Singleton<TerrainManager>.instance;
+		byte[] original = terrain.GetHeightmap();
+		float ground = TerrainTestKit.Height(TerrainTestKit.Target);
+		TerrainTestKit.KeepTime time = new TerrainTestKit.KeepTime();
+		ushort id = 0;
+		try
+		{
+			id = SelfTrigger<MeteorStrikeAI>(disasters, 60);
+			Func<DisasterData> data = () => disasters.m_disasters.m_buffer[id];
+			ushort meteor = GroupVehicle(id);
+			Assert.NotEqual(0, meteor);
+			Assert.Equal(50000f, Vector3.Distance(vehicles.m_vehicles.m_buffer[meteor].GetLastFramePosition(), data().m_targetPosition), 0);
+			uint due = ((MeteorStrikeAI)data().Info.m_disasterAI).GetEstimatedActivationFrame(id, ref disasters.m_disasters.m_buffer[id]);
+			TerrainTestKit.Simulate((int)(due - Singleton<SimulationManager>.instance.m_currentFrameIndex) - 64, disasters, vehicles);
+			Assert.Equal(DisasterData.Flags.Emerging | DisasterData.Flags.Detected, data().m_flags & (DisasterData.Flags.Emerging | DisasterData.Flags.Detected | DisasterData.Flags.Active));
+			Assert.InRange(Vector3.Distance(vehicles.m_vehicles.m_buffer[meteor].GetLastFramePosition(), data().m_targetPosition), 1f, 2500f * 5);
+			TerrainTestKit.Simulate(128, disasters, vehicles);
+			Assert.Equal(DisasterData.Flags.Active, data().m_flags & (DisasterData.Flags.Emerging | DisasterData.Flags.Active));
+			Assert.InRange((int)(data().m_activationFrame - due), -16, 32);
+			Assert.Equal(0, GroupVehicle(id));
+			Assert.Equal(Vehicle.Flags.None, vehicles.m_vehicles.m_buffer[meteor].m_flags);
+			Assert.True(TerrainTestKit.Height(TerrainTestKit.Target) < ground - 5f);
+		}
+		finally
+		{
+			if (id != 0)
+			{
+				Release(disasters, id);
+			}
+			TerrainTestKit.OnSimulation(delegate { terrain.SetHeightMap16(original); });
+			time.Dispose();
+		}
+	}
+
+	// A tornado's funnel appears once it activates, crosses its path through the target, wrecks a car in its
+	// way, and is gone at the end of it: the tornado is over and the storm it forced stops.
+	[Fact]
+	public void TornadoFunnelCrossesItsPathAndTheTornadoEndsWithIt()
+	{
+		DisasterManager disasters = DisasterWorld();
+		VehicleManager vehicles = Singleton<VehicleManager>.instance;
+		WeatherManager weather = Singleton<WeatherManager>.instance;
+		TerrainTestKit.KeepTime time = new TerrainTestKit.KeepTime();
+		ushort id = 0;
+		ushort car = 0;
+		try
+		{
+			id = SelfTrigger<TornadoAI>(disasters, 50);
+			Func<DisasterData> data = () => disasters.m_disasters.m_buffer[id];
+			TerrainTestKit.OnSimulation(delegate
+			{
+				Vector3 inTheWay = TerrainTestKit.Target + new Vector3(0f, 0f, 300f);
+				Assert.True(vehicles.CreateVehicle(out car, ref Singleton<SimulationManager>.instance.m_randomizer, PrefabCollection<VehicleInfo>.FindLoaded("T5 Car"), inTheWay, TransferManager.TransferReason.None, false, false));
+				vehicles.m_vehicles.m_buffer[car].m_flags |= Vehicle.Flags.Spawned;
+				vehicles.AddToGrid(car, ref vehicles.m_vehicles.m_buffer[car]);
+			});
+			TerrainTestKit.Simulate((int)(data().m_activationFrame - Singleton<SimulationManager>.instance.m_currentFrameIndex) + 160, disasters, vehicles, weather);
+			Assert.Equal(DisasterData.Flags.Active, data().m_flags & (DisasterData.Flags.Emerging | DisasterData.Flags.Active));
+			ushort vortex = GroupVehicle(id);
+			Assert.NotEqual(0, vortex);
+			Vehicle.Frame frame = vehicles.m_vehicles.m_buffer[vortex].GetFrameData((uint)vehicles.m_vehicles.m_buffer[vortex].m_lastFrame << 4);
+			Assert.InRange(frame.m_position.z - TerrainTestKit.Target.z, -900f + 30f * 8, -900f + 30f * 11);
+			Assert.Equal(1f, frame.m_angleVelocity);
+			Assert.Equal(1f, weather.m_targetRain);
+			TerrainTestKit.Simulate(60 * 16, disasters, vehicles, weather);
+			Assert.Equal(Vehicle.Flags.None, vehicles.m_vehicles.m_buffer[car].m_flags);
+			Assert.Equal(0, GroupVehicle(id));
+			Assert.Equal(Vehicle.Flags.None, vehicles.m_vehicles.m_buffer[vortex].m_flags);
+			Assert.Equal(DisasterData.Flags.Finished, data().m_flags & (DisasterData.Flags.Active | DisasterData.Flags.Clearing | DisasterData.Flags.Finished));
+			Assert.Equal(0f, weather.m_targetRain);
+		}
+		finally
+		{
+			TerrainTestKit.OnSimulation(delegate { vehicles.ReleaseVehicle(car); });
+			if (id != 0)
+			{
+				Release(disasters, id);
+			}
+			time.Dispose();
+		}
 	}
 }

@@ -587,6 +587,7 @@ public class ServiceTests
 			advisor.Show("Default", "ToolbarIconZoomOutGlobe", string.Empty, 0f);
 			Invoke(advisor, "OnKeyDown", advisor.component, new UIKeyEventParameter(advisor.component, KeyCode.Escape, EventModifiers.None));
 			Assert.False(advisor.isOpen);
+			Assert.True(TestSetup.RunUntil(() => !advisor.isVisible, 3f));
 		}
 		finally
 		{

@@ -25,6 +25,37 @@ public class SimulationTests : IClassFixture<NewGameFixture>
 	// The time panel's play and speed buttons hand their states to the bindings: choosing a speed also unpauses,
 	// frames advance, each frame adds its time to the city's date and the clock moves on, and every registered
 	// manager is stepped; paused, the frames stand still.
+	// A new city played at full speed: the engine's frames render the level while the simulation thread steps every
+	// manager, and nothing is logged as an error or an exception; the clock starts at the city's date.
+	[Fact]
+	public void NewCityPlaysWithNoErrorLogged()
+	{
+		List<string> errors = new List<string>();
+		Application.LogCallback hook = delegate (string condition, string stackTrace, LogType type)
+		{
+			if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert)
+			{
+				lock (errors)
+				{
+					errors.Add(condition + "\n" + stackTrace);
+				}
+			}
+		};
+		Assert.InRange((m_sim.m_currentGameTime - m_sim.m_metaData.m_currentDateTime).Duration(), TimeSpan.Zero, TimeSpan.FromDays(1));
+		Application.logMessageReceivedThreaded += hook;
+		try
+		{
+			uint frame = m_sim.m_currentFrameIndex;
+			GameLevel.Run(300);
+			Assert.True(m_sim.m_currentFrameIndex >= frame + 300);
+		}
+		finally
+		{
+			Application.logMessageReceivedThreaded -= hook;
+		}
+		Assert.Empty(errors);
+	}
+
 	[Fact]
 	public void SimulationRunsAtTheSpeedTheButtonsSet()
 	{

@@ -258,16 +258,20 @@ namespace ColossalFramework.Threading
 
 		private static readonly object sLock = new object();
 
-		// The main thread's dispatcher; the thread that first asks for it (or BindMainThread) is the main thread.
+		// The main thread's dispatcher. It is bound to the main thread by the framework's boot (BindMainThread) or
+		// at the engine's first frame; work dispatched before waits for it.
 		public static Dispatcher dispatcher
 		{
 			get
 			{
-				if (sDispatcher == null)
+				lock (sLock)
 				{
-					BindMainThread();
+					if (sDispatcher == null)
+					{
+						sDispatcher = new Dispatcher();
+					}
+					return sDispatcher;
 				}
-				return sDispatcher;
 			}
 		}
 
@@ -286,19 +290,14 @@ namespace ColossalFramework.Threading
 			}
 		}
 
+		// Called on the main thread; binding again does nothing.
+		[RuntimeInitializeOnLoadMethod]
 		public static void BindMainThread()
 		{
-			lock (sLock)
-			{
-				if (sDispatcher == null)
-				{
-					sDispatcher = new Dispatcher();
-					Dispatcher.Bind(sDispatcher);
-				}
-			}
-			if (Thread.CurrentThread == sDispatcher.thread && sRunner == null)
+			if (sRunner == null)
 			{
 				GameObject gameObject = new GameObject("ThreadHelper");
+				Dispatcher.Bind(dispatcher);
 				UnityEngine.Object.DontDestroyOnLoad(gameObject);
 				sRunner = gameObject.AddComponent<Runner>();
 			}
