@@ -16,6 +16,16 @@ public static class Host
 		"LoadingAnimation", "IntroScreen", "IntroScreen2", "MainMenu"
 	};
 
+	// The player scenes of the game and of the editors, each with the mode its tool controller is in.
+	private static readonly Dictionary<string, ItemClass.Availability> s_playerScenes = new Dictionary<string, ItemClass.Availability>
+	{
+		{ "Game", ItemClass.Availability.Game },
+		{ "MapEditor", ItemClass.Availability.MapEditor },
+		{ "AssetEditor", ItemClass.Availability.AssetEditor },
+		{ "ThemeEditor", ItemClass.Availability.ThemeEditor },
+		{ "ScenarioEditor", ItemClass.Availability.ScenarioEditor }
+	};
+
 	private static volatile bool s_quitAsked;
 
 	public static int Main(string[] args)
@@ -75,11 +85,13 @@ public static class Host
 	private static bool LoadScene(string name)
 	{
 		Debug.Log("Scene: " + name);
-		// A level: the game's player scene and the environment's properties scene hold game classes the code
-		// looks up; its loading, prefab and UI scenes hold art and UI prefabs only.
-		if (name == "Game")
+		// A level: the game's or an editor's player scene and the environment's properties scene hold game classes
+		// the code looks up; its loading, prefab and UI ("In" and the player scene's name) scenes hold art and UI
+		// prefabs only.
+		ItemClass.Availability mode;
+		if (s_playerScenes.TryGetValue(name, out mode))
 		{
-			CreateGameScene();
+			CreateGameScene(mode);
 			return true;
 		}
 		if (name.EndsWith("Properties"))
@@ -87,7 +99,7 @@ public static class Host
 			CreatePropertiesScene();
 			return true;
 		}
-		if (name == "InGame" || name.EndsWith("Loading") || name.EndsWith("Loading2") || name.EndsWith("Prefabs"))
+		if ((name.StartsWith("In") && s_playerScenes.ContainsKey(name.Substring(2))) || name.EndsWith("Loading") || name.EndsWith("Loading2") || name.EndsWith("Prefabs"))
 		{
 			return true;
 		}
@@ -95,8 +107,8 @@ public static class Host
 	}
 
 	// The main camera with its controller, the underground camera and the sun, which the managers find by tag, and
-	// the GameController object: the ToolController with the game's tools.
-	private static void CreateGameScene()
+	// the GameController object: the ToolController in the scene's mode with the game's tools, and the editors' own.
+	private static void CreateGameScene(ItemClass.Availability mode)
 	{
 		GameObject camera = new GameObject("Main Camera");
 		camera.tag = "MainCamera";
@@ -117,7 +129,14 @@ public static class Host
 		{
 			controller.AddComponent(tool);
 		}
+		if (mode != ItemClass.Availability.Game)
+		{
+			controller.AddComponent<ResourceTool>();
+			controller.AddComponent<WaterTool>();
+			controller.AddComponent<SurfaceTool>();
+		}
 		ToolController toolController = controller.AddComponent<ToolController>();
+		toolController.m_mode = mode;
 		// The scene gives the tools' brush material, which ToolController copies, and the brush textures.
 		toolController.m_brushMaterial = new Material((Shader)null);
 		toolController.m_brushes = new Texture2D[0];
