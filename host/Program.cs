@@ -3,6 +3,7 @@
 // line, runs the engine stand-in's frame loop, and creates the objects of each scene the game loads by name.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using ColossalFramework;
 using ColossalFramework.UI;
 using UnityEngine;
@@ -145,7 +146,8 @@ public static class Host
 
 	// The renderer's properties (it takes the cameras when they come in), the sky's (the time of day), and those
 	// whose managers' steps and frames read them: the economy's (no banks), the milestones (none), the districts'
-	// (their names' blank font, atlas and materials) and the weather's, each with the class's own defaults.
+	// (their names' blank font, atlas and materials), the weather's, the info views' and those a map theme holds,
+	// each with the class's own defaults.
 	private static void CreatePropertiesScene()
 	{
 		GameObject properties = new GameObject("Properties");
@@ -162,6 +164,25 @@ public static class Host
 		districts.m_areaIconAtlas = ScriptableObject.CreateInstance<UITextureAtlas>();
 		districts.m_areaIconAtlas.material = new Material((Shader)null);
 		properties.AddComponent<WeatherProperties>();
+		// The terrain's, roads', buildings' and disasters' properties, which a map theme replaces and a theme saves,
+		// with blank textures for their art.
+		TerrainProperties terrain = properties.AddComponent<TerrainProperties>();
+		terrain.m_grassDiffuse = terrain.m_ruinedDiffuse = terrain.m_pavementDiffuse = terrain.m_gravelDiffuse = terrain.m_cliffDiffuse = terrain.m_sandDiffuse = terrain.m_oilDiffuse = terrain.m_oreDiffuse = terrain.m_cliffSandNormal = terrain.m_waterFoam = terrain.m_waterNormal = new Texture2D(4, 4);
+		NetProperties net = properties.AddComponent<NetProperties>();
+		net.m_upwardDiffuse = net.m_downwardDiffuse = new Texture2D(4, 4);
+		BuildingProperties buildings = properties.AddComponent<BuildingProperties>();
+		buildings.m_floorDiffuse = buildings.m_baseDiffuse = buildings.m_baseNormal = buildings.m_burnedDiffuse = buildings.m_abandonedDiffuse = buildings.m_lightColorPalette = new Texture2D(4, 4);
+		buildings.m_cityNameGroups = ScriptableObject.CreateInstance<CityNameGroups>();
+		properties.AddComponent<DisasterProperties>().m_disasterSettings = new DisasterProperties.DisasterSettings[0];
+		properties.GetComponent<DayNightProperties>().m_MoonTexture = new Texture2D(4, 4);
+		// The info views' colours: one set a mode (the defaults) and one a kind of route.
+		InfoProperties info = properties.AddComponent<InfoProperties>();
+		info.m_modeProperties = new InfoProperties.ModeProperties[(int)Enum.GetValues(typeof(InfoManager.InfoMode)).Cast<InfoManager.InfoMode>().Max() + 1];
+		for (int i = 0; i < info.m_modeProperties.Length; i++)
+		{
+			info.m_modeProperties[i] = new InfoProperties.ModeProperties();
+		}
+		info.m_routeColors = new Color[6];
 		properties.SetActive(true);
 	}
 }

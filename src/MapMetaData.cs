@@ -21,7 +21,11 @@ public class MapMetaData : MetaData
 
 	public bool builtin;
 
-	public bool isPublished;
+	// A non-zero hash (the name's, set as the map is saved) marks it as published.
+	public bool isPublished
+	{
+		get { return publishedHash != 0; }
+	}
 
 	public int publishedHash;
 

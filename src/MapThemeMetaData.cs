@@ -14,7 +14,11 @@ public class MapThemeMetaData : MetaData
 
 	public DateTime timeStamp;
 
-	public bool isPublished;
+	// A non-zero hash (the name's, set as the theme is saved) marks it as published.
+	public bool isPublished
+	{
+		get { return publishedHash != 0; }
+	}
 
 	public int publishedHash;
 

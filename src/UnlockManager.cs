@@ -296,7 +296,13 @@ public class UnlockManager : SimulationManagerBase<UnlockManager, UnlockProperti
 	public void AddScenarioTrigger()
 	{
 		TriggerMilestone trigger = ScriptableObject.CreateInstance<TriggerMilestone>();
-		trigger.m_name = "Trigger " + (m_scenarioTriggers.Length + 1);
+		// Each trigger has its own index (from 1): its default name, and how triggers waiting for it are saved.
+		trigger.m_triggerIndex = 1;
+		for (int i = 0; i < m_scenarioTriggers.Length; i++)
+		{
+			trigger.m_triggerIndex = Math.Max(trigger.m_triggerIndex, m_scenarioTriggers[i].m_triggerIndex + 1);
+		}
+		trigger.m_name = "Trigger " + trigger.m_triggerIndex;
 		TriggerMilestone[] triggers = new TriggerMilestone[m_scenarioTriggers.Length + 1];
 		Array.Copy(m_scenarioTriggers, triggers, m_scenarioTriggers.Length);
 		triggers[m_scenarioTriggers.Length] = trigger;
@@ -614,11 +620,25 @@ public class UnlockManager : SimulationManagerBase<UnlockManager, UnlockProperti
 			}
 			uint triggerCount = s.ReadUInt16();
 			TriggerMilestone[] triggers = new TriggerMilestone[triggerCount];
+			// Made on the main thread, as TriggerMilestone.Deserialize makes its conditions.
+			ThreadHelper.dispatcher.Dispatch(delegate
+			{
+				for (int j = 0; j < triggerCount; j++)
+				{
+					triggers[j] = ScriptableObject.CreateInstance<TriggerMilestone>();
+				}
+			}).Wait();
+			Dictionary<int, TriggerMilestone> byIndex = new Dictionary<int, TriggerMilestone>();
 			for (int j = 0; j < triggerCount; j++)
 			{
-				triggers[j] = ScriptableObject.CreateInstance<TriggerMilestone>();
 				triggers[j].m_name = s.ReadUniqueString();
 				triggers[j].Deserialize(s);
+				byIndex[triggers[j].m_triggerIndex] = triggers[j];
+			}
+			// A trigger waiting for another was saved with the other's index.
+			for (int j = 0; j < triggerCount; j++)
+			{
+				triggers[j].AssignTriggers(byIndex);
 			}
 			instance.m_scenarioTriggers = triggers;
 			instance.m_milestonesNotUsedGuide = s.ReadObject<GenericGuide>();

@@ -35,7 +35,7 @@ public class EditorTests
 				hills[i + 1] = (byte)(i / 2 % 1081 / 8);
 			}
 			TerrainTestKit.OnSimulation(delegate { TerrainManager.instance.SetHeightMap16(hills); });
-			panel = ModTests.BuildPanel<SaveMapPanel>("MapName:UITextField", "SaveName:UITextField", "Publish:UICheckBox", "SnapShot:UITextureSprite", "CurrentSnapShot:UILabel", "SaveList:UIListBox", "Previous:UIButton", "Next:UIButton", "WaterTile0:UICheckBox", "ShipConnections:UICheckBox", "TrainConnections:UICheckBox", "PlaneConnections:UICheckBox", "RoadInConnections:UICheckBox", "RoadOutConnections:UICheckBox", "ResourceOil:UICheckBox", "ResourceOre:UICheckBox", "ResourceForest:UICheckBox", "ResourceFertility:UICheckBox", "Save:UIButton");
+			panel = ModTests.BuildPanel<SaveMapPanel>(p => p.GetComponent<SaveMapPanel>().m_DefaultMapPreviewTexture = new Texture2D(4, 4), "MapName:UITextField", "SaveName:UITextField", "Publish:UICheckBox", "SnapShot:UITextureSprite", "CurrentSnapShot:UILabel", "SaveList:UIListBox", "Previous:UIButton", "Next:UIButton", "WaterTile0:UICheckBox", "ShipConnections:UICheckBox", "TrainConnections:UICheckBox", "PlaneConnections:UICheckBox", "RoadInConnections:UICheckBox", "RoadOutConnections:UICheckBox", "ResourceOil:UICheckBox", "ResourceOre:UICheckBox", "ResourceForest:UICheckBox", "ResourceFertility:UICheckBox", "Save:UIButton");
 			panel.Find<UITextField>("SaveName").text = "Hillmap";
 			panel.Find<UITextField>("MapName").text = "Hills";
 			panel.OnSave();

@@ -1,0 +1,98 @@
+using System;
+using System.IO;
+using ColossalFramework.Globalization;
+using ColossalFramework.IO;
+using ColossalFramework.Packaging;
+using ColossalFramework.UI;
+using UnityEngine;
+using Xunit;
+
+public class ThemeTests
+{
+	// A theme made in the theme editor (as the new-theme panel starts it) has its clean water colour changed by the
+	// water properties panel and the grass tiling by hand; the save-theme panel writes the theme package, published,
+	// and a new map started on that theme (as the new-map panel's user themes start it) gets the theme's values.
+	[Fact]
+	public void ThemeMadeInTheEditorIsSavedAndANewMapTakesItsValues()
+	{
+		GameLevel.ToMainMenu();
+		// The UI scene's content the host doesn't make: the editor's water panel.
+		WaterPropertiesPanel water = null;
+		Func<string, bool> loader = EngineHost.sceneLoader;
+		EngineHost.sceneLoader = delegate (string name)
+		{
+			bool loaded = loader(name);
+			if (name == "InThemeEditor")
+			{
+				water = BuildWaterPanel();
+			}
+			return loaded;
+		};
+		string package = Path.Combine(DataLocation.mapThemesPath, "Bluetheme" + PackageManager.packageExtension);
+		Color blue = new Color(0.1f, 0.2f, 0.9f, 1f);
+		SaveThemePanel save = null;
+		Locale localeOverride = Locale.LocaleOverride;
+		SimulationMetaData metaData = SimulationManager.instance.m_metaData;
+		try
+		{
+			SimulationMetaData ngs = new SimulationMetaData { m_gameInstanceIdentifier = Guid.NewGuid().ToString(), m_newMapAppVersion = 180610064u, m_updateMode = SimulationManager.UpdateMode.NewTheme, m_environment = "Sunny" };
+			Assert.NotNull(LoadingManager.instance.LoadLevel(null, "ThemeEditor", "InThemeEditor", ngs, false));
+			Assert.True(TestSetup.RunUntil(() => LoadingManager.instance.m_loadingComplete && !LoadingManager.instance.m_currentlyLoading, 60f));
+			Assert.Equal(ItemClass.Availability.ThemeEditor, ToolManager.instance.m_properties.m_mode);
+
+			water.component.Find("WaterColorClean").Find<UIColorField>("Value").selectedColor = blue;
+			Assert.Equal(blue, TerrainManager.instance.m_properties.m_waterColorClean);
+			TerrainManager.instance.m_properties.m_grassTiling = 0.05f;
+			save = ModTests.BuildPanel<SaveThemePanel>(p => p.GetComponent<SaveThemePanel>().m_DefaultThemePreviewTexture = new Texture2D(4, 4), "MapName:UITextField", "SaveName:UITextField", "Publish:UICheckBox", "SnapShot:UITextureSprite", "CurrentSnapShot:UILabel", "SaveList:UIListBox", "Previous:UIButton", "Next:UIButton", "Save:UIButton");
+			save.Find<UITextField>("SaveName").text = "Bluetheme";
+			save.Find<UITextField>("MapName").text = "Blue Water";
+			save.Find<UICheckBox>("Publish").isChecked = true;
+			save.OnSave();
+			Assert.True(TestSetup.RunUntil(() => SaveThemePanel.isSaving, 5f));
+			Assert.True(TestSetup.RunUntil(() => !SaveThemePanel.isSaving, 20f));
+			GameLevel.ToMainMenu();
+
+			// As NewMapUserThemePanel lists it (published themes only) and CreateRoutine starts the map.
+			Package.Asset asset = PackageManager.FindPackageAt(package).Find("Bluetheme");
+			MapThemeMetaData theme = asset.Instantiate<MapThemeMetaData>();
+			theme.SetSelfRef(asset);
+			Assert.True(theme.isPublished);
+			Assert.Equal("Sunny", theme.environment);
+			Assert.NotNull(theme.grassDiffuseAsset);
+			SimulationMetaData ss = new SimulationMetaData { m_gameInstanceIdentifier = Guid.NewGuid().ToString(), m_newMapAppVersion = 180610064u, m_updateMode = SimulationManager.UpdateMode.NewMap, m_MapThemeMetaData = theme };
+			Assert.NotNull(LoadingManager.instance.LoadLevel(null, "MapEditor", "InMapEditor", ss, false));
+			Assert.True(TestSetup.RunUntil(() => LoadingManager.instance.m_loadingComplete && !LoadingManager.instance.m_currentlyLoading, 60f));
+			Assert.Equal("Blue Water", SimulationManager.instance.m_metaData.m_MapThemeMetaData.name);
+			Assert.Equal(blue, TerrainManager.instance.m_properties.m_waterColorClean);
+			Assert.Equal(0.05f, TerrainManager.instance.m_properties.m_grassTiling);
+		}
+		finally
+		{
+			EngineHost.sceneLoader = loader;
+			foreach (MonoBehaviour panel in new MonoBehaviour[] { water, save })
+			{
+				if (panel != null)
+				{
+					UnityEngine.Object.Destroy(panel.gameObject);
+				}
+			}
+			GameLevel.ToMainMenu();
+			Locale.LocaleOverride = localeOverride;
+			SimulationManager.instance.m_metaData = metaData;
+			File.Delete(package);
+		}
+	}
+
+	private static WaterPropertiesPanel BuildWaterPanel()
+	{
+		return ModTests.BuildPanel<WaterPropertiesPanel>(delegate (UIPanel panel)
+		{
+			ModTests.AddChild(panel.gameObject, typeof(UIButton), "Reset");
+			foreach (string group in new[] { "WaterFoam", "WaterNormal", "WaterColorClean", "WaterColorDirty", "WaterColorUnder" })
+			{
+				bool colour = group.StartsWith("WaterColor");
+				ModTests.AddChild(ModTests.AddChild(panel.gameObject, typeof(UIPanel), group).gameObject, colour ? typeof(UIColorField) : typeof(UITextureSprite), colour ? "Value" : "Texture");
+			}
+		});
+	}
+}
