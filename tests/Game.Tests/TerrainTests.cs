@@ -462,7 +462,7 @@ public class TerrainTests
 			// Past any storm's hold on the weather, then to the frame after the next draw.
 			TerrainTestKit.Simulate(200, weather);
 			TerrainTestKit.Simulate((int)(4096 - (simulation.m_currentFrameIndex & 0xFFF)) + 1, weather);
-			Assert.InRange(weather.m_targetRain, 0.2f, 1f);
+			Assert.InRange(weather.m_targetRain, 20 * 0.01f, 1f);
 			Assert.Equal(0f, weather.m_targetFog);
 			Assert.Equal(1f, weather.m_targetCloud);
 			float start = weather.m_currentRain;
