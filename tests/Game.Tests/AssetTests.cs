@@ -56,7 +56,7 @@ public class AssetTests
 		TerrainManager.Ensure();
 		SimulationManager simulation = SimulationManager.instance;
 		SimulationMetaData oldMetaData = simulation.m_metaData;
-		simulation.m_metaData = oldMetaData ?? new SimulationMetaData { m_gameInstanceIdentifier = Guid.NewGuid().ToString() };
+		simulation.m_metaData = (oldMetaData != null && oldMetaData.m_gameInstanceIdentifier != null) ? oldMetaData : new SimulationMetaData { m_gameInstanceIdentifier = Guid.NewGuid().ToString() };
 		AssetDataWrapper oldWrapper = LoadingManager.instance.m_AssetDataWrapper;
 		LoadingManager.instance.m_AssetDataWrapper = oldWrapper ?? new AssetDataWrapper();
 		UnityEngine.Object.DestroyImmediate(new GameObject("Scene Panel").AddComponent<ScenePanel>().gameObject);
