@@ -192,7 +192,8 @@ public class AssetTests
 			Assert.Equal(512 * 3, import.Object.GetComponent<MeshFilter>().sharedMesh.triangles.Length);
 			import.FinalizeImport();
 			GameObject lod = import.Object.GetComponent<PropInfo>().m_lodObject;
-			Assert.True(TestSetup.RunUntil(() => lod.GetComponent<MeshRenderer>().sharedMaterial.GetTexture("_MainTex") != null, 20f));
+			// The LOD's material starts as a copy of the model's; the baked texture takes the place of its diffuse.
+			Assert.True(TestSetup.RunUntil(() => lod.GetComponent<MeshRenderer>().sharedMaterial.GetTexture("_MainTex") is Texture2D baked && baked.name.EndsWith("(Diffuse)"), 20f));
 			Assert.InRange(lod.GetComponent<MeshFilter>().sharedMesh.triangles.Length / 3, 1, 70);
 			Assert.Equal(Color.blue, ((Texture2D)lod.GetComponent<MeshRenderer>().sharedMaterial.GetTexture("_MainTex")).GetPixel(3, 3));
 		}
