@@ -460,16 +460,16 @@ public partial class BuildingManager : SimulationManagerBase<BuildingManager, Bu
 		Singleton<LoadingManager>.instance.m_loadingProfilerMain.ContinueLoading();
 		// PackTextures returns one rect per input in the same order, so rect[m] belongs to
 		// infos[m]; the four lists must stay index-aligned, which is why each entry adds to all
-		// four together after every check passes. An empty list gives null, so none is packed.
-		Rect[] rect = m_lodRgbAtlas.PackTextures(rgbTextures.ToArray() ?? new Texture2D[0], 0, MAX_MAP_BUILDINGS, false);
+		// four together after every check passes.
+		Rect[] rect = m_lodRgbAtlas.PackTextures(rgbTextures.ToArray(), 0, MAX_MAP_BUILDINGS, false);
 		Singleton<LoadingManager>.instance.m_loadingProfilerMain.PauseLoading();
 		yield return 0;
 		Singleton<LoadingManager>.instance.m_loadingProfilerMain.ContinueLoading();
-		m_lodXysAtlas.PackTextures(xysTextures.ToArray() ?? new Texture2D[0], 0, MAX_MAP_BUILDINGS, false);
+		m_lodXysAtlas.PackTextures(xysTextures.ToArray(), 0, MAX_MAP_BUILDINGS, false);
 		Singleton<LoadingManager>.instance.m_loadingProfilerMain.PauseLoading();
 		yield return 0;
 		Singleton<LoadingManager>.instance.m_loadingProfilerMain.ContinueLoading();
-		m_lodAciAtlas.PackTextures(aciTextures.ToArray() ?? new Texture2D[0], 0, MAX_MAP_BUILDINGS, false);
+		m_lodAciAtlas.PackTextures(aciTextures.ToArray(), 0, MAX_MAP_BUILDINGS, false);
 		Singleton<LoadingManager>.instance.m_loadingProfilerMain.PauseLoading();
 		yield return 0;
 		Singleton<LoadingManager>.instance.m_loadingProfilerMain.ContinueLoading();

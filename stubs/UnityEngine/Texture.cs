@@ -243,7 +243,8 @@ namespace UnityEngine
 		public Rect[] PackTextures(Texture2D[] textures, int padding, int maximumAtlasSize, bool makeNoLongerReadable)
 		{
 			CheckReadable();
-			int n = textures.Length;
+			// No textures (the game's lists give null when empty) pack into the smallest atlas.
+			int n = textures == null ? 0 : textures.Length;
 			int[] px = new int[n], py = new int[n], pw = new int[n], ph = new int[n];
 			for (int scale = 1; ; scale *= 2)
 			{
