@@ -14,12 +14,6 @@ namespace UnityEngine
 	{
 	}
 
-	// A static method without parameters that the engine calls on the main thread once it has started.
-	[AttributeUsage(AttributeTargets.Method, AllowMultiple = false)]
-	public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
-	{
-	}
-
 	[AttributeUsage(AttributeTargets.Field)]
 	public sealed class HideInInspector : Attribute
 	{

@@ -51,7 +51,6 @@ namespace UnityEngine
 		// The thread that first made an object or ran a frame (the host's or the test's); objects are made and
 		// destroyed on it only, as the engine refuses it elsewhere.
 		private static System.Threading.Thread s_mainThread;
-		private static bool s_initialized;
 
 		internal static Scene activeScene = Scene.Create("");
 		internal static readonly List<Scene> loadedScenes = new List<Scene>();
@@ -64,11 +63,6 @@ namespace UnityEngine
 		internal static void RunFrame()
 		{
 			CheckMainThread("RunFrame");
-			if (!s_initialized)
-			{
-				s_initialized = true;
-				RunInitializeOnLoadMethods();
-			}
 			Time.BeginFrame();
 			RunSceneLoads();
 			StartPending();
@@ -102,37 +96,6 @@ namespace UnityEngine
 				RunQuit();
 			Compact();
 			Pace();
-		}
-
-		// Before the first frame: the [RuntimeInitializeOnLoadMethod] methods of the loaded assemblies that use the
-		// engine.
-		private static void RunInitializeOnLoadMethods()
-		{
-			string engine = typeof(Engine).Assembly.GetName().Name;
-			foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
-			{
-				if (assembly.IsDynamic || !Array.Exists(assembly.GetReferencedAssemblies(), n => n.Name == engine))
-					continue;
-				Type[] types;
-				try
-				{
-					types = assembly.GetTypes();
-				}
-				catch (ReflectionTypeLoadException e)
-				{
-					types = e.Types;
-				}
-				foreach (Type type in types)
-				{
-					if (type == null)
-						continue;
-					foreach (MethodInfo m in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-					{
-						if (m.GetParameters().Length == 0 && m.IsDefined(typeof(RuntimeInitializeOnLoadMethodAttribute), false))
-							Send(null, m);
-					}
-				}
-			}
 		}
 
 		private static void StartPending()

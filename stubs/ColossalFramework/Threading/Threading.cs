@@ -258,8 +258,8 @@ namespace ColossalFramework.Threading
 
 		private static readonly object sLock = new object();
 
-		// The main thread's dispatcher. It is bound to the main thread by the framework's boot (BindMainThread) or
-		// at the engine's first frame; work dispatched before waits for it.
+		// The main thread's dispatcher. It is bound to the main thread by the framework's boot (BindMainThread);
+		// work dispatched before waits for it.
 		public static Dispatcher dispatcher
 		{
 			get
@@ -291,7 +291,6 @@ namespace ColossalFramework.Threading
 		}
 
 		// Called on the main thread; binding again does nothing.
-		[RuntimeInitializeOnLoadMethod]
 		public static void BindMainThread()
 		{
 			if (sRunner == null)
