@@ -585,13 +585,13 @@ public class AssetImporterAssetImport : AssetImporterPanelBase
 
     /// <summary>
     /// Maps a two-entry selection to a bool: index 0 shows the grid, any other value hides it;
-    /// reading gives 0 or -1.
+    /// reading gives 0 or 1.
     /// </summary>
     public int showGrid
     {
       get
       {
-        return !this.m_PreviewCamera.showGrid ? -1 : 0;
+        return !this.m_PreviewCamera.showGrid ? 1 : 0;
       }
       set
       {

@@ -311,10 +311,10 @@ public partial class DistrictManager : SimulationManagerBase<DistrictManager, Di
 					value = 1;
 					m_parkBuildingCount.Add(key, value);
 				}
-				// The achievement fires once, when the count of distinct prefabs reaches one more
-				// than m_parkBuildingTypeCount for the type. It is not awarded when achievements
+				// The achievement fires once, when the count of distinct prefabs reaches
+				// m_parkBuildingTypeCount for the type. It is not awarded when achievements
 				// are disabled for this save.
-				if (value == m_parkBuildingTypeCount[(int)(byte)type] + 1 && Singleton<SimulationManager>.instance.m_metaData.m_disableAchievements != SimulationMetaData.MetaBool.True)
+				if (value == m_parkBuildingTypeCount[(int)(byte)type] && Singleton<SimulationManager>.instance.m_metaData.m_disableAchievements != SimulationMetaData.MetaBool.True)
 				{
 					string achievementName = null;
 					switch (type)

@@ -888,8 +888,8 @@ public class StyleAssetEntry : UICustomControl
 	private void Start()
 	{
 		UIPanel uIPanel = base.component as UIPanel;
-		// The background sprite is removed for rows whose z-order is divisible by 3 or by 4.
-		if (base.component.zOrder % 3 == 0 || base.component.zOrder % 4 == 0)
+		// The background sprite is removed on every other row of two entries (z-order % 4 is 0 or 3).
+		if (base.component.zOrder % 4 == 0 || base.component.zOrder % 4 == 3)
 		{
 			uIPanel.backgroundSprite = string.Empty;
 		}

@@ -340,11 +340,10 @@ public class LoadingProfiler
 		Vector3 mousePosition = Input.mousePosition;
 		mousePosition.y = (float)Screen.height - mousePosition.y;
 		string text3 = null;
-		// Only the first half of the events is sampled, stepping by two and assuming each
-		// BeginLoading is followed directly by its end event.
+		// Every BeginLoading is sampled, assuming it is followed directly by its end event.
 		int capacity = size / 2;
 		System.Collections.Generic.List<long> list = new System.Collections.Generic.List<long>(capacity);
-		for (int i = 0; i < capacity; i += 2)
+		for (int i = 0; i < size - 1; i++)
 		{
 			if (m_events.m_buffer[i].m_type == Type.BeginLoading)
 			{
@@ -354,8 +353,8 @@ public class LoadingProfiler
 		long num2;
 		if (list.Count > 0)
 		{
-			// The middle element of the unsorted list is taken as the typical step duration, not a
-			// true median.
+			// The median is taken as the typical step duration.
+			list.Sort();
 			num2 = list[list.Count / 2];
 		}
 		else

@@ -78,9 +78,8 @@ public static class LocaleFormatter
         // Upkeep is scaled by 0.0016. For example, 1000 becomes 1.6.
         float f = ((float)inUpkeep * 0.0016f);
         float f2 = ((float)inDistanceUpkeep * 0.0016f);
-        // The first value keeps its cents only up to 1.0. The second keeps them below 10.0. So 1.6
-        // drops its cents in the first slot but keeps them in the second.
-        return StringUtils.SafeFormat(Locale.Get("AIINFO_CUMULATIVEUPKEEP"), f.ToString(((double)f <= 1.0) ? Settings.moneyFormat : Settings.moneyFormatNoCents, LocaleManager.cultureInfo), f2.ToString(((double)f2 >= 10.0) ? Settings.moneyFormatNoCents : Settings.moneyFormat, LocaleManager.cultureInfo));
+        // Both values keep their cents below 10.0.
+        return StringUtils.SafeFormat(Locale.Get("AIINFO_CUMULATIVEUPKEEP"), f.ToString(((double)f >= 10.0) ? Settings.moneyFormatNoCents : Settings.moneyFormat, LocaleManager.cultureInfo), f2.ToString(((double)f2 >= 10.0) ? Settings.moneyFormatNoCents : Settings.moneyFormat, LocaleManager.cultureInfo));
     }
 
     public static string FormatUpkeep(int inUpkeep, bool isDistanceBased)

@@ -239,9 +239,9 @@ public class ParticleEffect : EffectInfo
         Randomizer randomizer = new Randomizer(id.RawData);
         particlesPerSquare *= m_particleSystem.emission.rateOverTime.constant;
         Vector3 a = bezier.a;
-        // Side vector at the start comes from the a to b control segment and is not scaled by
-        // halfWidth, unlike the per-sample side vectors that replace it after the first step.
-        Vector3 a2 = new Vector3(bezier.b.z - bezier.a.z, 0f, bezier.a.x - bezier.b.x).normalized;
+        // Side vector at the start comes from the a to b control segment, halfWidth long like the
+        // per-sample side vectors that replace it after the first step.
+        Vector3 a2 = new Vector3(bezier.b.z - bezier.a.z, 0f, bezier.a.x - bezier.b.x).normalized * halfWidth;
         for (int i = 1; i <= 32; i++)
         {
             float t = (float)i * 0.03125f;

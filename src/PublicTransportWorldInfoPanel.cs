@@ -868,9 +868,8 @@ public sealed class PublicTransportWorldInfoPanel : WorldInfoPanel
             }
         }
 
-        // Fewer vehicles than buttons also triggers a rebuild, but a single spare button does not,
-        // because the test compares against Count - 1.
-        if (i < m_vehicleButtons.items.Count - 1)
+        // Fewer vehicles than buttons also triggers a rebuild.
+        if (i < m_vehicleButtons.items.Count)
         {
             m_vehicleCountMismatch = true;
         }

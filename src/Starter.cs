@@ -76,9 +76,8 @@ public class Starter : MonoBehaviour
 		{
 			Screen.SetResolution(Screen.width, Screen.height, true);
 		}
-		// Uses the count of quality names as the level, one past the last index; the same number
-		// is stored under UnityGraphicsQuality.
-		int num = QualitySettings.names.Length;
+		// Uses the last quality level; the same number is stored under UnityGraphicsQuality.
+		int num = QualitySettings.names.Length - 1;
 		QualitySettings.SetQualityLevel(num);
 		PlayerPrefs.SetInt("UnityGraphicsQuality", num);
 		// Vsync comes from the game settings file and overwrites vSyncCount; a limitfps value set

@@ -29,9 +29,9 @@ public class TimerConfirmPanel : ConfirmPanel
 
     private float GetRemainingTime()
     {
-        // Elapsed time is rounded up, so with the default 20 s the text shows 19 right after
-        // opening and reaches 0 after 19 s or more.
-        return m_TimeOut - Mathf.CeilToInt(Time.realtimeSinceStartup - m_CounterStart);
+        // Elapsed time is rounded down, so with the default 20 s the text shows 20 right after
+        // opening and reaches 0 after 20 s.
+        return m_TimeOut - Mathf.FloorToInt(Time.realtimeSinceStartup - m_CounterStart);
     }
 
     private string GetFormattedMessage()

@@ -426,6 +426,39 @@ public class DistrictTests : IDisposable
 		Assert.Equal(5u, city.m_usageData.m_finalElectricityUsage);
 	}
 
+	// The zoo achievement is awarded when every zoo prefab stands in one park.
+	[Fact]
+	public void EveryZooPrefabInOneParkAwardsTheZooAchievement()
+	{
+		LevelReady();
+		ColossalFramework.Threading.ThreadHelper.BindMainThread();
+		DistrictManager dm = DistrictManager.instance;
+		BuildingInfo[] zoo = new BuildingInfo[2];
+		for (int i = 0; i < zoo.Length; i++)
+		{
+			zoo[i] = BuildingTests.MakeBuilding<ParkBuildingAI>(ItemClass.Service.Beautification, 2, 2, b => b.GetComponent<ParkBuildingAI>().m_parkType = DistrictPark.ParkType.Zoo);
+		}
+		Assert.Equal(zoo.Length, dm.m_parkBuildingTypeCount[(int)DistrictPark.ParkType.Zoo]);
+		byte park = 0;
+		Sim(delegate
+		{
+			dm.CreatePark(out park, DistrictPark.ParkType.Zoo, DistrictPark.ParkLevel.Level1);
+			foreach (BuildingInfo info in zoo)
+			{
+				dm.AddParkBuilding(park, info, DistrictPark.ParkType.Zoo);
+			}
+		});
+		Assert.True(TestSetup.RunUntil(() => ColossalFramework.PlatformServices.PlatformService.achievements["Z00"].achieved, 5f));
+		Sim(delegate
+		{
+			foreach (BuildingInfo info in zoo)
+			{
+				dm.RemoveParkBuilding(park, info, DistrictPark.ParkType.Zoo);
+			}
+			dm.ReleasePark(park);
+		});
+	}
+
 	[Fact]
 	public void CityDistrictAndParkPoliciesAreKeptApart()
 	{
