@@ -105,24 +105,48 @@ public class CitizenAI : PrefabAI
 		SetTarget(instanceID, ref data, targetBuilding, false);
 	}
 
-	// The target is a building, or a net node when targetIsNode (then no building list holds it).
+	// The target is a building, or a net node when targetIsNode (a stop, whose list of target
+	// citizens holds the instance waiting there).
 	public virtual void SetTarget(ushort instanceID, ref CitizenInstance data, ushort targetIndex, bool targetIsNode)
 	{
-		if (targetIsNode)
-		{
-			targetIndex = 0;
-		}
-		if (targetIndex == data.m_targetBuilding)
+		bool wasNode = (data.m_flags & CitizenInstance.Flags.TargetIsNode) != CitizenInstance.Flags.None;
+		if (targetIndex == data.m_targetBuilding && targetIsNode == wasNode)
 		{
 			return;
 		}
 		BuildingManager buildingManager = Singleton<BuildingManager>.instance;
-		if (data.m_targetBuilding != 0)
+		NetNode[] nodes = Singleton<NetManager>.instance.m_nodes.m_buffer;
+		if (data.m_targetBuilding != 0 && wasNode)
+		{
+			CitizenInstance[] instances = Singleton<CitizenManager>.instance.m_instances.m_buffer;
+			ushort node = data.m_targetBuilding;
+			if (nodes[node].m_targetCitizens == instanceID)
+			{
+				nodes[node].m_targetCitizens = data.m_nextTargetInstance;
+			}
+			for (ushort current = nodes[node].m_targetCitizens; current != 0; current = instances[current].m_nextTargetInstance)
+			{
+				if (instances[current].m_nextTargetInstance == instanceID)
+				{
+					instances[current].m_nextTargetInstance = data.m_nextTargetInstance;
+					break;
+				}
+			}
+			data.m_nextTargetInstance = 0;
+		}
+		else if (data.m_targetBuilding != 0)
 		{
 			buildingManager.m_buildings.m_buffer[data.m_targetBuilding].RemoveTargetCitizen(instanceID, ref data);
 		}
 		data.m_targetBuilding = targetIndex;
-		if (targetIndex != 0)
+		data.m_flags &= ~(CitizenInstance.Flags.TargetIsNode | CitizenInstance.Flags.WaitingTransport);
+		if (targetIndex != 0 && targetIsNode)
+		{
+			data.m_flags |= CitizenInstance.Flags.TargetIsNode;
+			data.m_nextTargetInstance = nodes[targetIndex].m_targetCitizens;
+			nodes[targetIndex].m_targetCitizens = instanceID;
+		}
+		else if (targetIndex != 0)
 		{
 			buildingManager.m_buildings.m_buffer[targetIndex].AddTargetCitizen(instanceID, ref data);
 		}

@@ -21,7 +21,11 @@ public struct CitizenInstance
 		Blown = 1u << 6,
 		OnTour = 1u << 7,
 		CustomName = 1u << 8,
-		CustomColor = 1u << 9
+		CustomColor = 1u << 9,
+		// m_targetBuilding holds a net node (a stop), not a building.
+		TargetIsNode = 1u << 10,
+		// Arrived at its stop, it waits there for a vehicle of the line.
+		WaitingTransport = 1u << 11
 	}
 
 	public struct Frame
@@ -49,6 +53,9 @@ public struct CitizenInstance
 	public ushort m_nextSourceInstance;
 	public ushort m_nextTargetInstance;
 	public byte m_lastFrame;
+	// Where on its path the instance is: the position in the path's first unit and the offset along its lane.
+	public byte m_pathPositionIndex;
+	public byte m_lastPathOffset;
 	public byte m_waitCounter;
 	public byte m_targetSeed;
 

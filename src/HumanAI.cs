@@ -23,14 +23,18 @@ public class HumanAI : CitizenAI
 		}
 	}
 
-	// Sets where the walk goes: the door of the target building. False when there is nowhere to
-	// go.
+	// Sets where the walk goes: the door of the target building, or the way to the target stop.
+	// False when there is nowhere to go.
 	protected virtual bool StartPathFind(ushort instanceID, ref CitizenInstance citizenData)
 	{
 		ushort target = citizenData.m_targetBuilding;
 		if (target == 0)
 		{
 			return false;
+		}
+		if ((citizenData.m_flags & CitizenInstance.Flags.TargetIsNode) != CitizenInstance.Flags.None)
+		{
+			return StartPathFind(instanceID, ref citizenData, citizenData.GetLastFrameData().m_position, Singleton<NetManager>.instance.m_nodes.m_buffer[target].m_position, null, false, false);
 		}
 		BuildingManager buildingManager = Singleton<BuildingManager>.instance;
 		BuildingInfo info = buildingManager.m_buildings.m_buffer[target].Info;
@@ -85,13 +89,21 @@ public class HumanAI : CitizenAI
 			Singleton<PathManager>.instance.ReleasePath(citizenData.m_path);
 		}
 		citizenData.m_path = path;
+		citizenData.m_pathPositionIndex = 0;
+		citizenData.m_lastPathOffset = startPosA.m_offset;
 		citizenData.m_targetPos = new Vector4(endPos.x, endPos.y, endPos.z, 1f);
 		return true;
 	}
 
-	// Called on reaching the target; true ends the trip and the instance goes inside.
+	// Called on reaching the target; true ends the trip and the instance goes inside. At a stop it
+	// waits for the line's vehicle.
 	protected virtual bool ArriveAtTarget(ushort instanceID, ref CitizenInstance citizenData)
 	{
+		if ((citizenData.m_flags & CitizenInstance.Flags.TargetIsNode) != CitizenInstance.Flags.None)
+		{
+			citizenData.m_flags |= CitizenInstance.Flags.WaitingTransport;
+			return false;
+		}
 		return true;
 	}
 
@@ -133,10 +145,37 @@ public class HumanAI : CitizenAI
 		base.SimulationStep(instanceID, ref data, physicsLodRefPos);
 	}
 
-	// Walks straight to the target position; there the trip ends or the instance hangs around.
+	// Walks along its path once it is found (to its start first), then straight to the target
+	// position; there the trip ends or the instance hangs around. A path that failed is dropped.
 	public override void SimulationStep(ushort instanceID, ref CitizenInstance citizenData, ref CitizenInstance.Frame frameData, bool lodPhysics)
 	{
 		Vector3 target = citizenData.m_targetPos;
+		bool onPath = false;
+		if (citizenData.m_path != 0)
+		{
+			PathManager pathManager = Singleton<PathManager>.instance;
+			byte flags = pathManager.m_pathUnits.m_buffer[citizenData.m_path].m_pathFindFlags;
+			if ((flags & (PathManager.FLAG_READY | PathManager.FLAG_FAILED)) == 0)
+			{
+				frameData.m_velocity = Vector3.zero;
+				return;
+			}
+			Vector3 point = target;
+			onPath = (flags & PathManager.FLAG_READY) != 0 && pathManager.MoveAlongPath(ref citizenData.m_path, ref citizenData.m_pathPositionIndex, ref citizenData.m_lastPathOffset, 0f, out point);
+			if (onPath && VectorUtils.LengthXZ(point - frameData.m_position) <= m_walkSpeed)
+			{
+				onPath = pathManager.MoveAlongPath(ref citizenData.m_path, ref citizenData.m_pathPositionIndex, ref citizenData.m_lastPathOffset, m_walkSpeed, out point);
+			}
+			if (onPath)
+			{
+				target = point;
+			}
+			else
+			{
+				pathManager.ReleasePath(citizenData.m_path);
+				citizenData.m_path = 0u;
+			}
+		}
 		Vector3 delta = target - frameData.m_position;
 		delta.y = 0f;
 		float distance = delta.magnitude;
@@ -144,6 +183,10 @@ public class HumanAI : CitizenAI
 		{
 			frameData.m_position = new Vector3(target.x, frameData.m_position.y, target.z);
 			frameData.m_velocity = Vector3.zero;
+			if (onPath)
+			{
+				return;
+			}
 			if (ArriveAtTarget(instanceID, ref citizenData))
 			{
 				Singleton<CitizenManager>.instance.ReleaseCitizenInstance(instanceID);

@@ -162,21 +162,21 @@ public class PathManager : SimulationManagerBase<PathManager, PathProperties>, I
 		return true;
 	}
 
-	// Drops one reference; the chain of units is freed with the last one.
+	// Drops one reference; the units are freed up to one that another holder still uses.
 	public void ReleasePath(uint unit)
 	{
 		if (unit == 0 || m_pathUnits.m_buffer[unit].m_pathFindFlags == 0)
 		{
 			return;
 		}
-		if (m_pathUnits.m_buffer[unit].m_referenceCount > 1)
-		{
-			m_pathUnits.m_buffer[unit].m_referenceCount--;
-			return;
-		}
 		int count = 0;
 		while (unit != 0)
 		{
+			if (m_pathUnits.m_buffer[unit].m_referenceCount > 1)
+			{
+				m_pathUnits.m_buffer[unit].m_referenceCount--;
+				break;
+			}
 			uint next = m_pathUnits.m_buffer[unit].m_nextPathUnit;
 			m_pathUnits.m_buffer[unit] = default(PathUnit);
 			m_pathUnits.ReleaseItem(unit);
@@ -188,6 +188,85 @@ public class PathManager : SimulationManagerBase<PathManager, PathProperties>, I
 			}
 		}
 		m_pathUnitCount = (int)(m_pathUnits.ItemCount() - 1);
+	}
+
+	// One more holder of the path (a vehicle taking a line segment's path); false when the count is full.
+	public bool AddPathReference(uint unit)
+	{
+		if (m_pathUnits.m_buffer[unit].m_referenceCount == 255)
+		{
+			return false;
+		}
+		m_pathUnits.m_buffer[unit].m_referenceCount++;
+		return true;
+	}
+
+	// The holder is done with the first unit of its path and goes on with the next one.
+	public void ReleaseFirstUnit(ref uint unit)
+	{
+		uint next = m_pathUnits.m_buffer[unit].m_nextPathUnit;
+		if (m_pathUnits.m_buffer[unit].m_referenceCount > 1)
+		{
+			m_pathUnits.m_buffer[unit].m_referenceCount--;
+			if (next != 0)
+			{
+				m_pathUnits.m_buffer[next].m_referenceCount++;
+			}
+		}
+		else
+		{
+			m_pathUnits.m_buffer[unit] = default(PathUnit);
+			m_pathUnits.ReleaseItem(unit);
+			m_pathUnitCount = (int)(m_pathUnits.ItemCount() - 1);
+		}
+		unit = next;
+	}
+
+	// Moves distance along a ready path from the lane offset lastOffset of the position positionIndex,
+	// giving back the units passed; a lane is entered at its end nearest to where the last one was
+	// left. Position is the point reached; false once the end of the path is reached.
+	public bool MoveAlongPath(ref uint path, ref byte positionIndex, ref byte lastOffset, float distance, out Vector3 position)
+	{
+		NetManager nets = Singleton<NetManager>.instance;
+		position = Vector3.zero;
+		PathUnit.Position previous = default(PathUnit.Position);
+		bool entering = false;
+		while (path != 0)
+		{
+			PathUnit.Position pathPos;
+			if (!m_pathUnits.m_buffer[path].GetPosition(positionIndex, out pathPos))
+			{
+				if (m_pathUnits.m_buffer[path].m_nextPathUnit == 0)
+				{
+					return false;
+				}
+				ReleaseFirstUnit(ref path);
+				positionIndex = 0;
+				continue;
+			}
+			uint lane = GetLaneID(pathPos);
+			Bezier3 bezier = nets.m_lanes.m_buffer[lane].m_bezier;
+			float length = Mathf.Max(0.1f, nets.m_lanes.m_buffer[lane].m_length);
+			if (entering && (pathPos.m_segment != previous.m_segment || pathPos.m_lane != previous.m_lane))
+			{
+				lastOffset = (byte)((Vector3.SqrMagnitude(bezier.a - position) <= Vector3.SqrMagnitude(bezier.d - position)) ? 0 : 255);
+			}
+			int left = pathPos.m_offset - lastOffset;
+			int step = Mathf.Max(0, Mathf.CeilToInt(distance * 255f / length));
+			if (Mathf.Abs(left) > step)
+			{
+				lastOffset = (byte)(lastOffset + ((left > 0) ? step : -step));
+				position = bezier.Position(lastOffset * (1f / 255f));
+				return true;
+			}
+			distance -= Mathf.Abs(left) * length / 255f;
+			lastOffset = pathPos.m_offset;
+			position = bezier.Position(lastOffset * (1f / 255f));
+			previous = pathPos;
+			entering = true;
+			positionIndex++;
+		}
+		return false;
 	}
 
 	// Blocks until every queued path is worked out, running them here when the simulation is idle.
@@ -221,13 +300,36 @@ public class PathManager : SimulationManagerBase<PathManager, PathProperties>, I
 		}
 	}
 
-	private static bool Allows(NetInfo info, NetInfo.LaneType laneTypes, VehicleInfo.VehicleType vehicleTypes)
+	// The first lane of the net with the lane and vehicle types asked for that runs in the direction;
+	// -1 when there is none.
+	private static int FindLane(NetInfo info, NetInfo.LaneType laneTypes, VehicleInfo.VehicleType vehicleTypes, NetInfo.Direction direction)
 	{
-		return info != null && (info.m_laneTypes & laneTypes) != 0 && (vehicleTypes == VehicleInfo.VehicleType.None || (info.m_vehicleTypes & vehicleTypes) != 0);
+		if (info == null || info.m_lanes == null)
+		{
+			return -1;
+		}
+		for (int i = 0; i < info.m_lanes.Length; i++)
+		{
+			NetInfo.Lane lane = info.m_lanes[i];
+			if ((lane.m_laneType & laneTypes) != 0 && (lane.m_vehicleType == VehicleInfo.VehicleType.None || (lane.m_vehicleType & vehicleTypes) != 0) && (lane.m_direction & direction) != 0)
+			{
+				return i;
+			}
+		}
+		return -1;
 	}
 
-	// Shortest road distance from the start segment's nodes to the end segment's nodes, then the
-	// segments on the way are written out from start to end.
+	// The way along a segment from one of its nodes: forward runs from its start node to its end node,
+	// which an inverted segment turns round.
+	private static NetInfo.Direction TravelDirection(ref NetSegment segment, bool fromStart)
+	{
+		bool forward = fromStart != ((segment.m_flags & NetSegment.Flags.Invert) != 0);
+		return forward ? NetInfo.Direction.Forward : NetInfo.Direction.Backward;
+	}
+
+	// Shortest road distance from the start position over its segment's nodes to the end segment, on
+	// lanes of the types asked for that run the way travelled; the route is written out from start to
+	// end, each position where its lane is left.
 	private void FindPath(PathRequest request)
 	{
 		NetManager nets = Singleton<NetManager>.instance;
@@ -237,9 +339,16 @@ public class PathManager : SimulationManagerBase<PathManager, PathProperties>, I
 		bool found = false;
 		if (startSegment != 0 && endSegment != 0)
 		{
-			if (startSegment == endSegment)
+			NetInfo endInfo = nets.m_segments.m_buffer[endSegment].Info;
+			PathUnit.Position start = request.m_startPosA;
+			PathUnit.Position end = request.m_endPosA;
+			int lane = FindLane(endInfo, request.m_laneTypes, request.m_vehicleTypes, TravelDirection(ref nets.m_segments.m_buffer[endSegment], end.m_offset >= start.m_offset));
+			if (startSegment == endSegment && lane != -1)
 			{
-				route.Add(request.m_startPosA);
+				start.m_lane = (byte)lane;
+				end.m_lane = (byte)lane;
+				route.Add(start);
+				route.Add(end);
 				found = true;
 			}
 			else
@@ -250,12 +359,19 @@ public class PathManager : SimulationManagerBase<PathManager, PathProperties>, I
 					m_nodeFrom[i] = 0;
 				}
 				PriorityQueue<ushort, float> queue = new PriorityQueue<ushort, float>();
+				NetInfo startInfo = nets.m_segments.m_buffer[startSegment].Info;
+				float startLength = nets.m_segments.m_buffer[startSegment].m_averageLength;
 				ushort[] startNodes = { nets.m_segments.m_buffer[startSegment].m_startNode, nets.m_segments.m_buffer[startSegment].m_endNode };
 				for (int n = 0; n < 2; n++)
 				{
-					m_nodeDistance[startNodes[n]] = 0f;
+					if (FindLane(startInfo, request.m_laneTypes, request.m_vehicleTypes, TravelDirection(ref nets.m_segments.m_buffer[startSegment], n == 1)) == -1)
+					{
+						continue;
+					}
+					float distance = ((n == 0) ? start.m_offset : (255 - start.m_offset)) * startLength / 255f;
+					m_nodeDistance[startNodes[n]] = distance;
 					m_nodeFrom[startNodes[n]] = startSegment;
-					queue.Enqueue(startNodes[n], 0f);
+					queue.Enqueue(startNodes[n], distance);
 				}
 				ushort endNodeA = nets.m_segments.m_buffer[endSegment].m_startNode;
 				ushort endNodeB = nets.m_segments.m_buffer[endSegment].m_endNode;
@@ -269,7 +385,7 @@ public class PathManager : SimulationManagerBase<PathManager, PathProperties>, I
 					{
 						continue;
 					}
-					if (node == endNodeA || node == endNodeB)
+					if ((node == endNodeA || node == endNodeB) && FindLane(endInfo, request.m_laneTypes, request.m_vehicleTypes, TravelDirection(ref nets.m_segments.m_buffer[endSegment], node == endNodeA)) != -1)
 					{
 						reached = node;
 						break;
@@ -277,7 +393,7 @@ public class PathManager : SimulationManagerBase<PathManager, PathProperties>, I
 					for (int s = 0; s < 8; s++)
 					{
 						ushort segment = nets.m_nodes.m_buffer[node].GetSegment(s);
-						if (segment == 0 || !Allows(nets.m_segments.m_buffer[segment].Info, request.m_laneTypes, request.m_vehicleTypes))
+						if (segment == 0 || segment == startSegment || FindLane(nets.m_segments.m_buffer[segment].Info, request.m_laneTypes, request.m_vehicleTypes, TravelDirection(ref nets.m_segments.m_buffer[segment], nets.m_segments.m_buffer[segment].m_startNode == node)) == -1)
 						{
 							continue;
 						}
@@ -294,19 +410,27 @@ public class PathManager : SimulationManagerBase<PathManager, PathProperties>, I
 				if (reached != 0)
 				{
 					found = true;
-					route.Add(request.m_endPosA);
+					end.m_lane = (byte)FindLane(endInfo, request.m_laneTypes, request.m_vehicleTypes, TravelDirection(ref nets.m_segments.m_buffer[endSegment], reached == endNodeA));
+					route.Add(end);
 					ushort node = reached;
 					int guard = 0;
-					while (m_nodeFrom[node] != startSegment && guard++ < NetManager.MAX_NODE_COUNT)
+					while (guard++ < NetManager.MAX_NODE_COUNT)
 					{
 						ushort segment = m_nodeFrom[node];
-						PathUnit.Position position = default(PathUnit.Position);
+						bool toStart = nets.m_segments.m_buffer[segment].m_startNode == node;
+						PathUnit.Position position = (segment == startSegment) ? start : default(PathUnit.Position);
 						position.m_segment = segment;
-						position.m_offset = (byte)((nets.m_segments.m_buffer[segment].m_startNode == node) ? 0 : 255);
+						position.m_lane = (byte)FindLane(nets.m_segments.m_buffer[segment].Info, request.m_laneTypes, request.m_vehicleTypes, TravelDirection(ref nets.m_segments.m_buffer[segment], !toStart));
+						position.m_offset = (byte)(toStart ? 0 : 255);
 						route.Add(position);
+						if (segment == startSegment)
+						{
+							start.m_lane = position.m_lane;
+							route.Add(start);
+							break;
+						}
 						node = nets.m_segments.m_buffer[segment].GetOtherNode(node);
 					}
-					route.Add(request.m_startPosA);
 					route.Reverse();
 				}
 			}
@@ -335,6 +459,7 @@ public class PathManager : SimulationManagerBase<PathManager, PathProperties>, I
 				}
 				m_pathUnits.m_buffer[next] = default(PathUnit);
 				m_pathUnits.m_buffer[next].m_pathFindFlags = FLAG_CREATED | FLAG_READY;
+				m_pathUnits.m_buffer[next].m_referenceCount = 1;
 				m_pathUnits.m_buffer[unit].m_nextPathUnit = next;
 				unit = next;
 				index = 0;

@@ -187,7 +187,8 @@ public struct TransportLine
 	}
 
 	// Puts a new stop at the position in the place of stop number index, between the stop before
-	// it and the one after; the line is complete when its stops form a ring.
+	// it and the one after; the line is complete when its stops form a ring. A stop put last on the
+	// first stop (within the circle the transport tool draws) joins the last stop to it instead.
 	public bool AddStop(ushort lineID, int index, Vector3 position, bool fixedPlatform)
 	{
 		TransportInfo info = Info;
@@ -197,6 +198,15 @@ public struct TransportLine
 		}
 		NetManager netManager = Singleton<NetManager>.instance;
 		SimulationManager simulation = Singleton<SimulationManager>.instance;
+		int stops = CountStops(lineID);
+		ushort last = GetStop(stops - 1);
+		if (stops >= 2 && index >= stops && GetNextStop(last) == 0 && VectorUtils.LengthXZ(position - netManager.m_nodes.m_buffer[m_stops].m_position) < 8f)
+		{
+			ConnectStops(info, last, m_stops);
+			m_flags |= Flags.Complete;
+			m_totalLength += Vector3.Distance(netManager.m_nodes.m_buffer[last].m_position, netManager.m_nodes.m_buffer[m_stops].m_position);
+			return true;
+		}
 		ushort node;
 		if (!netManager.CreateNode(out node, ref simulation.m_randomizer, info.m_netInfo, position, simulation.m_currentBuildIndex))
 		{
@@ -212,8 +222,7 @@ public struct TransportLine
 			m_stops = node;
 			return true;
 		}
-		int count = CountStops(lineID);
-		ushort previous = GetStop(Mathf.Clamp(index, 1, count) - 1);
+		ushort previous = GetStop(Mathf.Clamp(index, 1, stops) - 1);
 		ushort next = GetNextStop(previous);
 		if (next != 0)
 		{
@@ -258,6 +267,104 @@ public struct TransportLine
 			}
 		}
 		return true;
+	}
+
+	// Every 256 frames: the passenger counts of the period are taken, and a complete line gets
+	// vehicles of its type at its first stop up to its target count.
+	public void SimulationStep(ushort lineID)
+	{
+		m_passengers.Update();
+		TransportInfo info = Info;
+		if ((m_flags & Flags.Complete) == Flags.None || (object)info == null)
+		{
+			return;
+		}
+		VehicleInfo vehicleInfo = null;
+		int count = PrefabCollection<VehicleInfo>.LoadedCount();
+		for (int i = 0; i < count && (object)vehicleInfo == null; i++)
+		{
+			VehicleInfo loaded = PrefabCollection<VehicleInfo>.GetLoaded((uint)i);
+			if (loaded != null && loaded.m_class != null && loaded.m_class.m_service == info.m_class.m_service && loaded.m_class.m_subService == info.m_class.m_subService && loaded.m_vehicleType == info.m_vehicleType)
+			{
+				vehicleInfo = loaded;
+			}
+		}
+		VehicleManager vehicleManager = Singleton<VehicleManager>.instance;
+		Vector3 position = Singleton<NetManager>.instance.m_nodes.m_buffer[m_stops].m_position;
+		for (int i = CountVehicles(lineID); i < CalculateTargetVehicleCount() && (object)vehicleInfo != null; i++)
+		{
+			ushort vehicle;
+			if (!vehicleManager.CreateVehicle(out vehicle, ref Singleton<SimulationManager>.instance.m_randomizer, vehicleInfo, position, info.m_vehicleReason, false, true))
+			{
+				break;
+			}
+			AddVehicle(vehicle, ref vehicleManager.m_vehicles.m_buffer[vehicle], lineID);
+			vehicleManager.m_vehicles.m_buffer[vehicle].m_targetBuilding = m_stops;
+			vehicleManager.m_vehicles.m_buffer[vehicle].m_flags |= Vehicle.Flags.Spawned;
+			vehicleManager.AddToGrid(vehicle, ref vehicleManager.m_vehicles.m_buffer[vehicle]);
+		}
+	}
+
+	// A citizen got on one of the line's vehicles: counted in the period's passengers.
+	public void AddPassenger(ref Citizen citizen)
+	{
+		if ((citizen.m_flags & Citizen.Flags.Tourist) != Citizen.Flags.None)
+		{
+			m_passengers.m_touristPassengers.m_tempCount++;
+		}
+		else
+		{
+			m_passengers.m_residentPassengers.m_tempCount++;
+		}
+		switch (Citizen.GetAgeGroup(citizen.Age))
+		{
+		case Citizen.AgeGroup.Child:
+			m_passengers.m_childPassengers.m_tempCount++;
+			break;
+		case Citizen.AgeGroup.Teen:
+			m_passengers.m_teenPassengers.m_tempCount++;
+			break;
+		case Citizen.AgeGroup.Young:
+			m_passengers.m_youngPassengers.m_tempCount++;
+			break;
+		case Citizen.AgeGroup.Adult:
+			m_passengers.m_adultPassengers.m_tempCount++;
+			break;
+		default:
+			m_passengers.m_seniorPassengers.m_tempCount++;
+			break;
+		}
+	}
+
+	public void AddVehicle(ushort vehicleID, ref Vehicle data, ushort lineID)
+	{
+		data.m_transportLine = lineID;
+		data.m_nextLineVehicle = m_vehicles;
+		m_vehicles = vehicleID;
+	}
+
+	public void RemoveVehicle(ushort vehicleID, ref Vehicle data)
+	{
+		Vehicle[] vehicles = Singleton<VehicleManager>.instance.m_vehicles.m_buffer;
+		if (m_vehicles == vehicleID)
+		{
+			m_vehicles = data.m_nextLineVehicle;
+		}
+		else
+		{
+			ushort previous = m_vehicles;
+			int count = 0;
+			while (previous != 0 && vehicles[previous].m_nextLineVehicle != vehicleID && ++count < 16384)
+			{
+				previous = vehicles[previous].m_nextLineVehicle;
+			}
+			if (previous != 0)
+			{
+				vehicles[previous].m_nextLineVehicle = data.m_nextLineVehicle;
+			}
+		}
+		data.m_nextLineVehicle = 0;
+		data.m_transportLine = 0;
 	}
 
 	private static void ConnectStops(TransportInfo info, ushort from, ushort to)

@@ -235,6 +235,7 @@ public class TransportManager : SimulationManagerBase<TransportManager, Transpor
 			{
 				continue;
 			}
+			m_lines.m_buffer[i].SimulationStep((ushort)i);
 			TransportInfo info = m_lines.m_buffer[i].Info;
 			if (info != null)
 			{

@@ -93,19 +93,21 @@ public class TransportTool : ToolBase
 	public override void SimulationStep()
 	{
 		TransportInfo prefab = m_prefab;
-		m_hitValid = false;
 		if ((object)prefab == null || !m_mouseRayValid)
 		{
+			m_hitValid = false;
 			return;
 		}
 		RaycastInput input = new RaycastInput(m_mouseRay, m_mouseRayLength);
 		input.m_netService = new RaycastService(prefab.m_netService, prefab.m_netSubService, prefab.m_netLayer);
 		RaycastOutput output;
-		if (RayCast(input, out output) && (output.m_netSegment != 0 || output.m_netNode != 0))
+		// Set once, at the end: the main thread reads the hit between two steps.
+		bool hitValid = RayCast(input, out output) && (output.m_netSegment != 0 || output.m_netNode != 0);
+		if (hitValid)
 		{
-			m_hitValid = true;
 			m_hitPosition = output.m_hitPos;
 		}
+		m_hitValid = hitValid;
 	}
 
 	private IEnumerator AddStop(Vector3 position)
@@ -124,6 +126,11 @@ public class TransportTool : ToolBase
 		{
 			int stops = transportManager.m_lines.m_buffer[m_line].CountStops(m_line);
 			transportManager.m_lines.m_buffer[m_line].AddStop(m_line, stops, position, false);
+			// A line closed on its first stop is done: the next stop starts a new one.
+			if ((transportManager.m_lines.m_buffer[m_line].m_flags & TransportLine.Flags.Complete) != 0)
+			{
+				m_line = 0;
+			}
 		}
 		yield return 0;
 	}

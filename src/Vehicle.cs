@@ -61,6 +61,9 @@ public struct Vehicle
 	public ushort m_transferSize;
 	public byte m_transferType;
 	public byte m_lastFrame;
+	// Where on its path the vehicle is: the position in the path's first unit and the offset along its lane.
+	public byte m_pathPositionIndex;
+	public byte m_lastPathOffset;
 
 	public VehicleInfo Info
 	{

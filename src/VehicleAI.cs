@@ -89,6 +89,12 @@ public class VehicleAI : PrefabAI
 	// buildings and gives its path back.
 	public virtual void ReleaseVehicle(ushort vehicleID, ref Vehicle data)
 	{
+		if (data.m_transportLine != 0)
+		{
+			// A line's vehicle leaves the line; it heads for a stop, not a building.
+			Singleton<TransportManager>.instance.m_lines.m_buffer[data.m_transportLine].RemoveVehicle(vehicleID, ref data);
+			data.m_targetBuilding = 0;
+		}
 		RemoveSource(vehicleID, ref data);
 		RemoveTarget(vehicleID, ref data);
 		data.m_sourceBuilding = 0;
@@ -110,14 +116,58 @@ public class VehicleAI : PrefabAI
 		AddTarget(vehicleID, ref data);
 	}
 
-	// One simulation step of the vehicle at the front of a chain (every 16 frames). The base
-	// vehicle does not move: each vehicle of the chain keeps its last position, at rest, in the
-	// frame slot of the current step.
+	// One simulation step of the vehicle at the front of a chain (every 16 frames). A vehicle whose
+	// path is found drives along it at its top speed and arrives at its target at its end; one whose
+	// path failed is given up. Otherwise it does not move: each vehicle of the chain keeps its last
+	// position, at rest, in the frame slot of the current step.
 	public virtual void SimulationStep(ushort vehicleID, ref Vehicle data, Vector3 physicsLodRefPos)
 	{
 		uint frameIndex = Singleton<SimulationManager>.instance.m_currentFrameIndex;
-		Vehicle[] vehicles = Singleton<VehicleManager>.instance.m_vehicles.m_buffer;
-		HoldPosition(ref data, frameIndex);
+		VehicleManager vehicleManager = Singleton<VehicleManager>.instance;
+		Vehicle[] vehicles = vehicleManager.m_vehicles.m_buffer;
+		PathManager pathManager = Singleton<PathManager>.instance;
+		byte pathFlags = (data.m_path != 0) ? pathManager.m_pathUnits.m_buffer[data.m_path].m_pathFindFlags : (byte)0;
+		if ((pathFlags & PathManager.FLAG_FAILED) != 0)
+		{
+			vehicleManager.ReleaseVehicle(vehicleID);
+			return;
+		}
+		if ((pathFlags & PathManager.FLAG_READY) != 0)
+		{
+			Vehicle.Frame frame = data.GetFrameData((uint)data.m_lastFrame << 4);
+			Vector3 position;
+			bool driving = pathManager.MoveAlongPath(ref data.m_path, ref data.m_pathPositionIndex, ref data.m_lastPathOffset, m_info.m_maxSpeed, out position);
+			frame.m_velocity = position - frame.m_position;
+			if (frame.m_velocity.sqrMagnitude > 0.01f)
+			{
+				frame.m_rotation = Quaternion.LookRotation(frame.m_velocity);
+			}
+			frame.m_position = position;
+			bool spawned = (data.m_flags & Vehicle.Flags.Spawned) != 0;
+			if (spawned)
+			{
+				vehicleManager.RemoveFromGrid(vehicleID, ref data);
+			}
+			SetFrame(ref data, frameIndex, frame);
+			if (spawned)
+			{
+				vehicleManager.AddToGrid(vehicleID, ref data);
+			}
+			if (!driving)
+			{
+				pathManager.ReleasePath(data.m_path);
+				data.m_path = 0u;
+				if (ArriveAtTarget(vehicleID, ref data))
+				{
+					vehicleManager.ReleaseVehicle(vehicleID);
+					return;
+				}
+			}
+		}
+		else
+		{
+			HoldPosition(ref data, frameIndex);
+		}
 		ushort trailer = data.m_trailingVehicle;
 		int count = 0;
 		while (trailer != 0)
@@ -130,6 +180,12 @@ public class VehicleAI : PrefabAI
 				break;
 			}
 		}
+	}
+
+	// Called at the end of the vehicle's path; true ends its trip and the vehicle goes.
+	protected virtual bool ArriveAtTarget(ushort vehicleID, ref Vehicle data)
+	{
+		return true;
 	}
 
 	private static void HoldPosition(ref Vehicle data, uint frameIndex)
