@@ -142,6 +142,18 @@ public static class Host
 		toolController.m_brushMaterial = new Material((Shader)null);
 		toolController.m_brushes = new Texture2D[0];
 		controller.SetActive(true);
+		if (mode == ItemClass.Availability.Game)
+		{
+			// The game's: the chirper's container of the mods' chirper extensions, and the guide controller with the
+			// scene's hints, each named and tagged as its field.
+			new GameObject("Chirper").AddComponent<ChirperBehaviourContainer>();
+			GuideController guides = new GameObject("Guide Controller").AddComponent<GuideController>();
+			foreach (System.Reflection.FieldInfo field in typeof(GuideController).GetFields())
+			{
+				string name = char.ToUpperInvariant(field.Name[2]) + field.Name.Substring(3);
+				field.SetValue(guides, new GuideInfo { m_name = name, m_tag = name });
+			}
+		}
 	}
 
 	// The renderer's properties (it takes the cameras when they come in), the sky's (the time of day), and those

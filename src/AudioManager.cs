@@ -52,6 +52,8 @@ public class AudioManager : SimulationManagerBase<AudioManager, AudioProperties>
 	private ListenerInfo m_listenerInfo;
 	private AudioPlayer m_freePlayers;
 	private AudioSource m_uiSource;
+	private AudioSource m_radioSource;
+	private ushort m_playingRadioChannel;
 	private SavedFloat m_mainVolume;
 	private bool m_muteAll;
 	private bool m_muteRadio;
@@ -93,6 +95,7 @@ public class AudioManager : SimulationManagerBase<AudioManager, AudioProperties>
 		m_radioChannels.CreateItem(out reserved);
 		m_radioContents.CreateItem(out reserved);
 		m_uiSource = gameObject.AddComponent<AudioSource>();
+		m_radioSource = gameObject.AddComponent<AudioSource>();
 	}
 
 	public static void RegisterAudibleManager(IAudibleManager manager)
@@ -123,6 +126,54 @@ public class AudioManager : SimulationManagerBase<AudioManager, AudioProperties>
 		m_defaultGroup.UpdatePlayers(m_listenerInfo, volume);
 		m_ambientGroup.UpdatePlayers(m_listenerInfo, volume);
 		m_effectGroup.UpdatePlayers(m_listenerInfo, volume);
+		m_radioSource.volume = (m_muteAll || m_muteRadio) ? 0f : MasterVolume;
+		ushort channel = m_activeRadioChannel;
+		if (channel != 0 && (channel != m_playingRadioChannel || !m_radioSource.isPlaying))
+		{
+			m_playingRadioChannel = channel;
+			PlayNextRadioContent(channel);
+		}
+	}
+
+	// The station's next content in turn (its contents in load order, from the start again after the last) becomes the
+	// channel's current content and plays.
+	private void PlayNextRadioContent(ushort channel)
+	{
+		RadioChannelInfo station = m_radioChannels.m_buffer[channel].Info;
+		ushort current = m_radioChannels.m_buffer[channel].m_currentContent;
+		RadioContentInfo last = (current != 0) ? m_radioContents.m_buffer[current].Info : null;
+		int count = PrefabCollection<RadioContentInfo>.LoadedCount();
+		RadioContentInfo next = null;
+		bool passed = last == null;
+		for (int i = 0; i < count * 2 && next == null; i++)
+		{
+			RadioContentInfo info = PrefabCollection<RadioContentInfo>.GetLoaded((uint)(i % count));
+			if (passed && info.m_radioChannels != null && Array.IndexOf(info.m_radioChannels, station) != -1)
+			{
+				next = info;
+			}
+			passed = passed || info == last;
+		}
+		ushort content;
+		if (next == null || !m_radioContents.CreateItem(out content))
+		{
+			return;
+		}
+		if (current != 0)
+		{
+			m_radioContents.m_buffer[current] = default(RadioContentData);
+			m_radioContents.ReleaseItem(current);
+		}
+		m_radioContents.m_buffer[content].m_flags = RadioContentData.Flags.Created;
+		m_radioContents.m_buffer[content].Info = next;
+		m_radioChannels.m_buffer[channel].m_currentContent = content;
+		m_radioSource.clip = next.m_clip;
+		m_radioSource.Play();
+		Action handler = m_radioContentChanged;
+		if (handler != null)
+		{
+			handler();
+		}
 	}
 
 	// A 2D sound at once, as for the user interface; ignoreMute plays it even when all is muted.
@@ -234,8 +285,27 @@ public class AudioManager : SimulationManagerBase<AudioManager, AudioProperties>
 		}
 	}
 
+	// A level starts on its first station, its channels and contents made anew.
+	public override void UpdateData(SimulationManager.UpdateMode mode)
+	{
+		base.UpdateData(mode);
+		ClearRadio();
+		if (PrefabCollection<RadioChannelInfo>.LoadedCount() != 0)
+		{
+			SetActiveRadioChannelInfo(PrefabCollection<RadioChannelInfo>.GetLoaded(0));
+		}
+	}
+
 	// Drops the radio channels and contents and every queued sound of the old city.
 	public void ClearAll()
+	{
+		ClearRadio();
+		m_defaultGroup.Reset();
+		m_ambientGroup.Reset();
+		m_effectGroup.Reset();
+	}
+
+	private void ClearRadio()
 	{
 		for (int i = 1; i < m_radioChannels.m_size; i++)
 		{
@@ -254,9 +324,7 @@ public class AudioManager : SimulationManagerBase<AudioManager, AudioProperties>
 			}
 		}
 		m_activeRadioChannel = 0;
-		m_defaultGroup.Reset();
-		m_ambientGroup.Reset();
-		m_effectGroup.Reset();
+		m_playingRadioChannel = 0;
 	}
 
 	string ISimulationManager.GetName()

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using ColossalFramework;
 using ColossalFramework.UI;
 using ICities;
 using UnityEngine;
@@ -22,6 +23,7 @@ public class ChirpPanel : UICustomControl
 	private void Awake()
 	{
 		s_instance = this;
+		Singleton<MessageManager>.instance.m_newMessages += OnNewMessage;
 	}
 
 	private void OnDestroy()
@@ -30,6 +32,16 @@ public class ChirpPanel : UICustomControl
 		{
 			s_instance = null;
 		}
+		if (Singleton<MessageManager>.exists)
+		{
+			Singleton<MessageManager>.instance.m_newMessages -= OnNewMessage;
+		}
+	}
+
+	// A message the game sends (the message manager has dropped repeats) opens the chirper.
+	private void OnNewMessage(IChirperMessage message)
+	{
+		AddMessage(message, true);
 	}
 
 	// Keeps the message; with show the chirper opens to present it.

@@ -1,5 +1,6 @@
 using System;
 using ColossalFramework;
+using ColossalFramework.Globalization;
 using ColossalFramework.IO;
 using UnityEngine;
 
@@ -39,6 +40,7 @@ public class GuideManager : SimulationManagerBase<GuideManager, GuideController>
 	private SavedBool m_tutorialMessages;
 	private bool m_tutorialDisabled;
 	private uint m_lastActivationFrame;
+	private GuideTriggerBase m_shownGuide;
 
 	public bool TutorialDisabled
 	{
@@ -88,6 +90,26 @@ public class GuideManager : SimulationManagerBase<GuideManager, GuideController>
 		}
 		uint frame = Singleton<SimulationManager>.instance.m_currentFrameIndex;
 		return m_lastActivationFrame == 0 || frame - m_lastActivationFrame >= MIN_FRAMES_BETWEEN_HINTS;
+	}
+
+	// The active hint shows in the tutorial panel at its tag with its text, and goes when it is deactivated.
+	private void LateUpdate()
+	{
+		GuideTriggerBase guide = m_activeGuide;
+		GuideTriggerBase.ActivationInfo info = m_activeInfo;
+		if (guide == m_shownGuide || TutorialPanel.instance == null || (guide != null && info == null))
+		{
+			return;
+		}
+		m_shownGuide = guide;
+		if (guide != null)
+		{
+			TutorialPanel.Show(info.GetTag(), TooltipHelper.Format("text", info.FormatText(Locale.Get("TUTORIAL_TEXT", info.GetName()))));
+		}
+		else
+		{
+			TutorialPanel.Hide();
+		}
 	}
 
 	public void Activate(GuideTriggerBase guide, GuideTriggerBase.ActivationInfo activationInfo)

@@ -1,5 +1,6 @@
 using System;
 using ColossalFramework.Globalization;
+using UnityEngine;
 
 // A piece of radio content: a track (PRILALIO) or something spoken between tracks.
 public class RadioContentInfo : PrefabInfo
@@ -11,6 +12,11 @@ public class RadioContentInfo : PrefabInfo
 	}
 
 	public ContentType m_contentType;
+
+	// The stations that play it, and its sound.
+	public RadioChannelInfo[] m_radioChannels;
+
+	public AudioClip m_clip;
 
 	public override string GetLocalizedTitle()
 	{

@@ -281,6 +281,11 @@ public class TutorialPanel : UICustomControl
 	{
 		Hide();
 		m_IsClosing = true;
+		GuideTriggerBase guide = Singleton<GuideManager>.instance.m_activeGuide;
+		if (guide != null)
+		{
+			Singleton<SimulationManager>.instance.AddAction(guide.Deactivate);
+		}
 	}
 
 	/// <summary>

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using ColossalFramework;
+using ColossalFramework.DataBinding;
 using ColossalFramework.PlatformServices;
 using ColossalFramework.Plugins;
 using ColossalFramework.Security;
@@ -427,10 +428,11 @@ public class ServiceTests
 		}
 	}
 
-	// A mod (a folder in the mods folder) with a chirper extension: the game's chirper container creates it, hands it
-	// each queued message once (a repeat of a recent one is dropped) and tells it when a message it deletes is gone.
+	// A mod (a folder in the mods folder) with a chirper extension, in a new game: the game scene's chirper container
+	// creates it; a message the game sends (a chirp effect) shows in the chirper panel and reaches the extension once (a
+	// repeat of a recent one is dropped); it is told when a message it deletes is gone, and released with the level.
 	[Fact]
-	public void QueuedMessagesReachAModsChirperExtension()
+	public void GameMessagesShowInTheChirperAndReachAModsChirperExtension()
 	{
 		EnsureStarted();
 		QualitySettings.vSyncCount = 0;
@@ -445,31 +447,36 @@ public class ServiceTests
 		PluginManager.instance.LoadPlugins();
 		PluginManager.PluginInfo mod = PluginManager.instance.GetPluginsInfo().Single(p => p.name == "ChirperMod");
 		mod.isEnabled = true;
-		TestChirperBase.calls.Clear();
-		MessageManager messages = MessageManager.instance;
-		GameObject container = new GameObject("ChirperContainer");
-		CustomCitizenMessage chirp = new CustomCitizenMessage(7u, "Nice park!", null);
+		ChirpPanel panel = null;
+		ChirpEffect effect = new ChirpEffect { m_message = "Nice park!" };
 		try
 		{
-			container.AddComponent<ChirperBehaviourContainer>();
-			Assert.Equal(new[] { "created" }, TestChirperBase.calls);
-			Assert.True(messages.QueueMessage(chirp));
-			Assert.False(messages.QueueMessage(new CustomCitizenMessage(7u, "Nice park!", "park")));
-			Assert.True(TestSetup.RunUntil(() => TestChirperBase.calls.Count > 1, 5f));
-			TestChirperBase.chirper.DeleteMessage(chirp);
-			Assert.True(TestSetup.RunUntil(() => TestChirperBase.calls.Count > 2, 5f));
-			Assert.Equal(new[] { "created", "new 7 Nice park!", "updated" }, TestChirperBase.calls);
-			Assert.DoesNotContain(chirp, messages.GetRecentMessages());
-			UnityEngine.Object.DestroyImmediate(container);
-			Assert.Equal("released", TestChirperBase.calls.Last());
+			using (ErrorLog log = new ErrorLog())
+			{
+				TestChirperBase.calls.Clear();
+				GameLevel.NewGame("Chirpville");
+				panel = BuildPanel<ChirpPanel>();
+				panel.component.Hide();
+				Assert.Equal("created", TestChirperBase.calls.First());
+				TestChirperBase.calls.Clear();
+				SimulationManager.instance.AddAction(effect.Activate);
+				SimulationManager.instance.AddAction(effect.Activate);
+				Assert.True(TestSetup.RunUntil(() => TestChirperBase.calls.Count > 0, 5f));
+				GameLevel.Run(10);
+				List<IChirperMessage> shown = ModTests.Field<List<IChirperMessage>>(panel, "m_messages");
+				Assert.Equal("Nice park!", ((MessageBase)shown.Single()).text);
+				Assert.True(panel.component.isVisible);
+				TestChirperBase.chirper.DeleteMessage(shown[0]);
+				Assert.True(TestSetup.RunUntil(() => TestChirperBase.calls.Count > 1, 5f));
+				Assert.Equal(new[] { "new 0 Nice park!", "updated" }, TestChirperBase.calls);
+				GameLevel.ToMainMenu();
+				Assert.Equal("released", TestChirperBase.calls.Last());
+				Assert.Empty(log.errors);
+			}
 		}
 		finally
 		{
-			messages.DeleteMessage(chirp);
-			if (container != null)
-			{
-				UnityEngine.Object.DestroyImmediate(container);
-			}
+			GameLevel.ToMainMenu();
 			mod.isEnabled = false;
 			Directory.Delete(folder, true);
 			PluginManager.instance.LoadPlugins();
@@ -495,6 +502,8 @@ public class ServiceTests
 		DistrictPark park = new DistrictPark { m_parkType = DistrictPark.ParkType.Zoo };
 		try
 		{
+			// No hint of a game played before is left active.
+			guides.UpdateData(SimulationManager.UpdateMode.NewGameFromMap);
 			loading.m_simulationDataLoaded = true;
 			districts.m_parkAreaCreated = guide;
 			hints.value = false;
@@ -522,6 +531,122 @@ public class ServiceTests
 			districts.m_parkAreaCreated = parkAreaCreated;
 			UnityEngine.Object.DestroyImmediate(go);
 			guides.UpdateData(SimulationManager.UpdateMode.NewGameFromMap);
+		}
+	}
+
+	// A hint the game activates (the economy's check, with the game scene's guide controller) shows in the tutorial
+	// panel at its tag with its text, and goes when the player closes it (not straight back) or when the economy panel
+	// switches it off; with hints off none shows.
+	[Fact]
+	public void GuideShowsInTheTutorialPanel()
+	{
+		EnsureStarted();
+		SavedBool hints = new SavedBool(Settings.tutorialMessages, Settings.gameSettingsFile, DefaultSettings.tutorialMessages);
+		try
+		{
+			using (ErrorLog log = new ErrorLog())
+			{
+				hints.value = false;
+				GameLevel.NewGame("Guideville");
+				TutorialPanel panel = ModTests.BuildPanel<TutorialPanel>(delegate (UIPanel p)
+				{
+					BindPropertyByKey binding = p.gameObject.AddComponent<BindPropertyByKey>();
+					binding.m_Bindings.Add(new BindPropertyByKey.BindingInfo { key = "text", component = p.Find<UILabel>("Label"), memberName = "text" });
+				}, "HighLight:UISlicedSprite", "BackgroundSprite:UISlicedSprite", "Label:UILabel");
+				panel.component.Hide();
+				UIComponent button = AddChild(UIView.GetAView().gameObject, typeof(UIButton), "EconomyButton");
+				button.gameObject.AddComponent<TutorialUITag>().tutorialTag = "EconomyNotUsed";
+				// Only the economy's hint, so that no other hint of the scene comes first.
+				foreach (FieldInfo field in typeof(GuideController).GetFields())
+				{
+					if (field.Name != "m_economyNotUsed")
+					{
+						field.SetValue(GuideManager.instance.m_properties, null);
+					}
+				}
+				GameLevel.Run(600);
+				Assert.False(panel.isVisible);
+				hints.value = true;
+				SimulationManager.instance.SelectedSimulationSpeed = 3;
+				Assert.True(TestSetup.RunUntil(() => panel.isVisible, 30f));
+				Assert.Equal("TUTORIAL_TEXT[EconomyNotUsed]", panel.Find<UILabel>("Label").text);
+				Assert.Equal(button.transform.position, panel.transform.position);
+				panel.OnClose();
+				Assert.True(TestSetup.RunUntil(() => !panel.isVisible && GuideManager.instance.m_activeGuide == null, 10f));
+				GameLevel.Run(300);
+				Assert.False(panel.isVisible);
+				SimulationManager.instance.SelectedSimulationSpeed = 3;
+				Assert.True(TestSetup.RunUntil(() => panel.isVisible, 30f));
+				SimulationManager.instance.AddAction(EconomyManager.instance.m_economyNotUsedGuide.Disable);
+				Assert.True(TestSetup.RunUntil(() => !panel.isVisible, 10f));
+				Assert.Empty(log.errors);
+			}
+		}
+		finally
+		{
+			hints.Delete();
+			GameLevel.ToMainMenu();
+		}
+	}
+
+	private static T MakePrefab<T>(string name) where T : PrefabInfo
+	{
+		T info = new GameObject(name).AddComponent<T>();
+		UnityEngine.Object.DontDestroyOnLoad(info.gameObject);
+		PrefabCollection<T>.InitializePrefabs("Test", info);
+		return info;
+	}
+
+	// With two stations loaded, each with a track, a new game starts on one and the radio panel names its track;
+	// choosing the other station from the panel's list plays the other's track.
+	[Fact]
+	public void RadioPlaysTheStationsContent()
+	{
+		EnsureStarted();
+		GameLevel.ToMainMenu();
+		SavedBool warned = new SavedBool(Settings.hasSeenStreamingWarningGoldFM, Settings.gameSettingsFile, false);
+		warned.value = true;
+		RadioChannelInfo[] stations = { MakePrefab<RadioChannelInfo>("Station A"), MakePrefab<RadioChannelInfo>("Station B") };
+		RadioContentInfo[] tracks = { MakePrefab<RadioContentInfo>("Track A"), MakePrefab<RadioContentInfo>("Track B") };
+		for (int i = 0; i < 2; i++)
+		{
+			stations[i].m_Thumbnail = stations[i].name;
+			tracks[i].m_radioChannels = new[] { stations[i] };
+			tracks[i].m_clip = AudioClip.Create(tracks[i].name, 44100 * 600, 2, 44100, false);
+		}
+		RadioPanel panel = null;
+		// The game's UI, with the radio panel, comes in with the level's scenes.
+		LoadingManager.SimulationDataReadyHandler ui = delegate
+		{
+			AddChild(new GameObject("Templates", typeof(UITemplateManager)), typeof(UIButton), "RadioStationButtonTemplate");
+			panel = BuildPanel<RadioPanel>("RadioButton", "RadioPlayingPanel:UIPanel", "TextScroller:UIScrollablePanel", "RadioText:UILabel", "RadioDropDownButton", "StationsList:UIPanel", "MuteButton:UIMultiStateButton");
+		};
+		LoadingManager.instance.m_simulationDataReady += ui;
+		try
+		{
+			using (ErrorLog log = new ErrorLog())
+			{
+				GameLevel.Load(null, GameLevel.NewGameMetaData("Radioville"));
+				panel.ShowRadio();
+				UILabel text = panel.Find<UILabel>("RadioText");
+				Assert.True(TestSetup.RunUntil(() => text.text == tracks[0].GetLocalizedTitle(), 5f));
+				Assert.Same(stations[0], AudioManager.instance.GetActiveRadioChannelInfo());
+				panel.Find<UIButton>("RadioDropDownButton").SimulateClick();
+				((UIButton)panel.Find("StationsList").components[0]).SimulateClick();
+				Assert.True(TestSetup.RunUntil(() => text.text == tracks[1].GetLocalizedTitle(), 5f));
+				Assert.Same(stations[1], AudioManager.instance.GetActiveRadioChannelInfo());
+				Assert.Empty(log.errors);
+			}
+		}
+		finally
+		{
+			LoadingManager.instance.m_simulationDataReady -= ui;
+			warned.Delete();
+			GameLevel.ToMainMenu();
+			foreach (PrefabInfo info in new PrefabInfo[] { stations[0], stations[1], tracks[0], tracks[1] })
+			{
+				UnityEngine.Object.DestroyImmediate(info.gameObject);
+			}
 		}
 	}
 
