@@ -32,16 +32,24 @@ public class NetInfo : PrefabInfo
 	[Serializable]
 	public class Lane
 	{
+		[CustomizableProperty("Position")]
 		public float m_position;
 
+		[CustomizableProperty("Width")]
 		public float m_width = 3f;
 
+		[CustomizableProperty("Vertical Offset")]
 		public float m_verticalOffset;
 
+		[BitMask]
+		[CustomizableProperty("Lane Type")]
 		public LaneType m_laneType;
 
+		[BitMask]
+		[CustomizableProperty("Vehicle Type")]
 		public VehicleInfo.VehicleType m_vehicleType;
 
+		[CustomizableProperty("Direction")]
 		public Direction m_direction = Direction.Forward;
 
 		public NetLaneProps m_laneProps;
@@ -107,8 +115,12 @@ public class NetInfo : PrefabInfo
 
 		public Material m_lodMaterial;
 
+		[BitMask]
+		[CustomizableProperty("Flags Required")]
 		public NetNode.Flags m_flagsRequired;
 
+		[BitMask]
+		[CustomizableProperty("Flags Forbidden")]
 		public NetNode.Flags m_flagsForbidden;
 
 		[NonSerialized]
@@ -126,6 +138,7 @@ public class NetInfo : PrefabInfo
 
 	public MilestoneInfo m_UnlockMilestone;
 
+	[CustomizableProperty("Half Width", "Properties")]
 	public float m_halfWidth = 8f;
 
 	public float m_segmentLength = 64f;
@@ -140,6 +153,7 @@ public class NetInfo : PrefabInfo
 
 	public bool m_clipSegmentEnds = true;
 
+	[CustomizableProperty("Create Pavement", "Properties")]
 	public bool m_createPavement = true;
 
 	public bool m_canCollide = true;
@@ -151,10 +165,13 @@ public class NetInfo : PrefabInfo
 
 	public Vehicle.Flags m_setVehicleFlags;
 
+	[CustomizableProperty("Lanes")]
 	public Lane[] m_lanes;
 
+	[CustomizableProperty("Segments")]
 	public Segment[] m_segments;
 
+	[CustomizableProperty("Nodes")]
 	public Node[] m_nodes;
 
 	[NonSerialized]

@@ -118,15 +118,17 @@ namespace UnityEngine
 		}
 
 		public Component GetComponentInChildren(Type type) { return GetComponentInChildren(type, false); }
+		// The object's own component answers even while it is inactive; a child's only while the child is active
+		// (or includeInactive).
 		public Component GetComponentInChildren(Type type, bool includeInactive)
 		{
-			if (!includeInactive && !activeInHierarchy)
-				return null;
 			Component c = GetComponent(type);
 			if (!(c is null))
 				return c;
 			foreach (Transform child in m_transform.m_children)
 			{
+				if (!includeInactive && !child.m_gameObject.activeInHierarchy)
+					continue;
 				c = child.m_gameObject.GetComponentInChildren(type, includeInactive);
 				if (!(c is null))
 					return c;

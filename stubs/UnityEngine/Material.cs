@@ -41,6 +41,19 @@ namespace UnityEngine
 			}
 		}
 
+		internal static string IDToName(int id)
+		{
+			lock (s_ids)
+			{
+				foreach (KeyValuePair<string, int> p in s_ids)
+				{
+					if (p.Value == id)
+						return p.Key;
+				}
+				return null;
+			}
+		}
+
 		public static void EnableKeyword(string keyword) { lock (s_globalKeywords) s_globalKeywords.Add(keyword); }
 		public static void DisableKeyword(string keyword) { lock (s_globalKeywords) s_globalKeywords.Remove(keyword); }
 
@@ -59,6 +72,7 @@ namespace UnityEngine
 
 		internal void Set(int id, object value) { lock (m_values) m_values[id] = value; }
 		internal bool Has(int id) { lock (m_values) return m_values.ContainsKey(id); }
+		internal int[] ids { get { lock (m_values) return new List<int>(m_values.Keys).ToArray(); } }
 		internal void Clear() { lock (m_values) m_values.Clear(); }
 		internal void CopyFrom(PropertySet other)
 		{
@@ -170,6 +184,17 @@ namespace UnityEngine
 
 		// Activates a pass for immediate drawing; nothing is drawn here.
 		public bool SetPass(int pass) { return true; }
+
+		// Every property the material holds, by name, and one set back by name: not the engine's, for the framework's
+		// packages, which keep them all.
+		public Dictionary<string, object> GetProperties()
+		{
+			Dictionary<string, object> properties = new Dictionary<string, object>();
+			foreach (int id in m_properties.ids)
+				properties[Shader.IDToName(id)] = m_properties.Get<object>(id);
+			return properties;
+		}
+		public void SetProperty(string name, object value) { m_properties.Set(Shader.PropertyToID(name), value); }
 
 		public void CopyPropertiesFromMaterial(Material mat)
 		{

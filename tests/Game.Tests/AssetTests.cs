@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using ColossalFramework;
 using ColossalFramework.Globalization;
@@ -45,7 +46,9 @@ public class AssetTests
 	}
 
 	// The asset editor's save: the panel, given the edited prop and the shots in its snapshot folder, writes a
-	// package holding the prop, its CustomAssetMetaData and its locale, and lists it afterwards.
+	// package holding the prop, its CustomAssetMetaData and its locale, and lists it afterwards. A colour variation
+	// set in the properties panel's Material group (the prop kept inactive, as the importer leaves it) comes back
+	// with the prop's material.
 	[Fact]
 	public void CustomAssetIsSavedIntoAPackageAndReadBack()
 	{
@@ -88,6 +91,31 @@ public class AssetTests
 			File.WriteAllBytes(Path.Combine(shots, shot), Picture(64, 64, Color.green).EncodeToPNG());
 		}
 		string path = Path.Combine(DataLocation.assetsPath, "TestAsset.cpk");
+		GameObject rows = new GameObject("Property Templates");
+		rows.AddComponent<UITemplateManager>();
+		foreach (string template in new[] { "GroupPropertySet:Toggle:UIButton:GroupContainer:UIPanel", "PropertyButton:Button:UIButton", "PropertyColorSet:Name:UILabel:Value:UIColorField" })
+		{
+			string[] parts = template.Split(':');
+			GameObject row = ModTests.AddChild(rows, typeof(UIPanel), parts[0]).gameObject;
+			row.SetActive(false);
+			for (int i = 1; i < parts.Length; i += 2)
+			{
+				ModTests.AddChild(row, typeof(UIPanel).Assembly.GetType("ColossalFramework.UI." + parts[i + 1]), parts[i]);
+			}
+		}
+		GameObject selectReference = new GameObject("SelectReference");
+		selectReference.AddComponent<UIPanel>();
+		DecorationPropertiesPanel properties = ModTests.BuildPanel<DecorationPropertiesPanel>("CellWidth:UIDropDown", "CellLength:UIDropDown", "LengthLabel:UILabel", "Container:UIScrollablePanel", "Size:UIPanel");
+		Color variation = new Color(0.25f, 0.5f, 0.75f, 1f);
+		Assert.Empty(TestSetup.ErrorsDuring(delegate
+		{
+			EngineHost.RunFrame();
+			UIComponent material = properties.Find<UIScrollablePanel>("Container").components.Single(g => g.Find<UIButton>("Toggle").text == "Material");
+			material.GetComponentsInChildren<UIColorField>(true).Single(f => f.stringUserData == "_ColorV1").selectedColor = variation;
+		}));
+		UnityEngine.Object.Destroy(properties.gameObject);
+		UnityEngine.Object.Destroy(selectReference);
+		UnityEngine.Object.Destroy(rows);
 		SaveAssetPanel panel = ModTests.BuildPanel<SaveAssetPanel>("AssetName:UITextField", "AssetDesc:UITextField", "AssetDescLabel:UILabel", "SaveName:UITextField", "TooltipImage:UISprite", "Thumbnail:UIButton", "ThumbnailContainer:UIPanel", "CurrentThumb:UILabel", "CurrentTooltip:UILabel", "SnapShot:UITextureSprite", "CurrentSnapShot:UILabel", "SaveList:UIListBox", "Previous:UIButton", "Next:UIButton", "PreviousThumb:UIButton", "NextThumb:UIButton", "PreviousTooltip:UIButton", "NextTooltip:UIButton", "TooltipImageLabel:UILabel", "Save:UIButton");
 		UIPanel component = panel.GetComponent<UIPanel>();
 		try
@@ -113,6 +141,7 @@ public class AssetTests
 			GameObject saved = metaData.assetRef.Instantiate<GameObject>();
 			Assert.NotNull(saved.GetComponent<PropInfo>());
 			Assert.Equal(36, saved.GetComponent<MeshFilter>().sharedMesh.triangles.Length);
+			Assert.Equal(variation, saved.GetComponent<MeshRenderer>().sharedMaterial.GetColor("_ColorV1"));
 			Locale locale = package.Find("Test Asset_Locale").Instantiate<Locale>();
 			Assert.Equal(new[] { "Test Asset" }, locale.GetLocalizedStrings("PROPS_TITLE", "Test Asset_Data"));
 			component.Hide();
@@ -258,6 +287,63 @@ public class AssetTests
 			File.Delete(newer);
 			PackageManager.Update(older);
 			PackageManager.Update(newer);
+		}
+	}
+
+	// The asset importer's template list for props, as its panel fills it: a tab a service, each row a prop the asset
+	// editor offers; a click on a row picks that prop as the template and lets the importer go on.
+	[Fact]
+	public void ImporterListsTemplatesAndARowPicksOne()
+	{
+		ModTests.EnsureSettings();
+		QualitySettings.vSyncCount = 0;
+		CityObjectTests.EnsureManagers();
+		PropInfo prop = CityObjectTests.Make<PropInfo>(delegate (PropInfo p)
+		{
+			p.m_class = CityObjectTests.Class(ItemClass.Service.Beautification);
+			p.m_generatedInfo = ScriptableObject.CreateInstance<PropInfoGen>();
+			p.gameObject.AddComponent<MeshFilter>().sharedMesh = Box();
+			p.gameObject.AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null);
+		});
+		GameObject templates = new GameObject("Importer Templates");
+		templates.AddComponent<UITemplateManager>();
+		GameObject row = ModTests.AddChild(templates, typeof(UIButton), "ImporterItemTemplate").gameObject;
+		row.SetActive(false);
+		foreach (string child in new[] { "Name:UILabel", "Level:UILabel", "Thumbnail:UISprite", "DLCSprite:UISprite", "DLCSprite2:UISprite" })
+		{
+			ModTests.AddChild(row, typeof(UIPanel).Assembly.GetType("ColossalFramework.UI." + child.Split(':')[1]), child.Split(':')[0]);
+		}
+		row.transform.Find("Thumbnail").GetComponent<UISprite>().atlas = ScriptableObject.CreateInstance<UITextureAtlas>();
+		GameObject page = ModTests.AddChild(templates, typeof(UIPanel), "ImporterTabPanelTemplate").gameObject;
+		page.SetActive(false);
+		ModTests.AddChild(page, typeof(UIScrollablePanel), "Container");
+		ModTests.AddChild(templates, typeof(UIButton), "ImporterGroupTemplate").gameObject.SetActive(false);
+		ModTests.AddChild(templates, typeof(UIButton), "ImporterGroupSeparatorTemplate").gameObject.SetActive(false);
+		AssetImporterAssetTemplate panel = ModTests.BuildPanel<AssetImporterAssetTemplate>(delegate (UIPanel p)
+		{
+			((UITabstrip)p.Find("Groups")).tabPages = (UITabContainer)ModTests.AddChild(p.gameObject, typeof(UITabContainer), "GroupPages");
+		}, "ProgressSprite:UISprite", "Groups:UITabstrip", "Continue:UIButton", "Back:UIButton", "Search:UITextField");
+		panel.component.eventClick += panel.OnClick;
+		try
+		{
+			Assert.Empty(TestSetup.ErrorsDuring(delegate
+			{
+				panel.RefreshWithFilter(AssetImporterAssetTemplate.Filter.Props);
+				UITabstrip groups = panel.Find<UITabstrip>("Groups");
+				Assert.True(TestSetup.RunUntil(() => groups.tabCount > 0 && !panel.Find("ProgressSprite").isVisible, 10f));
+				UIComponent rows = groups.tabContainer.Find("BeautificationPanel").Find("Container");
+				Assert.True(groups.Find<UIButton>("Beautification").isEnabled);
+				rows.Find<UIButton>(prop.name).SimulateClick();
+				Assert.Same(prop, panel.selectedPrefabInfo);
+				Assert.True(panel.Find<UIButton>("Continue").isEnabled);
+			}));
+		}
+		finally
+		{
+			panel.CleanPanel();
+			UnityEngine.Object.Destroy(panel.gameObject);
+			UnityEngine.Object.Destroy(templates);
+			CityObjectTests.Destroy(prop);
 		}
 	}
 }

@@ -393,4 +393,35 @@ public class ModTests
 			Locale.LocaleOverride = oldOverride;
 		}
 	}
+
+	// Updating a mod on the workshop from its upload panel while offline: the panel stages the mod's folder and
+	// sends it; the failure comes back after the call, for the upload the panel holds, and is shown to the player.
+	[Fact]
+	public void ModUploadThatFailsOfflineIsReported()
+	{
+		EnsureSettings();
+		string folder = InstallMod();
+		ExceptionPanel error = BuildPanel<ExceptionPanel>();
+		WorkshopModUploadPanel upload = BuildPanel<WorkshopModUploadPanel>(p => p.GetComponent<WorkshopModUploadPanel>().m_DefaultModPreviewTexture = new Texture2D(4, 4), "Share:UIButton", "LegalLink:UIButton", "FolderSelect:UIButton", "IncludeSource:UICheckBox", "Title:UITextField", "Desc:UITextField", "ChangeNote:UITextField", "SnapShot:UITextureSprite", "UpdateBar:UIProgressBar", "UpdateText:UILabel");
+		try
+		{
+			List<string> errors = TestSetup.ErrorsDuring(delegate
+			{
+				upload.SetAsset(folder, new ColossalFramework.PlatformServices.PublishedFileId(12345uL));
+				upload.OnShare(null, null);
+				Assert.False(error.component.isVisible);
+				Assert.True(TestSetup.RunUntil(() => error.component.isVisible, 5f));
+			});
+			Assert.NotEmpty(errors);
+			Assert.All(errors, e => Assert.Contains("Error submitting workshop item", e));
+		}
+		finally
+		{
+			upload.OnClosed();
+			UIView.library.Hide("ExceptionPanel");
+			UnityEngine.Object.Destroy(upload.gameObject);
+			UnityEngine.Object.Destroy(error.gameObject);
+			RemoveMod(folder);
+		}
+	}
 }

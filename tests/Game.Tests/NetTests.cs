@@ -1,6 +1,9 @@
 using System;
+using System.Linq;
+using System.Reflection;
 using ColossalFramework;
 using ColossalFramework.Math;
+using ColossalFramework.UI;
 using UnityEngine;
 using Xunit;
 
@@ -153,5 +156,96 @@ public class NetTests : CityObjectTests
 			}
 		}
 		return 0;
+	}
+
+	// A row or panel template as its prefab holds it: the control beside a UI component, its public UI fields filled
+	// with children of their names (a dropdown with its trigger button).
+	private static void Template(GameObject templates, string name, Type root, Type control)
+	{
+		GameObject go = new GameObject(name);
+		go.SetActive(false);
+		go.transform.SetParent(templates.transform, false);
+		go.AddComponent(root);
+		Component c = go.AddComponent(control);
+		foreach (FieldInfo field in control.GetFields(BindingFlags.Instance | BindingFlags.Public).Where(f => typeof(UIComponent).IsAssignableFrom(f.FieldType)))
+		{
+			UIComponent child = ModTests.AddChild(go, field.FieldType, field.Name.Substring(2));
+			field.SetValue(c, child);
+			FieldInfo trigger = child.GetType().GetField("triggerButton");
+			trigger?.SetValue(child, ModTests.AddChild(child.gameObject, typeof(UIButton), "Button"));
+		}
+	}
+
+	private static T Row<T>(RoadEditorPanel panel, Func<T, bool> match) where T : Component
+	{
+		return panel.m_Container.GetComponentsInChildren<T>().Single(match);
+	}
+
+	// The road editor as the asset editor opens it for a road: a tab of the road's properties lists its lanes,
+	// segments and nodes; a lane opens beside it and its width is typed in; one of its props opens beside that, and
+	// a start-node flag ticked in its list is the prop's.
+	[Fact]
+	public void RoadEditorListsTheRoadsPartsAndEditsThem()
+	{
+		NetInfo road = MakeRoad(false);
+		NetLaneProps props = ScriptableObject.CreateInstance<NetLaneProps>();
+		props.m_props = new[] { new NetLaneProps.Prop() };
+		road.m_lanes[1].m_laneProps = props;
+		road.m_segments = new[] { new NetInfo.Segment() };
+		road.m_nodes = new[] { new NetInfo.Node() };
+		GameObject templates = new GameObject("Road Editor Templates");
+		templates.AddComponent<UITemplateManager>();
+		Template(templates, RoadEditorMainPanel.kTabstripButton, typeof(UIButton), typeof(UICustomControl));
+		Template(templates, RoadEditorMainPanel.kElevationPanel, typeof(UIPanel), typeof(RoadEditorPanel));
+		Template(templates, RoadEditorPanel.kSidePanel, typeof(UIPanel), typeof(RoadEditorPanel));
+		Template(templates, RoadEditorPanel.kCollapsiblePanel, typeof(UIPanel), typeof(RoadEditorCollapsiblePanel));
+		Template(templates, RoadEditorPanel.kAddButton, typeof(UIButton), typeof(RoadEditorAddButton));
+		Template(templates, RoadEditorPanel.kToggle, typeof(UIPanel), typeof(RoadEditorPanel).Assembly.GetType("RoadEditorDynamicPropertyToggle"));
+		Template(templates, RoadEditorPanel.kFloatSet, typeof(UIPanel), typeof(REFloatSet));
+		Template(templates, RoadEditorPanel.kIntSet, typeof(UIPanel), typeof(REIntSet));
+		Template(templates, RoadEditorPanel.kBoolSet, typeof(UIPanel), typeof(REBoolSet));
+		Template(templates, RoadEditorPanel.kVectorSet, typeof(UIPanel), typeof(REVectorSet));
+		Template(templates, RoadEditorPanel.kEnumSet, typeof(UIPanel), typeof(REEnumSet));
+		Template(templates, RoadEditorPanel.kEnumBitmaskSet, typeof(UIPanel), typeof(REEnumBitmaskSet));
+		Template(templates, RoadEditorPanel.kRefSet, typeof(UIPanel), typeof(RERefSet));
+		UIComponent screen = UIView.GetAView().AddUIComponent(typeof(UIPanel));
+		screen.name = "FullScreenContainer";
+		RoadEditorMainPanel main = ModTests.BuildPanel<RoadEditorMainPanel>(delegate (UIPanel p)
+		{
+			UITabstrip tabs = (UITabstrip)ModTests.AddChild(p.gameObject, typeof(UITabstrip), "Tabstrip");
+			tabs.tabPages = (UITabContainer)ModTests.AddChild(p.gameObject, typeof(UITabContainer), "Pages");
+			p.GetComponent<RoadEditorMainPanel>().m_ElevationsTabstrip = tabs;
+		});
+		try
+		{
+			Assert.Empty(TestSetup.ErrorsDuring(delegate
+			{
+				main.Reset(road);
+				RoadEditorPanel basic = main.m_ElevationsTabstrip.tabContainer.Find("BasicPanel").GetComponent<RoadEditorPanel>();
+				Assert.Equal(new[] { "Properties", "Lanes", "Segments", "Nodes" }, basic.m_Container.GetComponentsInChildren<RoadEditorCollapsiblePanel>().Select(g => g.LabelButton.text));
+				Row<UIButton>(basic, b => b.text == "Vehicle, Car, -2").SimulateClick();
+				RoadEditorPanel lane = screen.GetComponentInChildren<RoadEditorPanel>();
+				UITextField width = Row<REFloatSet>(lane, r => r.m_Label.text == "Width").m_Input;
+				width.Focus();
+				width.text = "4.5";
+				width.Unfocus();
+				Assert.Equal(4.5f, road.m_lanes[1].m_width);
+				Row<UIButton>(lane, b => b.text == "New prop").SimulateClick();
+				RoadEditorPanel prop = screen.GetComponentsInChildren<RoadEditorPanel>().Single(r => r.m_Caption.text == "Lane Prop Properties");
+				UICheckboxDropDown flags = Row<REEnumBitmaskSet>(prop, r => r.m_Label.text == "Start Flags Required").m_DropDown;
+				flags.SimulateClick();
+				ModTests.Field<System.Collections.Generic.List<bool>>(flags, "m_Checked")[flags.GetIndex("End")] = true;
+				flags.SimulateClick();
+				Assert.Equal(NetNode.Flags.End, props.m_props[0].m_startFlagsRequired);
+				EngineHost.RunFrame();
+			}));
+		}
+		finally
+		{
+			UnityEngine.Object.Destroy(main.gameObject);
+			UnityEngine.Object.Destroy(screen.gameObject);
+			UnityEngine.Object.Destroy(templates);
+			UnityEngine.Object.Destroy(props);
+		}
 	}
 }

@@ -171,4 +171,49 @@ public class ScenarioTests
 			PackageManager.Update(package);
 		}
 	}
+
+	// A trigger's condition row as the trigger panel adds it: it starts with the list's first kind; picking
+	// another kind in its dropdown swaps the trigger's condition for one of that kind.
+	[Fact]
+	public void ConditionKindIsChangedInItsRow()
+	{
+		GameObject templates = Templates();
+		GameObject row = new GameObject("ConditionItem");
+		row.SetActive(false);
+		row.transform.SetParent(templates.transform, false);
+		row.AddComponent<UIPanel>();
+		foreach (string child in new[] { "Dropdown:UIDropDown", "TriggerDropdown:UIDropDown", "BuildingDropdown:UIDropDown", "BuildingAmountLabel:UILabel", "AmountInfo:UIPanel", "TriggerInfo:UIPanel", "BuildingInfo:UIPanel", "ArrowSwitchUp:UIButton", "ArrowSwitchDown:UIButton" })
+		{
+			string[] parts = child.Split(':');
+			GameObject go = ModTests.AddChild(row, typeof(UIPanel).Assembly.GetType("ColossalFramework.UI." + parts[1]), parts[0]).gameObject;
+			if (parts[0].EndsWith("Info"))
+			{
+				ModTests.AddChild(go, typeof(UIButton), "UpArrow");
+				ModTests.AddChild(go, typeof(UIButton), "DownArrow");
+				ModTests.AddChild(go, typeof(UITextField), "TextField");
+				ModTests.AddChild(go, typeof(UILabel), "Label");
+			}
+		}
+		row.AddComponent<ConditionItem>();
+		ConditionList list = ModTests.BuildPanel<ConditionList>("ScrollablePanel:UIScrollablePanel", "PanelAddItem:UIPanel");
+		TriggerMilestone trigger = ScriptableObject.CreateInstance<TriggerMilestone>();
+		try
+		{
+			Assert.Empty(TestSetup.ErrorsDuring(delegate
+			{
+				list.currentTrigger = trigger;
+				list.OnAddItemClicked();
+				Assert.IsType<BuildingCountMilestone>(Assert.Single(trigger.m_conditions));
+				UIDropDown kind = list.GetComponentInChildren<ConditionItem>().Find<UIDropDown>("Dropdown");
+				kind.selectedIndex = Array.IndexOf(kind.items, Locale.Get("GOALSPANEL_TIMELIMIT"));
+				Assert.IsType<TimeMilestone>(Assert.Single(trigger.m_conditions));
+			}));
+		}
+		finally
+		{
+			UnityEngine.Object.Destroy(list.gameObject);
+			UnityEngine.Object.Destroy(templates);
+			UnityEngine.Object.Destroy(trigger);
+		}
+	}
 }

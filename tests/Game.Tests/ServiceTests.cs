@@ -595,4 +595,59 @@ public class ServiceTests
 			UnityEngine.Object.DestroyImmediate(bar.gameObject);
 		}
 	}
+
+	// The main menu's credits, as its Credits item starts them: the menu fades out, the credits scroll up from below
+	// the screen line by line, and once the last line has left the top they close by themselves and the menu is back.
+	[Fact]
+	public void CreditsScrollToTheirEndAndCloseByThemselves()
+	{
+		QualitySettings.vSyncCount = 0;
+		GameObject templates = new GameObject("Menu Templates");
+		templates.AddComponent<UITemplateManager>();
+		ModTests.AddChild(templates, typeof(UIButton), "MainMenuButtonTemplate").gameObject.SetActive(false);
+		GameObject account = new GameObject("ParadoxAccountPanel");
+		account.SetActive(false);
+		account.AddComponent<UIPanel>();
+		UIScrollablePanel credits = (UIScrollablePanel)UIView.GetAView().AddUIComponent(typeof(UIScrollablePanel));
+		credits.size = new Vector2(400f, 300f);
+		CreditsScroller scroller = credits.gameObject.AddComponent<CreditsScroller>();
+		scroller.m_ScrollSpeed = 1000f;
+		scroller.m_DefaultTag = new CreditsScroller.TagInfo { m_Font = credits.gameObject.AddComponent<UIDynamicFont>(), m_FontSize = 16 };
+		scroller.m_Tags = new[] { new CreditsScroller.TagInfo { tagName = "screenspace", m_TagType = CreditsScroller.TagType.Space, m_FixedHeight = true, m_Height = 0 } };
+		MainMenu menu = ModTests.BuildPanel<MainMenu>(delegate (UIPanel p)
+		{
+			MainMenu m = p.GetComponent<MainMenu>();
+			m.m_MenuItems = new List<string> { "Continue", "Credits" };
+			m.m_MenuContainer = ModTests.AddChild(p.gameObject, typeof(UIPanel), "MenuContainer");
+			foreach (string child in new[] { "Group", "NewsFeedPanel", "WorkshopAdPanel", "Mods" })
+			{
+				ModTests.AddChild(m.m_MenuContainer.gameObject, typeof(UIPanel), child);
+			}
+			m.m_CreditsScroller = credits;
+			m.m_ParadoxPanel = account.AddComponent<ParadoxAccountPanel>();
+			m.m_BackgroundImage = (UITextureSprite)ModTests.AddChild(p.gameObject, typeof(UITextureSprite), "Background");
+			scroller.m_MainMenu = m;
+		}, "DLCPanel:UIPanel", "VersionNumber:UILabel");
+		menu.component.eventClick += delegate (UIComponent c, UIMouseEventParameter e) { Invoke(menu, "OnClick", c, e); };
+		try
+		{
+			Assert.Empty(TestSetup.ErrorsDuring(delegate
+			{
+				menu.Find<UIButton>("Credits").SimulateClick();
+				Assert.True(TestSetup.RunUntil(() => credits.isVisible, 5f));
+				Assert.False(menu.m_MenuContainer.Find("Group").isVisible);
+				Assert.True(TestSetup.RunUntil(() => credits.childCount > 0, 5f));
+				Assert.True(TestSetup.RunUntil(() => !credits.isVisible, 10f));
+				Assert.Equal(0, credits.childCount);
+				Assert.True(menu.m_MenuContainer.Find("Group").isVisible);
+			}));
+		}
+		finally
+		{
+			UnityEngine.Object.Destroy(menu.gameObject);
+			UnityEngine.Object.Destroy(credits.gameObject);
+			UnityEngine.Object.Destroy(account);
+			UnityEngine.Object.Destroy(templates);
+		}
+	}
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -21,6 +22,32 @@ public static class TestSetup
 	public static string dataPath
 	{
 		get { return Environment.GetEnvironmentVariable("GAME_DATA_PATH"); }
+	}
+
+	// The errors and exceptions logged while the action runs.
+	public static List<string> ErrorsDuring(Action action)
+	{
+		List<string> errors = new List<string>();
+		Application.LogCallback hook = delegate (string condition, string stackTrace, LogType type)
+		{
+			if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert)
+			{
+				lock (errors)
+				{
+					errors.Add(condition + "\n" + stackTrace);
+				}
+			}
+		};
+		Application.logMessageReceivedThreaded += hook;
+		try
+		{
+			action();
+		}
+		finally
+		{
+			Application.logMessageReceivedThreaded -= hook;
+		}
+		return errors;
 	}
 
 	// Runs frames until the condition holds; false if it doesn't within the time.

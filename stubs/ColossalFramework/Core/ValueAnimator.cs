@@ -60,6 +60,11 @@ namespace ColossalFramework
 
 		public bool isDone => m_Elapsed >= m_Time;
 
+		internal bool SameAs(AnimatedFloat other)
+		{
+			return m_Start == other.m_Start && m_End == other.m_End && m_Time == other.m_Time && m_Easing == other.m_Easing;
+		}
+
 		public void Advance(float deltaTime)
 		{
 			m_Elapsed += deltaTime;
@@ -135,9 +140,17 @@ namespace ColossalFramework
 			Animate(name, setter, value, null);
 		}
 
+		// Asked again with the same values while it runs (a caller repeating its request each frame), the animation goes
+		// on where it is; other values take its place.
 		public static void Animate(string name, Action<float> setter, AnimatedFloat value, Action onComplete)
 		{
 			EnsureRunner();
+			if (sRunning.TryGetValue(name, out Entry running) && running.value.SameAs(value))
+			{
+				running.setter = setter;
+				running.onComplete = onComplete;
+				return;
+			}
 			sRunning[name] = new Entry
 			{
 				setter = setter,

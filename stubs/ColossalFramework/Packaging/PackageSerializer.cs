@@ -344,8 +344,13 @@ namespace ColossalFramework.Packaging
 					w.Write(PackageFormat.Material);
 					w.Write(material.name ?? string.Empty);
 					w.Write((material.shader != null) ? material.shader.name : string.Empty);
-					WriteValue(material.mainTexture);
-					WriteValue(material.color);
+					Dictionary<string, object> properties = material.GetProperties();
+					w.Write(properties.Count);
+					foreach (KeyValuePair<string, object> property in properties)
+					{
+						w.Write(property.Key);
+						WriteValue(property.Value);
+					}
 					return;
 				case UnityEngine.ScriptableObject scriptable:
 					NewId(scriptable);
@@ -1072,8 +1077,11 @@ namespace ColossalFramework.Packaging
 				Material material = new Material(Shader.Find(shaderName));
 				material.name = name;
 				m_Objects[id] = material;
-				material.mainTexture = ReadValue() as Texture;
-				material.color = (Color)ReadValue();
+				int count = r.ReadInt32();
+				for (int i = 0; i < count; i++)
+				{
+					material.SetProperty(r.ReadString(), ReadValue());
+				}
 				return material;
 			}
 

@@ -1,4 +1,5 @@
-// Stand-in for the platform's workshop: offline, no items; every request completes at once as a failure.
+// Stand-in for the platform's workshop: offline, no items; every request completes as a failure.
+using ColossalFramework.Threading;
 using UnityEngine;
 
 namespace ColossalFramework.PlatformServices
@@ -60,6 +61,8 @@ namespace ColossalFramework.PlatformServices
 		private static readonly PublishedFileId[] kNoItems = new PublishedFileId[0];
 
 		internal bool m_Available;
+
+		private ulong m_LastHandle;
 
 		public event UGCDetailsHandler eventUGCRequestUGCDetailsCompleted;
 
@@ -136,17 +139,21 @@ namespace ColossalFramework.PlatformServices
 			return false;
 		}
 
-		// The upload fails at once: the handle is invalid and the submit event reports the failure.
+		// The upload fails: the call gives a new handle, and the submit event reports the failure on the main
+		// thread's next frame, once the caller holds that handle.
 		public UGCHandle UpdateItem(PublishedFileId id, string title, string description, string changeNote, string previewPath, string contentPath, string[] tags)
 		{
 			SubmitItemUpdateResult result = default(SubmitItemUpdateResult);
 			result.result = Result.Fail;
 			result.publishedFileId = id;
-			if (eventSubmitItemUpdate != null)
+			ThreadHelper.dispatcher.Dispatch(delegate
 			{
-				eventSubmitItemUpdate(result, true);
-			}
-			return UGCHandle.invalid;
+				if (eventSubmitItemUpdate != null)
+				{
+					eventSubmitItemUpdate(result, true);
+				}
+			});
+			return new UGCHandle(++m_LastHandle);
 		}
 
 		public ItemUpdateStatus GetUpdateStatus(UGCHandle handle)

@@ -35,11 +35,12 @@ namespace ColossalFramework.UI
 		private UIPivotPoint m_Pivot;
 		[SerializeField]
 		private UIAnchorStyle m_Anchor = UIAnchorStyle.Top | UIAnchorStyle.Left;
+		[SerializeField]
+		private UIComponent m_TooltipBox;
 
 		public object objectUserData;
 		public string stringUserData;
 		public Vector2 arbitraryPivotOffset;
-		public UIComponent tooltipBox;
 		public UITooltipAnchor tooltipAnchor;
 		public bool playAudioEvents;
 		public bool clipChildren;
@@ -360,6 +361,13 @@ namespace ColossalFramework.UI
 		{
 			get { return m_Opacity; }
 			set { m_Opacity = Mathf.Clamp01(value); }
+		}
+
+		// A component with no tooltip box of its own uses its view's.
+		public UIComponent tooltipBox
+		{
+			get { return m_TooltipBox != null ? m_TooltipBox : GetUIView().defaultTooltipBox; }
+			set { m_TooltipBox = value; }
 		}
 
 		public string tooltip

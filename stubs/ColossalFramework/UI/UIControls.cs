@@ -226,18 +226,22 @@ namespace ColossalFramework.UI
 			}
 		}
 
-		// Kept within the content: 0 up to how far the children reach past the view.
+		// Not below 0; set by code it may pass the end of the content (the credits scroll their last line out at the
+		// top). The children move with it.
 		public Vector2 scrollPosition
 		{
 			get { return m_ScrollPosition; }
 			set
 			{
-				Vector2 view = CalculateViewSize();
-				Vector2 max = new Vector2(Mathf.Max(0f, view.x - width + scrollPadding.horizontal), Mathf.Max(0f, view.y - height + scrollPadding.vertical));
-				value = new Vector2(Mathf.Clamp(value.x, 0f, max.x), Mathf.Clamp(value.y, 0f, max.y));
+				value = Vector2.Max(value, Vector2.zero);
 				if (m_ScrollPosition.x != value.x || m_ScrollPosition.y != value.y)
 				{
+					Vector3 delta = new Vector3(value.x - m_ScrollPosition.x, value.y - m_ScrollPosition.y);
 					m_ScrollPosition = value;
+					foreach (UIComponent c in components)
+					{
+						c.relativePosition -= delta;
+					}
 					UpdateScrollbars();
 					eventScrollPositionChanged?.Invoke(this, value);
 				}
@@ -259,16 +263,26 @@ namespace ColossalFramework.UI
 			return extent;
 		}
 
+		// How far the children reach past the view.
+		private Vector2 maxScrollPosition
+		{
+			get
+			{
+				Vector2 view = CalculateViewSize();
+				return new Vector2(Mathf.Max(0f, view.x - width + scrollPadding.horizontal), Mathf.Max(0f, view.y - height + scrollPadding.vertical));
+			}
+		}
+
 		public void ScrollToBottom()
 		{
-			scrollPosition = new Vector2(m_ScrollPosition.x, float.MaxValue);
+			scrollPosition = new Vector2(m_ScrollPosition.x, maxScrollPosition.y);
 		}
 
 		// Lays out again after children changed, keeping the scroll position within the content.
 		public override void Invalidate()
 		{
 			Reset();
-			scrollPosition = m_ScrollPosition;
+			scrollPosition = Vector2.Min(m_ScrollPosition, maxScrollPosition);
 		}
 
 		public void Reset()

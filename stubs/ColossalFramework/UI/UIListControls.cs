@@ -331,7 +331,7 @@ namespace ColossalFramework.UI
 			}
 		}
 
-		// Adds a tab: the button (named name) to this strip and the page to the tab container, with components of the given types added to the page.
+		// Adds a tab: the button (named name) to this strip and the page (named name + "Panel") to the tab container, with components of the given types added to the page.
 		public UIComponent AddTab(string name, GameObject tabTemplate, GameObject pageTemplate, params Type[] customComponents)
 		{
 			UIComponent tab = AttachUIComponent(tabTemplate);
@@ -350,7 +350,7 @@ namespace ColossalFramework.UI
 				UIComponent page = m_TabPages.AttachUIComponent(pageTemplate);
 				if (page != null)
 				{
-					page.name = name;
+					page.name = name + "Panel";
 					foreach (Type type in customComponents)
 					{
 						page.gameObject.AddComponent(type);

@@ -32,6 +32,8 @@ namespace ColossalFramework.UI
 		public UITextureAtlas defaultAtlas;
 		public UIComponent panelsLibraryModalEffect;
 
+		private UIComponent m_DefaultTooltipBox;
+
 		private void Awake()
 		{
 			if (!s_Views.Contains(this))
@@ -60,6 +62,21 @@ namespace ColossalFramework.UI
 				return new GameObject("UIView").AddComponent<UIView>();
 			}
 			return s_Views[0];
+		}
+
+		// The tooltip box of the components that have none of their own: a hidden label, made on first use.
+		public UIComponent defaultTooltipBox
+		{
+			get
+			{
+				if (m_DefaultTooltipBox == null)
+				{
+					m_DefaultTooltipBox = AddUIComponent(typeof(UILabel));
+					m_DefaultTooltipBox.name = "DefaultTooltip";
+					m_DefaultTooltipBox.Hide();
+				}
+				return m_DefaultTooltipBox;
+			}
 		}
 
 		public static UIPanelLibrary library
