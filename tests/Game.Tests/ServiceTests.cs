@@ -451,7 +451,7 @@ public class ServiceTests
 		ChirpEffect effect = new ChirpEffect { m_message = "Nice park!" };
 		try
 		{
-			using (ErrorLog log = new ErrorLog())
+			Assert.Empty(TestSetup.ErrorsDuring(delegate
 			{
 				TestChirperBase.calls.Clear();
 				GameLevel.NewGame("Chirpville");
@@ -471,8 +471,7 @@ public class ServiceTests
 				Assert.Equal(new[] { "new 0 Nice park!", "updated" }, TestChirperBase.calls);
 				GameLevel.ToMainMenu();
 				Assert.Equal("released", TestChirperBase.calls.Last());
-				Assert.Empty(log.errors);
-			}
+			}));
 		}
 		finally
 		{
@@ -544,7 +543,7 @@ public class ServiceTests
 		SavedBool hints = new SavedBool(Settings.tutorialMessages, Settings.gameSettingsFile, DefaultSettings.tutorialMessages);
 		try
 		{
-			using (ErrorLog log = new ErrorLog())
+			Assert.Empty(TestSetup.ErrorsDuring(delegate
 			{
 				hints.value = false;
 				GameLevel.NewGame("Guideville");
@@ -579,8 +578,7 @@ public class ServiceTests
 				Assert.True(TestSetup.RunUntil(() => panel.isVisible, 30f));
 				SimulationManager.instance.AddAction(EconomyManager.instance.m_economyNotUsedGuide.Disable);
 				Assert.True(TestSetup.RunUntil(() => !panel.isVisible, 10f));
-				Assert.Empty(log.errors);
-			}
+			}));
 		}
 		finally
 		{
@@ -624,7 +622,7 @@ public class ServiceTests
 		LoadingManager.instance.m_simulationDataReady += ui;
 		try
 		{
-			using (ErrorLog log = new ErrorLog())
+			Assert.Empty(TestSetup.ErrorsDuring(delegate
 			{
 				GameLevel.Load(null, GameLevel.NewGameMetaData("Radioville"));
 				panel.ShowRadio();
@@ -635,8 +633,7 @@ public class ServiceTests
 				((UIButton)panel.Find("StationsList").components[0]).SimulateClick();
 				Assert.True(TestSetup.RunUntil(() => text.text == tracks[1].GetLocalizedTitle(), 5f));
 				Assert.Same(stations[1], AudioManager.instance.GetActiveRadioChannelInfo());
-				Assert.Empty(log.errors);
-			}
+			}));
 		}
 		finally
 		{

@@ -65,30 +65,3 @@ public static class TestSetup
 		return true;
 	}
 }
-
-// The errors and exceptions logged, from any thread, while it is open.
-internal sealed class ErrorLog : IDisposable
-{
-	public readonly List<string> errors = new List<string>();
-
-	public ErrorLog()
-	{
-		Application.logMessageReceivedThreaded += OnLog;
-	}
-
-	private void OnLog(string condition, string stackTrace, LogType type)
-	{
-		if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert)
-		{
-			lock (errors)
-			{
-				errors.Add(condition + "\n" + stackTrace);
-			}
-		}
-	}
-
-	public void Dispose()
-	{
-		Application.logMessageReceivedThreaded -= OnLog;
-	}
-}
