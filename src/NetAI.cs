@@ -405,7 +405,7 @@ public class NetAI : PrefabAI
 	}
 
 	// Build check of the net tool for one piece from start over middle to end: inside the owned
-	// area.
+	// area and, when tested, clear of buildings (those owning its end nodes aside).
 	public virtual ToolBase.ToolErrors CheckBuildPosition(bool test, bool visualize, bool overlay, bool autofix, ref NetTool.ControlPoint startPoint, ref NetTool.ControlPoint middlePoint, ref NetTool.ControlPoint endPoint, out BuildingInfo ownerBuilding, out Vector3 ownerPosition, out Vector3 ownerDirection, out int productionRate)
 	{
 		ownerBuilding = null;
@@ -417,6 +417,25 @@ public class NetAI : PrefabAI
 		if (areaManager.PointOutOfArea(startPoint.m_position) || areaManager.PointOutOfArea(endPoint.m_position))
 		{
 			errors |= ToolBase.ToolErrors.OutOfArea;
+		}
+		if (test)
+		{
+			Bezier3 bezier = default(Bezier3);
+			bezier.a = startPoint.m_position;
+			bezier.d = endPoint.m_position;
+			NetSegment.CalculateMiddlePoints(bezier.a, middlePoint.m_direction, bezier.d, -endPoint.m_direction, true, true, out bezier.b, out bezier.c);
+			float halfWidth = GetCollisionHalfWidth();
+			Vector3 previous = bezier.a;
+			for (int i = 1; i <= 8; i++)
+			{
+				Vector3 next = bezier.Position(i / 8f);
+				Vector3 side = new Vector3(next.z - previous.z, 0f, previous.x - next.x).normalized * halfWidth;
+				if (Singleton<BuildingManager>.instance.OverlapQuad(Quad2.XZ(previous - side, previous + side, next + side, next - side), Mathf.Min(previous.y, next.y) + m_info.m_minHeight, Mathf.Max(previous.y, next.y) + m_info.m_maxHeight, GetCollisionType(), m_info.m_class.m_layer, 0, startPoint.m_node, endPoint.m_node))
+				{
+					errors |= ToolBase.ToolErrors.ObjectCollision;
+				}
+				previous = next;
+			}
 		}
 		return errors;
 	}

@@ -366,21 +366,12 @@ public class NetManager : SimulationManagerBase<NetManager, NetProperties>, ISim
 		Vector3 d = m_nodes.m_buffer[m_segments.m_buffer[segment].m_endNode].m_position;
 		Vector3 b;
 		Vector3 c;
-		bool smoothStart = (m_nodes.m_buffer[m_segments.m_buffer[segment].m_startNode].m_flags & NetNode.Flags.Middle) != 0;
-		bool smoothEnd = (m_nodes.m_buffer[m_segments.m_buffer[segment].m_endNode].m_flags & NetNode.Flags.Middle) != 0;
-		NetSegment.CalculateMiddlePoints(a, m_segments.m_buffer[segment].m_startDirection, d, m_segments.m_buffer[segment].m_endDirection, smoothStart, smoothEnd, out b, out c);
+		// The curve as the segment's lanes and the net tool lay it.
+		NetSegment.CalculateMiddlePoints(a, m_segments.m_buffer[segment].m_startDirection, d, m_segments.m_buffer[segment].m_endDirection, true, true, out b, out c);
 		Bezier3 bezier = new Bezier3(a, b, c, d);
 		m_segments.m_buffer[segment].m_middlePosition = bezier.Position(0.5f);
 		// Length along eight straight pieces; the curve lies inside the box of its control points.
-		float length = 0f;
-		Vector3 previous = a;
-		for (int i = 1; i <= 8; i++)
-		{
-			Vector3 next = bezier.Position(i * 0.125f);
-			length += Vector3.Distance(previous, next);
-			previous = next;
-		}
-		m_segments.m_buffer[segment].m_averageLength = Mathf.Max(0.1f, length);
+		m_segments.m_buffer[segment].m_averageLength = Mathf.Max(0.1f, bezier.Length(1f, 8));
 		NetInfo info = m_segments.m_buffer[segment].Info;
 		float halfWidth = (info != null) ? info.m_halfWidth : 8f;
 		Bounds bounds = new Bounds(a, Vector3.zero);

@@ -224,7 +224,7 @@ public class NetTool : ToolBase
 			{
 				m_controlPoints[m_controlPointCount++] = m_hoverPoint;
 			}
-			else
+			else if (m_buildErrors == ToolErrors.None)
 			{
 				ControlPoint middle;
 				ControlPoint end;
@@ -368,6 +368,7 @@ public class NetTool : ToolBase
 		NetManager netManager = Singleton<NetManager>.instance;
 		nodeBuffer.Clear();
 		ToolErrors errors = ToolErrors.None;
+		Bezier3 bezier = default(Bezier3);
 		bool single = maxSegments == 0 || (startPoint.m_node != 0 && startPoint.m_node == endPoint.m_node) || VectorUtils.LengthSqrXZ(endPoint.m_position - startPoint.m_position) < 1f;
 		if (!single)
 		{
@@ -376,14 +377,19 @@ public class NetTool : ToolBase
 			Vector3 ownerDirection;
 			errors |= info.m_netAI.CheckBuildPosition(test, visualize, false, autoFix, ref startPoint, ref middlePoint, ref endPoint, out ownerBuilding, out ownerPosition, out ownerDirection, out productionRate);
 			ToolErrors infoErrors = ToolErrors.None;
-			float length = VectorUtils.LengthXZ(endPoint.m_position - startPoint.m_position);
+			// The piece's curve, as the segment built from it takes it.
+			bezier.a = startPoint.m_position;
+			bezier.d = endPoint.m_position;
+			NetSegment.CalculateMiddlePoints(bezier.a, middlePoint.m_direction, bezier.d, -endPoint.m_direction, true, true, out bezier.b, out bezier.c);
+			float length = bezier.Length(1f, 8);
 			NetInfo finalInfo = info.m_netAI.GetInfo(Mathf.Min(startPoint.m_elevation, endPoint.m_elevation), Mathf.Max(startPoint.m_elevation, endPoint.m_elevation), length, false, false, Vector3.Dot(middlePoint.m_direction, endPoint.m_direction) < 0.999f, false, ref infoErrors);
 			errors |= infoErrors;
 			if ((object)finalInfo != null)
 			{
 				info = finalInfo;
 			}
-			cost = info.m_netAI.GetConstructionCost(startPoint.m_position, endPoint.m_position, startPoint.m_elevation, endPoint.m_elevation);
+			// Charged for the curve's length, laid out straight from the start.
+			cost = info.m_netAI.GetConstructionCost(bezier.a, bezier.a + VectorUtils.NormalizeXZ(bezier.d - bezier.a) * length, startPoint.m_elevation, endPoint.m_elevation);
 		}
 		if (!netManager.CheckLimits())
 		{
@@ -415,6 +421,28 @@ public class NetTool : ToolBase
 		if (needMoney && cost != 0 && (Singleton<ToolManager>.instance.m_properties.m_mode & ItemClass.Availability.Game) != ItemClass.Availability.None && Singleton<EconomyManager>.instance.FetchResource(EconomyManager.Resource.Construction, cost, info.m_class) != cost)
 		{
 			return ToolErrors.NotEnoughMoney;
+		}
+		// A piece drawn across a segment of its layer is joined to it: the segment is cut at the
+		// crossing and the piece is built in two through the node made there.
+		float t = 1f;
+		ushort crossed = (single || maxSegments < 2) ? (ushort)0 : FindCrossing(info, bezier, startPoint, endPoint, out t);
+		if (crossed != 0)
+		{
+			ControlPoint crossing = default(ControlPoint);
+			crossing.m_node = SplitSegment(crossed, bezier.Position(t));
+			crossing.m_position = netManager.m_nodes.m_buffer[crossing.m_node].m_position;
+			crossing.m_direction = VectorUtils.NormalizeXZ(bezier.Tangent(t));
+			crossing.m_elevation = Mathf.Lerp(startPoint.m_elevation, endPoint.m_elevation, t);
+			ControlPoint middle = middlePoint;
+			ushort node;
+			int pieceCost;
+			ToolErrors pieceErrors = CreateNode(info, startPoint, middle, crossing, nodeBuffer, maxSegments - 1, false, false, visualize, autoFix, false, invert, switchDir, relocateBuildingID, out firstNode, out node, out segment, out pieceCost, out productionRate);
+			if (pieceErrors != ToolErrors.None)
+			{
+				return pieceErrors;
+			}
+			middle.m_direction = crossing.m_direction;
+			return CreateNode(info, crossing, middle, endPoint, nodeBuffer, maxSegments - 1, false, false, visualize, autoFix, false, invert, switchDir, relocateBuildingID, out node, out lastNode, out segment, out pieceCost, out productionRate);
 		}
 		SimulationManager simulationManager = Singleton<SimulationManager>.instance;
 		firstNode = startPoint.m_node;
@@ -458,6 +486,43 @@ public class NetTool : ToolBase
 		}
 		simulationManager.m_currentBuildIndex++;
 		return ToolErrors.None;
+	}
+
+	// The segment of the piece's layer whose curve the piece's curve crosses first, and where along
+	// the piece (t); segments at the piece's ends, those of buildings and those the net may cross
+	// aside.
+	private static ushort FindCrossing(NetInfo info, Bezier3 bezier, ControlPoint startPoint, ControlPoint endPoint, out float t)
+	{
+		NetManager netManager = Singleton<NetManager>.instance;
+		ushort crossed = 0;
+		t = 1f;
+		for (int i = 1; i < netManager.m_segments.m_size; i++)
+		{
+			NetSegment data = netManager.m_segments.m_buffer[i];
+			NetInfo other = data.Info;
+			if ((data.m_flags & (NetSegment.Flags.Created | NetSegment.Flags.Deleted | NetSegment.Flags.Untouchable)) != NetSegment.Flags.Created || (object)other == null || (other.m_class.m_layer & info.m_class.m_layer) == ItemClass.Layer.None || info.m_netAI.CanIntersect(other) || i == startPoint.m_segment || i == endPoint.m_segment || data.m_startNode == startPoint.m_node || data.m_startNode == endPoint.m_node || data.m_endNode == startPoint.m_node || data.m_endNode == endPoint.m_node)
+			{
+				continue;
+			}
+			Bezier3 curve = default(Bezier3);
+			curve.a = netManager.m_nodes.m_buffer[data.m_startNode].m_position;
+			curve.d = netManager.m_nodes.m_buffer[data.m_endNode].m_position;
+			NetSegment.CalculateMiddlePoints(curve.a, data.m_startDirection, curve.d, data.m_endDirection, true, true, out curve.b, out curve.c);
+			for (int j = 0; j < 8; j++)
+			{
+				for (int k = 0; k < 8; k++)
+				{
+					float u;
+					float v;
+					if (Line2.Intersect(VectorUtils.XZ(bezier.Position(j / 8f)), VectorUtils.XZ(bezier.Position((j + 1) / 8f)), VectorUtils.XZ(curve.Position(k / 8f)), VectorUtils.XZ(curve.Position((k + 1) / 8f)), out u, out v) && u >= 0f && u <= 1f && v >= 0f && v <= 1f && (j + u) / 8f < t)
+					{
+						t = (j + u) / 8f;
+						crossed = (ushort)i;
+					}
+				}
+			}
+		}
+		return crossed;
 	}
 
 	// A piece that starts or ends on a segment joins it there: the segment is cut in two at a new

@@ -220,6 +220,32 @@ public abstract class CityObjectTests : IDisposable
 		return segment;
 	}
 
+	// What the job logs as an error or exception.
+	internal static List<string> LoggedErrors(Action job)
+	{
+		List<string> errors = new List<string>();
+		Application.LogCallback hook = delegate (string condition, string stackTrace, LogType type)
+		{
+			if (type == LogType.Error || type == LogType.Exception)
+			{
+				lock (errors)
+				{
+					errors.Add(condition);
+				}
+			}
+		};
+		Application.logMessageReceivedThreaded += hook;
+		try
+		{
+			job();
+		}
+		finally
+		{
+			Application.logMessageReceivedThreaded -= hook;
+		}
+		return errors;
+	}
+
 	internal static T UseTool<T>() where T : ToolBase
 	{
 		ToolController controller = Singleton<ToolManager>.instance.m_properties;

@@ -51,6 +51,70 @@ public class NetTests : CityObjectTests
 		Assert.Equal(segments + 4, nm.m_segmentCount);
 	}
 
+	// Crossing: a road drawn across another is joined to it at a junction that cuts both; one drawn through a building
+	// is refused with the collision error and nothing is built.
+	[Fact]
+	public void NetToolJoinsACrossedRoadAndRefusesOneThroughABuilding()
+	{
+		NetInfo road = MakeRoad(false);
+		NetManager nm = Singleton<NetManager>.instance;
+		LayRoad(road, Ground(-840f, 200f), Ground(-760f, 200f));
+		Create(MakeBuilding<PlayerBuildingAI>(ItemClass.Service.FireDepartment, 2, 2), Ground(-700f, 300f));
+		NetTool tool = UseTool<NetTool>();
+		tool.Prefab = road;
+		int segments = nm.m_segmentCount;
+		Assert.Empty(LoggedErrors(delegate
+		{
+			Assert.Equal(ToolBase.ToolErrors.None, Click(tool, -800f, 160f));
+			Assert.Equal(ToolBase.ToolErrors.None, Click(tool, -800f, 240f));
+		}));
+		ushort junction = nm.m_segments.m_buffer[FindSegment(new Vector3(-800f, 0f, 180f))].m_endNode;
+		Assert.Equal(4, nm.m_nodes.m_buffer[junction].CountSegments());
+		Assert.Equal(segments + 3, nm.m_segmentCount);
+		Click(tool, 0f, 0f, 1);
+		Assert.Equal(ToolBase.ToolErrors.None, Click(tool, -740f, 300f));
+		Assert.Equal(ToolBase.ToolErrors.ObjectCollision, Click(tool, -660f, 300f));
+		Assert.Equal(segments + 3, nm.m_segmentCount);
+	}
+
+	// A curve laid in curved mode (start, bend, end) is charged for its length, not for the distance between its ends,
+	// and its lanes run as long as it does.
+	[Fact]
+	public void CurvedRoadCostsItsLengthWhichItsLanesShare()
+	{
+		NetInfo road = MakeRoad(false);
+		NetManager nm = Singleton<NetManager>.instance;
+		NetTool tool = UseTool<NetTool>();
+		tool.Prefab = road;
+		tool.m_mode = NetTool.Mode.Curved;
+		long cash = m_city.m_economy.LastCashAmount;
+		try
+		{
+			Assert.Empty(LoggedErrors(delegate
+			{
+				Click(tool, 200f, 800f);
+				Click(tool, 280f, 800f);
+				Assert.Equal(ToolBase.ToolErrors.None, Click(tool, 280f, 880f));
+			}));
+		}
+		finally
+		{
+			tool.m_mode = NetTool.Mode.Straight;
+		}
+		ushort segment = (ushort)Array.FindIndex(nm.m_segments.m_buffer, s => s.m_flags != NetSegment.Flags.None && s.Info == road);
+		CityFixture.Sim(delegate { nm.SimulationStep(0); });
+		float length = nm.m_segments.m_buffer[segment].m_averageLength;
+		float lanes = 0f;
+		for (uint lane = nm.m_segments.m_buffer[segment].m_lanes; lane != 0; lane = nm.m_lanes.m_buffer[lane].m_nextLane)
+		{
+			lanes += nm.m_lanes.m_buffer[lane].m_length / road.m_lanes.Length;
+		}
+		Assert.Equal(length, lanes, 0.5f);
+		CityFixture.EndSlot();
+		Assert.Equal(cash - road.m_netAI.GetConstructionCost(Vector3.zero, new Vector3(length, 0f, 0f), 0f, 0f), m_city.m_economy.LastCashAmount);
+		Assert.NotEqual(road.m_netAI.GetConstructionCost(Vector3.zero, new Vector3(80f, 0f, 80f), 0f, 0f), road.m_netAI.GetConstructionCost(Vector3.zero, new Vector3(length, 0f, 0f), 0f, 0f));
+	}
+
 	// Bulldozing a road: the segment goes with the nodes it leaves alone and the zoning blocks along it.
 	[Fact]
 	public void BulldozedRoadTakesItsLoneNodesAndZoningBlocksAlong()
