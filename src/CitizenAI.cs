@@ -1,5 +1,6 @@
 using System;
 using ColossalFramework;
+using ColossalFramework.Globalization;
 using ColossalFramework.Math;
 using UnityEngine;
 
@@ -38,14 +39,16 @@ public class CitizenAI : PrefabAI
 		return m_info.m_color0;
 	}
 
+	// Where the instance goes: its target building; with none it is lost.
 	public virtual string GetLocalizedStatus(ushort instanceID, ref CitizenInstance data, out InstanceID target)
 	{
 		target = InstanceID.Empty;
 		if (data.m_targetBuilding != 0)
 		{
 			target.Building = data.m_targetBuilding;
+			return Locale.Get("CITIZEN_STATUS_GOINGTO");
 		}
-		return string.Empty;
+		return Locale.Get("CITIZEN_STATUS_CONFUSED");
 	}
 
 	// Status of a citizen, told by the instance walking for it; a citizen staying inside a

@@ -133,6 +133,37 @@ public class CitizenManager : SimulationManagerBase<CitizenManager, CitizenPrope
 		m_instanceCount = (int)(m_instances.ItemCount() - 1);
 	}
 
+	// The walking (spawned) citizen instance nearest to the ray's start that the ray passes
+	// through, each taken as a ball around its middle as wide as it is tall.
+	public bool RayCast(Segment3 ray, CitizenInstance.Flags ignoreFlags, out Vector3 hit, out ushort instanceIndex)
+	{
+		hit = Vector3.zero;
+		instanceIndex = 0;
+		float nearest = float.MaxValue;
+		for (int i = 1; i < m_instances.m_size; i++)
+		{
+			CitizenInstance.Flags flags = m_instances.m_buffer[i].m_flags;
+			if ((flags & (CitizenInstance.Flags.Created | CitizenInstance.Flags.Deleted | CitizenInstance.Flags.Character)) != (CitizenInstance.Flags.Created | CitizenInstance.Flags.Character) || (flags & ignoreFlags) != CitizenInstance.Flags.None)
+			{
+				continue;
+			}
+			CitizenInfo info = m_instances.m_buffer[i].Info;
+			if (info == null)
+			{
+				continue;
+			}
+			Vector3 center = m_instances.m_buffer[i].GetLastFrameData().m_position + new Vector3(0f, info.m_height * 0.5f, 0f);
+			float radius = Mathf.Max(info.m_radius, info.m_height * 0.5f);
+			if (Segment3.DistanceSqr(ray.a, ray.b, center) <= radius * radius && Vector3.SqrMagnitude(center - ray.a) < nearest)
+			{
+				nearest = Vector3.SqrMagnitude(center - ray.a);
+				hit = center;
+				instanceIndex = (ushort)i;
+			}
+		}
+		return instanceIndex != 0;
+	}
+
 	// A chain of units for a building or vehicle: one unit a household, and one unit for every five
 	// workers, visitors, passengers or students.
 	public bool CreateUnits(out uint firstUnit, ref Randomizer randomizer, ushort building, ushort vehicle, int homeCount, int workCount, int visitCount, int passengerCount, int studentCount)

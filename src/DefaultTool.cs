@@ -4,8 +4,8 @@ using ColossalFramework;
 using ColossalFramework.Math;
 using UnityEngine;
 
-// The tool in hand when no other is chosen: clicking a building opens its info panel. In the
-// asset editor a building can be dragged to another place.
+// The tool in hand when no other is chosen: clicking a building, a vehicle or a walking citizen
+// opens its info panel. In the asset editor a building can be dragged to another place.
 public class DefaultTool : ToolBase
 {
 	// Called with the building after it was dragged to a new place.
@@ -20,6 +20,8 @@ public class DefaultTool : ToolBase
 	private Vector3 m_mousePosition;
 
 	private ushort m_hoverBuilding;
+
+	private InstanceID m_hoverInstance;
 
 	private ushort m_dragBuilding;
 
@@ -36,11 +38,9 @@ public class DefaultTool : ToolBase
 			{
 				m_dragBuilding = m_hoverBuilding;
 			}
-			else if (m_hoverBuilding != 0)
+			else if (!m_hoverInstance.IsEmpty)
 			{
-				InstanceID id = InstanceID.Empty;
-				id.Building = m_hoverBuilding;
-				OpenWorldInfoPanel(id, m_mousePosition);
+				OpenWorldInfoPanel(m_hoverInstance, m_mousePosition);
 			}
 			else
 			{
@@ -72,19 +72,37 @@ public class DefaultTool : ToolBase
 		if (!m_mouseRayValid || !RayCast(input, out output))
 		{
 			m_hoverBuilding = 0;
+			m_hoverInstance = InstanceID.Empty;
 			return;
 		}
 		m_mousePosition = output.m_hitPos;
 		Vector3 hit;
 		ushort building;
+		ushort vehicle;
+		ushort citizen;
+		InstanceID hover = InstanceID.Empty;
+		float nearest = float.MaxValue;
 		if (Singleton<BuildingManager>.instance.RayCast(input.m_ray, ItemClass.Service.None, ItemClass.SubService.None, ItemClass.Layer.Default, Building.Flags.None, out hit, out building))
 		{
 			m_hoverBuilding = building;
+			hover.Building = building;
+			nearest = Vector3.SqrMagnitude(hit - input.m_ray.a);
 		}
 		else
 		{
 			m_hoverBuilding = 0;
 		}
+		// A vehicle or a walking citizen nearer along the ray is picked instead.
+		if (Singleton<VehicleManager>.instance.RayCast(input.m_ray, Vehicle.Flags.None, out hit, out vehicle) && Vector3.SqrMagnitude(hit - input.m_ray.a) < nearest)
+		{
+			hover.Vehicle = vehicle;
+			nearest = Vector3.SqrMagnitude(hit - input.m_ray.a);
+		}
+		if (Singleton<CitizenManager>.instance.RayCast(input.m_ray, CitizenInstance.Flags.None, out hit, out citizen) && Vector3.SqrMagnitude(hit - input.m_ray.a) < nearest)
+		{
+			hover.CitizenInstance = citizen;
+		}
+		m_hoverInstance = hover;
 	}
 
 	private IEnumerator MoveBuilding(ushort building, Vector3 position)
@@ -196,11 +214,54 @@ public class DefaultTool : ToolBase
 			{
 				WorldInfoPanel.Show<ServicePersonWorldInfoPanel>(position, id);
 			}
+			else
+			{
+				// A resident or tourist: the panel shows the citizen walking here.
+				InstanceID citizen = InstanceID.Empty;
+				citizen.Citizen = Singleton<CitizenManager>.instance.m_instances.m_buffer[id.CitizenInstance].m_citizen;
+				OpenWorldInfoPanel(citizen, position);
+			}
 			break;
 		}
 		case InstanceType.Citizen:
-			WorldInfoPanel.Show<CitizenWorldInfoPanel>(position, id);
+			if ((Singleton<CitizenManager>.instance.m_citizens.m_buffer[id.Citizen].m_flags & Citizen.Flags.Tourist) != Citizen.Flags.None)
+			{
+				WorldInfoPanel.Show<TouristWorldInfoPanel>(position, id);
+			}
+			else
+			{
+				WorldInfoPanel.Show<CitizenWorldInfoPanel>(position, id);
+			}
 			break;
+		case InstanceType.Vehicle:
+		{
+			// A line's vehicle, a citizen's (a tourist's) own vehicle, or a service vehicle of the
+			// building it belongs to.
+			ushort first = Singleton<VehicleManager>.instance.m_vehicles.m_buffer[id.Vehicle].GetFirstVehicle(id.Vehicle);
+			VehicleInfo info = Singleton<VehicleManager>.instance.m_vehicles.m_buffer[first].Info;
+			if ((object)info == null)
+			{
+				break;
+			}
+			InstanceID owner = info.m_vehicleAI.GetOwnerID(first, ref Singleton<VehicleManager>.instance.m_vehicles.m_buffer[first]);
+			if (Singleton<VehicleManager>.instance.m_vehicles.m_buffer[first].m_transportLine != 0)
+			{
+				WorldInfoPanel.Show<PublicTransportVehicleWorldInfoPanel>(position, id);
+			}
+			else if (owner.Citizen == 0)
+			{
+				WorldInfoPanel.Show<CityServiceVehicleWorldInfoPanel>(position, id);
+			}
+			else if ((Singleton<CitizenManager>.instance.m_citizens.m_buffer[owner.Citizen].m_flags & Citizen.Flags.Tourist) != Citizen.Flags.None)
+			{
+				WorldInfoPanel.Show<TouristVehicleWorldInfoPanel>(position, id);
+			}
+			else
+			{
+				WorldInfoPanel.Show<CitizenVehicleWorldInfoPanel>(position, id);
+			}
+			break;
+		}
 		}
 	}
 }

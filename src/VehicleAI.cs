@@ -16,14 +16,22 @@ public class VehicleAI : PrefabAI
 		return 0f;
 	}
 
+	// Where the vehicle heads: its target building, else back to the building it belongs to; with
+	// neither it is lost.
 	public virtual string GetLocalizedStatus(ushort vehicleID, ref Vehicle data, out InstanceID target)
 	{
 		target = InstanceID.Empty;
 		if (data.m_targetBuilding != 0)
 		{
 			target.Building = data.m_targetBuilding;
+			return Locale.Get("VEHICLE_STATUS_GOINGTO");
 		}
-		return Locale.Get("VEHICLE_STATUS_DEFAULT");
+		if (data.m_sourceBuilding != 0)
+		{
+			target.Building = data.m_sourceBuilding;
+			return Locale.Get("VEHICLE_STATUS_GOINGBACK");
+		}
+		return Locale.Get("VEHICLE_STATUS_CONFUSED");
 	}
 
 	public virtual string GetLocalizedStatus(ushort parkedVehicleID, ref VehicleParked data, out InstanceID target)

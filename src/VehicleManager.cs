@@ -163,6 +163,38 @@ public class VehicleManager : SimulationManagerBase<VehicleManager, VehiclePrope
 		}
 	}
 
+	// The spawned vehicle nearest to the ray's start that the ray passes through, each taken as a
+	// ball around the middle of its body as wide as its longest side.
+	public bool RayCast(Segment3 ray, Vehicle.Flags ignoreFlags, out Vector3 hit, out ushort vehicleIndex)
+	{
+		hit = Vector3.zero;
+		vehicleIndex = 0;
+		float nearest = float.MaxValue;
+		for (int i = 1; i < m_vehicles.m_size; i++)
+		{
+			Vehicle.Flags flags = m_vehicles.m_buffer[i].m_flags;
+			if ((flags & (Vehicle.Flags.Created | Vehicle.Flags.Deleted | Vehicle.Flags.Spawned)) != (Vehicle.Flags.Created | Vehicle.Flags.Spawned) || (flags & ignoreFlags) != Vehicle.Flags.None)
+			{
+				continue;
+			}
+			VehicleInfo info = m_vehicles.m_buffer[i].Info;
+			if (info == null)
+			{
+				continue;
+			}
+			Vector3 size = info.m_generatedInfo.m_size;
+			Vector3 center = m_vehicles.m_buffer[i].GetLastFramePosition() + new Vector3(0f, size.y * 0.5f, 0f);
+			float radius = Mathf.Max(size.x, size.y, size.z) * 0.5f;
+			if (Segment3.DistanceSqr(ray.a, ray.b, center) <= radius * radius && Vector3.SqrMagnitude(center - ray.a) < nearest)
+			{
+				nearest = Vector3.SqrMagnitude(center - ray.a);
+				hit = center;
+				vehicleIndex = (ushort)i;
+			}
+		}
+		return vehicleIndex != 0;
+	}
+
 	public bool CreateParkedVehicle(out ushort parked, ref Randomizer randomizer, VehicleInfo info, Vector3 position, Quaternion rotation, uint ownerCitizen)
 	{
 		if (!m_parkedVehicles.CreateItem(out parked, ref randomizer))

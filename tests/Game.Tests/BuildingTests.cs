@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using ColossalFramework;
+using ColossalFramework.Globalization;
 using ColossalFramework.Math;
+using ColossalFramework.UI;
 using UnityEngine;
 using Xunit;
 
@@ -495,6 +497,74 @@ public class BuildingTests : CityObjectTests
 		StepCitizen(instance);
 		Assert.Equal(CitizenInstance.Flags.None, cm.m_instances.m_buffer[instance].m_flags);
 		Assert.Equal(Citizen.Flags.None, cm.m_citizens.m_buffer[citizen].m_flags);
+	}
+
+	// Picking: a click of the default tool on a service vehicle out in the world opens the service vehicle panel, and
+	// one on a walking resident the citizen panel; each panel's status tells where it goes, with the building linked.
+	[Fact]
+	public void ClickedVehicleAndCitizenShowWhereTheyGo()
+	{
+		VehicleInfo car = Make<VehicleInfo>(delegate (VehicleInfo v)
+		{
+			v.m_class = Class(ItemClass.Service.Garbage);
+			v.m_generatedInfo = ScriptableObject.CreateInstance<VehicleInfoGen>();
+			v.m_generatedInfo.m_size = new Vector3(3f, 3f, 8f);
+			v.gameObject.AddComponent<VehicleAI>();
+		});
+		CitizenInfo resident = Make<CitizenInfo>(delegate (CitizenInfo c)
+		{
+			c.m_class = Class(ItemClass.Service.Residential);
+			c.m_agePhase = Citizen.AgePhase.Adult0;
+			c.gameObject.AddComponent<ResidentAI>();
+		});
+		BuildingInfo info = MakeBuilding<PlayerBuildingAI>(ItemClass.Service.Garbage, 2, 2);
+		ushort depot = Create(info, Ground(-1200f, 1200f));
+		ushort target = Create(info, Ground(-1300f, 1200f));
+		VehicleManager vm = Singleton<VehicleManager>.instance;
+		CitizenManager cm = Singleton<CitizenManager>.instance;
+		ushort vehicle = 0;
+		ushort instance = 0;
+		CityFixture.Sim(delegate
+		{
+			SimulationManager sm = Singleton<SimulationManager>.instance;
+			Assert.True(vm.CreateVehicle(out vehicle, ref sm.m_randomizer, car, Ground(-1100f, 1200f), TransferManager.TransferReason.Garbage, false, true));
+			car.m_vehicleAI.SetSource(vehicle, ref vm.m_vehicles.m_buffer[vehicle], depot);
+			car.m_vehicleAI.SetTarget(vehicle, ref vm.m_vehicles.m_buffer[vehicle], target);
+			vm.m_vehicles.m_buffer[vehicle].m_flags |= Vehicle.Flags.Spawned;
+			vm.AddToGrid(vehicle, ref vm.m_vehicles.m_buffer[vehicle]);
+			uint citizen;
+			Assert.True(cm.CreateCitizen(out citizen, 100, 0, ref sm.m_randomizer));
+			resident.m_gender = Citizen.GetGender(citizen);
+			Assert.True(cm.CreateCitizenInstance(out instance, ref sm.m_randomizer, resident, citizen));
+			resident.m_citizenAI.SetTarget(instance, ref cm.m_instances.m_buffer[instance], target, false);
+			cm.m_instances.m_buffer[instance].SetLastFrameData(new CitizenInstance.Frame { m_position = Ground(-1100f, 1260f) });
+			cm.m_instances.m_buffer[instance].Spawn(instance);
+		});
+		GameObject container = new GameObject("FullScreenContainer");
+		container.transform.SetParent(UIView.GetAView().transform, false);
+		container.AddComponent<UIPanel>();
+		CityServiceVehicleWorldInfoPanel vehiclePanel = ModTests.BuildPanel<CityServiceVehicleWorldInfoPanel>(p => p.Find<UISprite>("VehicleType").atlas = ScriptableObject.CreateInstance<UITextureAtlas>(), "VehicleName:UITextField", "Status:UILabel", "Target:UIButton", "Type:UILabel", "Owner:UIButton", "VehicleType:UISprite");
+		CitizenWorldInfoPanel citizenPanel = ModTests.BuildPanel<CitizenWorldInfoPanel>(p => ModTests.AddChild(ModTests.AddChild(p.gameObject, typeof(UIPanel), "ResidenceRow").gameObject, typeof(UIButton), "Residence"), "PersonName:UITextField", "Status:UILabel", "Target:UIButton", "Occupation:UILabel", "Workplace:UIButton", "Happiness:UISprite", "AgeEducation:UILabel", "Home:UILabel");
+		try
+		{
+			DefaultTool tool = UseTool<DefaultTool>();
+			Assert.Empty(LoggedErrors(delegate
+			{
+				Click(tool, -1100f, 1200f);
+				Assert.True(vehiclePanel.component.isVisible);
+				Assert.Equal(Locale.Get("VEHICLE_STATUS_GOINGTO"), vehiclePanel.Find<UILabel>("Status").text);
+				Assert.Equal(new InstanceID { Building = target }, vehiclePanel.Find<UIButton>("Target").objectUserData);
+				Click(tool, -1100f, 1260f);
+				Assert.True(citizenPanel.component.isVisible);
+				Assert.Equal(Locale.Get("CITIZEN_STATUS_GOINGTO"), citizenPanel.Find<UILabel>("Status").text);
+				Assert.Equal(new InstanceID { Building = target }, citizenPanel.Find<UIButton>("Target").objectUserData);
+			}));
+		}
+		finally
+		{
+			WorldInfoPanel.HideAllWorldInfoPanels();
+			UnityEngine.Object.DestroyImmediate(container);
+		}
 	}
 
 	// The citizen manager's step on the frame that holds the instance (4096 instances a frame, 16 frames a round).
