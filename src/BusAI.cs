@@ -1,5 +1,6 @@
 using System;
 using ColossalFramework;
+using ColossalFramework.Globalization;
 using UnityEngine;
 
 // A bus of a public transport line: at each stop its passengers get off and those waiting get on,
@@ -21,6 +22,18 @@ public class BusAI : CarAI
 			AtStop(vehicleID, ref data);
 		}
 		base.SimulationStep(vehicleID, ref data, physicsLodRefPos);
+	}
+
+	// A line's bus heads for its next stop, a net node, not a building.
+	public override string GetLocalizedStatus(ushort vehicleID, ref Vehicle data, out InstanceID target)
+	{
+		if (data.m_transportLine == 0)
+		{
+			return base.GetLocalizedStatus(vehicleID, ref data, out target);
+		}
+		target = InstanceID.Empty;
+		target.NetNode = data.m_targetBuilding;
+		return Locale.Get("VEHICLE_STATUS_GOINGTO");
 	}
 
 	// A line's bus stays at the stop it reached.

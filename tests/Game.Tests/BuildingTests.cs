@@ -222,32 +222,6 @@ public abstract class CityObjectTests : IDisposable
 		return segment;
 	}
 
-	// What the job logs as an error or exception.
-	internal static List<string> LoggedErrors(Action job)
-	{
-		List<string> errors = new List<string>();
-		Application.LogCallback hook = delegate (string condition, string stackTrace, LogType type)
-		{
-			if (type == LogType.Error || type == LogType.Exception)
-			{
-				lock (errors)
-				{
-					errors.Add(condition);
-				}
-			}
-		};
-		Application.logMessageReceivedThreaded += hook;
-		try
-		{
-			job();
-		}
-		finally
-		{
-			Application.logMessageReceivedThreaded -= hook;
-		}
-		return errors;
-	}
-
 	internal static T UseTool<T>() where T : ToolBase
 	{
 		ToolController controller = Singleton<ToolManager>.instance.m_properties;
@@ -548,7 +522,7 @@ public class BuildingTests : CityObjectTests
 		try
 		{
 			DefaultTool tool = UseTool<DefaultTool>();
-			Assert.Empty(LoggedErrors(delegate
+			Assert.Empty(TestSetup.ErrorsDuring(delegate
 			{
 				Click(tool, -1100f, 1200f);
 				Assert.True(vehiclePanel.component.isVisible);

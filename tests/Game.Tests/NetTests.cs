@@ -66,7 +66,7 @@ public class NetTests : CityObjectTests
 		NetTool tool = UseTool<NetTool>();
 		tool.Prefab = road;
 		int segments = nm.m_segmentCount;
-		Assert.Empty(LoggedErrors(delegate
+		Assert.Empty(TestSetup.ErrorsDuring(delegate
 		{
 			Assert.Equal(ToolBase.ToolErrors.None, Click(tool, -800f, 160f));
 			Assert.Equal(ToolBase.ToolErrors.None, Click(tool, -800f, 240f));
@@ -93,7 +93,7 @@ public class NetTests : CityObjectTests
 		long cash = m_city.m_economy.LastCashAmount;
 		try
 		{
-			Assert.Empty(LoggedErrors(delegate
+			Assert.Empty(TestSetup.ErrorsDuring(delegate
 			{
 				Click(tool, 200f, 800f);
 				Click(tool, 280f, 800f);
