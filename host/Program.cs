@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Cities.DemoMode;
 using ColossalFramework;
 using ColossalFramework.UI;
 using UnityEngine;
@@ -21,6 +22,7 @@ public static class Host
 	private static readonly Dictionary<string, ItemClass.Availability> s_playerScenes = new Dictionary<string, ItemClass.Availability>
 	{
 		{ "Game", ItemClass.Availability.Game },
+		{ "DemoMode", ItemClass.Availability.Game },
 		{ "MapEditor", ItemClass.Availability.MapEditor },
 		{ "AssetEditor", ItemClass.Availability.AssetEditor },
 		{ "ThemeEditor", ItemClass.Availability.ThemeEditor },
@@ -51,7 +53,10 @@ public static class Host
 			s_quitAsked = true;
 		};
 		Start(gameArgs.ToArray());
-		return Run(frames) ? 0 : 1;
+		int code = Run(frames) ? 0 : 1;
+		// The engine ends the player's threads (the simulation's among them) when it stops.
+		Environment.Exit(code);
+		return code;
 	}
 
 	public static void Start(string[] gameArgs)
@@ -93,6 +98,11 @@ public static class Host
 		if (s_playerScenes.TryGetValue(name, out mode))
 		{
 			CreateGameScene(mode);
+			// The demo's game scene: the camera's demo controller, which the demo loader stops before each reload.
+			if (name == "DemoMode")
+			{
+				Camera.main.gameObject.AddComponent<DemoController>();
+			}
 			return true;
 		}
 		if (name.EndsWith("Properties"))
@@ -107,7 +117,7 @@ public static class Host
 		return s_scenes.Contains(name);
 	}
 
-	// The main camera with its controller, the underground camera and the sun, which the managers find by tag, and
+	// The main camera with its controller, its cinematic controller and the effects that one drives, the underground camera and the sun, which the managers find by tag, and
 	// the GameController object: the ToolController in the scene's mode with the game's tools, and the editors' own.
 	private static void CreateGameScene(ItemClass.Availability mode)
 	{
@@ -119,6 +129,9 @@ public static class Host
 		// The scene's post-effect chains (image effects, which the stand-in doesn't make) are empty.
 		cameraController.m_NormalPostChain = new MonoBehaviour[0];
 		cameraController.m_InfoPostChain = new MonoBehaviour[0];
+		camera.AddComponent<FadeEffect>();
+		camera.AddComponent<UnityStandardAssets.ImageEffects.DepthOfField>();
+		camera.AddComponent<CinematicCameraController>();
 		camera.SetActive(true);
 		new GameObject("Underground View").AddComponent<Camera>().tag = "UndergroundView";
 		new GameObject("Main Light").AddComponent<Light>().tag = "MainLight";
@@ -145,9 +158,10 @@ public static class Host
 	}
 
 	// The renderer's properties (it takes the cameras when they come in), the sky's (the time of day), and those
-	// whose managers' steps and frames read them: the economy's (no banks), the milestones (none), the districts'
-	// (their names' blank font, atlas and materials), the weather's, the info views' and those a map theme holds,
-	// each with the class's own defaults.
+	// whose managers' steps, tools and frames read them: the economy's (no banks), the milestones (none), the
+	// districts' (their names' blank font, atlas and materials) and parks', the weather's, the info views', the
+	// resource maps', the trees' and props' (no effects), the map tiles' (their prices) and those a map theme
+	// holds, each with the class's own defaults.
 	private static void CreatePropertiesScene()
 	{
 		GameObject properties = new GameObject("Properties");
@@ -157,6 +171,17 @@ public static class Host
 		properties.AddComponent<DayNightProperties>().m_AmbientColor = new DayNightProperties.AmbientColor();
 		properties.AddComponent<EconomyProperties>().m_banks = new EconomyManager.Bank[0];
 		properties.AddComponent<UnlockProperties>();
+		// The parks' values are those the code takes without them: neutral factors, the fixed deterioration, upkeep
+		// and maintenance, no cap and no level up; no milestones.
+		DistrictParkProperties parks = properties.AddComponent<DistrictParkProperties>();
+		int parkTypes = Slots(typeof(DistrictPark.ParkType));
+		parks.m_parkLevelMilestones = new ManualMilestone[parkTypes * 6];
+		parks.m_parkLevelInfo = Enumerable.Repeat(new DistrictParkProperties.ParkLevelInfo { m_defaultTicketPrice = 10, m_visitorCapacityFactor = 100, m_entertainmentFactor = 100, m_attractivenessFactor = 100, m_visitorLevelupRequirement = int.MaxValue, m_entertainmentLevelupRequirement = int.MaxValue, m_maxAttractiveness = ushort.MaxValue }, parkTypes * 6).ToArray();
+		parks.m_industryLevelInfo = Enumerable.Repeat(new DistrictParkProperties.IndustryLevelInfo { m_productionLevelupRequirement = int.MaxValue, m_workerLevelupRequirement = int.MaxValue, m_processingRateFactor = 100, m_pollutionFactor = 100 }, 6).ToArray();
+		parks.m_parkAreaDeteriorationRate = new AnimationCurve(new Keyframe(0f, 75f));
+		parks.m_parkAreaEntertainmentFactor = new AnimationCurve(new Keyframe(0f, 1f));
+		parks.m_parkAreaUpkeepCost = Enumerable.Repeat(new AnimationCurve(new Keyframe(0f, 3f)), parkTypes).ToArray();
+		parks.m_parkAreaMaxMaintenanceLevel = Enumerable.Repeat(new AnimationCurve(new Keyframe(0f, 3000f)), 6).ToArray();
 		DistrictProperties districts = properties.AddComponent<DistrictProperties>();
 		districts.m_areaMaterial = new Material((Shader)null);
 		districts.m_areaNameFont = properties.AddComponent<UIDynamicFont>();
@@ -164,6 +189,10 @@ public static class Host
 		districts.m_areaIconAtlas = ScriptableObject.CreateInstance<UITextureAtlas>();
 		districts.m_areaIconAtlas.material = new Material((Shader)null);
 		properties.AddComponent<WeatherProperties>();
+		properties.AddComponent<ImmaterialResourceProperties>().m_resourceColors = new Color[ImmaterialResourceManager.RESOURCE_COUNT];
+		properties.AddComponent<TreeProperties>();
+		properties.AddComponent<PropProperties>();
+		properties.AddComponent<GameAreaProperties>().m_baseAreaPrices = new[] { 500000 };
 		// The terrain's, roads', buildings' and disasters' properties, which a map theme replaces and a theme saves,
 		// with blank textures for their art.
 		TerrainProperties terrain = properties.AddComponent<TerrainProperties>();
@@ -173,16 +202,24 @@ public static class Host
 		BuildingProperties buildings = properties.AddComponent<BuildingProperties>();
 		buildings.m_floorDiffuse = buildings.m_baseDiffuse = buildings.m_baseNormal = buildings.m_burnedDiffuse = buildings.m_abandonedDiffuse = buildings.m_lightColorPalette = new Texture2D(4, 4);
 		buildings.m_cityNameGroups = ScriptableObject.CreateInstance<CityNameGroups>();
+		buildings.m_serviceSounds = new AudioInfo[Slots(typeof(ItemClass.Service))];
+		buildings.m_subServiceSounds = new AudioInfo[Slots(typeof(ItemClass.SubService))];
 		properties.AddComponent<DisasterProperties>().m_disasterSettings = new DisasterProperties.DisasterSettings[0];
 		properties.GetComponent<DayNightProperties>().m_MoonTexture = new Texture2D(4, 4);
 		// The info views' colours: one set a mode (the defaults) and one a kind of route.
 		InfoProperties info = properties.AddComponent<InfoProperties>();
-		info.m_modeProperties = new InfoProperties.ModeProperties[(int)Enum.GetValues(typeof(InfoManager.InfoMode)).Cast<InfoManager.InfoMode>().Max() + 1];
+		info.m_modeProperties = new InfoProperties.ModeProperties[Slots(typeof(InfoManager.InfoMode))];
 		for (int i = 0; i < info.m_modeProperties.Length; i++)
 		{
 			info.m_modeProperties[i] = new InfoProperties.ModeProperties();
 		}
 		info.m_routeColors = new Color[6];
 		properties.SetActive(true);
+	}
+
+	// A slot for each value of the enum, as the scene's arrays indexed by it hold.
+	private static int Slots(Type type)
+	{
+		return Enum.GetValues(type).Cast<object>().Max(v => Convert.ToInt32(v)) + 1;
 	}
 }

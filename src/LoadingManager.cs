@@ -1299,8 +1299,11 @@ public class LoadingManager : Singleton<LoadingManager> {
 			Singleton<SimulationManager>.instance.m_metaData.m_environment = "Sunny";
 			Singleton<SimulationManager>.instance.m_metaData.Merge(ngs);
 			CheckMetaData(Singleton<SimulationManager>.instance.m_metaData);
-			// No data is read to anchor the clock, so it is anchored here as SimulationManager.Data does.
-			Singleton<SimulationManager>.instance.m_timeOffsetTicks = Singleton<SimulationManager>.instance.m_metaData.m_currentDateTime.Ticks - Singleton<SimulationManager>.instance.m_currentFrameIndex * Singleton<SimulationManager>.instance.m_timePerFrame.Ticks;
+			// No data is read to anchor the clock, so a date the metadata gives (a new map's or theme's gives none)
+			// anchors it here as SimulationManager.Data does.
+			if (Singleton<SimulationManager>.instance.m_metaData.m_currentDateTime.Ticks != 0) {
+				Singleton<SimulationManager>.instance.m_timeOffsetTicks = Singleton<SimulationManager>.instance.m_metaData.m_currentDateTime.Ticks - Singleton<SimulationManager>.instance.m_currentFrameIndex * Singleton<SimulationManager>.instance.m_timePerFrame.Ticks;
+			}
 			m_metaDataLoaded = true;
 		} else {
 			Stream stream = asset.GetStream();

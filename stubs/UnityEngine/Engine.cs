@@ -593,11 +593,14 @@ namespace UnityEngine
 			if (s_quitCancelled)
 				return;
 			s_quitRequested = true;
-			// The engine destroys every object when it shuts down.
-			foreach (GameObject go in s_gameObjects.ToArray())
+			// The engine destroys every object when it shuts down: the scenes' first, then those kept across loads.
+			foreach (bool kept in new[] { false, true })
 			{
-				if (!go.m_destroyed && go.m_transform.m_parent is null)
-					DestroyNow(go);
+				foreach (GameObject go in s_gameObjects.ToArray())
+				{
+					if (!go.m_destroyed && go.m_transform.m_parent is null && (go.m_scene == dontDestroyOnLoadScene) == kept)
+						DestroyNow(go);
+				}
 			}
 			foreach (ScriptableObject so in s_scriptables.ToArray())
 				DestroyNow(so);

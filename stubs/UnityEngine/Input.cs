@@ -1,4 +1,5 @@
-// Stand-in for the Unity engine: Input (no device: nothing is ever pressed), KeyCode and Cursor.
+// Stand-in for the Unity engine: Input (no device: nothing is ever pressed, the pointer rests at the screen's
+// centre), KeyCode and Cursor.
 
 namespace UnityEngine
 {
@@ -50,7 +51,7 @@ namespace UnityEngine
 	{
 		public static bool anyKey { get { return false; } }
 		public static bool anyKeyDown { get { return false; } }
-		public static Vector3 mousePosition { get { return Vector3.zero; } }
+		public static Vector3 mousePosition { get { return new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, 0f); } }
 		public static IMECompositionMode imeCompositionMode { get; set; }
 
 		public static bool GetKey(KeyCode key) { return false; }

@@ -229,7 +229,7 @@ public abstract class CityObjectTests : IDisposable
 	}
 
 	// The engine's part of a click: the mouse points straight down at (x, z) from the main camera put above it (the
-	// engine stand-in's mouse stays at the screen's corner), a frame passes, the tool takes its simulation step, then the
+	// engine stand-in's mouse rests at the screen's centre), a frame passes, the tool takes its simulation step, then the
 	// engine hands the tool the button's down and up events and the simulation runs what the tool queued.
 	internal static ToolBase.ToolErrors Click(ToolBase tool, float x, float z, int button = 0)
 	{
@@ -590,7 +590,7 @@ public class BuildingTests : CityObjectTests
 		Assert.Equal(Mathf.PI / 2f, pm.m_props.m_buffer[placed].Angle, 2);
 	}
 
-	private static void WithMesh(GameObject go)
+	internal static void WithMesh(GameObject go)
 	{
 		go.AddComponent<MeshFilter>().sharedMesh = new Mesh();
 		go.AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null);

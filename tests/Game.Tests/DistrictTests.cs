@@ -129,7 +129,7 @@ public class DistrictTests : IDisposable
 		return tool;
 	}
 
-	// Points the main camera straight down at the position, so the engine's mouse (at the screen's corner) is over it.
+	// Points the main camera straight down at the position, so the engine's mouse (at the screen's centre) is over it.
 	internal static void PointAt(Vector3 position)
 	{
 		Camera camera = MainCamera();

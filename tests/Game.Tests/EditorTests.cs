@@ -9,6 +9,30 @@ using Xunit;
 
 public class EditorTests
 {
+	// The map editor opened after a game: a new map's metadata gives no date, so the clock keeps its anchor and runs
+	// with nothing logged as an error.
+	[Fact]
+	public void MapEditorOpenedAfterAGameLogsNoError()
+	{
+		GameLevel.NewGame("Before the editor");
+		GameLevel.Run(100);
+		GameLevel.ToMainMenu();
+		try
+		{
+			Assert.Empty(SimulationTests.Errors(delegate
+			{
+				SimulationMetaData ngs = new SimulationMetaData { m_gameInstanceIdentifier = Guid.NewGuid().ToString(), m_newMapAppVersion = 180610064u, m_updateMode = SimulationManager.UpdateMode.NewMap };
+				Assert.NotNull(LoadingManager.instance.LoadLevel(null, "MapEditor", "InMapEditor", ngs, false));
+				Assert.True(TestSetup.RunUntil(() => LoadingManager.instance.m_loadingComplete && !LoadingManager.instance.m_currentlyLoading, 60f));
+				TestSetup.RunUntil(() => false, 0.5f);
+			}));
+		}
+		finally
+		{
+			GameLevel.ToMainMenu();
+		}
+	}
+
 	// The map editor as the new-map panel starts it: its scene comes in with the tool controller in the editor's mode
 	// and the editor's own tools. The ground is shaped, the save-map panel writes the map into a package in the maps
 	// folder, and a new game started on that map (as the new-game panel starts it) has the ground as it was saved.

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Reflection.Emit;
+using Cities.DemoMode;
 using ColossalFramework;
 using ColossalFramework.IO;
 using ColossalFramework.Packaging;
@@ -329,6 +330,33 @@ public class LoadingTests
 		finally
 		{
 			UnityEngine.Object.Destroy(probe.gameObject);
+			GameLevel.ToMainMenu();
+		}
+	}
+
+	// A demo build's loader loads its level in the demo scene: the level comes up with the game's tool controller and
+	// the camera's demo controller, and nothing is logged as an error.
+	[Fact]
+	public void DemoModeLoadsItsLevel()
+	{
+		GameLevel.ToMainMenu();
+		GameObject loader = new GameObject("Demo Mode Loader");
+		try
+		{
+			Assert.Empty(SimulationTests.Errors(delegate
+			{
+				loader.AddComponent<DemoModeLoader>();
+				Assert.True(TestSetup.RunUntil(() => LoadingManager.instance.m_loadingComplete && !LoadingManager.instance.m_currentlyLoading, 60f));
+				EngineHost.RunFrame();
+			}));
+			Assert.Equal("DemoMode", SceneManager.GetActiveScene().name);
+			Assert.Equal(ItemClass.Availability.Game, ToolManager.instance.m_properties.m_mode);
+			Assert.NotNull(Camera.main.GetComponent<DemoController>());
+		}
+		finally
+		{
+			UnityEngine.Object.Destroy(loader);
+			DemoModeLoader.instance = null;
 			GameLevel.ToMainMenu();
 		}
 	}

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using ColossalFramework;
 using UnityEngine;
 using Xunit;
 
@@ -30,6 +31,18 @@ public class SimulationTests : IClassFixture<NewGameFixture>
 	[Fact]
 	public void NewCityPlaysWithNoErrorLogged()
 	{
+		Assert.InRange((m_sim.m_currentGameTime - m_sim.m_metaData.m_currentDateTime).Duration(), TimeSpan.Zero, TimeSpan.FromDays(1));
+		Assert.Empty(Errors(delegate
+		{
+			uint frame = m_sim.m_currentFrameIndex;
+			GameLevel.Run(300);
+			Assert.True(m_sim.m_currentFrameIndex >= frame + 300);
+		}));
+	}
+
+	// The errors and exceptions logged while the action runs.
+	internal static List<string> Errors(Action action)
+	{
 		List<string> errors = new List<string>();
 		Application.LogCallback hook = delegate (string condition, string stackTrace, LogType type)
 		{
@@ -41,19 +54,228 @@ public class SimulationTests : IClassFixture<NewGameFixture>
 				}
 			}
 		};
-		Assert.InRange((m_sim.m_currentGameTime - m_sim.m_metaData.m_currentDateTime).Duration(), TimeSpan.Zero, TimeSpan.FromDays(1));
 		Application.logMessageReceivedThreaded += hook;
 		try
 		{
-			uint frame = m_sim.m_currentFrameIndex;
-			GameLevel.Run(300);
-			Assert.True(m_sim.m_currentFrameIndex >= frame + 300);
+			action();
 		}
 		finally
 		{
 			Application.logMessageReceivedThreaded -= hook;
 		}
-		Assert.Empty(errors);
+		return errors;
+	}
+
+	// The tree and prop tools plant where clicked in the city, with the placement effect the scene's properties give.
+	[Fact]
+	public void TreeAndPropPlacedInTheCityLogNoError()
+	{
+		TreeInfo tree = CityObjectTests.Make<TreeInfo>(delegate (TreeInfo t)
+		{
+			t.m_class = CityObjectTests.Class(ItemClass.Service.Beautification);
+			t.m_generatedInfo = ScriptableObject.CreateInstance<TreeInfoGen>();
+			t.m_generatedInfo.m_size = new Vector3(4f, 10f, 4f);
+			BuildingTests.WithMesh(t.gameObject);
+		});
+		PropInfo prop = CityObjectTests.Make<PropInfo>(delegate (PropInfo p)
+		{
+			p.m_class = CityObjectTests.Class(ItemClass.Service.Beautification);
+			p.m_generatedInfo = ScriptableObject.CreateInstance<PropInfoGen>();
+			p.m_generatedInfo.m_size = new Vector3(1f, 2f, 1f);
+			BuildingTests.WithMesh(p.gameObject);
+		});
+		int trees = TreeManager.instance.m_treeCount;
+		int props = PropManager.instance.m_propCount;
+		Reward(1000000);
+		// The camera stays where the clicks put it.
+		CameraController camera = Camera.main.GetComponent<CameraController>();
+		camera.enabled = false;
+		try
+		{
+			Assert.Empty(Errors(delegate
+			{
+				PropTool propTool = CityObjectTests.UseTool<PropTool>();
+				propTool.m_prefab = prop;
+				propTool.m_mode = PropTool.Mode.Single;
+				Assert.Equal(ToolBase.ToolErrors.None, CityObjectTests.Click(propTool, 100f, 160f));
+				TreeTool treeTool = CityObjectTests.UseTool<TreeTool>();
+				treeTool.m_prefab = tree;
+				treeTool.m_mode = TreeTool.Mode.Single;
+				Assert.Equal(ToolBase.ToolErrors.None, CityObjectTests.Click(treeTool, 100f, 100f));
+			}));
+			Assert.Equal(trees + 1, TreeManager.instance.m_treeCount);
+			Assert.Equal(props + 1, PropManager.instance.m_propCount);
+		}
+		finally
+		{
+			DistrictTests.Restore();
+			CityFixture.Sim(delegate
+			{
+				for (uint i = 1; i < TreeManager.instance.m_trees.m_size; i++)
+				{
+					if (TreeManager.instance.m_trees.m_buffer[i].m_flags != 0 && TreeManager.instance.m_trees.m_buffer[i].Info == tree)
+					{
+						TreeManager.instance.ReleaseTree(i);
+					}
+				}
+				for (int i = 1; i < PropManager.instance.m_props.m_size; i++)
+				{
+					if (PropManager.instance.m_props.m_buffer[i].m_flags != 0 && PropManager.instance.m_props.m_buffer[i].Info == prop)
+					{
+						PropManager.instance.ReleaseProp((ushort)i);
+					}
+				}
+			});
+			CityObjectTests.Destroy(tree);
+			CityObjectTests.Destroy(prop);
+			camera.enabled = true;
+		}
+	}
+
+	// The tile beside the start tile has the scene's base price, and buying it as the tile panel does takes that.
+	[Fact]
+	public void TileHasItsPriceAndBuyingTakesIt()
+	{
+		GameAreaManager areas = GameAreaManager.instance;
+		areas.GetStartTile(out int x, out int z);
+		int tile = areas.GetTileIndex(x + 1, z);
+		int price = areas.CalculateTilePrice(tile);
+		Assert.True(price >= 500000);
+		Reward(price);
+		long cash = EconomyManager.instance.InternalCashAmount;
+		try
+		{
+			Assert.True(areas.CanUnlock(x + 1, z));
+			AsyncTask task = m_sim.AddAction(ToolsModifierControl.GetTool<GameAreaTool>().UnlockArea(tile));
+			Assert.True(TestSetup.RunUntil(() => task.completed, 10f));
+			Assert.True(areas.IsUnlocked(x + 1, z));
+			Assert.Equal(cash - price, EconomyManager.instance.InternalCashAmount);
+		}
+		finally
+		{
+			CityFixture.Sim(() => areas.SetStartTile(areas.GetTileIndex(x, z)));
+		}
+	}
+
+	// A park painted in the city and stepped: its milestones, factors and upkeep come from the scene's park properties.
+	[Fact]
+	public void ParkPaintedAndSteppedLogsNothing()
+	{
+		CameraController camera = Camera.main.GetComponent<CameraController>();
+		camera.enabled = false;
+		DistrictTool tool = DistrictTests.UseTool<DistrictTool>();
+		tool.m_layer = DistrictTool.Layer.Parks;
+		tool.m_mode = DistrictTool.Mode.Paint;
+		tool.m_parkType = DistrictPark.ParkType.Generic;
+		Vector3 p = new Vector3(-200f, 0f, 100f);
+		byte park = 0;
+		try
+		{
+			Assert.Empty(Errors(delegate
+			{
+				DistrictTests.PointAt(p);
+				DistrictTests.Step(tool);
+				DistrictTests.Stroke(tool, 0);
+				park = DistrictManager.instance.GetPark(p);
+				GameLevel.Run(256);
+			}));
+			Assert.NotEqual(0, park);
+			Assert.Equal(DistrictPark.ParkLevel.Level1, DistrictManager.instance.m_parks.m_buffer[park].m_parkLevel);
+		}
+		finally
+		{
+			tool.m_mode = DistrictTool.Mode.Erase;
+			DistrictTests.Stroke(tool, 0);
+			camera.enabled = true;
+			DistrictTests.Restore();
+		}
+	}
+
+	// A working service building beside the camera: its loop sound is looked up in the scene's service sounds.
+	[Fact]
+	public void ServiceBuildingNearTheCameraRunsWithNoErrorLogged()
+	{
+		BuildingInfo info = CityObjectTests.MakeBuilding<PlayerBuildingAI>(ItemClass.Service.FireDepartment, 2, 2);
+		CameraController camera = Camera.main.GetComponent<CameraController>();
+		camera.enabled = false;
+		ushort id = CityObjectTests.Create(info, CityObjectTests.Ground(camera.transform.position.x, camera.transform.position.z));
+		try
+		{
+			CityFixture.Sim(() => BuildingManager.instance.m_buildings.m_buffer[id].m_flags |= Building.Flags.Active);
+			Assert.Empty(Errors(() => TestSetup.RunUntil(() => false, 0.5f)));
+		}
+		finally
+		{
+			camera.enabled = true;
+			CityObjectTests.Release(id);
+			CityObjectTests.Destroy(info);
+		}
+	}
+
+	// The cinematic camera panel's start of the built-in script: the script takes the camera and fades out; its end
+	// gives the camera back.
+	[Fact]
+	public void CinematicCameraRunsItsScript()
+	{
+		CinematicCameraController cinematic = Camera.main.GetComponent<CinematicCameraController>();
+		Assert.Empty(Errors(delegate
+		{
+			cinematic.enabled = true;
+			cinematic.StartScript(cinematic.wrapper.builtinCameraExtension);
+			Assert.False(Camera.main.GetComponent<CameraController>().enabled);
+			Assert.True(TestSetup.RunUntil(() => Camera.main.GetComponent<FadeEffect>().amount == 1f, 5f));
+			cinematic.AbortScript();
+			cinematic.enabled = false;
+		}));
+		Assert.True(Camera.main.GetComponent<CameraController>().enabled);
+		DistrictTests.Restore();
+	}
+
+	// A world info panel's location button: the camera goes to the building it targets.
+	[Fact]
+	public void CameraReachesTheBuildingAPanelTargets()
+	{
+		BuildingInfo info = CityObjectTests.MakeBuilding<PlayerBuildingAI>(ItemClass.Service.FireDepartment, 2, 2);
+		Vector3 position = CityObjectTests.Ground(-300f, 250f);
+		ushort id = CityObjectTests.Create(info, position);
+		CameraController camera = ToolsModifierControl.cameraController;
+		try
+		{
+			camera.SetTarget(new InstanceID { Building = id }, position, true);
+			Assert.True(TestSetup.RunUntil(() => Vector3.Distance(camera.m_currentPosition, position) < 20f, 10f), camera.m_currentPosition.ToString());
+		}
+		finally
+		{
+			camera.ClearTarget();
+			CityObjectTests.Release(id);
+			CityObjectTests.Destroy(info);
+		}
+	}
+
+	// The fire safety info view shows the fire coverage map in the colour the scene's resource properties give.
+	[Fact]
+	public void ResourceInfoViewShowsWithNoErrorLogged()
+	{
+		try
+		{
+			Assert.Empty(Errors(delegate
+			{
+				InfoManager.instance.SetCurrentMode(InfoManager.InfoMode.FireSafety, InfoManager.SubInfoMode.Default);
+				DistrictTests.ApplyInfoMode();
+			}));
+			Assert.NotEqual(ImmaterialResourceManager.Resource.None, ImmaterialResourceManager.instance.ResourceMapVisible);
+		}
+		finally
+		{
+			InfoManager.instance.SetCurrentMode(InfoManager.InfoMode.None, InfoManager.SubInfoMode.Default);
+			DistrictTests.ApplyInfoMode();
+		}
+	}
+
+	// A new game without a map starts without money; a reward gives the city what a purchase costs.
+	private static void Reward(int amount)
+	{
+		CityFixture.Sim(() => EconomyManager.instance.AddResource(EconomyManager.Resource.RewardAmount, amount, ItemClass.Service.None, ItemClass.SubService.None, ItemClass.Level.None));
 	}
 
 	[Fact]
