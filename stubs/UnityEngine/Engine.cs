@@ -459,10 +459,11 @@ namespace UnityEngine
 			CancelInvoke(mb, null);
 		}
 
-		private static void DestroyGameObject(GameObject root)
+		private static void DestroyGameObject(params GameObject[] roots)
 		{
 			List<GameObject> all = new List<GameObject>();
-			Collect(root, all);
+			foreach (GameObject root in roots)
+				Collect(root, all);
 			foreach (GameObject go in all)
 				go.m_destroyQueued = true;
 			foreach (GameObject go in all)
@@ -487,11 +488,14 @@ namespace UnityEngine
 					c.m_destroyed = true;
 				go.m_destroyed = true;
 			}
-			Transform parent = root.m_transform.m_parent;
-			if (!(parent is null))
+			foreach (GameObject root in roots)
 			{
-				parent.m_children.Remove(root.m_transform);
-				root.m_transform.m_parent = null;
+				Transform parent = root.m_transform.m_parent;
+				if (!(parent is null))
+				{
+					parent.m_children.Remove(root.m_transform);
+					root.m_transform.m_parent = null;
+				}
 			}
 			s_registryDirty = true;
 		}
@@ -593,15 +597,8 @@ namespace UnityEngine
 			if (s_quitCancelled)
 				return;
 			s_quitRequested = true;
-			// The engine destroys every object when it shuts down: the scenes' first, then those kept across loads.
-			foreach (bool kept in new[] { false, true })
-			{
-				foreach (GameObject go in s_gameObjects.ToArray())
-				{
-					if (!go.m_destroyed && go.m_transform.m_parent is null && (go.m_scene == dontDestroyOnLoadScene) == kept)
-						DestroyNow(go);
-				}
-			}
+			// The engine destroys every object when it shuts down, all together: an OnDestroy still finds the others.
+			DestroyGameObject(s_gameObjects.FindAll(go => !go.m_destroyed && go.m_transform.m_parent is null).ToArray());
 			foreach (ScriptableObject so in s_scriptables.ToArray())
 				DestroyNow(so);
 		}
