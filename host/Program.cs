@@ -117,8 +117,9 @@ public static class Host
 		return s_scenes.Contains(name);
 	}
 
-	// The main camera with its controller, its cinematic controller and the effects that one drives, the underground camera and the sun, which the managers find by tag, and
-	// the GameController object: the ToolController in the scene's mode with the game's tools, and the editors' own.
+	// The main camera with its controller (and the cinematic one with the effects it drives), the underground camera
+	// and the sun, which the managers find by tag, and the GameController object: the ToolController in the scene's
+	// mode with the game's tools, and the editors' own.
 	private static void CreateGameScene(ItemClass.Availability mode)
 	{
 		GameObject camera = new GameObject("Main Camera");
@@ -160,7 +161,7 @@ public static class Host
 	// The renderer's properties (it takes the cameras when they come in), the sky's (the time of day), and those
 	// whose managers' steps, tools and frames read them: the economy's (no banks), the milestones (none), the
 	// districts' (their names' blank font, atlas and materials) and parks', the weather's, the info views', the
-	// resource maps', the trees' and props' (no effects), the map tiles' (their prices) and those a map theme
+	// resource maps', the trees' and props' (no effects), the map tiles' (a base price) and those a map theme
 	// holds, each with the class's own defaults.
 	private static void CreatePropertiesScene()
 	{
@@ -171,8 +172,8 @@ public static class Host
 		properties.AddComponent<DayNightProperties>().m_AmbientColor = new DayNightProperties.AmbientColor();
 		properties.AddComponent<EconomyProperties>().m_banks = new EconomyManager.Bank[0];
 		properties.AddComponent<UnlockProperties>();
-		// The parks' values are those the code takes without them: neutral factors, the fixed deterioration, upkeep
-		// and maintenance, no cap and no level up; no milestones.
+		// The parks' values: factors of 100, the deterioration, upkeep and maintenance the code takes without them, no
+		// cap on attractiveness and no level up; no milestones.
 		DistrictParkProperties parks = properties.AddComponent<DistrictParkProperties>();
 		int parkTypes = Slots(typeof(DistrictPark.ParkType));
 		parks.m_parkLevelMilestones = new ManualMilestone[parkTypes * 6];

@@ -67,7 +67,7 @@ public abstract class CityObjectTests : IDisposable
 		s_prefabs.Remove(info);
 	}
 
-	private static void ReleaseAll()
+	internal static void ReleaseAll()
 	{
 		BuildingManager bm = Singleton<BuildingManager>.instance;
 		NetManager nm = Singleton<NetManager>.instance;

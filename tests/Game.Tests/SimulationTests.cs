@@ -109,23 +109,7 @@ public class SimulationTests : IClassFixture<NewGameFixture>
 		finally
 		{
 			DistrictTests.Restore();
-			CityFixture.Sim(delegate
-			{
-				for (uint i = 1; i < TreeManager.instance.m_trees.m_size; i++)
-				{
-					if (TreeManager.instance.m_trees.m_buffer[i].m_flags != 0 && TreeManager.instance.m_trees.m_buffer[i].Info == tree)
-					{
-						TreeManager.instance.ReleaseTree(i);
-					}
-				}
-				for (int i = 1; i < PropManager.instance.m_props.m_size; i++)
-				{
-					if (PropManager.instance.m_props.m_buffer[i].m_flags != 0 && PropManager.instance.m_props.m_buffer[i].Info == prop)
-					{
-						PropManager.instance.ReleaseProp((ushort)i);
-					}
-				}
-			});
+			CityFixture.Sim(CityObjectTests.ReleaseAll);
 			CityObjectTests.Destroy(tree);
 			CityObjectTests.Destroy(prop);
 			camera.enabled = true;
@@ -228,7 +212,6 @@ public class SimulationTests : IClassFixture<NewGameFixture>
 			cinematic.enabled = false;
 		}));
 		Assert.True(Camera.main.GetComponent<CameraController>().enabled);
-		DistrictTests.Restore();
 	}
 
 	// A world info panel's location button: the camera goes to the building it targets.
