@@ -439,6 +439,9 @@ public class DistrictTests : IDisposable
 			zoo[i] = BuildingTests.MakeBuilding<ParkBuildingAI>(ItemClass.Service.Beautification, 2, 2, b => b.GetComponent<ParkBuildingAI>().m_parkType = DistrictPark.ParkType.Zoo);
 		}
 		Assert.Equal(zoo.Length, dm.m_parkBuildingTypeCount[(int)DistrictPark.ParkType.Zoo]);
+		SimulationMetaData meta = SimulationManager.instance.m_metaData;
+		SimulationMetaData.MetaBool disabled = meta.m_disableAchievements;
+		meta.m_disableAchievements = SimulationMetaData.MetaBool.False;
 		byte park = 0;
 		Sim(delegate
 		{
@@ -457,6 +460,7 @@ public class DistrictTests : IDisposable
 			}
 			dm.ReleasePark(park);
 		});
+		meta.m_disableAchievements = disabled;
 	}
 
 	[Fact]
