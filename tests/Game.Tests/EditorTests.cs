@@ -19,7 +19,7 @@ public class EditorTests
 		GameLevel.ToMainMenu();
 		try
 		{
-			Assert.Empty(SimulationTests.Errors(delegate
+			Assert.Empty(TestSetup.ErrorsDuring(delegate
 			{
 				SimulationMetaData ngs = new SimulationMetaData { m_gameInstanceIdentifier = Guid.NewGuid().ToString(), m_newMapAppVersion = 180610064u, m_updateMode = SimulationManager.UpdateMode.NewMap };
 				Assert.NotNull(LoadingManager.instance.LoadLevel(null, "MapEditor", "InMapEditor", ngs, false));

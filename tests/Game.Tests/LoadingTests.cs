@@ -343,7 +343,7 @@ public class LoadingTests
 		GameObject loader = new GameObject("Demo Mode Loader");
 		try
 		{
-			Assert.Empty(SimulationTests.Errors(delegate
+			Assert.Empty(TestSetup.ErrorsDuring(delegate
 			{
 				loader.AddComponent<DemoModeLoader>();
 				Assert.True(TestSetup.RunUntil(() => LoadingManager.instance.m_loadingComplete && !LoadingManager.instance.m_currentlyLoading, 60f));

@@ -32,38 +32,12 @@ public class SimulationTests : IClassFixture<NewGameFixture>
 	public void NewCityPlaysWithNoErrorLogged()
 	{
 		Assert.InRange((m_sim.m_currentGameTime - m_sim.m_metaData.m_currentDateTime).Duration(), TimeSpan.Zero, TimeSpan.FromDays(1));
-		Assert.Empty(Errors(delegate
+		Assert.Empty(TestSetup.ErrorsDuring(delegate
 		{
 			uint frame = m_sim.m_currentFrameIndex;
 			GameLevel.Run(300);
 			Assert.True(m_sim.m_currentFrameIndex >= frame + 300);
 		}));
-	}
-
-	// The errors and exceptions logged while the action runs.
-	internal static List<string> Errors(Action action)
-	{
-		List<string> errors = new List<string>();
-		Application.LogCallback hook = delegate (string condition, string stackTrace, LogType type)
-		{
-			if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert)
-			{
-				lock (errors)
-				{
-					errors.Add(condition + "\n" + stackTrace);
-				}
-			}
-		};
-		Application.logMessageReceivedThreaded += hook;
-		try
-		{
-			action();
-		}
-		finally
-		{
-			Application.logMessageReceivedThreaded -= hook;
-		}
-		return errors;
 	}
 
 	// The tree and prop tools plant where clicked in the city, with the placement effect the scene's properties give.
@@ -92,7 +66,7 @@ public class SimulationTests : IClassFixture<NewGameFixture>
 		camera.enabled = false;
 		try
 		{
-			Assert.Empty(Errors(delegate
+			Assert.Empty(TestSetup.ErrorsDuring(delegate
 			{
 				PropTool propTool = CityObjectTests.UseTool<PropTool>();
 				propTool.m_prefab = prop;
@@ -155,7 +129,7 @@ public class SimulationTests : IClassFixture<NewGameFixture>
 		byte park = 0;
 		try
 		{
-			Assert.Empty(Errors(delegate
+			Assert.Empty(TestSetup.ErrorsDuring(delegate
 			{
 				DistrictTests.PointAt(p);
 				DistrictTests.Step(tool);
@@ -186,7 +160,7 @@ public class SimulationTests : IClassFixture<NewGameFixture>
 		try
 		{
 			CityFixture.Sim(() => BuildingManager.instance.m_buildings.m_buffer[id].m_flags |= Building.Flags.Active);
-			Assert.Empty(Errors(() => TestSetup.RunUntil(() => false, 0.5f)));
+			Assert.Empty(TestSetup.ErrorsDuring(() => TestSetup.RunUntil(() => false, 0.5f)));
 		}
 		finally
 		{
@@ -202,7 +176,7 @@ public class SimulationTests : IClassFixture<NewGameFixture>
 	public void CinematicCameraRunsItsScript()
 	{
 		CinematicCameraController cinematic = Camera.main.GetComponent<CinematicCameraController>();
-		Assert.Empty(Errors(delegate
+		Assert.Empty(TestSetup.ErrorsDuring(delegate
 		{
 			cinematic.enabled = true;
 			cinematic.StartScript(cinematic.wrapper.builtinCameraExtension);
@@ -241,7 +215,7 @@ public class SimulationTests : IClassFixture<NewGameFixture>
 	{
 		try
 		{
-			Assert.Empty(Errors(delegate
+			Assert.Empty(TestSetup.ErrorsDuring(delegate
 			{
 				InfoManager.instance.SetCurrentMode(InfoManager.InfoMode.FireSafety, InfoManager.SubInfoMode.Default);
 				DistrictTests.ApplyInfoMode();
