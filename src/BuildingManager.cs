@@ -698,6 +698,12 @@ public partial class BuildingManager : SimulationManagerBase<BuildingManager, Bu
         return true;
     }
 
+    public override void GetData(FastList<IDataContainer> data)
+    {
+        base.GetData(data);
+        data.Add(new Data());
+    }
+
     // Releases the building with its chain of sub-buildings, which stand only as parts of it.
     public void ReleaseBuilding(ushort building)
     {

@@ -249,9 +249,13 @@ public class LoadingTests
 		Dictionary<string, byte[]> saved = null;
 		Dictionary<string, byte[]> loaded = null;
 		SaveProbeBase.onSave = delegate { saved = ManagerData(); };
+		BuildingInfo info = null;
 		try
 		{
 			NewGameWithMod("Saveville", mod);
+			// A building of a prefab the level's collection holds (and registers again with the next level).
+			info = CityObjectTests.MakeBuilding<PlayerBuildingAI>(ItemClass.Service.FireDepartment, 2, 2, b => UnityEngine.Object.DontDestroyOnLoad(b.gameObject));
+			ushort building = CityObjectTests.Create(info, CityObjectTests.Ground(300f, -200f));
 			// The player's choices of this city: a tax rate, a budget and a city-wide policy.
 			EconomyManager.instance.SetTaxRate(ItemClass.Service.Residential, ItemClass.SubService.ResidentialLow, ItemClass.Level.Level1, 13);
 			EconomyManager.instance.SetBudget(ItemClass.Service.Electricity, ItemClass.SubService.None, 120, false);
@@ -270,6 +274,7 @@ public class LoadingTests
 			EconomyManager.instance.SetTaxRate(ItemClass.Service.Residential, ItemClass.SubService.ResidentialLow, ItemClass.Level.Level1, 7);
 			EconomyManager.instance.SetBudget(ItemClass.Service.Electricity, ItemClass.SubService.None, 80, false);
 			DistrictManager.instance.UnsetCityPolicy(DistrictPolicies.Policies.PowerSaving);
+			ushort later = CityObjectTests.Create(info, CityObjectTests.Ground(-300f, 200f));
 			GameLevel.Run(100);
 			GameLevel.ToMainMenu();
 			// MainMenu.ContinueGame
@@ -278,6 +283,7 @@ public class LoadingTests
 			Assert.Equal("Sunny", save.environment);
 			Assert.Equal(Path.GetFileName(mod), Assert.Single(save.mods).modName);
 			SaveProbeBase.onLoad = delegate { loaded = ManagerData(); };
+			PrefabCollection<BuildingInfo>.InitializePrefabs("Test", info, null);
 			GameLevel.Load(save.assetRef, new SimulationMetaData { m_CityName = save.cityName, m_updateMode = SimulationManager.UpdateMode.LoadGame });
 
 			Assert.True(LoadingManager.instance.m_simulationDataLoaded);
@@ -290,6 +296,11 @@ public class LoadingTests
 			Assert.Equal(13, EconomyManager.instance.GetTaxRate(ItemClass.Service.Residential, ItemClass.SubService.ResidentialLow, ItemClass.Level.Level1));
 			Assert.Equal(120, EconomyManager.instance.GetBudget(ItemClass.Service.Electricity, ItemClass.SubService.None, false));
 			Assert.True(DistrictManager.instance.IsCityPolicySet(DistrictPolicies.Policies.PowerSaving));
+			Building[] buildings = BuildingManager.instance.m_buildings.m_buffer;
+			Assert.Equal(info, buildings[building].Info);
+			Assert.Equal(300f, buildings[building].m_position.x, 1f);
+			Assert.Equal(Building.Flags.None, buildings[later].m_flags);
+			Assert.Equal(1, BuildingManager.instance.m_buildingCount);
 			Assert.NotNull(loaded);
 			Assert.Equal(saved.Keys, loaded.Keys);
 			foreach (string manager in saved.Keys)
@@ -302,6 +313,11 @@ public class LoadingTests
 			SaveProbeBase.onSave = null;
 			SaveProbeBase.onLoad = null;
 			GameLevel.ToMainMenu();
+			if (info != null)
+			{
+				CityObjectTests.Destroy(info);
+				UnityEngine.Object.DestroyImmediate(info.gameObject);
+			}
 			RemoveProbeMod(mod);
 			File.Delete(Path.Combine(DataLocation.saveLocation, "Round Trip" + PackageManager.packageExtension));
 		}
