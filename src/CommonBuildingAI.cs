@@ -790,6 +790,11 @@ public class CommonBuildingAI : BuildingAI
 		{
 			return true;
 		}
+		// What a disaster brings down counts on the disaster's report.
+		if (group != null && group.m_ownerInstance.Disaster != 0)
+		{
+			Singleton<DisasterManager>.instance.m_disasters.m_buffer[group.m_ownerInstance.Disaster].m_collapsedCount++;
+		}
 		if (demolish)
 		{
 			data.m_flags |= Building.Flags.Demolishing;

@@ -39,9 +39,16 @@ public static class DisasterHelpers
 		return (max - distance) / Mathf.Max(0.01f, max - min);
 	}
 
+	// The disaster the damage is counted on, 0 for none.
+	private static ushort Disaster(InstanceManager.Group group)
+	{
+		return (group != null) ? group.m_ownerInstance.Disaster : (ushort)0;
+	}
+
 	private static void DestroyBuildings(ref Randomizer randomizer, InstanceManager.Group group, Vector3 position, float outer, float removeRadius, float destructionRadiusMin, float destructionRadiusMax, float burnRadiusMin, float burnRadiusMax)
 	{
 		BuildingManager buildingManager = Singleton<BuildingManager>.instance;
+		ushort disaster = Disaster(group);
 		int minX = Mathf.Max((int)((position.x - outer) / 64f + 135f), 0);
 		int minZ = Mathf.Max((int)((position.z - outer) / 64f + 135f), 0);
 		int maxX = Mathf.Min((int)((position.x + outer) / 64f + 135f), 269);
@@ -68,9 +75,9 @@ public static class DisasterHelpers
 						{
 							info.m_buildingAI.CollapseBuilding(building, ref buildingManager.m_buildings.m_buffer[building], group, false, false, 0);
 						}
-						else if (randomizer.Int32(1000u) < Chance(distance, burnRadiusMin, burnRadiusMax) * 1000f)
+						else if (randomizer.Int32(1000u) < Chance(distance, burnRadiusMin, burnRadiusMax) * 1000f && info.m_buildingAI.BurnBuilding(building, ref buildingManager.m_buildings.m_buffer[building], group, false) && disaster != 0)
 						{
-							info.m_buildingAI.BurnBuilding(building, ref buildingManager.m_buildings.m_buffer[building], group, false);
+							Singleton<DisasterManager>.instance.m_disasters.m_buffer[disaster].m_buildingFireCount++;
 						}
 					}
 					building = next;
@@ -92,6 +99,7 @@ public static class DisasterHelpers
 			return;
 		}
 		NetManager netManager = Singleton<NetManager>.instance;
+		ushort disaster = Disaster(group);
 		int minX = Mathf.Max((int)((position.x - outer) / 64f + 135f), 0);
 		int minZ = Mathf.Max((int)((position.z - outer) / 64f + 135f), 0);
 		int maxX = Mathf.Min((int)((position.x + outer) / 64f + 135f), 269);
@@ -110,13 +118,30 @@ public static class DisasterHelpers
 					{
 						float distance = VectorUtils.LengthXZ(netManager.m_segments.m_buffer[segment].m_middlePosition - position);
 						NetInfo info = netManager.m_segments.m_buffer[segment].Info;
+						uint length = (uint)netManager.m_segments.m_buffer[segment].m_averageLength;
+						bool destroyed = false;
 						if (distance < removeRadius)
 						{
-							info.m_netAI.CollapseSegment(segment, ref netManager.m_segments.m_buffer[segment], group, true);
+							destroyed = info.m_netAI.CollapseSegment(segment, ref netManager.m_segments.m_buffer[segment], group, true);
 						}
 						else if (randomizer.Int32(1000u) < Chance(distance, destructionRadiusMin, destructionRadiusMax) * 1000f)
 						{
-							info.m_netAI.CollapseSegment(segment, ref netManager.m_segments.m_buffer[segment], group, false);
+							destroyed = info.m_netAI.CollapseSegment(segment, ref netManager.m_segments.m_buffer[segment], group, false);
+						}
+						if (destroyed && disaster != 0)
+						{
+							if (info.m_class.m_service == ItemClass.Service.Road)
+							{
+								Singleton<DisasterManager>.instance.m_disasters.m_buffer[disaster].m_destroyedRoadLength += length;
+							}
+							else if (info.m_class.m_service == ItemClass.Service.Electricity)
+							{
+								Singleton<DisasterManager>.instance.m_disasters.m_buffer[disaster].m_destroyedPowerLength += length;
+							}
+							else if (info.m_class.m_subService == ItemClass.SubService.PublicTransportTrain)
+							{
+								Singleton<DisasterManager>.instance.m_disasters.m_buffer[disaster].m_destroyedTrackLength += length;
+							}
 						}
 					}
 					segment = next;
@@ -138,6 +163,7 @@ public static class DisasterHelpers
 			return;
 		}
 		TreeManager treeManager = Singleton<TreeManager>.instance;
+		ushort disaster = Disaster(group);
 		int minX = Mathf.Max((int)((position.x - outer) / 32f + 270f), 0);
 		int minZ = Mathf.Max((int)((position.z - outer) / 32f + 270f), 0);
 		int maxX = Mathf.Min((int)((position.x + outer) / 32f + 270f), 539);
@@ -158,9 +184,9 @@ public static class DisasterHelpers
 						{
 							treeManager.ReleaseTree(tree);
 						}
-						else if (randomizer.Int32(1000u) < Chance(distance, burnRadiusMin, burnRadiusMax) * 1000f)
+						else if (randomizer.Int32(1000u) < Chance(distance, burnRadiusMin, burnRadiusMax) * 1000f && treeManager.BurnTree(tree, group, 255) && disaster != 0)
 						{
-							treeManager.BurnTree(tree, group, 255);
+							Singleton<DisasterManager>.instance.m_disasters.m_buffer[disaster].m_treeFireCount++;
 						}
 					}
 					tree = next;

@@ -238,6 +238,12 @@ public class NetManager : SimulationManagerBase<NetManager, NetProperties>, ISim
 		m_segments.m_buffer[segment].UpdateNameSeed(segment);
 		info.m_netAI.CreateSegment(segment, ref m_segments.m_buffer[segment]);
 		AddToSegmentGrid(segment);
+		// A water pipe serves the cells of the water grid within 120 units of it.
+		if (info.m_class.m_service == ItemClass.Service.Water)
+		{
+			Bounds bounds = m_segments.m_buffer[segment].m_bounds;
+			Singleton<WaterManager>.instance.UpdateGrid(bounds.min.x - 120f, bounds.min.z - 120f, bounds.max.x + 120f, bounds.max.z + 120f);
+		}
 		UpdateSegment(segment);
 		UpdateNode(startNode, segment, 1);
 		UpdateNode(endNode, segment, 1);
@@ -282,6 +288,11 @@ public class NetManager : SimulationManagerBase<NetManager, NetProperties>, ISim
 		m_adjustedSegments[segment >> 6] &= ~(1uL << segment);
 		m_segments.ReleaseItem(segment);
 		m_segmentCount = (int)(m_segments.ItemCount() - 1);
+		if (info != null && info.m_class.m_service == ItemClass.Service.Water)
+		{
+			Bounds bounds = m_segments.m_buffer[segment].m_bounds;
+			Singleton<WaterManager>.instance.UpdateGrid(bounds.min.x - 120f, bounds.min.z - 120f, bounds.max.x + 120f, bounds.max.z + 120f);
+		}
 		ReleaseOrUpdateNode(startNode, keepNodes);
 		ReleaseOrUpdateNode(endNode, keepNodes);
 	}

@@ -214,6 +214,12 @@ public class PlayerBuildingAI : CommonBuildingAI
 		int mailAccumulation = (aliveWorkerCount + aliveVisitorCount) * productionRate / 100;
 		int utilityRate = HandleCommonConsumption(buildingID, ref buildingData, ref frameData, ref electricityConsumption, ref heatingConsumption, ref waterConsumption, ref sewageAccumulation, ref garbageAccumulation, ref mailAccumulation, (aliveWorkerCount + aliveVisitorCount + 1) * 50, policies);
 		int finalProductionRate = productionRate * utilityRate / 100;
+		// What the building used goes into its district's figures, which the info views show.
+		districtManager.m_districts.m_buffer[district].m_playerConsumption.m_tempElectricityConsumption += (uint)electricityConsumption;
+		districtManager.m_districts.m_buffer[district].m_playerConsumption.m_tempHeatingConsumption += (uint)heatingConsumption;
+		districtManager.m_districts.m_buffer[district].m_playerConsumption.m_tempWaterConsumption += (uint)waterConsumption;
+		districtManager.m_districts.m_buffer[district].m_playerConsumption.m_tempSewageAccumulation += (uint)sewageAccumulation;
+		districtManager.m_districts.m_buffer[district].m_playerConsumption.m_tempGarbageAccumulation += (uint)garbageAccumulation;
 		if (productionRate != 0)
 		{
 			int maintenance = GetMaintenanceCost() / 100;

@@ -333,6 +333,80 @@ public class BuildingTests : CityObjectTests
 		Assert.Equal(CitizenUnit.Flags.None, cm.m_units.m_buffer[unit].m_flags);
 	}
 
+	// Consumption: what a service building uses in a step goes into the city's figures that the electricity and water
+	// info views read, once the city's period of 256 frames closes.
+	[Fact]
+	public void ServiceBuildingsUseReachesTheCitysFigures()
+	{
+		BuildingInfo info = MakeBuilding<PlayerBuildingAI>(ItemClass.Service.FireDepartment, 2, 2);
+		ushort id = Create(info, Ground(100f, 200f));
+		District city = default(District);
+		CloseCityPeriod(ref city);
+		Step(id);
+		CloseCityPeriod(ref city);
+		Assert.Equal(10, city.GetWaterConsumption());
+		Assert.Equal(10, city.GetSewageAccumulation());
+		Assert.True(city.GetElectricityConsumption() >= 10);
+	}
+
+	// The district manager's step on the frame that closes the city's period (district 0).
+	private static void CloseCityPeriod(ref District city)
+	{
+		District result = default(District);
+		CityFixture.Sim(delegate
+		{
+			SimulationManager sm = Singleton<SimulationManager>.instance;
+			sm.m_currentFrameIndex = (sm.m_currentFrameIndex & ~255u) | 1u;
+			Singleton<DistrictManager>.instance.SimulationStep(1);
+			result = Singleton<DistrictManager>.instance.m_districts.m_buffer[0];
+		});
+		city = result;
+	}
+
+	// A water main laid with the net tool beside a building joins the water grid: with water pumped into it for two
+	// cycles of the water manager's steps (the second shows what the first spread), the building beside it draws
+	// water. Once the pipe goes, it serves no more.
+	[Fact]
+	public void PipeLaidBesideABuildingTakesWaterToIt()
+	{
+		NetInfo pipe = Make<NetInfo>(delegate (NetInfo n)
+		{
+			n.m_class = Class(ItemClass.Service.Water);
+			n.m_class.m_level = ItemClass.Level.Level1;
+			n.m_lanes = new NetInfo.Lane[0];
+			n.gameObject.AddComponent<PlayerNetAI>();
+		});
+		BuildingInfo info = MakeBuilding<PlayerBuildingAI>(ItemClass.Service.FireDepartment, 2, 2);
+		BuildingManager bm = Singleton<BuildingManager>.instance;
+		NetManager nm = Singleton<NetManager>.instance;
+		WaterManager wm = Singleton<WaterManager>.instance;
+		ushort id = Create(info, Ground(100f, 200f));
+		ushort segment = LayRoad(pipe, Ground(60f, 230f), Ground(140f, 230f));
+		CityFixture.Sim(delegate
+		{
+			SimulationManager sm = Singleton<SimulationManager>.instance;
+			uint frame = sm.m_currentFrameIndex & ~255u;
+			for (uint f = 0; f < 512; f++)
+			{
+				sm.m_currentFrameIndex = frame + f;
+				// The pumping station's part.
+				wm.TryDumpWater(nm.m_segments.m_buffer[segment].m_startNode, 1000, 1000, 0);
+				wm.SimulationStep(1);
+			}
+		});
+		// Without the pipe the building would be a step short of water.
+		Step(id);
+		Assert.Equal(0, bm.m_buildings.m_buffer[id].m_waterProblemTimer);
+		int fetched = -1;
+		CityFixture.Sim(delegate
+		{
+			nm.ReleaseSegment(segment, false);
+			byte pollution = 0;
+			fetched = wm.TryFetchWater(bm.m_buildings.m_buffer[id].m_position, 10, 10, ref pollution);
+		});
+		Assert.Equal(0, fetched);
+	}
+
 	// Bulldozing: a click of the bulldozer on a building placed moments ago removes it and gives its cost back.
 	[Fact]
 	public void BulldozerRemovesTheBuildingClickedAndRefundsANewOne()
@@ -415,6 +489,33 @@ public class BuildingTests : CityObjectTests
 		Assert.Equal(Notification.Problem.None, bm.m_buildings.m_buffer[falling].m_problems & Notification.Problem.StructureDamaged);
 		Step(falling);
 		Assert.NotEqual(Building.Flags.None, bm.m_buildings.m_buffer[falling].m_flags & Building.Flags.Active);
+	}
+
+	// An earthquake fells the buildings about its epicentre as its shaking spreads, and what it felled is counted on
+	// it for its report.
+	[Fact]
+	public void EarthquakeCountsTheBuildingsItFells()
+	{
+		BuildingInfo info = MakeBuilding<PlayerBuildingAI>(ItemClass.Service.FireDepartment, 2, 2);
+		BuildingManager bm = Singleton<BuildingManager>.instance;
+		DisasterManager dm = Singleton<DisasterManager>.instance;
+		ushort near = Create(info, Ground(-800f, 800f));
+		ushort next = Create(info, Ground(-770f, 800f));
+		ushort far = Create(info, Ground(-300f, 800f));
+		ushort quake = SelfTrigger<EarthquakeAI>(Ground(-785f, 800f));
+		CityFixture.Sim(delegate
+		{
+			// The warning is over, then the shaking has spread for half its time.
+			SimulationManager sm = Singleton<SimulationManager>.instance;
+			sm.m_currentFrameIndex = dm.m_disasters.m_buffer[quake].m_activationFrame;
+			dm.SimulationStep(1);
+			sm.m_currentFrameIndex += 512;
+			dm.SimulationStep(1);
+		});
+		Assert.NotEqual(Building.Flags.None, bm.m_buildings.m_buffer[near].m_flags & Building.Flags.Collapsed);
+		Assert.NotEqual(Building.Flags.None, bm.m_buildings.m_buffer[next].m_flags & Building.Flags.Collapsed);
+		Assert.Equal(Building.Flags.None, bm.m_buildings.m_buffer[far].m_flags & Building.Flags.Collapsed);
+		Assert.Equal(2, dm.m_disasters.m_buffer[quake].m_collapsedCount);
 	}
 
 	// A mascot comes out of its park building and walks about it while the building works; once the building is
