@@ -186,14 +186,17 @@ public abstract class CityObjectTests : IDisposable
 		return id;
 	}
 
-	// The building manager's step on the frame that holds the building (192 buildings a frame).
+	// The building manager's step on the frame that holds the building (192 buildings a frame); the city's frame is
+	// kept.
 	internal static void Step(ushort id)
 	{
 		CityFixture.Sim(delegate
 		{
 			SimulationManager sm = Singleton<SimulationManager>.instance;
-			sm.m_currentFrameIndex = (sm.m_currentFrameIndex & ~255u) | (uint)(id / 192);
+			uint frame = sm.m_currentFrameIndex;
+			sm.m_currentFrameIndex = (frame & ~255u) | (uint)(id / 192);
 			Singleton<BuildingManager>.instance.SimulationStep(1);
+			sm.m_currentFrameIndex = frame;
 		});
 	}
 

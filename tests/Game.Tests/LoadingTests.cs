@@ -121,6 +121,35 @@ public abstract class SaveProbeBase : ISerializableDataExtension
 	public void OnSaveData() { onSave?.Invoke(); }
 }
 
+// Asked by the level-up relay for each home's step: it counts the questions and, once due is set, has the home
+// level up.
+public abstract class LevelUpProbeBase : ILevelUpExtension
+{
+	public static int asked;
+
+	public static bool due;
+
+	public void OnCreated(ILevelUp levelUp) { }
+
+	public void OnReleased() { }
+
+	public ResidentialLevelUp OnCalculateResidentialLevelUp(ResidentialLevelUp levelUp, int averageEducation, int landValue, ushort buildingID, ItemClass.Service service, ItemClass.SubService subService, ItemClass.Level currentLevel)
+	{
+		asked++;
+		if (due)
+		{
+			levelUp.targetLevel = currentLevel + 1;
+		}
+		return levelUp;
+	}
+
+	public CommercialLevelUp OnCalculateCommercialLevelUp(CommercialLevelUp levelUp, int averageWealth, int landValue, ushort buildingID, ItemClass.Service service, ItemClass.SubService subService, ItemClass.Level currentLevel) { return levelUp; }
+
+	public IndustrialLevelUp OnCalculateIndustrialLevelUp(IndustrialLevelUp levelUp, int averageEducation, int serviceScore, ushort buildingID, ItemClass.Service service, ItemClass.SubService subService, ItemClass.Level currentLevel) { return levelUp; }
+
+	public OfficeLevelUp OnCalculateOfficeLevelUp(OfficeLevelUp levelUp, int averageEducation, int serviceScore, ushort buildingID, ItemClass.Service service, ItemClass.SubService subService, ItemClass.Level currentLevel) { return levelUp; }
+}
+
 public class QuitProbe : MonoBehaviour
 {
 	public int m_quits;
@@ -135,14 +164,14 @@ public class QuitProbe : MonoBehaviour
 
 public class LoadingTests
 {
-	private static void RemoveProbeMod(string folder)
+	internal static void RemoveProbeMod(string folder)
 	{
 		Directory.Delete(folder, true);
 		PluginManager.instance.LoadPlugins();
 	}
 
 	// A new game with the probe mod on for this city only.
-	private static void NewGameWithMod(string cityName, string mod)
+	internal static void NewGameWithMod(string cityName, string mod)
 	{
 		SimulationMetaData ngs = GameLevel.NewGameMetaData(cityName);
 		ngs.m_modOverride = new Dictionary<string, bool> { { "User/" + Path.GetFileName(mod), true } };
@@ -150,13 +179,13 @@ public class LoadingTests
 		GameLevel.Load(null, ngs);
 	}
 
-	// A user mod in the mods folder holding a loading and a serializable data extension.
-	private static string InstallProbeMod()
+	// A user mod in the mods folder holding a loading, a serializable data and a level-up extension.
+	internal static string InstallProbeMod()
 	{
 		string name = "Probe" + Guid.NewGuid().ToString("N");
 		PersistedAssemblyBuilder ab = new PersistedAssemblyBuilder(new AssemblyName(name), typeof(object).Assembly);
 		ModuleBuilder mb = ab.DefineDynamicModule(name);
-		foreach (Type baseType in new[] { typeof(LoadingProbeBase), typeof(SaveProbeBase) })
+		foreach (Type baseType in new[] { typeof(LoadingProbeBase), typeof(SaveProbeBase), typeof(LevelUpProbeBase) })
 		{
 			TypeBuilder tb = mb.DefineType(name + "." + baseType.Name, TypeAttributes.Public | TypeAttributes.Class, baseType);
 			tb.DefineDefaultConstructor(MethodAttributes.Public);

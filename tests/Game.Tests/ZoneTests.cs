@@ -1,5 +1,8 @@
 using System.Collections;
+using System.Collections.Generic;
+using System.IO;
 using ColossalFramework;
+using ColossalFramework.Packaging;
 using UnityEngine;
 using Xunit;
 
@@ -55,6 +58,169 @@ public class ZoneTests : System.IDisposable
 				zm.ReleaseBlock(edge);
 			});
 		}
+	}
+
+	// A city continued from its save has the level's zoned prefabs in its growth lists. Zoned land along a road grows
+	// a home on one side and a shop on the other as the demand allows; once built, households move into the home,
+	// its adults take the shop's jobs, and the city's figures count them. Each step of the home asks the mod's
+	// level-up extension, and the home levels up when the extension says it is due.
+	[Fact]
+	public void ZonedLandGrowsHomesAndJobsThatFillAndLevelUp()
+	{
+		string mod = LoadingTests.InstallProbeMod();
+		string file = Path.Combine(TestSetup.dataPath, "growville.ccs");
+		ZoneManager zm = ZoneManager.instance;
+		BuildingManager bm = BuildingManager.instance;
+		List<BuildingInfo> prefabs = new List<BuildingInfo>();
+		List<string> errors = new List<string>();
+		Application.LogCallback hook = delegate (string message, string stack, LogType type)
+		{
+			if (type == LogType.Error || type == LogType.Exception)
+			{
+				lock (errors)
+				{
+					errors.Add(message);
+				}
+			}
+		};
+		try
+		{
+			LoadingTests.NewGameWithMod("Growville", mod);
+			Assert.NotNull(LoadingManager.instance.SaveLevel(file));
+			EngineHost.RunFrame();
+			CityFixture.Sim(delegate { });
+			GameLevel.ToMainMenu();
+			// The level's zoned prefabs of 2 by 2 cells: homes of the first two levels and a shop.
+			foreach (ItemClass.Level level in new[] { ItemClass.Level.Level1, ItemClass.Level.Level2 })
+			{
+				prefabs.Add(CityObjectTests.MakeBuilding<ResidentialBuildingAI>(ItemClass.Service.Residential, 2, 2, b => Zoned(b, ItemClass.SubService.ResidentialLow, level)));
+			}
+			prefabs.Add(CityObjectTests.MakeBuilding<PrivateBuildingAI>(ItemClass.Service.Commercial, 2, 2, b => Zoned(b, ItemClass.SubService.CommercialLow, ItemClass.Level.Level1)));
+			GameLevel.Load(new Package.Asset(string.Empty, file, Package.AssetType.Data, false), new SimulationMetaData { m_CityName = "Growville", m_updateMode = SimulationManager.UpdateMode.LoadGame });
+			Application.logMessageReceivedThreaded += hook;
+			// A road the city's empty purse pays for.
+			NetInfo road = CityObjectTests.MakeRoad(true);
+			road.GetComponent<RoadAI>().m_constructionCost = 0;
+			ushort segment = CityObjectTests.LayRoad(road, CityObjectTests.Ground(-100f, 0f), CityObjectTests.Ground(100f, 0f));
+			// Service buildings at the road's ends bring the power lines that make the land near them a good place.
+			prefabs.Add(CityObjectTests.MakeBuilding<PlayerBuildingAI>(ItemClass.Service.FireDepartment, 2, 2));
+			CityObjectTests.Create(prefabs[3], CityObjectTests.Ground(-124f, 0f));
+			CityObjectTests.Create(prefabs[3], CityObjectTests.Ground(124f, 0f));
+			ushort home = 0;
+			ushort shop = 0;
+			CityFixture.Sim(delegate
+			{
+				NetSegment data = NetManager.instance.m_segments.m_buffer[segment];
+				ushort[] blocks = { data.m_blockStartLeft, data.m_blockEndLeft, data.m_blockStartRight, data.m_blockEndRight };
+				for (int i = 0; i < blocks.Length; i++)
+				{
+					for (int z = 0; z < zm.m_blocks.m_buffer[blocks[i]].RowCount; z++)
+					{
+						for (int x = 0; x < 4; x++)
+						{
+							zm.m_blocks.m_buffer[blocks[i]].SetZone(x, z, zm.m_blocks.m_buffer[blocks[i]].m_position.z > 0f ? ItemClass.Zone.ResidentialLow : ItemClass.Zone.CommercialLow);
+						}
+					}
+					zm.m_blocks.m_buffer[blocks[i]].RefreshZoning(blocks[i]);
+				}
+				// The developer panel's full demand, taken up on the zone manager's demand update (each 256 frames).
+				zm.m_fullDemand = true;
+				uint frame = SimulationManager.instance.m_currentFrameIndex;
+				SimulationManager.instance.m_currentFrameIndex = frame & ~255u;
+				zm.SimulationStep(1);
+				SimulationManager.instance.m_currentFrameIndex = frame;
+				for (int step = 0; step < 100 && (home == 0 || shop == 0); step++)
+				{
+					for (int i = 0; i < blocks.Length; i++)
+					{
+						zm.m_blocks.m_buffer[blocks[i]].SimulationStep(blocks[i]);
+					}
+					for (int b = 1; b < bm.m_buildings.m_size; b++)
+					{
+						if (bm.m_buildings.m_buffer[b].m_flags != Building.Flags.None && bm.m_buildings.m_buffer[b].Info == prefabs[0])
+						{
+							home = (ushort)b;
+						}
+						else if (bm.m_buildings.m_buffer[b].m_flags != Building.Flags.None && bm.m_buildings.m_buffer[b].Info == prefabs[2])
+						{
+							shop = (ushort)b;
+						}
+					}
+				}
+			});
+			Assert.NotEqual(0, home);
+			Assert.NotEqual(0, shop);
+			// Built over eight steps; on the next a household moves in, and on the one after its adults seek work.
+			for (int i = 0; i < 10; i++)
+			{
+				CityObjectTests.Step(home);
+				CityObjectTests.Step(shop);
+			}
+			Assert.NotEqual(Building.Flags.None, bm.m_buildings.m_buffer[home].m_flags & Building.Flags.Completed);
+			// A period of the transfer manager matches the job seekers with the shop's free places.
+			CityFixture.Sim(delegate
+			{
+				uint frame = SimulationManager.instance.m_currentFrameIndex;
+				for (uint f = 0; f < 256; f++)
+				{
+					SimulationManager.instance.m_currentFrameIndex = (frame & ~255u) | f;
+					TransferManager.instance.SimulationStep(1);
+				}
+				SimulationManager.instance.m_currentFrameIndex = frame;
+			});
+			CloseCityPeriod();
+			CityObjectTests.Step(home);
+			CityObjectTests.Step(shop);
+			District city = CloseCityPeriod();
+			Assert.True(city.m_populationData.m_finalCount > 0);
+			Assert.True(city.m_residentialData.m_finalAliveCount > 0);
+			Assert.Equal(2u, city.m_commercialData.m_finalAliveCount);
+			Assert.True(LevelUpProbeBase.asked > 0);
+			LevelUpProbeBase.due = true;
+			CityObjectTests.Step(home);
+			Assert.Equal(prefabs[1], bm.m_buildings.m_buffer[home].Info);
+			Assert.Equal(1, bm.m_buildings.m_buffer[home].m_level);
+			CityObjectTests.Destroy(road);
+		}
+		finally
+		{
+			Application.logMessageReceivedThreaded -= hook;
+			LevelUpProbeBase.due = false;
+			zm.m_fullDemand = false;
+			GameLevel.ToMainMenu();
+			foreach (BuildingInfo info in prefabs)
+			{
+				CityObjectTests.Destroy(info);
+				Object.DestroyImmediate(info.gameObject);
+			}
+			LoadingTests.RemoveProbeMod(mod);
+			File.Delete(file);
+		}
+		Assert.Empty(errors);
+	}
+
+	// A zoned prefab of the level, kept from level to level.
+	private static void Zoned(BuildingInfo info, ItemClass.SubService subService, ItemClass.Level level)
+	{
+		info.m_class.m_subService = subService;
+		info.m_class.m_level = level;
+		info.m_placementStyle = ItemClass.Placement.Automatic;
+		Object.DontDestroyOnLoad(info.gameObject);
+	}
+
+	// The district manager's step on the frame that closes the city's period (district 0); the city's frame is kept.
+	private static District CloseCityPeriod()
+	{
+		District city = default(District);
+		CityFixture.Sim(delegate
+		{
+			uint frame = SimulationManager.instance.m_currentFrameIndex;
+			SimulationManager.instance.m_currentFrameIndex = (frame & ~255u) | 1u;
+			DistrictManager.instance.SimulationStep(1);
+			SimulationManager.instance.m_currentFrameIndex = frame;
+			city = DistrictManager.instance.m_districts.m_buffer[0];
+		});
+		return city;
 	}
 
 	[Fact]
