@@ -341,6 +341,8 @@ public class LoadingTests
 		{
 			SaveProbeBase.onSave = null;
 			SaveProbeBase.onLoad = null;
+			// The buildings go again, as the next level may start without data.
+			CityFixture.Sim(CityObjectTests.ReleaseAll);
 			GameLevel.ToMainMenu();
 			if (info != null)
 			{

@@ -72,6 +72,7 @@ public class ZoneTests : System.IDisposable
 		ZoneManager zm = ZoneManager.instance;
 		BuildingManager bm = BuildingManager.instance;
 		List<BuildingInfo> prefabs = new List<BuildingInfo>();
+		NetInfo road = null;
 		List<string> errors = new List<string>();
 		Application.LogCallback hook = delegate (string message, string stack, LogType type)
 		{
@@ -99,11 +100,12 @@ public class ZoneTests : System.IDisposable
 			GameLevel.Load(new Package.Asset(string.Empty, file, Package.AssetType.Data, false), new SimulationMetaData { m_CityName = "Growville", m_updateMode = SimulationManager.UpdateMode.LoadGame });
 			Application.logMessageReceivedThreaded += hook;
 			// A road the city's empty purse pays for.
-			NetInfo road = CityObjectTests.MakeRoad(true);
+			road = CityObjectTests.MakeRoad(true);
 			road.GetComponent<RoadAI>().m_constructionCost = 0;
+			Object.DontDestroyOnLoad(road.gameObject);
 			ushort segment = CityObjectTests.LayRoad(road, CityObjectTests.Ground(-100f, 0f), CityObjectTests.Ground(100f, 0f));
 			// Service buildings at the road's ends bring the power lines that make the land near them a good place.
-			prefabs.Add(CityObjectTests.MakeBuilding<PlayerBuildingAI>(ItemClass.Service.FireDepartment, 2, 2));
+			prefabs.Add(CityObjectTests.MakeBuilding<PlayerBuildingAI>(ItemClass.Service.FireDepartment, 2, 2, b => Object.DontDestroyOnLoad(b.gameObject)));
 			CityObjectTests.Create(prefabs[3], CityObjectTests.Ground(-124f, 0f));
 			CityObjectTests.Create(prefabs[3], CityObjectTests.Ground(124f, 0f));
 			ushort home = 0;
@@ -180,15 +182,32 @@ public class ZoneTests : System.IDisposable
 			CityObjectTests.Step(home);
 			Assert.Equal(prefabs[1], bm.m_buildings.m_buffer[home].Info);
 			Assert.Equal(1, bm.m_buildings.m_buffer[home].m_level);
-			CityObjectTests.Destroy(road);
 		}
 		finally
 		{
 			Application.logMessageReceivedThreaded -= hook;
 			LevelUpProbeBase.due = false;
 			zm.m_fullDemand = false;
+			// What the city grew goes again with its residents, as the next level may start without data.
+			CityFixture.Sim(delegate
+			{
+				CitizenManager cm = CitizenManager.instance;
+				for (uint i = 1; i < cm.m_citizens.m_size; i++)
+				{
+					if (cm.m_citizens.m_buffer[i].m_flags != Citizen.Flags.None && prefabs.Contains(bm.m_buildings.m_buffer[cm.m_citizens.m_buffer[i].m_homeBuilding].Info))
+					{
+						cm.ReleaseCitizen(i);
+					}
+				}
+				CityObjectTests.ReleaseAll();
+			});
 			GameLevel.ToMainMenu();
-			foreach (BuildingInfo info in prefabs)
+			List<PrefabInfo> made = new List<PrefabInfo>(prefabs);
+			if (road != null)
+			{
+				made.Add(road);
+			}
+			foreach (PrefabInfo info in made)
 			{
 				CityObjectTests.Destroy(info);
 				Object.DestroyImmediate(info.gameObject);
