@@ -200,6 +200,22 @@ public abstract class CityObjectTests : IDisposable
 		});
 	}
 
+	// The district manager's step on the frame that closes the city's period (district 0); the city's frame is kept.
+	internal static District CloseCityPeriod()
+	{
+		District city = default(District);
+		CityFixture.Sim(delegate
+		{
+			SimulationManager sm = Singleton<SimulationManager>.instance;
+			uint frame = sm.m_currentFrameIndex;
+			sm.m_currentFrameIndex = (frame & ~255u) | 1u;
+			Singleton<DistrictManager>.instance.SimulationStep(1);
+			sm.m_currentFrameIndex = frame;
+			city = Singleton<DistrictManager>.instance.m_districts.m_buffer[0];
+		});
+		return city;
+	}
+
 	internal static void Release(ushort id)
 	{
 		CityFixture.Sim(delegate { Singleton<BuildingManager>.instance.ReleaseBuilding(id); });
@@ -343,27 +359,12 @@ public class BuildingTests : CityObjectTests
 	{
 		BuildingInfo info = MakeBuilding<PlayerBuildingAI>(ItemClass.Service.FireDepartment, 2, 2);
 		ushort id = Create(info, Ground(100f, 200f));
-		District city = default(District);
-		CloseCityPeriod(ref city);
+		CloseCityPeriod();
 		Step(id);
-		CloseCityPeriod(ref city);
+		District city = CloseCityPeriod();
 		Assert.True(city.GetElectricityConsumption() > 0);
 		Assert.True(city.GetWaterConsumption() > 0);
 		Assert.True(city.GetSewageAccumulation() > 0);
-	}
-
-	// The district manager's step on the frame that closes the city's period (district 0).
-	private static void CloseCityPeriod(ref District city)
-	{
-		District result = default(District);
-		CityFixture.Sim(delegate
-		{
-			SimulationManager sm = Singleton<SimulationManager>.instance;
-			sm.m_currentFrameIndex = (sm.m_currentFrameIndex & ~255u) | 1u;
-			Singleton<DistrictManager>.instance.SimulationStep(1);
-			result = Singleton<DistrictManager>.instance.m_districts.m_buffer[0];
-		});
-		city = result;
 	}
 
 	// A water main laid with the net tool beside a building joins the water grid: with water pumped into it for two

@@ -87,8 +87,9 @@ public class ZoneTests : System.IDisposable
 		try
 		{
 			LoadingTests.NewGameWithMod("Growville", mod);
+			// Saved on the simulation thread: an action queued once the file is begun runs after the save's.
 			Assert.NotNull(LoadingManager.instance.SaveLevel(file));
-			EngineHost.RunFrame();
+			Assert.True(TestSetup.RunUntil(() => File.Exists(file), 10f));
 			CityFixture.Sim(delegate { });
 			GameLevel.ToMainMenu();
 			// The level's zoned prefabs of 2 by 2 cells: homes of the first two levels and a shop.
@@ -170,10 +171,10 @@ public class ZoneTests : System.IDisposable
 				}
 				SimulationManager.instance.m_currentFrameIndex = frame;
 			});
-			CloseCityPeriod();
+			CityObjectTests.CloseCityPeriod();
 			CityObjectTests.Step(home);
 			CityObjectTests.Step(shop);
-			District city = CloseCityPeriod();
+			District city = CityObjectTests.CloseCityPeriod();
 			Assert.True(city.m_populationData.m_finalCount > 0);
 			Assert.True(city.m_residentialData.m_finalAliveCount > 0);
 			Assert.Equal(2u, city.m_commercialData.m_finalAliveCount);
@@ -225,21 +226,6 @@ public class ZoneTests : System.IDisposable
 		info.m_class.m_level = level;
 		info.m_placementStyle = ItemClass.Placement.Automatic;
 		Object.DontDestroyOnLoad(info.gameObject);
-	}
-
-	// The district manager's step on the frame that closes the city's period (district 0); the city's frame is kept.
-	private static District CloseCityPeriod()
-	{
-		District city = default(District);
-		CityFixture.Sim(delegate
-		{
-			uint frame = SimulationManager.instance.m_currentFrameIndex;
-			SimulationManager.instance.m_currentFrameIndex = (frame & ~255u) | 1u;
-			DistrictManager.instance.SimulationStep(1);
-			SimulationManager.instance.m_currentFrameIndex = frame;
-			city = DistrictManager.instance.m_districts.m_buffer[0];
-		});
-		return city;
 	}
 
 	[Fact]
