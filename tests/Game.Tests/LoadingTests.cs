@@ -122,6 +122,35 @@ public abstract class SaveProbeBase : ISerializableDataExtension
 	public void OnSaveData() { onSave?.Invoke(); }
 }
 
+// Asked by the level-up relay for each home's step: it counts the questions and, once due is set, has the home
+// level up.
+public abstract class LevelUpProbeBase : ILevelUpExtension
+{
+	public static int asked;
+
+	public static bool due;
+
+	public void OnCreated(ILevelUp levelUp) { }
+
+	public void OnReleased() { }
+
+	public ResidentialLevelUp OnCalculateResidentialLevelUp(ResidentialLevelUp levelUp, int averageEducation, int landValue, ushort buildingID, ItemClass.Service service, ItemClass.SubService subService, ItemClass.Level currentLevel)
+	{
+		asked++;
+		if (due)
+		{
+			levelUp.targetLevel = currentLevel + 1;
+		}
+		return levelUp;
+	}
+
+	public CommercialLevelUp OnCalculateCommercialLevelUp(CommercialLevelUp levelUp, int averageWealth, int landValue, ushort buildingID, ItemClass.Service service, ItemClass.SubService subService, ItemClass.Level currentLevel) { return levelUp; }
+
+	public IndustrialLevelUp OnCalculateIndustrialLevelUp(IndustrialLevelUp levelUp, int averageEducation, int serviceScore, ushort buildingID, ItemClass.Service service, ItemClass.SubService subService, ItemClass.Level currentLevel) { return levelUp; }
+
+	public OfficeLevelUp OnCalculateOfficeLevelUp(OfficeLevelUp levelUp, int averageEducation, int serviceScore, ushort buildingID, ItemClass.Service service, ItemClass.SubService subService, ItemClass.Level currentLevel) { return levelUp; }
+}
+
 public class QuitProbe : MonoBehaviour
 {
 	public int m_quits;
@@ -136,14 +165,14 @@ public class QuitProbe : MonoBehaviour
 
 public class LoadingTests
 {
-	private static void RemoveProbeMod(string folder)
+	internal static void RemoveProbeMod(string folder)
 	{
 		Directory.Delete(folder, true);
 		PluginManager.instance.LoadPlugins();
 	}
 
 	// A new game with the probe mod on for this city only.
-	private static void NewGameWithMod(string cityName, string mod)
+	internal static void NewGameWithMod(string cityName, string mod)
 	{
 		SimulationMetaData ngs = GameLevel.NewGameMetaData(cityName);
 		ngs.m_modOverride = new Dictionary<string, bool> { { "User/" + Path.GetFileName(mod), true } };
@@ -151,13 +180,13 @@ public class LoadingTests
 		GameLevel.Load(null, ngs);
 	}
 
-	// A user mod in the mods folder holding a loading and a serializable data extension.
-	private static string InstallProbeMod()
+	// A user mod in the mods folder holding a loading, a serializable data and a level-up extension.
+	internal static string InstallProbeMod()
 	{
 		string name = "Probe" + Guid.NewGuid().ToString("N");
 		PersistedAssemblyBuilder ab = new PersistedAssemblyBuilder(new AssemblyName(name), typeof(object).Assembly);
 		ModuleBuilder mb = ab.DefineDynamicModule(name);
-		foreach (Type baseType in new[] { typeof(LoadingProbeBase), typeof(SaveProbeBase) })
+		foreach (Type baseType in new[] { typeof(LoadingProbeBase), typeof(SaveProbeBase), typeof(LevelUpProbeBase) })
 		{
 			TypeBuilder tb = mb.DefineType(name + "." + baseType.Name, TypeAttributes.Public | TypeAttributes.Class, baseType);
 			tb.DefineDefaultConstructor(MethodAttributes.Public);
@@ -250,9 +279,13 @@ public class LoadingTests
 		Dictionary<string, byte[]> saved = null;
 		Dictionary<string, byte[]> loaded = null;
 		SaveProbeBase.onSave = delegate { saved = ManagerData(); };
+		BuildingInfo info = null;
 		try
 		{
 			NewGameWithMod("Saveville", mod);
+			// A building of a prefab the level's collection holds (and registers again with the next level).
+			info = CityObjectTests.MakeBuilding<PlayerBuildingAI>(ItemClass.Service.FireDepartment, 2, 2, b => UnityEngine.Object.DontDestroyOnLoad(b.gameObject));
+			ushort building = CityObjectTests.Create(info, CityObjectTests.Ground(300f, -200f));
 			// The player's choices of this city: a tax rate, a budget and a city-wide policy.
 			EconomyManager.instance.SetTaxRate(ItemClass.Service.Residential, ItemClass.SubService.ResidentialLow, ItemClass.Level.Level1, 13);
 			EconomyManager.instance.SetBudget(ItemClass.Service.Electricity, ItemClass.SubService.None, 120, false);
@@ -271,6 +304,7 @@ public class LoadingTests
 			EconomyManager.instance.SetTaxRate(ItemClass.Service.Residential, ItemClass.SubService.ResidentialLow, ItemClass.Level.Level1, 7);
 			EconomyManager.instance.SetBudget(ItemClass.Service.Electricity, ItemClass.SubService.None, 80, false);
 			DistrictManager.instance.UnsetCityPolicy(DistrictPolicies.Policies.PowerSaving);
+			ushort later = CityObjectTests.Create(info, CityObjectTests.Ground(-300f, 200f));
 			GameLevel.Run(100);
 			GameLevel.ToMainMenu();
 			// MainMenu.ContinueGame
@@ -279,6 +313,7 @@ public class LoadingTests
 			Assert.Equal("Sunny", save.environment);
 			Assert.Equal(Path.GetFileName(mod), Assert.Single(save.mods).modName);
 			SaveProbeBase.onLoad = delegate { loaded = ManagerData(); };
+			PrefabCollection<BuildingInfo>.InitializePrefabs("Test", info, null);
 			GameLevel.Load(save.assetRef, new SimulationMetaData { m_CityName = save.cityName, m_updateMode = SimulationManager.UpdateMode.LoadGame });
 
 			Assert.True(LoadingManager.instance.m_simulationDataLoaded);
@@ -291,6 +326,11 @@ public class LoadingTests
 			Assert.Equal(13, EconomyManager.instance.GetTaxRate(ItemClass.Service.Residential, ItemClass.SubService.ResidentialLow, ItemClass.Level.Level1));
 			Assert.Equal(120, EconomyManager.instance.GetBudget(ItemClass.Service.Electricity, ItemClass.SubService.None, false));
 			Assert.True(DistrictManager.instance.IsCityPolicySet(DistrictPolicies.Policies.PowerSaving));
+			Building[] buildings = BuildingManager.instance.m_buildings.m_buffer;
+			Assert.Equal(info, buildings[building].Info);
+			Assert.Equal(300f, buildings[building].m_position.x, 1f);
+			Assert.Equal(Building.Flags.None, buildings[later].m_flags);
+			Assert.Equal(1, BuildingManager.instance.m_buildingCount);
 			Assert.NotNull(loaded);
 			Assert.Equal(saved.Keys, loaded.Keys);
 			foreach (string manager in saved.Keys)
@@ -302,7 +342,14 @@ public class LoadingTests
 		{
 			SaveProbeBase.onSave = null;
 			SaveProbeBase.onLoad = null;
+			// The buildings go again, as the next level may start without data.
+			CityFixture.Sim(CityObjectTests.ReleaseAll);
 			GameLevel.ToMainMenu();
+			if (info != null)
+			{
+				CityObjectTests.Destroy(info);
+				UnityEngine.Object.DestroyImmediate(info.gameObject);
+			}
 			RemoveProbeMod(mod);
 			File.Delete(Path.Combine(DataLocation.saveLocation, "Round Trip" + PackageManager.packageExtension));
 		}
