@@ -272,7 +272,6 @@ public class BuildingInfo : BuildingInfoBase
 			throw new PrefabException(this, "Generated info missing");
 		}
 		TempInitializePrefab();
-		m_buildingAI = GetComponent<BuildingAI>();
 		if (m_buildingAI == null)
 		{
 			throw new PrefabException(this, "BuildingAI missing");
@@ -324,11 +323,12 @@ public class BuildingInfo : BuildingInfoBase
 		}
 	}
 
-	// The part of InitializePrefab that needs no AI or meshes: the size and the final props, trees
-	// and nets, with what they imply (door mask, pedestrian paths, parking spaces). Also used by the
-	// asset importer on a template that is not fully set up yet.
+	// The part of InitializePrefab that needs no meshes: the AI bound, the size and the final props,
+	// trees and nets, with what they imply (door mask, pedestrian paths, parking spaces). Also used by
+	// the asset importer on a template that is not fully set up yet.
 	public void TempInitializePrefab()
 	{
+		m_buildingAI = GetComponent<BuildingAI>();
 		m_size = (m_generatedInfo != null) ? m_generatedInfo.m_size : Vector3.zero;
 		m_doorMask = PropInfo.DoorType.None;
 		m_hasPedestrianPaths = false;

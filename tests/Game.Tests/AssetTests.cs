@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using ColossalFramework;
@@ -44,50 +45,69 @@ public class AssetTests
 		return texture;
 	}
 
-	// The asset editor's save: the panel, given the edited prop and the shots in its snapshot folder, writes a
-	// package holding the prop, its CustomAssetMetaData and its locale, and lists it afterwards.
-	[Fact]
-	public void CustomAssetIsSavedIntoAPackageAndReadBack()
+	private static Application.LogCallback s_log;
+
+	private static long s_startMoney;
+
+	// The asset editor as the new-asset panel starts it; what is logged as an error from then on is collected.
+	private static List<string> StartAssetEditor()
 	{
-		ModTests.EnsureSettings();
-		QualitySettings.vSyncCount = 0;
-		// The managers Starter makes before the simulation thread runs, which touches the terrain.
-		LoadingManager.Ensure();
-		TerrainManager.Ensure();
-		SimulationManager simulation = SimulationManager.instance;
-		SimulationMetaData oldMetaData = simulation.m_metaData;
-		simulation.m_metaData = (oldMetaData != null && oldMetaData.m_gameInstanceIdentifier != null) ? oldMetaData : new SimulationMetaData { m_gameInstanceIdentifier = Guid.NewGuid().ToString() };
-		AssetDataWrapper oldWrapper = LoadingManager.instance.m_AssetDataWrapper;
-		LoadingManager.instance.m_AssetDataWrapper = oldWrapper ?? new AssetDataWrapper();
+		GameLevel.ToMainMenu();
+		Assert.NotNull(LoadingManager.instance.LoadLevel(null, "AssetEditor", "InAssetEditor", new SimulationMetaData { m_gameInstanceIdentifier = Guid.NewGuid().ToString(), m_updateMode = SimulationManager.UpdateMode.NewAsset }, false));
+		Assert.True(TestSetup.RunUntil(() => LoadingManager.instance.m_loadingComplete && !LoadingManager.instance.m_currentlyLoading, 60f));
 		UnityEngine.Object.DestroyImmediate(new GameObject("Scene Panel").AddComponent<ScenePanel>().gameObject);
-		GameObject controllerObject = null;
-		if (ToolsModifierControl.toolController == null)
+		s_startMoney = EconomyManager.instance.StartMoney;
+		List<string> errors = new List<string>();
+		s_log = delegate (string text, string stack, LogType type)
 		{
-			controllerObject = new GameObject("Tool Controller");
-			controllerObject.tag = "GameController";
-			controllerObject.SetActive(false);
-			controllerObject.AddComponent<DefaultTool>();
-			controllerObject.AddComponent<SnapshotTool>();
-			ToolController created = controllerObject.AddComponent<ToolController>();
-			created.m_brushMaterial = new Material((Shader)null);
-			created.m_brushes = new Texture2D[0];
-			controllerObject.SetActive(true);
+			if (type == LogType.Error || type == LogType.Exception)
+			{
+				errors.Add(text);
+			}
+		};
+		Application.logMessageReceivedThreaded += s_log;
+		return errors;
+	}
+
+	// A new game with the money a map gives it.
+	private static void NewGame(string cityName)
+	{
+		EconomyManager.instance.StartMoney = 7000000L;
+		GameLevel.NewGame(cityName);
+	}
+
+	private static void LeaveLevel()
+	{
+		Application.logMessageReceivedThreaded -= s_log;
+		CityObjectTests.UseTool<DefaultTool>();
+		GameLevel.ToMainMenu();
+		EconomyManager.instance.StartMoney = s_startMoney;
+	}
+
+	// A click of the player on the ground of a level, its camera held where the click puts it.
+	private static ToolBase.ToolErrors Click(ToolBase tool, float x, float z)
+	{
+		CameraController camera = Camera.main.GetComponent<CameraController>();
+		camera.enabled = false;
+		try
+		{
+			return CityObjectTests.Click(tool, x, z);
 		}
-		ToolController controller = ToolsModifierControl.toolController;
-		PrefabInfo oldEdit = controller.m_editPrefabInfo;
-		GameObject prop = new GameObject("Test Prop");
-		prop.SetActive(false);
-		prop.AddComponent<MeshFilter>().sharedMesh = Box();
-		prop.AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null) { mainTexture = Picture(16, 8, Color.red) };
-		PropInfo info = prop.AddComponent<PropInfo>();
-		info.m_variations = new PropInfo.Variation[0];
-		controller.m_editPrefabInfo = info;
+		finally
+		{
+			camera.enabled = true;
+		}
+	}
+
+	// The asset editor's save panel as the player saves the edited asset under the names given, with the shots in
+	// the snapshot tool's folder; opened again, the panel lists the save.
+	private static void SaveAsset(string saveName, string assetName)
+	{
 		string shots = ToolsModifierControl.GetTool<SnapshotTool>().snapShotPath;
 		foreach (string shot in new[] { "snapshot.png", "thumbnail.png", "tooltip.png" })
 		{
 			File.WriteAllBytes(Path.Combine(shots, shot), Picture(64, 64, Color.green).EncodeToPNG());
 		}
-		string path = Path.Combine(DataLocation.assetsPath, "TestAsset.cpk");
 		SaveAssetPanel panel = ModTests.BuildPanel<SaveAssetPanel>("AssetName:UITextField", "AssetDesc:UITextField", "AssetDescLabel:UILabel", "SaveName:UITextField", "TooltipImage:UISprite", "Thumbnail:UIButton", "ThumbnailContainer:UIPanel", "CurrentThumb:UILabel", "CurrentTooltip:UILabel", "SnapShot:UITextureSprite", "CurrentSnapShot:UILabel", "SaveList:UIListBox", "Previous:UIButton", "Next:UIButton", "PreviousThumb:UIButton", "NextThumb:UIButton", "PreviousTooltip:UIButton", "NextTooltip:UIButton", "TooltipImageLabel:UILabel", "Save:UIButton");
 		UIPanel component = panel.GetComponent<UIPanel>();
 		try
@@ -95,12 +115,50 @@ public class AssetTests
 			component.Hide();
 			component.eventVisibilityChanged += delegate (UIComponent c, bool visible) { typeof(SaveAssetPanel).GetMethod("OnVisibilityChanged", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(panel, new object[] { c, visible }); };
 			component.Show();
-			component.Find<UITextField>("SaveName").text = "TestAsset";
-			component.Find<UITextField>("AssetName").text = "Test Asset";
-			component.Find<UITextField>("AssetDesc").text = "A box";
+			component.Find<UITextField>("SaveName").text = saveName;
+			component.Find<UITextField>("AssetName").text = assetName;
+			// The button turns on over the frames the player spends at the panel, which also take in the images the
+			// panel has just written to its staging folder.
+			Assert.True(TestSetup.RunUntil(() => component.Find<UIButton>("Save").isEnabled, 5f));
 			panel.OnSave();
 			Assert.True(TestSetup.RunUntil(() => SaveAssetPanel.isSaving, 5f));
 			Assert.True(TestSetup.RunUntil(() => !SaveAssetPanel.isSaving, 10f));
+			component.Hide();
+			component.Show();
+			Assert.Contains(component.Find<UIListBox>("SaveList").items, item => item.StartsWith(saveName));
+			Assert.True(TestSetup.RunUntil(() => component.Find<UIButton>("Save").isEnabled, 5f));
+		}
+		finally
+		{
+			component.Hide();
+			panel.gameObject.SetActive(false);
+			UnityEngine.Object.Destroy(panel.gameObject);
+			Directory.Delete(shots, true);
+		}
+	}
+
+	// The asset editor's save: the panel, given the edited prop and the shots in its snapshot folder, writes a
+	// package holding the prop, its CustomAssetMetaData and its locale. A new game loads the prop under the asset's
+	// name with its title.
+	[Fact]
+	public void CustomAssetIsSavedIntoAPackageAndReadBack()
+	{
+		List<string> errors = StartAssetEditor();
+		GameObject prop = new GameObject("Test Prop");
+		prop.SetActive(false);
+		prop.AddComponent<MeshFilter>().sharedMesh = Box();
+		prop.AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null) { mainTexture = Picture(16, 8, Color.red) };
+		PropInfo info = prop.AddComponent<PropInfo>();
+		info.m_variations = new PropInfo.Variation[0];
+		info.m_class = CityObjectTests.Class(ItemClass.Service.Beautification);
+		info.m_generatedInfo = ScriptableObject.CreateInstance<PropInfoGen>();
+		info.m_generatedInfo.m_size = new Vector3(2f, 2f, 2f);
+		ToolsModifierControl.toolController.m_editPrefabInfo = info;
+		string path = Path.Combine(DataLocation.assetsPath, "TestAsset.cpk");
+		try
+		{
+			SaveAsset("TestAsset", "Test Asset");
+			ToolsModifierControl.toolController.m_editPrefabInfo = null;
 			Package package = new Package("TestAsset", path, false);
 			Package.Asset main = package.Find("TestAsset");
 			Assert.Equal(UserAssetType.CustomAssetMetaData, main.type);
@@ -113,31 +171,20 @@ public class AssetTests
 			GameObject saved = metaData.assetRef.Instantiate<GameObject>();
 			Assert.NotNull(saved.GetComponent<PropInfo>());
 			Assert.Equal(36, saved.GetComponent<MeshFilter>().sharedMesh.triangles.Length);
+			UnityEngine.Object.Destroy(saved);
 			Locale locale = package.Find("Test Asset_Locale").Instantiate<Locale>();
 			Assert.Equal(new[] { "Test Asset" }, locale.GetLocalizedStrings("PROPS_TITLE", "Test Asset_Data"));
-			component.Hide();
-			component.Show();
-			Assert.Contains(component.Find<UIListBox>("SaveList").items, item => item.StartsWith("TestAsset"));
+			NewGame("Propville");
+			PropInfo loaded = PrefabCollection<PropInfo>.FindLoaded("TestAsset.Test Asset_Data");
+			Assert.Equal("Test Asset", loaded.GetLocalizedTitle());
+			Assert.Empty(errors);
 		}
 		finally
 		{
-			component.Hide();
-			panel.gameObject.SetActive(false);
-			controller.m_editPrefabInfo = oldEdit;
-			simulation.m_metaData = oldMetaData;
-			LoadingManager.instance.m_AssetDataWrapper = oldWrapper;
-			UnityEngine.Object.Destroy(panel.gameObject);
+			LeaveLevel();
 			UnityEngine.Object.Destroy(prop);
-			if (controllerObject != null)
-			{
-				UnityEngine.Object.Destroy(controllerObject);
-			}
-			Directory.Delete(shots, true);
-			if (File.Exists(path))
-			{
-				File.Delete(path);
-				PackageManager.Update(path);
-			}
+			File.Delete(path);
+			PackageManager.Update(path);
 		}
 	}
 
@@ -202,6 +249,73 @@ public class AssetTests
 			import.DestroyAsset();
 			UnityEngine.Object.Destroy(template);
 			Directory.Delete(folder, true);
+		}
+	}
+
+	// The asset editor's import of a model as a building, as its panel steps it from the template chosen, then the
+	// save panel's save. A new game loads the package's building under the asset's name with its title, a district
+	// style listing it finds it, and the building tool places it where clicked and charges its cost.
+	[Fact]
+	public void BuildingImportedInTheAssetEditorIsLoadedAndPlacedInANewGame()
+	{
+		List<string> errors = StartAssetEditor();
+		string folder = Path.Combine(TestSetup.dataPath, "Import");
+		Directory.CreateDirectory(folder);
+		File.WriteAllText(Path.Combine(folder, "kiosk.obj"), GridObj(4));
+		string path = Path.Combine(DataLocation.assetsPath, "CornerKiosk.cpk");
+		string style = Path.Combine(DataLocation.addonsPath, "Styles", "Kiosks.cpk");
+		// The template chosen: a building prefab as the level has it.
+		BuildingInfo template = CityObjectTests.MakeBuilding<ParkAI>(ItemClass.Service.Beautification, 2, 2, delegate (BuildingInfo b)
+		{
+			b.gameObject.AddComponent<MeshFilter>().sharedMesh = Box();
+			b.gameObject.AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null);
+			b.GetComponent<ParkAI>().m_constructionCost = 300;
+		});
+		ImportAssetBuilding import = new ImportAssetBuilding(template.gameObject, null, false);
+		ushort placed = 0;
+		try
+		{
+			import.Import(folder, "kiosk.obj");
+			Assert.True(TestSetup.RunUntil(() => import.ReadyForEditing && import.TextureLoadingFinished, 10f));
+			import.FinalizeImport();
+			ToolsModifierControl.toolController.m_editPrefabInfo = import.Object.GetComponent<BuildingInfo>();
+			SaveAsset("CornerKiosk", "Corner Kiosk");
+			ToolsModifierControl.toolController.m_editPrefabInfo = null;
+			StylesHelper.SaveStyle(new DistrictStyleMetaData { name = "Kiosks", assets = new[] { "CornerKiosk.Corner Kiosk" } }, "Kiosks", false);
+			NewGame("Kioskville");
+			BuildingInfo kiosk = PrefabCollection<BuildingInfo>.FindLoaded("CornerKiosk.Corner Kiosk_Data");
+			Assert.Equal("Corner Kiosk", kiosk.GetLocalizedTitle());
+			Assert.Contains(kiosk, Array.Find(DistrictManager.instance.m_Styles, s => s.Name == "Kiosks").GetBuildingInfos());
+			BuildingTool tool = CityObjectTests.UseTool<BuildingTool>();
+			tool.m_prefab = kiosk;
+			tool.m_placementCompleted = delegate (ushort b) { placed = b; };
+			long cash = EconomyManager.instance.InternalCashAmount;
+			Assert.Equal(ToolBase.ToolErrors.None, Click(tool, 200f, 100f));
+			Building building = BuildingManager.instance.m_buildings.m_buffer[placed];
+			Assert.Equal(kiosk, building.Info);
+			Assert.Equal(200f, building.m_position.x, 1f);
+			Assert.Equal(100f, building.m_position.z, 1f);
+			Assert.Equal(cash - kiosk.m_buildingAI.GetConstructionCost(), EconomyManager.instance.InternalCashAmount);
+			Assert.Empty(errors);
+		}
+		finally
+		{
+			// The level's buildings outlast it in the building manager.
+			if (placed != 0)
+			{
+				CityObjectTests.Release(placed);
+			}
+			LeaveLevel();
+			import.DestroyAsset();
+			CityObjectTests.Destroy(template);
+			Directory.Delete(folder, true);
+			File.Delete(path);
+			PackageManager.Update(path);
+			if (File.Exists(style))
+			{
+				File.Delete(style);
+				PackageManager.Update(style);
+			}
 		}
 	}
 

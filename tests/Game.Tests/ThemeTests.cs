@@ -80,6 +80,7 @@ public class ThemeTests
 			Locale.LocaleOverride = localeOverride;
 			SimulationManager.instance.m_metaData = metaData;
 			File.Delete(package);
+			PackageManager.Update(package);
 		}
 	}
 

@@ -1,10 +1,11 @@
-// Replacement for the framework library: LocaleManager (loads the locale files from the game's content folder) and LocaleInfo.
+// Replacement for the framework library: LocaleManager (loads the locale files from the game's content folder, with the packages' locales) and LocaleInfo.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Text;
 using ColossalFramework.IO;
+using ColossalFramework.Packaging;
 
 namespace ColossalFramework.Globalization
 {
@@ -50,6 +51,7 @@ namespace ColossalFramework.Globalization
 		{
 			ScanLocales();
 			Load(defaultLanguage);
+			PackageManager.eventPackagesChanged += delegate { Load(language); };
 		}
 
 		public string[] supportedLocaleIDs => (string[])m_LocaleIDs.Clone();
@@ -89,6 +91,19 @@ namespace ColossalFramework.Globalization
 			else
 			{
 				CODebugBase<InternalLogChannel>.Warn(InternalLogChannel.Locale, "No locale file for '" + localeID + "' in " + localesPath);
+			}
+			// The packages' locales (an asset's title and description), their keys under the package's name; a
+			// theme saved with no locale override holds none.
+			foreach (Package.Asset asset in PackageManager.FilterAssets(Package.AssetType.Locale))
+			{
+				Locale packageLocale = asset.Instantiate<Locale>();
+				if (packageLocale != null)
+				{
+					foreach (Locale.Key key in packageLocale.keys)
+					{
+						locale.SetLocalizedStrings(key.m_Identifier, asset.package.packageName + "." + key.m_Key, packageLocale.GetLocalizedStrings(key.m_Identifier, key.m_Key));
+					}
+				}
 			}
 			ApplySubstitutions(code, locale);
 			current = locale;

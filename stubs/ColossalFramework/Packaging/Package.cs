@@ -271,6 +271,7 @@ namespace ColossalFramework.Packaging
 			}
 
 			// Builds the object the asset holds: a picture's texture, a serialized object graph, or the bytes.
+			// An engine object takes the asset's name.
 			public T Instantiate<T>() where T : class
 			{
 				return Instantiate(typeof(T)) as T;
@@ -300,7 +301,12 @@ namespace ColossalFramework.Packaging
 				}
 				using (MemoryStream stream = new MemoryStream(data, false))
 				{
-					return PackageDeserializer.Deserialize(m_Package, stream);
+					object obj = PackageDeserializer.Deserialize(m_Package, stream);
+					if (obj is UnityEngine.Object engineObject)
+					{
+						engineObject.name = name;
+					}
+					return obj;
 				}
 			}
 
