@@ -100,6 +100,9 @@ public class ZoneTests : System.IDisposable
 			prefabs.Add(CityObjectTests.MakeBuilding<PrivateBuildingAI>(ItemClass.Service.Commercial, 2, 2, b => Zoned(b, ItemClass.SubService.CommercialLow, ItemClass.Level.Level1)));
 			GameLevel.Load(new Package.Asset(string.Empty, file, Package.AssetType.Data, false), new SimulationMetaData { m_CityName = "Growville", m_updateMode = SimulationManager.UpdateMode.LoadGame });
 			Application.logMessageReceivedThreaded += hook;
+			// The city's randomizer comes seeded from the clock; a fixed seed gives the same lots on each run, and so
+			// the same buildings sharing the building manager's steps below.
+			CityFixture.Sim(() => SimulationManager.instance.m_randomizer.seed = 1UL);
 			// A road the city's empty purse pays for.
 			road = CityObjectTests.MakeRoad(true);
 			road.GetComponent<RoadAI>().m_constructionCost = 0;
@@ -126,12 +129,18 @@ public class ZoneTests : System.IDisposable
 					}
 					zm.m_blocks.m_buffer[blocks[i]].RefreshZoning(blocks[i]);
 				}
-				// The developer panel's full demand, taken up on the zone manager's demand update (each 256 frames).
+				// The developer panel's full demand, taken up on the zone manager's demand update (each 256 frames):
+				// before the land grows, and again once it has, as each building grown takes from it (households move
+				// into a home as often as the demand says).
 				zm.m_fullDemand = true;
 				uint frame = SimulationManager.instance.m_currentFrameIndex;
-				SimulationManager.instance.m_currentFrameIndex = frame & ~255u;
-				zm.SimulationStep(1);
-				SimulationManager.instance.m_currentFrameIndex = frame;
+				System.Action updateDemand = delegate
+				{
+					SimulationManager.instance.m_currentFrameIndex = frame & ~255u;
+					zm.SimulationStep(1);
+					SimulationManager.instance.m_currentFrameIndex = frame;
+				};
+				updateDemand();
 				for (int step = 0; step < 100 && (home == 0 || shop == 0); step++)
 				{
 					for (int i = 0; i < blocks.Length; i++)
@@ -150,6 +159,7 @@ public class ZoneTests : System.IDisposable
 						}
 					}
 				}
+				updateDemand();
 			});
 			Assert.NotEqual(0, home);
 			Assert.NotEqual(0, shop);
