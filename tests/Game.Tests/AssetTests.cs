@@ -211,6 +211,17 @@ public class AssetTests
 			int props = PropManager.instance.m_propCount;
 			Assert.Equal(ToolBase.ToolErrors.None, Click(tool, 200f, 100f));
 			Assert.Equal(props + 1, PropManager.instance.m_propCount);
+			// The asset editor would take a prop left in the world as a building's own.
+			CityFixture.Sim(delegate
+			{
+				for (int i = 1; i < PropManager.instance.m_props.m_size; i++)
+				{
+					if (PropManager.instance.m_props.m_buffer[i].m_flags != 0 && PropManager.instance.m_props.m_buffer[i].Info == loaded)
+					{
+						PropManager.instance.ReleaseProp((ushort)i);
+					}
+				}
+			});
 			Assert.Empty(errors);
 		}
 		finally
