@@ -98,9 +98,11 @@ public static class Host
 		if (s_playerScenes.TryGetValue(name, out mode))
 		{
 			CreateGameScene(mode);
-			// The demo's game scene: the camera's demo controller, which the demo loader stops before each reload.
+			// The demo's game scene: the camera's temporal antialiasing, off until a demo runs, and its demo controller,
+			// which the demo loader stops before each reload.
 			if (name == "DemoMode")
 			{
+				Camera.main.gameObject.AddComponent<UnityStandardAssets.CinematicEffects.TemporalAntiAliasing>().enabled = false;
 				Camera.main.gameObject.AddComponent<DemoController>();
 			}
 			return true;
@@ -117,9 +119,9 @@ public static class Host
 		return s_scenes.Contains(name);
 	}
 
-	// The main camera with its controller (and the cinematic one with the effects it drives), the underground camera
-	// and the sun, which the managers find by tag, and the GameController object: the ToolController in the scene's
-	// mode with the game's tools, and the editors' own.
+	// The main camera with its controller and antialiasing (and the cinematic one with the effects it drives), the
+	// underground camera and the sun, which the managers find by tag, and the GameController object: the
+	// ToolController in the scene's mode with the game's tools, and the editors' own.
 	private static void CreateGameScene(ItemClass.Availability mode)
 	{
 		GameObject camera = new GameObject("Main Camera");
@@ -130,6 +132,7 @@ public static class Host
 		// The scene's post-effect chains (image effects, which the stand-in doesn't make) are empty.
 		cameraController.m_NormalPostChain = new MonoBehaviour[0];
 		cameraController.m_InfoPostChain = new MonoBehaviour[0];
+		camera.AddComponent<SMAA>();
 		camera.AddComponent<FadeEffect>();
 		camera.AddComponent<UnityStandardAssets.ImageEffects.DepthOfField>();
 		camera.AddComponent<CinematicCameraController>();

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using ColossalFramework;
 using ColossalFramework.IO;
+using ColossalFramework.Threading;
 using UnityEngine;
 
 // Plays the sounds: each frame every audible manager is asked for its sounds around the listener
@@ -280,7 +281,8 @@ public class AudioManager : SimulationManagerBase<AudioManager, AudioProperties>
 			Action handler = m_radioContentChanged;
 			if (handler != null)
 			{
-				handler();
+				// Its handlers are the user interface's, so they run on the main thread.
+				ThreadHelper.dispatcher.Dispatch(handler);
 			}
 		}
 	}

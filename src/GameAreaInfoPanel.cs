@@ -339,9 +339,12 @@ public class GameAreaInfoPanel : ToolsModifierControl
             else if (p.keycode == KeyCode.Return)
             {
                 p.Use();
-                // Return buys the tile even when the purchase panel is hidden or disabled, because
-                // this path checks neither.
-                OnUnlock();
+                // Return buys the tile as the purchase button does, so only while the purchase panel
+                // is shown and enabled.
+                if (m_PurchasePanel.isVisible && m_PurchasePanel.isEnabled)
+                {
+                    OnUnlock();
+                }
             }
         }
     }

@@ -12,6 +12,7 @@ using ColossalFramework.UI;
 using ICities;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using UnityStandardAssets.CinematicEffects;
 using Xunit;
 
 // A level as the menus start it: the game at its main menu (started once a run, as the host starts it, if no test
@@ -382,12 +383,14 @@ public class LoadingTests
 	}
 
 	// A demo build's loader loads its level in the demo scene: the level comes up with the game's tool controller and
-	// the camera's demo controller, and nothing is logged as an error.
+	// the camera's demo controller. With its tour, the demo starts once the player is idle, on temporal antialiasing,
+	// and stops back on the edge antialiasing, which then follows the option; nothing is logged as an error.
 	[Fact]
 	public void DemoModeLoadsItsLevel()
 	{
 		GameLevel.ToMainMenu();
 		GameObject loader = new GameObject("Demo Mode Loader");
+		SavedInt antialiasing = new SavedInt(Settings.antialiasing, Settings.gameSettingsFile, DefaultSettings.antialiasing, true);
 		try
 		{
 			Assert.Empty(TestSetup.ErrorsDuring(delegate
@@ -395,13 +398,29 @@ public class LoadingTests
 				loader.AddComponent<DemoModeLoader>();
 				Assert.True(TestSetup.RunUntil(() => LoadingManager.instance.m_loadingComplete && !LoadingManager.instance.m_currentlyLoading, 60f));
 				EngineHost.RunFrame();
+				Assert.Equal("DemoMode", SceneManager.GetActiveScene().name);
+				Assert.Equal(ItemClass.Availability.Game, ToolManager.instance.m_properties.m_mode);
+				DemoController demo = Camera.main.GetComponent<DemoController>();
+				SMAA smaa = Camera.main.GetComponent<SMAA>();
+				TemporalAntiAliasing taa = Camera.main.GetComponent<TemporalAntiAliasing>();
+				// The scene's tour, after a second of idling.
+				demo.m_DemoScript = ScriptableObject.CreateInstance<MuseumDemo>();
+				demo.m_TimeToDemo = 1f;
+				demo.enabled = true;
+				Assert.True(TestSetup.RunUntil(() => demo.isRunning, 5f));
+				Assert.False(smaa.enabled);
+				Assert.True(taa.enabled);
+				demo.StopDemo();
+				Assert.True(smaa.enabled);
+				Assert.False(taa.enabled);
+				antialiasing.value = 0;
+				EngineHost.RunFrame();
+				Assert.False(smaa.enabled);
 			}));
-			Assert.Equal("DemoMode", SceneManager.GetActiveScene().name);
-			Assert.Equal(ItemClass.Availability.Game, ToolManager.instance.m_properties.m_mode);
-			Assert.NotNull(Camera.main.GetComponent<DemoController>());
 		}
 		finally
 		{
+			antialiasing.Delete();
 			UnityEngine.Object.Destroy(loader);
 			DemoModeLoader.instance = null;
 			GameLevel.ToMainMenu();

@@ -596,7 +596,8 @@ public class ServiceTests
 	}
 
 	// With two stations loaded, each with a track, a new game starts on one and the radio panel names its track;
-	// choosing the other station from the panel's list plays the other's track.
+	// choosing the other station from the panel's list plays the other's track. The content changes reach the
+	// panel on the main thread.
 	[Fact]
 	public void RadioPlaysTheStationsContent()
 	{
@@ -620,6 +621,10 @@ public class ServiceTests
 			panel = BuildPanel<RadioPanel>("RadioButton", "RadioPlayingPanel:UIPanel", "TextScroller:UIScrollablePanel", "RadioText:UILabel", "RadioDropDownButton", "StationsList:UIPanel", "MuteButton:UIMultiStateButton");
 		};
 		LoadingManager.instance.m_simulationDataReady += ui;
+		System.Threading.Thread main = System.Threading.Thread.CurrentThread;
+		bool offMain = false;
+		Action changed = delegate { offMain |= System.Threading.Thread.CurrentThread != main; };
+		AudioManager.instance.m_radioContentChanged += changed;
 		try
 		{
 			Assert.Empty(TestSetup.ErrorsDuring(delegate
@@ -634,9 +639,11 @@ public class ServiceTests
 				Assert.True(TestSetup.RunUntil(() => text.text == tracks[1].GetLocalizedTitle(), 5f));
 				Assert.Same(stations[1], AudioManager.instance.GetActiveRadioChannelInfo());
 			}));
+			Assert.False(offMain);
 		}
 		finally
 		{
+			AudioManager.instance.m_radioContentChanged -= changed;
 			LoadingManager.instance.m_simulationDataReady -= ui;
 			warned.Delete();
 			GameLevel.ToMainMenu();

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ColossalFramework;
+using ColossalFramework.UI;
 using UnityEngine;
 using Xunit;
 
@@ -90,7 +91,8 @@ public class SimulationTests : IClassFixture<NewGameFixture>
 		}
 	}
 
-	// The tile beside the start tile has the scene's base price, and buying it as the tile panel does takes that.
+	// The tile beside the start tile has the scene's base price. Return on the tile panel buys what its purchase
+	// button would: nothing on the owned start tile, the tile beside it for that price.
 	[Fact]
 	public void TileHasItsPriceAndBuyingTakesIt()
 	{
@@ -101,18 +103,43 @@ public class SimulationTests : IClassFixture<NewGameFixture>
 		Assert.True(price >= 500000);
 		Reward(price);
 		long cash = EconomyManager.instance.InternalCashAmount;
+		// The tile panel as its prefab lays it out, each resource and connection with its markers.
+		GameAreaInfoPanel panel = ServiceTests.BuildPanel<GameAreaInfoPanel>("Title:UILabel", "BuildableArea:UILabel", "Price:UILabel", "PurchasePanel:UIPanel", "ResourceBarOil:UIProgressBar", "ResourceBarOre:UIProgressBar", "ResourceBarForestry:UIProgressBar", "ResourceBarFarming:UIProgressBar");
+		foreach (string name in new[] { "ResourceOil", "ResourceOre", "ResourceForestry", "ResourceFarming", "Water", "Highway", "Train", "Ship", "Plane" })
+		{
+			UISprite box = panel.component.AddUIComponent<UISprite>();
+			box.name = name;
+			box.AddUIComponent<UISprite>().name = "NoNoNo";
+			box.AddUIComponent<UISprite>().name = "Incoming";
+			box.AddUIComponent<UISprite>().name = "Outgoing";
+		}
 		try
 		{
 			Assert.True(areas.CanUnlock(x + 1, z));
-			AsyncTask task = m_sim.AddAction(ToolsModifierControl.GetTool<GameAreaTool>().UnlockArea(tile));
-			Assert.True(TestSetup.RunUntil(() => task.completed, 10f));
+			Assert.Empty(TestSetup.ErrorsDuring(delegate
+			{
+				EngineHost.RunFrame();
+				PressReturn(panel, areas.m_startTile);
+				CityFixture.Sim(delegate { });
+				Assert.Equal(cash, EconomyManager.instance.InternalCashAmount);
+				PressReturn(panel, tile);
+				Assert.True(TestSetup.RunUntil(() => !panel.component.isVisible, 10f));
+			}));
 			Assert.True(areas.IsUnlocked(x + 1, z));
 			Assert.Equal(cash - price, EconomyManager.instance.InternalCashAmount);
 		}
 		finally
 		{
+			UnityEngine.Object.DestroyImmediate(panel.gameObject);
 			CityFixture.Sim(() => areas.SetStartTile(areas.GetTileIndex(x, z)));
 		}
+	}
+
+	// The tile panel shown for the tile, as the tool's click shows it, then Return pressed on it.
+	private static void PressReturn(GameAreaInfoPanel panel, int tile)
+	{
+		GameAreaInfoPanel.Show(tile);
+		ServiceTests.Invoke(panel, "OnKeyDown", panel.component, new UIKeyEventParameter(panel.component, KeyCode.Return, EventModifiers.None));
 	}
 
 	// A park painted in the city and stepped: its milestones, factors and upkeep come from the scene's park properties.
