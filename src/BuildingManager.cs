@@ -704,6 +704,59 @@ public partial class BuildingManager : SimulationManagerBase<BuildingManager, Bu
         data.Add(new Data());
     }
 
+    // Each guide is made anew for a new game or scenario from a map, and whenever the save held
+    // none.
+    public override void UpdateData(SimulationManager.UpdateMode mode)
+    {
+        Singleton<LoadingManager>.instance.m_loadingProfilerSimulation.BeginLoading("BuildingManager.UpdateData");
+        base.UpdateData(mode);
+        bool newGame = mode == SimulationManager.UpdateMode.NewGameFromMap || mode == SimulationManager.UpdateMode.NewScenarioFromMap || mode == SimulationManager.UpdateMode.UpdateScenarioFromMap;
+        m_buildingAbandoned1 = Guide(m_buildingAbandoned1, newGame);
+        m_buildingAbandoned2 = Guide(m_buildingAbandoned2, newGame);
+        m_buildingOnFire = Guide(m_buildingOnFire, newGame);
+        m_buildingBurned = Guide(m_buildingBurned, newGame);
+        m_buildingLevelUp = Guide(m_buildingLevelUp, newGame);
+        m_buildNextToRoad = Guide(m_buildNextToRoad, newGame);
+        m_buildNextToWater = Guide(m_buildNextToWater, newGame);
+        m_landfillSiteFull = Guide(m_landfillSiteFull, newGame);
+        m_cemeteryFull = Guide(m_cemeteryFull, newGame);
+        m_landfillSiteEmpty = Guide(m_landfillSiteEmpty, newGame);
+        m_cemeteryEmpty = Guide(m_cemeteryEmpty, newGame);
+        m_windTurbinePlacement = Guide(m_windTurbinePlacement, newGame);
+        m_harborPlacement = Guide(m_harborPlacement, newGame);
+        m_heatingPlacement = Guide(m_heatingPlacement, newGame);
+        m_roadMaintenancePlacement = Guide(m_roadMaintenancePlacement, newGame);
+        m_tramDepotPlacement = Guide(m_tramDepotPlacement, newGame);
+        m_depotNotConnected = Guide(m_depotNotConnected, newGame);
+        m_snowDumpFull = Guide(m_snowDumpFull, newGame);
+        m_buildingFlooded = Guide(m_buildingFlooded, newGame);
+        m_buildingFlooded2 = Guide(m_buildingFlooded2, newGame);
+        m_escapeRoutes = Guide(m_escapeRoutes, newGame);
+        m_buildingDestroyed = Guide(m_buildingDestroyed, newGame);
+        m_buildingDestroyed2 = Guide(m_buildingDestroyed2, newGame);
+        m_waterOutletOnLand = Guide(m_waterOutletOnLand, newGame);
+        m_evacuationNotUsed = Guide(m_evacuationNotUsed, newGame);
+        m_citizensInShelter = Guide(m_citizensInShelter, newGame);
+        m_parkGatePlaced = Guide(m_parkGatePlaced, newGame);
+        m_parkBuildingInsideParkArea = Guide(m_parkBuildingInsideParkArea, newGame);
+        m_parkBuildingOutsideParkArea = Guide(m_parkBuildingOutsideParkArea, newGame);
+        m_rocketLaunchSite = Guide(m_rocketLaunchSite, newGame);
+        m_mainBuildingPlaced = Guide(m_mainBuildingPlaced, newGame);
+        m_extractorPlaced = Guide(m_extractorPlaced, newGame);
+        m_industryBuildingOutsideIndustryArea = Guide(m_industryBuildingOutsideIndustryArea, newGame);
+        m_uniqueFactoryNotUsed = Guide(m_uniqueFactoryNotUsed, newGame);
+        m_warehouseNeeded = Guide(m_warehouseNeeded, newGame);
+        m_postServiceNotUsed = Guide(m_postServiceNotUsed, newGame);
+        m_roadTollsNotUsed = Guide(m_roadTollsNotUsed, newGame);
+        Singleton<LoadingManager>.instance.m_loadingProfilerSimulation.EndLoading();
+    }
+
+    // The guide as loaded, or a new one.
+    private static T Guide<T>(T guide, bool newGame) where T : GuideTriggerBase, new()
+    {
+        return (newGame || guide == null) ? new T() : guide;
+    }
+
     // Releases the building with its chain of sub-buildings, which stand only as parts of it.
     public void ReleaseBuilding(ushort building)
     {

@@ -86,7 +86,7 @@ public class AssetTests
 	}
 
 	// A click of the player on the ground of a level, its camera held where the click puts it.
-	private static ToolBase.ToolErrors Click(ToolBase tool, float x, float z)
+	internal static ToolBase.ToolErrors Click(ToolBase tool, float x, float z)
 	{
 		CameraController camera = Camera.main.GetComponent<CameraController>();
 		camera.enabled = false;

@@ -54,11 +54,17 @@ public abstract class CityObjectTests : IDisposable
 		{
 			UnityEngine.Object.DestroyImmediate(go);
 		}
+		DestroyMade();
+		m_city.Dispose();
+	}
+
+	// Takes the prefabs made out of their collections.
+	internal static void DestroyMade()
+	{
 		foreach (PrefabInfo info in s_prefabs.ToArray())
 		{
 			Destroy(info);
 		}
-		m_city.Dispose();
 	}
 
 	internal static void Destroy(PrefabInfo info)

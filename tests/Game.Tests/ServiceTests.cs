@@ -533,6 +533,40 @@ public class ServiceTests
 		}
 	}
 
+	// A park placed with the building tool in a new game (whose guide controller gives the hints their texts) and
+	// stepped logs no error: the hints the park raises are the building manager's, made with the game.
+	[Fact]
+	public void ParkPlacedInANewGameLogsNoError()
+	{
+		List<string> errors = null;
+		try
+		{
+			errors = TestSetup.ErrorsDuring(delegate
+			{
+				GameLevel.NewGame("Parkville");
+				// A road along the lot's front; the new city's empty purse pays for neither.
+				NetInfo road = CityObjectTests.MakeRoad(false);
+				road.GetComponent<RoadAI>().m_constructionCost = 0;
+				CityObjectTests.LayRoad(road, CityObjectTests.Ground(260f, -182f), CityObjectTests.Ground(340f, -182f));
+				BuildingTool tool = CityObjectTests.UseTool<BuildingTool>();
+				tool.m_prefab = CityObjectTests.MakeBuilding<ParkBuildingAI>(ItemClass.Service.Beautification, 2, 2, b => b.GetComponent<ParkBuildingAI>().m_constructionCost = 0);
+				ushort placed = 0;
+				tool.m_placementCompleted = b => placed = b;
+				Assert.Equal(ToolBase.ToolErrors.None, AssetTests.Click(tool, 300f, -200f));
+				Assert.NotEqual(0, placed);
+				CityObjectTests.Step(placed);
+			});
+		}
+		finally
+		{
+			CityObjectTests.UseTool<DefaultTool>();
+			CityFixture.Sim(CityObjectTests.ReleaseAll);
+			CityObjectTests.DestroyMade();
+			GameLevel.ToMainMenu();
+		}
+		Assert.Empty(errors);
+	}
+
 	// A hint the game activates (the economy's check, with the game scene's guide controller) shows in the tutorial
 	// panel at its tag with its text, and goes when the player closes it (not straight back) or when the economy panel
 	// switches it off; with hints off none shows.
