@@ -434,10 +434,20 @@ public struct Building
 		UpdateTerrain(updateHeights, info.m_clipTerrain);
 	}
 
+	// Rebuilds the terrain under the lot, and has the zone blocks there count again the cells that
+	// buildings take.
 	public void UpdateTerrain(bool updateHeights, bool clipTerrain)
 	{
 		float radius = Mathf.Sqrt((float)(m_width * m_width + m_length * m_length)) * 4f;
 		TerrainModify.UpdateArea(m_position.x - radius, m_position.z - radius, m_position.x + radius, m_position.z + radius, updateHeights, true, clipTerrain);
+		float halfWidth = (float)m_width * 4f;
+		float halfLength = (float)m_length * 4f;
+		Quad2 lot = default(Quad2);
+		lot.a = VectorUtils.XZ(CalculatePosition(new Vector3(-halfWidth, 0f, -halfLength)));
+		lot.b = VectorUtils.XZ(CalculatePosition(new Vector3(halfWidth, 0f, -halfLength)));
+		lot.c = VectorUtils.XZ(CalculatePosition(new Vector3(halfWidth, 0f, halfLength)));
+		lot.d = VectorUtils.XZ(CalculatePosition(new Vector3(-halfWidth, 0f, halfLength)));
+		Singleton<ZoneManager>.instance.UpdateBlocks(lot);
 	}
 
 	public void RenderInstance(RenderManager.CameraInfo cameraInfo, ushort buildingID, int layerMask)

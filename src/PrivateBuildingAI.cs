@@ -56,7 +56,27 @@ public class PrivateBuildingAI : CommonBuildingAI
 	protected override void SimulationStepActive(ushort buildingID, ref Building buildingData, ref Building.Frame frameData)
 	{
 		base.SimulationStepActive(buildingID, ref buildingData, ref frameData);
+		// Each home or workplace draws a unit of electricity and water and puts out a unit of
+		// sewage, garbage and mail a step; a lack shows as the building's problem.
 		int workPlaceCount = CalculateWorkplaceCount(ref buildingData);
+		int homeOrWorkCount = CalculateHomeCount(ref buildingData) + workPlaceCount;
+		int electricityConsumption = homeOrWorkCount;
+		int heatingConsumption = electricityConsumption;
+		int waterConsumption = homeOrWorkCount;
+		int sewageAccumulation = homeOrWorkCount;
+		int garbageAccumulation = homeOrWorkCount;
+		int mailAccumulation = homeOrWorkCount;
+		byte district = Singleton<DistrictManager>.instance.GetDistrict(buildingData.m_position);
+		ref District area = ref Singleton<DistrictManager>.instance.m_districts.m_buffer[district];
+		HandleCommonConsumption(buildingID, ref buildingData, ref frameData, ref electricityConsumption, ref heatingConsumption, ref waterConsumption, ref sewageAccumulation, ref garbageAccumulation, ref mailAccumulation, (homeOrWorkCount + 1) * 50, area.m_servicePolicies);
+		// What it used goes into the district's figures of its kind of zone, which the info views add up.
+		ItemClass.Service service = m_info.m_class.m_service;
+		ref DistrictConsumptionData consumption = ref (service == ItemClass.Service.Residential) ? ref area.m_residentialConsumption : ref (service == ItemClass.Service.Commercial) ? ref area.m_commercialConsumption : ref (service == ItemClass.Service.Office) ? ref area.m_officeConsumption : ref area.m_industrialConsumption;
+		consumption.m_tempElectricityConsumption += (uint)electricityConsumption;
+		consumption.m_tempHeatingConsumption += (uint)heatingConsumption;
+		consumption.m_tempWaterConsumption += (uint)waterConsumption;
+		consumption.m_tempSewageAccumulation += (uint)sewageAccumulation;
+		consumption.m_tempGarbageAccumulation += (uint)garbageAccumulation;
 		if (workPlaceCount == 0)
 		{
 			return;
@@ -76,7 +96,7 @@ public class PrivateBuildingAI : CommonBuildingAI
 			offer.Amount = free;
 			Singleton<TransferManager>.instance.AddIncomingOffer(TransferManager.TransferReason.Worker0, offer);
 		}
-		ref DistrictPrivateData districtData = ref GetDistrictData(Singleton<DistrictManager>.instance.GetDistrict(buildingData.m_position));
+		ref DistrictPrivateData districtData = ref GetDistrictData(district);
 		districtData.m_tempHomeOrWorkCount += (uint)workPlaceCount;
 		districtData.m_tempAliveCount += (uint)aliveWorkerCount;
 		districtData.m_tempEmptyCount += (uint)free;

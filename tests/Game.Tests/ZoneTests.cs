@@ -61,9 +61,10 @@ public class ZoneTests : System.IDisposable
 	}
 
 	// A city continued from its save has the level's zoned prefabs in its growth lists. Zoned land along a road grows
-	// a home on one side and a shop on the other as the demand allows; once built, households move into the home,
-	// its adults take the shop's jobs, and the city's figures count them. Each step of the home asks the mod's
-	// level-up extension, and the home levels up when the extension says it is due.
+	// a home on one side and a shop on the other as the demand allows, on lots that don't overlap; once built,
+	// households move into the home, its adults take the shop's jobs, and the city's figures count them and what the
+	// buildings draw. Each step of the home asks the mod's level-up extension, and the home levels up when the
+	// extension says it is due. Bulldozed, it frees its cells.
 	[Fact]
 	public void ZonedLandGrowsHomesAndJobsThatFillAndLevelUp()
 	{
@@ -114,10 +115,11 @@ public class ZoneTests : System.IDisposable
 			CityObjectTests.Create(prefabs[3], CityObjectTests.Ground(124f, 0f));
 			ushort home = 0;
 			ushort shop = 0;
+			ushort[] blocks = null;
 			CityFixture.Sim(delegate
 			{
 				NetSegment data = NetManager.instance.m_segments.m_buffer[segment];
-				ushort[] blocks = { data.m_blockStartLeft, data.m_blockEndLeft, data.m_blockStartRight, data.m_blockEndRight };
+				blocks = new[] { data.m_blockStartLeft, data.m_blockEndLeft, data.m_blockStartRight, data.m_blockEndRight };
 				for (int i = 0; i < blocks.Length; i++)
 				{
 					for (int z = 0; z < zm.m_blocks.m_buffer[blocks[i]].RowCount; z++)
@@ -143,9 +145,13 @@ public class ZoneTests : System.IDisposable
 				updateDemand();
 				for (int step = 0; step < 100 && (home == 0 || shop == 0); step++)
 				{
+					// After a build the zone manager waits for the building and zone managers' updates, which take the
+					// new lot's cells in the blocks under it.
 					for (int i = 0; i < blocks.Length; i++)
 					{
 						zm.m_blocks.m_buffer[blocks[i]].SimulationStep(blocks[i]);
+						bm.SimulationStep(0);
+						zm.SimulationStep(0);
 					}
 					for (int b = 1; b < bm.m_buildings.m_size; b++)
 					{
@@ -163,6 +169,11 @@ public class ZoneTests : System.IDisposable
 			});
 			Assert.NotEqual(0, home);
 			Assert.NotEqual(0, shop);
+			// No lot grew on cells another holds.
+			int taken;
+			int lots;
+			Cells(blocks, out taken, out lots);
+			Assert.Equal(lots, taken);
 			// Built over eight steps; on the next a household moves in, and on the one after its adults seek work.
 			for (int i = 0; i < 10; i++)
 			{
@@ -188,11 +199,22 @@ public class ZoneTests : System.IDisposable
 			Assert.True(city.m_populationData.m_finalCount > 0);
 			Assert.True(city.m_residentialData.m_finalAliveCount > 0);
 			Assert.Equal(2u, city.m_commercialData.m_finalAliveCount);
+			// Homes and shops draw electricity and water, counted in the city's figures of their zones; with no power
+			// plant or pumping station in the city, the home lacks both.
+			Assert.True(city.m_residentialConsumption.m_finalElectricityConsumption > 0 && city.m_residentialConsumption.m_finalWaterConsumption > 0);
+			Assert.True(city.m_commercialConsumption.m_finalElectricityConsumption > 0 && city.m_commercialConsumption.m_finalWaterConsumption > 0);
+			Assert.Equal(Notification.Problem.Electricity | Notification.Problem.Water, bm.m_buildings.m_buffer[home].m_problems & (Notification.Problem.Electricity | Notification.Problem.Water));
 			Assert.True(LevelUpProbeBase.asked > 0);
 			LevelUpProbeBase.due = true;
 			CityObjectTests.Step(home);
 			Assert.Equal(prefabs[1], bm.m_buildings.m_buffer[home].Info);
 			Assert.Equal(1, bm.m_buildings.m_buffer[home].m_level);
+			// Bulldozed, the home frees its cells for the next building.
+			AssetTests.Click(CityObjectTests.UseTool<BulldozeTool>(), bm.m_buildings.m_buffer[home].m_position.x, bm.m_buildings.m_buffer[home].m_position.z);
+			CityFixture.Sim(delegate { });
+			Assert.Equal(Building.Flags.None, bm.m_buildings.m_buffer[home].m_flags);
+			Cells(blocks, out taken, out lots);
+			Assert.Equal(lots, taken);
 		}
 		finally
 		{
@@ -227,6 +249,25 @@ public class ZoneTests : System.IDisposable
 			File.Delete(file);
 		}
 		Assert.Empty(errors);
+	}
+
+	// The cells of the blocks that buildings take, and the cells of the lots grown there.
+	private static void Cells(ushort[] blocks, out int taken, out int lots)
+	{
+		taken = 0;
+		lots = 0;
+		foreach (ushort block in blocks)
+		{
+			taken += System.Numerics.BitOperations.PopCount(ZoneManager.instance.m_blocks.m_buffer[block].m_occupied1);
+		}
+		BuildingManager bm = BuildingManager.instance;
+		for (int b = 1; b < bm.m_buildings.m_size; b++)
+		{
+			if (bm.m_buildings.m_buffer[b].m_flags != Building.Flags.None && bm.m_buildings.m_buffer[b].Info.m_buildingAI is PrivateBuildingAI)
+			{
+				lots += bm.m_buildings.m_buffer[b].Width * bm.m_buildings.m_buffer[b].Length;
+			}
+		}
 	}
 
 	// A zoned prefab of the level, kept from level to level.
