@@ -42,8 +42,9 @@ public class BusAI : CarAI
 		return data.m_transportLine == 0;
 	}
 
-	// At the stop m_targetBuilding: once the line's way on from there is found, the bus is emptied,
-	// the citizens waiting at the stop get on as long as there is room, and it sets off along the way.
+	// At the stop m_targetBuilding: once the line's way on from there is found, the citizens who came
+	// to the stop itself get on as long as there is room (their trip ends there), and it sets off along
+	// the way. Riders on their way get on and off by themselves while it stands there.
 	private void AtStop(ushort vehicleID, ref Vehicle data)
 	{
 		NetManager netManager = Singleton<NetManager>.instance;
@@ -64,7 +65,6 @@ public class BusAI : CarAI
 		{
 			return;
 		}
-		data.m_transferSize = 0;
 		ushort instance = netManager.m_nodes.m_buffer[stop].m_targetCitizens;
 		int count = 0;
 		while (instance != 0 && data.m_transferSize < m_passengerCapacity && ++count < 65536)
@@ -78,7 +78,6 @@ public class BusAI : CarAI
 					Singleton<TransportManager>.instance.m_lines.m_buffer[data.m_transportLine].AddPassenger(ref citizenManager.m_citizens.m_buffer[citizen]);
 				}
 				citizenManager.ReleaseCitizenInstance(instance);
-				data.m_transferSize++;
 			}
 			instance = next;
 		}

@@ -314,6 +314,35 @@ public struct Citizen
 		return false;
 	}
 
+	// The building the citizen visits: it leaves its place at the one it visited and takes a free place
+	// in a visit unit of the new one; with none free (or building 0) it visits none.
+	public void SetVisitplace(uint citizenID, ushort buildingID)
+	{
+		BuildingManager buildingManager = Singleton<BuildingManager>.instance;
+		CitizenUnit[] units = Singleton<CitizenManager>.instance.m_units.m_buffer;
+		if (m_visitBuilding != 0)
+		{
+			RemoveFromUnits(citizenID, buildingManager.m_buildings.m_buffer[m_visitBuilding].m_citizenUnits, CitizenUnit.Flags.Visit);
+			m_visitBuilding = 0;
+		}
+		uint unit = (buildingID != 0) ? buildingManager.m_buildings.m_buffer[buildingID].m_citizenUnits : 0u;
+		int count = 0;
+		while (unit != 0)
+		{
+			if ((units[unit].m_flags & CitizenUnit.Flags.Visit) != CitizenUnit.Flags.None && AddToUnit(citizenID, ref units[unit]))
+			{
+				m_visitBuilding = buildingID;
+				break;
+			}
+			unit = units[unit].m_nextUnit;
+			if (++count > 524288)
+			{
+				CODebugBase<LogChannel>.Error(LogChannel.Core, "Invalid list detected!\n" + Environment.StackTrace);
+				break;
+			}
+		}
+	}
+
 	// Takes the citizen out of every unit of the chain that has one of the flags.
 	public void RemoveFromUnits(uint citizenID, uint firstUnit, CitizenUnit.Flags flags)
 	{

@@ -23,7 +23,7 @@ public class HumanAI : CitizenAI
 		}
 	}
 
-	// Sets where the walk goes: the door of the target building, or the way to the target stop.
+	// Sets where the walk goes: the way to the door of the target building, or to the target stop.
 	// False when there is nowhere to go.
 	protected virtual bool StartPathFind(ushort instanceID, ref CitizenInstance citizenData)
 	{
@@ -44,7 +44,12 @@ public class HumanAI : CitizenAI
 		Vector2 direction;
 		CitizenInstance.Flags specialFlags;
 		info.m_buildingAI.CalculateUnspawnPosition(target, ref buildingManager.m_buildings.m_buffer[target], ref randomizer, m_info, instanceID, out position, out door, out direction, out specialFlags);
-		citizenData.m_targetPos = new Vector4(position.x, position.y, position.z, 1f);
+		// The way there over the walkways, riding lines where they serve better; with no way found,
+		// straight on.
+		if (!StartPathFind(instanceID, ref citizenData, citizenData.GetLastFrameData().m_position, position, null, true, false))
+		{
+			citizenData.m_targetPos = new Vector4(position.x, position.y, position.z, 1f);
+		}
 		return true;
 	}
 
@@ -126,6 +131,111 @@ public class HumanAI : CitizenAI
 		}
 	}
 
+	// The stops where the ride at the place on the path gets on and off: the run of line segments
+	// there. False when the place is not on a line.
+	private static bool GetRide(uint path, int positionIndex, out ushort boardStop, out ushort exitStop)
+	{
+		PathManager pathManager = Singleton<PathManager>.instance;
+		NetManager netManager = Singleton<NetManager>.instance;
+		boardStop = 0;
+		exitStop = 0;
+		PathUnit.Position position;
+		while (path != 0)
+		{
+			if (!pathManager.m_pathUnits.m_buffer[path].GetPosition(positionIndex, out position))
+			{
+				path = pathManager.m_pathUnits.m_buffer[path].m_nextPathUnit;
+				positionIndex = 0;
+				continue;
+			}
+			ushort stop = netManager.m_segments.m_buffer[position.m_segment].m_startNode;
+			if (netManager.m_nodes.m_buffer[stop].m_transportLine == 0)
+			{
+				break;
+			}
+			if (boardStop == 0)
+			{
+				boardStop = stop;
+			}
+			exitStop = netManager.m_segments.m_buffer[position.m_segment].m_endNode;
+			positionIndex++;
+		}
+		return boardStop != 0;
+	}
+
+	// Where its path rides a line the instance waits at the stop for a vehicle of the line that stands
+	// there (arrived, its way on not taken yet) with room, and gets on: its citizen rides in it and is
+	// counted as the line's passenger, and the instance leaves the street. False when the path does not
+	// ride here.
+	private bool WaitForRide(ushort instanceID, ref CitizenInstance citizenData)
+	{
+		ushort boardStop;
+		ushort exitStop;
+		if (!GetRide(citizenData.m_path, citizenData.m_pathPositionIndex, out boardStop, out exitStop))
+		{
+			return false;
+		}
+		citizenData.m_flags |= CitizenInstance.Flags.WaitingTransport;
+		Vehicle[] vehicles = Singleton<VehicleManager>.instance.m_vehicles.m_buffer;
+		ushort line = Singleton<NetManager>.instance.m_nodes.m_buffer[boardStop].m_transportLine;
+		ref TransportLine lineData = ref Singleton<TransportManager>.instance.m_lines.m_buffer[line];
+		int guard = 0;
+		for (ushort vehicle = lineData.m_vehicles; vehicle != 0 && ++guard < VehicleManager.MAX_VEHICLE_COUNT; vehicle = vehicles[vehicle].m_nextLineVehicle)
+		{
+			int size;
+			int max;
+			vehicles[vehicle].Info.m_vehicleAI.GetSize(vehicle, ref vehicles[vehicle], out size, out max);
+			if (vehicles[vehicle].m_path == 0 && vehicles[vehicle].m_targetBuilding == boardStop && size < max)
+			{
+				ref Citizen citizen = ref Singleton<CitizenManager>.instance.m_citizens.m_buffer[citizenData.m_citizen];
+				citizen.m_vehicle = vehicle;
+				vehicles[vehicle].m_transferSize++;
+				lineData.AddPassenger(ref citizen);
+				citizenData.m_flags &= ~CitizenInstance.Flags.WaitingTransport;
+				citizenData.Unspawn(instanceID);
+				break;
+			}
+		}
+		return true;
+	}
+
+	// A rider gets off once its vehicle stands at the stop where its ride ends (or is gone): it comes
+	// out where the vehicle is and walks on along its path from the walkway beside the stop.
+	private void RideOn(ushort instanceID, ref CitizenInstance citizenData)
+	{
+		ref Citizen citizen = ref Singleton<CitizenManager>.instance.m_citizens.m_buffer[citizenData.m_citizen];
+		ref Vehicle vehicle = ref Singleton<VehicleManager>.instance.m_vehicles.m_buffer[citizen.m_vehicle];
+		ushort boardStop;
+		ushort exitStop;
+		GetRide(citizenData.m_path, citizenData.m_pathPositionIndex, out boardStop, out exitStop);
+		bool running = (vehicle.m_flags & Vehicle.Flags.Created) != 0;
+		if (running && (vehicle.m_path != 0 || vehicle.m_targetBuilding != exitStop))
+		{
+			return;
+		}
+		PathManager pathManager = Singleton<PathManager>.instance;
+		while (GetRide(citizenData.m_path, citizenData.m_pathPositionIndex, out boardStop, out exitStop))
+		{
+			if (++citizenData.m_pathPositionIndex >= pathManager.m_pathUnits.m_buffer[citizenData.m_path].m_positionCount && pathManager.m_pathUnits.m_buffer[citizenData.m_path].m_nextPathUnit != 0)
+			{
+				pathManager.ReleaseFirstUnit(ref citizenData.m_path);
+				citizenData.m_pathPositionIndex = 0;
+			}
+		}
+		PathUnit.Position position;
+		pathManager.m_pathUnits.m_buffer[citizenData.m_path].GetPosition(citizenData.m_pathPositionIndex, out position);
+		citizenData.m_lastPathOffset = position.m_offset;
+		citizen.m_vehicle = 0;
+		if (running)
+		{
+			vehicle.m_transferSize--;
+			CitizenInstance.Frame frame = citizenData.GetLastFrameData();
+			frame.m_position = vehicle.GetLastFramePosition();
+			citizenData.SetLastFrameData(frame);
+		}
+		citizenData.Spawn(instanceID);
+	}
+
 	public override void ReleaseInstance(ushort instanceID, ref CitizenInstance data)
 	{
 		if (data.m_path != 0)
@@ -138,6 +248,11 @@ public class HumanAI : CitizenAI
 
 	public override void SimulationStep(ushort instanceID, ref CitizenInstance data, Vector3 physicsLodRefPos)
 	{
+		if (Singleton<CitizenManager>.instance.m_citizens.m_buffer[data.m_citizen].m_vehicle != 0)
+		{
+			RideOn(instanceID, ref data);
+			return;
+		}
 		if ((data.m_flags & CitizenInstance.Flags.Character) == CitizenInstance.Flags.None && data.m_targetBuilding != 0)
 		{
 			data.Spawn(instanceID);
@@ -146,7 +261,8 @@ public class HumanAI : CitizenAI
 	}
 
 	// Walks along its path once it is found (to its start first), then straight to the target
-	// position; there the trip ends or the instance hangs around. A path that failed is dropped.
+	// position; there the trip ends or the instance hangs around. A path that failed is dropped. Where
+	// the path rides a line the instance waits at the stop.
 	public override void SimulationStep(ushort instanceID, ref CitizenInstance citizenData, ref CitizenInstance.Frame frameData, bool lodPhysics)
 	{
 		Vector3 target = citizenData.m_targetPos;
@@ -155,7 +271,7 @@ public class HumanAI : CitizenAI
 		{
 			PathManager pathManager = Singleton<PathManager>.instance;
 			byte flags = pathManager.m_pathUnits.m_buffer[citizenData.m_path].m_pathFindFlags;
-			if ((flags & (PathManager.FLAG_READY | PathManager.FLAG_FAILED)) == 0)
+			if ((flags & (PathManager.FLAG_READY | PathManager.FLAG_FAILED)) == 0 || ((flags & PathManager.FLAG_READY) != 0 && WaitForRide(instanceID, ref citizenData)))
 			{
 				frameData.m_velocity = Vector3.zero;
 				return;

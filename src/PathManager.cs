@@ -40,6 +40,7 @@ public class PathManager : SimulationManagerBase<PathManager, PathProperties>, I
 	private volatile int m_pendingCount;
 	private float[] m_nodeDistance;
 	private ushort[] m_nodeFrom;
+	private ushort[] m_nodePrevious;
 
 	protected override void Awake()
 	{
@@ -49,6 +50,7 @@ public class PathManager : SimulationManagerBase<PathManager, PathProperties>, I
 		m_queueLock = new object();
 		m_nodeDistance = new float[NetManager.MAX_NODE_COUNT];
 		m_nodeFrom = new ushort[NetManager.MAX_NODE_COUNT];
+		m_nodePrevious = new ushort[NetManager.MAX_NODE_COUNT];
 		uint reserved;
 		m_pathUnits.CreateItem(out reserved);
 	}
@@ -224,7 +226,8 @@ public class PathManager : SimulationManagerBase<PathManager, PathProperties>, I
 
 	// Moves distance along a ready path from the lane offset lastOffset of the position positionIndex,
 	// giving back the units passed; a lane is entered at its end nearest to where the last one was
-	// left. Position is the point reached; false once the end of the path is reached.
+	// left. Position is the point reached; false once the end of the path is reached. A ride on a line
+	// is not walked: the walker stays where the ride begins.
 	public bool MoveAlongPath(ref uint path, ref byte positionIndex, ref byte lastOffset, float distance, out Vector3 position)
 	{
 		NetManager nets = Singleton<NetManager>.instance;
@@ -243,6 +246,11 @@ public class PathManager : SimulationManagerBase<PathManager, PathProperties>, I
 				ReleaseFirstUnit(ref path);
 				positionIndex = 0;
 				continue;
+			}
+			// A ride's position: its segment is a line's, starting at a stop.
+			if (nets.m_nodes.m_buffer[nets.m_segments.m_buffer[pathPos.m_segment].m_startNode].m_transportLine != 0)
+			{
+				return true;
 			}
 			uint lane = GetLaneID(pathPos);
 			Bezier3 bezier = nets.m_lanes.m_buffer[lane].m_bezier;
@@ -329,7 +337,10 @@ public class PathManager : SimulationManagerBase<PathManager, PathProperties>, I
 
 	// Shortest road distance from the start position over its segment's nodes to the end segment, on
 	// lanes of the types asked for that run the way travelled; the route is written out from start to
-	// end, each position where its lane is left.
+	// end, each position where its lane is left. A way walked with transport lanes asked for may ride
+	// the complete lines: their stops are reached along the road beside them, a ride to the next stop
+	// counts half its length (its line segment stands in the route), and the way goes on along the
+	// road beside the stop where the ride ends.
 	private void FindPath(PathRequest request)
 	{
 		NetManager nets = Singleton<NetManager>.instance;
@@ -353,10 +364,12 @@ public class PathManager : SimulationManagerBase<PathManager, PathProperties>, I
 			}
 			else
 			{
+				Dictionary<ushort, PathUnit.Position> stops = FindStops(request.m_laneTypes);
 				for (int i = 0; i < m_nodeDistance.Length; i++)
 				{
 					m_nodeDistance[i] = float.MaxValue;
 					m_nodeFrom[i] = 0;
+					m_nodePrevious[i] = 0;
 				}
 				PriorityQueue<ushort, float> queue = new PriorityQueue<ushort, float>();
 				NetInfo startInfo = nets.m_segments.m_buffer[startSegment].Info;
@@ -364,18 +377,22 @@ public class PathManager : SimulationManagerBase<PathManager, PathProperties>, I
 				ushort[] startNodes = { nets.m_segments.m_buffer[startSegment].m_startNode, nets.m_segments.m_buffer[startSegment].m_endNode };
 				for (int n = 0; n < 2; n++)
 				{
-					if (FindLane(startInfo, request.m_laneTypes, request.m_vehicleTypes, TravelDirection(ref nets.m_segments.m_buffer[startSegment], n == 1)) == -1)
+					if (FindLane(startInfo, request.m_laneTypes, request.m_vehicleTypes, TravelDirection(ref nets.m_segments.m_buffer[startSegment], n == 1)) != -1)
 					{
-						continue;
+						Reach(queue, startNodes[n], ((n == 0) ? start.m_offset : (255 - start.m_offset)) * startLength / 255f, startSegment, 0, request.m_maxLength);
 					}
-					float distance = ((n == 0) ? start.m_offset : (255 - start.m_offset)) * startLength / 255f;
-					m_nodeDistance[startNodes[n]] = distance;
-					m_nodeFrom[startNodes[n]] = startSegment;
-					queue.Enqueue(startNodes[n], distance);
+				}
+				foreach (KeyValuePair<ushort, PathUnit.Position> stop in stops)
+				{
+					if (stop.Value.m_segment == startSegment)
+					{
+						Reach(queue, stop.Key, Mathf.Abs(stop.Value.m_offset - start.m_offset) * startLength / 255f, startSegment, 0, request.m_maxLength);
+					}
 				}
 				ushort endNodeA = nets.m_segments.m_buffer[endSegment].m_startNode;
 				ushort endNodeB = nets.m_segments.m_buffer[endSegment].m_endNode;
 				ushort reached = 0;
+				PathUnit.Position stopPos;
 				while (queue.Count != 0)
 				{
 					ushort node;
@@ -383,6 +400,27 @@ public class PathManager : SimulationManagerBase<PathManager, PathProperties>, I
 					queue.TryDequeue(out node, out distance);
 					if (distance > m_nodeDistance[node])
 					{
+						continue;
+					}
+					if (stops.TryGetValue(node, out stopPos))
+					{
+						if (stopPos.m_segment == endSegment)
+						{
+							reached = node;
+							break;
+						}
+						// On to the line's next stop, or off the line to the ends of the road beside the stop.
+						for (int s = 0; s < 8; s++)
+						{
+							ushort segment = nets.m_nodes.m_buffer[node].GetSegment(s);
+							if (segment != 0 && nets.m_segments.m_buffer[segment].m_startNode == node)
+							{
+								Reach(queue, nets.m_segments.m_buffer[segment].m_endNode, distance + nets.m_segments.m_buffer[segment].m_averageLength * 0.5f, segment, node, request.m_maxLength);
+							}
+						}
+						float roadLength = nets.m_segments.m_buffer[stopPos.m_segment].m_averageLength;
+						Reach(queue, nets.m_segments.m_buffer[stopPos.m_segment].m_startNode, distance + stopPos.m_offset * roadLength / 255f, stopPos.m_segment, node, request.m_maxLength);
+						Reach(queue, nets.m_segments.m_buffer[stopPos.m_segment].m_endNode, distance + (255 - stopPos.m_offset) * roadLength / 255f, stopPos.m_segment, node, request.m_maxLength);
 						continue;
 					}
 					if ((node == endNodeA || node == endNodeB) && FindLane(endInfo, request.m_laneTypes, request.m_vehicleTypes, TravelDirection(ref nets.m_segments.m_buffer[endSegment], node == endNodeA)) != -1)
@@ -397,45 +435,120 @@ public class PathManager : SimulationManagerBase<PathManager, PathProperties>, I
 						{
 							continue;
 						}
-						ushort other = nets.m_segments.m_buffer[segment].GetOtherNode(node);
-						float next = distance + nets.m_segments.m_buffer[segment].m_averageLength;
-						if (next < m_nodeDistance[other] && (request.m_maxLength <= 0f || next <= request.m_maxLength))
+						float length = nets.m_segments.m_buffer[segment].m_averageLength;
+						Reach(queue, nets.m_segments.m_buffer[segment].GetOtherNode(node), distance + length, segment, node, request.m_maxLength);
+						int offset = (nets.m_segments.m_buffer[segment].m_startNode == node) ? 0 : 255;
+						foreach (KeyValuePair<ushort, PathUnit.Position> stop in stops)
 						{
-							m_nodeDistance[other] = next;
-							m_nodeFrom[other] = segment;
-							queue.Enqueue(other, next);
+							if (stop.Value.m_segment == segment)
+							{
+								Reach(queue, stop.Key, distance + Mathf.Abs(stop.Value.m_offset - offset) * length / 255f, segment, node, request.m_maxLength);
+							}
 						}
 					}
 				}
 				if (reached != 0)
 				{
 					found = true;
-					end.m_lane = (byte)FindLane(endInfo, request.m_laneTypes, request.m_vehicleTypes, TravelDirection(ref nets.m_segments.m_buffer[endSegment], reached == endNodeA));
+					bool fromStop = stops.TryGetValue(reached, out stopPos);
+					end.m_lane = (byte)FindLane(endInfo, request.m_laneTypes, request.m_vehicleTypes, TravelDirection(ref nets.m_segments.m_buffer[endSegment], fromStop ? end.m_offset >= stopPos.m_offset : reached == endNodeA));
 					route.Add(end);
+					if (fromStop)
+					{
+						stopPos.m_lane = end.m_lane;
+						route.Add(stopPos);
+					}
+					// Back from the end: each node or stop was reached over a segment from the one before it
+					// (0: the start); a ride holds its line segment, a walk ends where the road is left.
 					ushort node = reached;
 					int guard = 0;
 					while (guard++ < NetManager.MAX_NODE_COUNT)
 					{
 						ushort segment = m_nodeFrom[node];
-						bool toStart = nets.m_segments.m_buffer[segment].m_startNode == node;
-						PathUnit.Position position = (segment == startSegment) ? start : default(PathUnit.Position);
+						ushort previous = m_nodePrevious[node];
+						PathUnit.Position position = default(PathUnit.Position);
 						position.m_segment = segment;
-						position.m_lane = (byte)FindLane(nets.m_segments.m_buffer[segment].Info, request.m_laneTypes, request.m_vehicleTypes, TravelDirection(ref nets.m_segments.m_buffer[segment], !toStart));
-						position.m_offset = (byte)(toStart ? 0 : 255);
+						if (stops.ContainsKey(nets.m_segments.m_buffer[segment].m_startNode))
+						{
+							position.m_offset = 255;
+							route.Add(position);
+							node = previous;
+							continue;
+						}
+						PathUnit.Position previousStop;
+						int toOffset = stops.TryGetValue(node, out stopPos) ? stopPos.m_offset : ((nets.m_segments.m_buffer[segment].m_startNode == node) ? 0 : 255);
+						int fromOffset = (previous == 0) ? start.m_offset : (stops.TryGetValue(previous, out previousStop) ? previousStop.m_offset : ((nets.m_segments.m_buffer[segment].m_startNode == previous) ? 0 : 255));
+						position.m_lane = (byte)FindLane(nets.m_segments.m_buffer[segment].Info, request.m_laneTypes, request.m_vehicleTypes, TravelDirection(ref nets.m_segments.m_buffer[segment], toOffset > fromOffset));
+						position.m_offset = (byte)toOffset;
 						route.Add(position);
-						if (segment == startSegment)
+						if (previous == 0)
 						{
 							start.m_lane = position.m_lane;
 							route.Add(start);
 							break;
 						}
-						node = nets.m_segments.m_buffer[segment].GetOtherNode(node);
+						if (stops.ContainsKey(previous))
+						{
+							position.m_offset = (byte)fromOffset;
+							route.Add(position);
+						}
+						node = previous;
 					}
 					route.Reverse();
 				}
 			}
 		}
 		WriteRoute(request.m_unit, route, found);
+	}
+
+	// The node (or stop) is reached over the segment from the previous one (0: the start) when the
+	// distance is shorter than any found before and within the longest way allowed.
+	private void Reach(PriorityQueue<ushort, float> queue, ushort node, float distance, ushort segment, ushort previous, float maxLength)
+	{
+		if (distance < m_nodeDistance[node] && (maxLength <= 0f || distance <= maxLength))
+		{
+			m_nodeDistance[node] = distance;
+			m_nodeFrom[node] = segment;
+			m_nodePrevious[node] = previous;
+			queue.Enqueue(node, distance);
+		}
+	}
+
+	// The stops of the complete lines, each with the place on the walkway beside it where riders get
+	// on and off; none unless the way is walked with transport lanes.
+	private static Dictionary<ushort, PathUnit.Position> FindStops(NetInfo.LaneType laneTypes)
+	{
+		Dictionary<ushort, PathUnit.Position> stops = new Dictionary<ushort, PathUnit.Position>();
+		NetInfo.LaneType walkAndRide = NetInfo.LaneType.Pedestrian | NetInfo.LaneType.TransportVehicle;
+		if ((laneTypes & walkAndRide) != walkAndRide)
+		{
+			return stops;
+		}
+		NetManager nets = Singleton<NetManager>.instance;
+		TransportManager transportManager = Singleton<TransportManager>.instance;
+		TransportLine.Flags complete = TransportLine.Flags.Created | TransportLine.Flags.Complete;
+		for (int line = 1; line < transportManager.m_lines.m_size; line++)
+		{
+			ushort first = transportManager.m_lines.m_buffer[line].m_stops;
+			ushort stop = ((transportManager.m_lines.m_buffer[line].m_flags & complete) == complete) ? first : (ushort)0;
+			for (int count = 0; stop != 0 && count < 32768; count++)
+			{
+				PathUnit.Position positionA;
+				PathUnit.Position positionB;
+				float distanceA;
+				float distanceB;
+				if (FindPathPosition(nets.m_nodes.m_buffer[stop].m_position, ItemClass.Service.None, NetInfo.LaneType.Pedestrian, VehicleInfo.VehicleType.None, false, false, 32f, out positionA, out positionB, out distanceA, out distanceB))
+				{
+					stops[stop] = positionA;
+				}
+				stop = TransportLine.GetNextStop(stop);
+				if (stop == first)
+				{
+					break;
+				}
+			}
+		}
+		return stops;
 	}
 
 	private void WriteRoute(uint firstUnit, List<PathUnit.Position> route, bool found)

@@ -44,6 +44,18 @@ public class ResidentialBuildingAI : PrivateBuildingAI
 						{
 							jobSeekers++;
 						}
+						// Now and then a resident at home asks for leisure, of one of the kinds the parks
+						// offer; a park's offer of that kind sends it there.
+						if (citizenManager.m_citizens.m_buffer[citizen].CurrentLocation == Citizen.Location.Home && Singleton<SimulationManager>.instance.m_randomizer.Int32(8u) == 0)
+						{
+							TransferManager.TransferOffer offer = default(TransferManager.TransferOffer);
+							offer.Active = true;
+							offer.Citizen = citizen;
+							offer.Position = buildingData.m_position;
+							offer.Amount = 1;
+							int kind = Singleton<SimulationManager>.instance.m_randomizer.Int32(4u);
+							Singleton<TransferManager>.instance.AddIncomingOffer((kind == 0) ? TransferManager.TransferReason.Entertainment : (TransferManager.TransferReason.EntertainmentB + kind - 1), offer);
+						}
 					}
 				}
 				if (members != 0)
@@ -111,6 +123,15 @@ public class ResidentialBuildingAI : PrivateBuildingAI
 		{
 			LevelUp(buildingID, ref buildingData, targetLevel);
 		}
+	}
+
+	// The offer of the home's job seekers goes with the home.
+	public override void ReleaseBuilding(ushort buildingID, ref Building data)
+	{
+		TransferManager.TransferOffer offer = default(TransferManager.TransferOffer);
+		offer.Building = buildingID;
+		Singleton<TransferManager>.instance.RemoveOutgoingOffer(TransferManager.TransferReason.Worker0, offer);
+		base.ReleaseBuilding(buildingID, ref data);
 	}
 
 	// A workplace matched with the job seekers of the homes: as many as were matched take its free

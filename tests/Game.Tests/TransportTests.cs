@@ -32,7 +32,7 @@ public class TransportTests : CityObjectTests, IDisposable
 
 	// A bus line type: its stops are nodes of a line net laid on roads, and a bus prefab of its class runs it, one
 	// bus for every 200 units of line.
-	private static TransportInfo MakeBusLine()
+	internal static TransportInfo MakeBusLine()
 	{
 		ItemClass bus = Class(ItemClass.Service.PublicTransport);
 		bus.m_subService = ItemClass.SubService.PublicTransportBus;
@@ -59,7 +59,7 @@ public class TransportTests : CityObjectTests, IDisposable
 	}
 
 	// A road along z = 900 from x = -300 to 300, laid with the net tool in six joined pieces.
-	private static void LayRoad()
+	internal static void LayRoad()
 	{
 		NetTool tool = UseTool<NetTool>();
 		tool.Prefab = MakeRoad(false);
@@ -71,8 +71,9 @@ public class TransportTests : CityObjectTests, IDisposable
 		CityFixture.Sim(delegate { Singleton<NetManager>.instance.SimulationStep(0); });
 	}
 
-	// The simulation's frames, as its thread steps the managers that lines, vehicles and walkers use.
-	private static void RunFrames(int count)
+	// The simulation's frames, as its thread steps the managers that lines, vehicles, walkers, buildings and their
+	// transfers use.
+	internal static void RunFrames(int count)
 	{
 		CityFixture.Sim(delegate
 		{
@@ -81,15 +82,17 @@ public class TransportTests : CityObjectTests, IDisposable
 			{
 				sm.m_currentFrameIndex++;
 				Singleton<NetManager>.instance.SimulationStep(1);
+				Singleton<BuildingManager>.instance.SimulationStep(1);
 				Singleton<PathManager>.instance.SimulationStep(1);
 				Singleton<TransportManager>.instance.SimulationStep(1);
 				Singleton<VehicleManager>.instance.SimulationStep(1);
 				Singleton<CitizenManager>.instance.SimulationStep(1);
+				Singleton<TransferManager>.instance.SimulationStep(1);
 			}
 		});
 	}
 
-	private static ushort LastLine()
+	internal static ushort LastLine()
 	{
 		TransportManager tm = Singleton<TransportManager>.instance;
 		for (int i = TransportManager.MAX_LINE_COUNT - 1; i > 0; i--)
@@ -103,7 +106,7 @@ public class TransportTests : CityObjectTests, IDisposable
 	}
 
 	// The line's buses go, then the line.
-	private static void ReleaseLine(ushort line)
+	internal static void ReleaseLine(ushort line)
 	{
 		CityFixture.Sim(delegate
 		{
