@@ -32,6 +32,10 @@ public class NetManager : SimulationManagerBase<NetManager, NetProperties>, ISim
 	public ushort[] m_nodeGrid;
 	[NonSerialized]
 	public ushort[] m_segmentGrid;
+	// The widest a segment's bounds have been: each segment is filed under its middle's cell, so a search of the
+	// grid widened by this finds a segment from anywhere along it.
+	[NonSerialized]
+	public float m_segmentGridReach;
 	[NonSerialized]
 	public int m_nodeCount;
 	[NonSerialized]
@@ -437,6 +441,8 @@ public class NetManager : SimulationManagerBase<NetManager, NetProperties>, ISim
 	{
 		Vector3 position = m_segments.m_buffer[segment].m_middlePosition;
 		int index = GridIndex(position.z) * NODEGRID_RESOLUTION + GridIndex(position.x);
+		Vector3 size = m_segments.m_buffer[segment].m_bounds.size;
+		m_segmentGridReach = Mathf.Max(m_segmentGridReach, Mathf.Max(size.x, size.z));
 		m_segments.m_buffer[segment].m_nextGridSegment = m_segmentGrid[index];
 		m_segmentGrid[index] = segment;
 	}
@@ -1265,6 +1271,7 @@ public class NetManager : SimulationManagerBase<NetManager, NetProperties>, ISim
 			instance.m_segments.ClearUnused();
 			Array.Clear(instance.m_nodeGrid, 0, instance.m_nodeGrid.Length);
 			Array.Clear(instance.m_segmentGrid, 0, instance.m_segmentGrid.Length);
+			instance.m_segmentGridReach = 0f;
 			// Lanes are not saved: AfterDeserialize has every segment create its lanes again.
 			instance.m_lanes.ClearUnused();
 			for (uint i = 1; i < instance.m_lanes.m_size; i++)

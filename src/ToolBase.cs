@@ -333,14 +333,16 @@ public class ToolBase : MonoBehaviour
 		return false;
 	}
 
-	// The node, or else the segment, of the asked-for service closest to the hit point.
+	// The node, or else the segment, of the asked-for service closest to the hit point; the cells searched reach as
+	// far as the widest segment's middle can lie from the point.
 	private static void FindNet(RaycastInput input, Vector3 hit, ref RaycastOutput output)
 	{
 		NetManager netManager = Singleton<NetManager>.instance;
-		int minX = Mathf.Max((int)((hit.x - 32f) / 64f + 135f), 0);
-		int minZ = Mathf.Max((int)((hit.z - 32f) / 64f + 135f), 0);
-		int maxX = Mathf.Min((int)((hit.x + 32f) / 64f + 135f), 269);
-		int maxZ = Mathf.Min((int)((hit.z + 32f) / 64f + 135f), 269);
+		float reach = Mathf.Max(32f, netManager.m_segmentGridReach);
+		int minX = Mathf.Max((int)((hit.x - reach) / 64f + 135f), 0);
+		int minZ = Mathf.Max((int)((hit.z - reach) / 64f + 135f), 0);
+		int maxX = Mathf.Min((int)((hit.x + reach) / 64f + 135f), 269);
+		int maxZ = Mathf.Min((int)((hit.z + reach) / 64f + 135f), 269);
 		float bestNode = float.MaxValue;
 		float bestSegment = float.MaxValue;
 		for (int z = minZ; z <= maxZ; z++)

@@ -121,11 +121,23 @@ public class TransportManager : SimulationManagerBase<TransportManager, Transpor
 		return true;
 	}
 
+	// The line goes with its vehicles and its stops, which take the segments between them.
 	public void ReleaseLine(ushort line)
 	{
 		if (line == 0 || m_lines.m_buffer[line].m_flags == TransportLine.Flags.None)
 		{
 			return;
+		}
+		while (m_lines.m_buffer[line].m_vehicles != 0)
+		{
+			Singleton<VehicleManager>.instance.ReleaseVehicle(m_lines.m_buffer[line].m_vehicles);
+		}
+		ushort stop = m_lines.m_buffer[line].m_stops;
+		while (stop != 0)
+		{
+			ushort next = TransportLine.GetNextStop(stop);
+			Singleton<NetManager>.instance.ReleaseNode(stop);
+			stop = next;
 		}
 		InstanceID id = default(InstanceID);
 		id.TransportLine = line;

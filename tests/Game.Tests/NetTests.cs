@@ -118,7 +118,8 @@ public class NetTests : CityObjectTests
 		Assert.NotEqual(road.m_netAI.GetConstructionCost(Vector3.zero, new Vector3(80f, 0f, 80f), 0f, 0f), road.m_netAI.GetConstructionCost(Vector3.zero, new Vector3(length, 0f, 0f), 0f, 0f));
 	}
 
-	// Bulldozing a road: the segment goes with the nodes it leaves alone and the zoning blocks along it.
+	// Bulldozing a road, clicked anywhere along it (here a long one, 240 units from its middle): the segment goes with
+	// the nodes it leaves alone and the zoning blocks along it.
 	[Fact]
 	public void BulldozedRoadTakesItsLoneNodesAndZoningBlocksAlong()
 	{
@@ -127,9 +128,9 @@ public class NetTests : CityObjectTests
 		ZoneManager zm = Singleton<ZoneManager>.instance;
 		int nodes = nm.m_nodeCount;
 		int blocks = zm.m_blockCount;
-		ushort segment = LayRoad(road, Ground(-400f, -400f), Ground(-400f, -300f));
+		ushort segment = LayRoad(road, Ground(-400f, -700f), Ground(-400f, -100f));
 		Assert.True(zm.m_blockCount > blocks);
-		Click(UseTool<BulldozeTool>(), -400f, -350f);
+		Assert.Empty(TestSetup.ErrorsDuring(() => Click(UseTool<BulldozeTool>(), -400f, -160f)));
 		Assert.Equal(NetSegment.Flags.None, nm.m_segments.m_buffer[segment].m_flags);
 		Assert.Equal(nodes, nm.m_nodeCount);
 		Assert.Equal(blocks, zm.m_blockCount);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using ColossalFramework;
 using ColossalFramework.UI;
 using UnityEngine;
@@ -102,18 +103,21 @@ public class TransportTests : CityObjectTests, IDisposable
 		return 0;
 	}
 
-	// The line's buses go, then the line.
+	// A bus line drawn with the transport tool on the road: stops at x = -150 and 150, closed on the first.
+	private static ushort LayLoopLine()
+	{
+		LayRoad();
+		TransportTool tool = UseTool<TransportTool>();
+		tool.m_prefab = MakeBusLine();
+		Click(tool, -150f, 900f);
+		Click(tool, 150f, 900f);
+		Click(tool, -150f, 900f);
+		return LastLine();
+	}
+
 	private static void ReleaseLine(ushort line)
 	{
-		CityFixture.Sim(delegate
-		{
-			TransportManager tm = Singleton<TransportManager>.instance;
-			while (tm.m_lines.m_buffer[line].m_vehicles != 0)
-			{
-				Singleton<VehicleManager>.instance.ReleaseVehicle(tm.m_lines.m_buffer[line].m_vehicles);
-			}
-			tm.ReleaseLine(line);
-		});
+		CityFixture.Sim(delegate { Singleton<TransportManager>.instance.ReleaseLine(line); });
 	}
 
 	public new void Dispose()
@@ -154,13 +158,7 @@ public class TransportTests : CityObjectTests, IDisposable
 	[Fact]
 	public void CompleteLineGetsItsBusesWhichCarryThePassengersWaitingAtItsStops()
 	{
-		LayRoad();
-		TransportTool tool = UseTool<TransportTool>();
-		tool.m_prefab = MakeBusLine();
-		Click(tool, -150f, 900f);
-		Click(tool, 150f, 900f);
-		Click(tool, -150f, 900f);
-		ushort line = LastLine();
+		ushort line = LayLoopLine();
 		TransportManager tm = Singleton<TransportManager>.instance;
 		CitizenManager cm = Singleton<CitizenManager>.instance;
 		CitizenInfo walker = Make<CitizenInfo>(delegate (CitizenInfo c)
@@ -206,6 +204,39 @@ public class TransportTests : CityObjectTests, IDisposable
 			UnityEngine.Object.DestroyImmediate(row.gameObject);
 		}
 		ReleaseLine(line);
+		Assert.Empty(m_errors);
+	}
+
+	// Deleting a line from its info panel, once the player confirms, takes its stops, the segments between them and its
+	// buses: nothing is left pointing at its slot, so a new line there starts empty.
+	[Fact]
+	public void DeletedLineTakesItsStopsSegmentsAndBuses()
+	{
+		ushort line = LayLoopLine();
+		RunFrames(256);
+		TransportManager tm = Singleton<TransportManager>.instance;
+		NetManager nm = Singleton<NetManager>.instance;
+		ushort segment = nm.m_nodes.m_buffer[tm.m_lines.m_buffer[line].m_stops].m_segment0;
+		Assert.NotEqual(0, tm.m_lines.m_buffer[line].CountVehicles(line));
+		ConfirmPanel confirm = ModTests.BuildPanel<ConfirmPanel>();
+		GameObject go = new GameObject("PublicTransportWorldInfoPanel");
+		go.SetActive(false);
+		try
+		{
+			PublicTransportWorldInfoPanel panel = go.AddComponent<PublicTransportWorldInfoPanel>();
+			typeof(WorldInfoPanel).GetField("m_InstanceID", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(panel, new InstanceID { TransportLine = line });
+			panel.OnDeleteLine();
+			confirm.OnYes();
+			CityFixture.Sim(delegate { });
+		}
+		finally
+		{
+			UnityEngine.Object.DestroyImmediate(go);
+			UnityEngine.Object.DestroyImmediate(confirm.gameObject);
+		}
+		Assert.Equal(NetSegment.Flags.None, nm.m_segments.m_buffer[segment].m_flags);
+		Assert.DoesNotContain(nm.m_nodes.m_buffer, n => n.m_flags != NetNode.Flags.None && n.m_transportLine == line);
+		Assert.DoesNotContain(Singleton<VehicleManager>.instance.m_vehicles.m_buffer, v => v.m_flags != Vehicle.Flags.None && v.m_transportLine == line);
 		Assert.Empty(m_errors);
 	}
 
