@@ -709,15 +709,16 @@ public class NetManager : SimulationManagerBase<NetManager, NetProperties>, ISim
 	}
 
 	// True when a segment of the given layers overlaps the quad; each one found is also marked in
-	// segmentMask (one bit a segment) when a mask is given.
+	// segmentMask (one bit a segment) when a mask is given. The cells searched reach as far as the widest segment's middle can lie.
 	public bool OverlapQuad(Quad2 quad, float minY, float maxY, ItemClass.CollisionType collisionType, ItemClass.Layer layers, ushort ignoreNode1, ushort ignoreNode2, ushort ignoreSegment, ulong[] segmentMask)
 	{
 		Vector2 min = quad.Min();
 		Vector2 max = quad.Max();
-		int minX = GridIndex(min.x - NODEGRID_CELL_SIZE);
-		int minZ = GridIndex(min.y - NODEGRID_CELL_SIZE);
-		int maxX = GridIndex(max.x + NODEGRID_CELL_SIZE);
-		int maxZ = GridIndex(max.y + NODEGRID_CELL_SIZE);
+		float reach = Mathf.Max(NODEGRID_CELL_SIZE, m_segmentGridReach);
+		int minX = GridIndex(min.x - reach);
+		int minZ = GridIndex(min.y - reach);
+		int maxX = GridIndex(max.x + reach);
+		int maxZ = GridIndex(max.y + reach);
 		bool result = false;
 		for (int z = minZ; z <= maxZ; z++)
 		{

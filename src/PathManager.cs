@@ -64,10 +64,12 @@ public class PathManager : SimulationManagerBase<PathManager, PathProperties>, I
 		distanceSqrA = 1E+10f;
 		distanceSqrB = 1E+10f;
 		NetManager nets = Singleton<NetManager>.instance;
-		int minX = Mathf.Max((int)((position.x - maxDistance) / NetManager.NODEGRID_CELL_SIZE + NetManager.NODEGRID_RESOLUTION * 0.5f), 0);
-		int minZ = Mathf.Max((int)((position.z - maxDistance) / NetManager.NODEGRID_CELL_SIZE + NetManager.NODEGRID_RESOLUTION * 0.5f), 0);
-		int maxX = Mathf.Min((int)((position.x + maxDistance) / NetManager.NODEGRID_CELL_SIZE + NetManager.NODEGRID_RESOLUTION * 0.5f), NetManager.NODEGRID_RESOLUTION - 1);
-		int maxZ = Mathf.Min((int)((position.z + maxDistance) / NetManager.NODEGRID_CELL_SIZE + NetManager.NODEGRID_RESOLUTION * 0.5f), NetManager.NODEGRID_RESOLUTION - 1);
+		// Segments are filed under their middle's cell: the cells searched reach as far as the widest segment's middle can lie.
+		float reach = Mathf.Max(maxDistance, nets.m_segmentGridReach);
+		int minX = Mathf.Max((int)((position.x - reach) / NetManager.NODEGRID_CELL_SIZE + NetManager.NODEGRID_RESOLUTION * 0.5f), 0);
+		int minZ = Mathf.Max((int)((position.z - reach) / NetManager.NODEGRID_CELL_SIZE + NetManager.NODEGRID_RESOLUTION * 0.5f), 0);
+		int maxX = Mathf.Min((int)((position.x + reach) / NetManager.NODEGRID_CELL_SIZE + NetManager.NODEGRID_RESOLUTION * 0.5f), NetManager.NODEGRID_RESOLUTION - 1);
+		int maxZ = Mathf.Min((int)((position.z + reach) / NetManager.NODEGRID_CELL_SIZE + NetManager.NODEGRID_RESOLUTION * 0.5f), NetManager.NODEGRID_RESOLUTION - 1);
 		bool found = false;
 		for (int z = minZ; z <= maxZ; z++)
 		{

@@ -713,7 +713,7 @@ public class BuildingTests : CityObjectTests
 	}
 
 	// Trees and props: the tree tool plants a tree where clicked and charges for it; a click on that tree, on a
-	// building or on a road plants nothing. The prop tool sets a prop down where clicked, turned as the tool is, but
+	// building or on a road, even at the far end of a long road piece, plants nothing. The prop tool sets a prop down where clicked, turned as the tool is, but
 	// not on the tree.
 	[Fact]
 	public void TreeAndPropToolsPlantWhereNothingStands()
@@ -736,6 +736,7 @@ public class BuildingTests : CityObjectTests
 		Properties<PropProperties>(p => Singleton<PropManager>.instance.m_properties == p);
 		Create(MakeBuilding<PlayerBuildingAI>(ItemClass.Service.FireDepartment, 2, 2), Ground(600f, -650f));
 		LayRoad(MakeRoad(false), Ground(700f, -700f), Ground(700f, -600f));
+		LayRoad(MakeRoad(false), Ground(800f, -950f), Ground(800f, -350f));
 		TreeManager tm = Singleton<TreeManager>.instance;
 		PropManager pm = Singleton<PropManager>.instance;
 		TreeTool treeTool = UseTool<TreeTool>();
@@ -749,6 +750,8 @@ public class BuildingTests : CityObjectTests
 		Assert.Equal(ToolBase.ToolErrors.ObjectCollision, Click(treeTool, 650f, -650f));
 		Assert.Equal(ToolBase.ToolErrors.ObjectCollision, Click(treeTool, 602f, -650f));
 		Assert.Equal(ToolBase.ToolErrors.ObjectCollision, Click(treeTool, 702f, -650f));
+		Assert.Equal(ToolBase.ToolErrors.ObjectCollision, Click(treeTool, 802f, -650f));
+		Assert.Equal(ToolBase.ToolErrors.ObjectCollision, Click(treeTool, 802f, -930f));
 		Assert.Equal(trees + 1, tm.m_treeCount);
 		CityFixture.EndSlot();
 		Assert.Equal(cash - tree.GetConstructionCost(), m_city.m_economy.LastCashAmount);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using ColossalFramework;
+using ColossalFramework.Math;
 using ColossalFramework.UI;
 using UnityEngine;
 using Xunit;
@@ -59,12 +60,12 @@ public class TransportTests : CityObjectTests, IDisposable
 		});
 	}
 
-	// A road along z = 900 from x = -300 to 300, laid with the net tool in six joined pieces.
-	internal static void LayRoad()
+	// A road along z = 900 from x = -300 to 300, laid with the net tool in joined pieces, six unless longer ones are asked.
+	internal static void LayRoad(float piece = 100f)
 	{
 		NetTool tool = UseTool<NetTool>();
 		tool.Prefab = MakeRoad(false);
-		for (float x = -300f; x <= 300f; x += 100f)
+		for (float x = -300f; x <= 300f; x += piece)
 		{
 			Click(tool, x, 900f);
 		}
@@ -240,6 +241,36 @@ public class TransportTests : CityObjectTests, IDisposable
 		Assert.Equal(NetSegment.Flags.None, nm.m_segments.m_buffer[segment].m_flags);
 		Assert.DoesNotContain(nm.m_nodes.m_buffer, n => n.m_flags != NetNode.Flags.None && n.m_transportLine == line);
 		Assert.DoesNotContain(Singleton<VehicleManager>.instance.m_vehicles.m_buffer, v => v.m_flags != Vehicle.Flags.None && v.m_transportLine == line);
+		Assert.Empty(m_errors);
+	}
+
+	// A line's stops near the outer ends of two 300-long road pieces, far from their middles, still find the road: the
+	// way between them is found and a bus drives it to the far stop.
+	[Fact]
+	public void LineOnLongRoadPiecesGetsItsRouteAndItsBusReachesTheFarStop()
+	{
+		LayRoad(300f);
+		TransportTool tool = UseTool<TransportTool>();
+		tool.m_prefab = MakeBusLine();
+		Click(tool, -250f, 900f);
+		Click(tool, 250f, 900f);
+		Click(tool, -250f, 900f);
+		ushort line = LastLine();
+		NetManager nm = Singleton<NetManager>.instance;
+		ushort first = Singleton<TransportManager>.instance.m_lines.m_buffer[line].m_stops;
+		ushort segment = nm.m_nodes.m_buffer[first].m_segment0;
+		ushort far = nm.m_segments.m_buffer[segment].m_endNode;
+		Assert.Equal(NetSegment.Flags.None, nm.m_segments.m_buffer[segment].m_flags & NetSegment.Flags.PathFailed);
+		Assert.NotEqual(0u, nm.m_segments.m_buffer[segment].m_path);
+		VehicleManager vm = Singleton<VehicleManager>.instance;
+		bool reached = false;
+		for (int i = 0; i < 100 && !reached; i++)
+		{
+			RunFrames(20);
+			reached = Array.Exists(vm.m_vehicles.m_buffer, v => v.m_flags != Vehicle.Flags.None && v.m_transportLine == line && VectorUtils.LengthXZ(v.GetLastFramePosition() - nm.m_nodes.m_buffer[far].m_position) < 8f);
+		}
+		Assert.True(reached);
+		ReleaseLine(line);
 		Assert.Empty(m_errors);
 	}
 
