@@ -369,6 +369,7 @@ public class NetTool : ToolBase
 		nodeBuffer.Clear();
 		ToolErrors errors = ToolErrors.None;
 		Bezier3 bezier = default(Bezier3);
+		float length = 0f;
 		bool single = maxSegments == 0 || (startPoint.m_node != 0 && startPoint.m_node == endPoint.m_node) || VectorUtils.LengthSqrXZ(endPoint.m_position - startPoint.m_position) < 1f;
 		if (!single)
 		{
@@ -381,7 +382,7 @@ public class NetTool : ToolBase
 			bezier.a = startPoint.m_position;
 			bezier.d = endPoint.m_position;
 			NetSegment.CalculateMiddlePoints(bezier.a, middlePoint.m_direction, bezier.d, -endPoint.m_direction, true, true, out bezier.b, out bezier.c);
-			float length = bezier.Length(1f, 8);
+			length = bezier.Length(1f, 8);
 			NetInfo finalInfo = info.m_netAI.GetInfo(Mathf.Min(startPoint.m_elevation, endPoint.m_elevation), Mathf.Max(startPoint.m_elevation, endPoint.m_elevation), length, false, false, Vector3.Dot(middlePoint.m_direction, endPoint.m_direction) < 0.999f, false, ref infoErrors);
 			errors |= infoErrors;
 			if ((object)finalInfo != null)
@@ -407,6 +408,20 @@ public class NetTool : ToolBase
 		nodeBuffer.Add(startPosition);
 		if (!single)
 		{
+			// A piece longer than two zone blocks cover (128 units) is laid as the fewest equal
+			// pieces along its curve that are no longer, each ending in its own node.
+			int pieces = Mathf.Min(Mathf.CeilToInt(length / 128f), maxSegments);
+			float travel = 0f;
+			for (int i = 1; i < pieces; i++)
+			{
+				travel = bezier.Travel(travel, length / pieces);
+				NodePosition position = default(NodePosition);
+				position.m_position = bezier.Position(travel);
+				position.m_direction = VectorUtils.NormalizeXZ(bezier.Tangent(travel));
+				position.m_nodeInfo = info;
+				position.m_elevation = Mathf.Lerp(startPoint.m_elevation, endPoint.m_elevation, (float)i / pieces);
+				nodeBuffer.Add(position);
+			}
 			NodePosition endPosition = default(NodePosition);
 			endPosition.m_position = endPoint.m_position;
 			endPosition.m_direction = endPoint.m_direction;
@@ -469,20 +484,41 @@ public class NetTool : ToolBase
 		{
 			return ToolErrors.TooManyObjects;
 		}
-		Vector3 startDirection = middlePoint.m_direction;
-		Vector3 endDirection = -endPoint.m_direction;
+		// The piece's nodes in nodeBuffer's order, those between its ends made here.
+		ushort[] nodes = new ushort[nodeBuffer.m_size];
+		nodes[0] = firstNode;
+		nodes[nodes.Length - 1] = lastNode;
+		for (int i = 1; i < nodes.Length - 1; i++)
+		{
+			if (!netManager.CreateNode(out nodes[i], ref simulationManager.m_randomizer, info, nodeBuffer.m_buffer[i].m_position, simulationManager.m_currentBuildIndex))
+			{
+				return ToolErrors.TooManyObjects;
+			}
+		}
+		for (int i = 1; i < nodes.Length; i++)
+		{
+			ushort pieceStart = nodes[i - 1];
+			ushort pieceEnd = nodes[i];
+			Vector3 startDirection = nodeBuffer.m_buffer[i - 1].m_direction;
+			Vector3 endDirection = -nodeBuffer.m_buffer[i].m_direction;
+			if (switchDir)
+			{
+				ushort swap = pieceStart;
+				pieceStart = pieceEnd;
+				pieceEnd = swap;
+				Vector3 swapDirection = startDirection;
+				startDirection = endDirection;
+				endDirection = swapDirection;
+			}
+			if (!netManager.CreateSegment(out segment, ref simulationManager.m_randomizer, info, pieceStart, pieceEnd, startDirection, endDirection, simulationManager.m_currentBuildIndex, simulationManager.m_currentBuildIndex, invert))
+			{
+				return ToolErrors.TooManyObjects;
+			}
+		}
 		if (switchDir)
 		{
-			ushort swap = firstNode;
-			firstNode = lastNode;
-			lastNode = swap;
-			Vector3 swapDirection = startDirection;
-			startDirection = endDirection;
-			endDirection = swapDirection;
-		}
-		if (!netManager.CreateSegment(out segment, ref simulationManager.m_randomizer, info, firstNode, lastNode, startDirection, endDirection, simulationManager.m_currentBuildIndex, simulationManager.m_currentBuildIndex, invert))
-		{
-			return ToolErrors.TooManyObjects;
+			firstNode = nodes[nodes.Length - 1];
+			lastNode = nodes[0];
 		}
 		simulationManager.m_currentBuildIndex++;
 		return ToolErrors.None;

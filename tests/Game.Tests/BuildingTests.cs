@@ -229,8 +229,9 @@ public abstract class CityObjectTests : IDisposable
 		CityFixture.Sim(delegate { Singleton<BuildingManager>.instance.ReleaseBuilding(id); });
 	}
 
-	// A straight piece of road as the net tool lays it.
-	internal static ushort LayRoad(NetInfo road, Vector3 a, Vector3 b)
+	// A straight piece of road as the net tool lays it; with maxSegments 1 in one segment however long, as a building's
+	// path is laid.
+	internal static ushort LayRoad(NetInfo road, Vector3 a, Vector3 b, int maxSegments = 1000)
 	{
 		ushort segment = 0;
 		CityFixture.Sim(delegate
@@ -242,7 +243,7 @@ public abstract class CityObjectTests : IDisposable
 			ushort node;
 			int cost;
 			int rate;
-			Assert.Equal(ToolBase.ToolErrors.None, NetTool.CreateNode(road, start, middle, end, NetTool.m_nodePositionsSimulation, 1000, false, false, true, true, false, false, 0, out node, out segment, out cost, out rate));
+			Assert.Equal(ToolBase.ToolErrors.None, NetTool.CreateNode(road, start, middle, end, NetTool.m_nodePositionsSimulation, maxSegments, false, false, true, true, false, false, 0, out node, out segment, out cost, out rate));
 		});
 		return segment;
 	}
@@ -736,7 +737,7 @@ public class BuildingTests : CityObjectTests
 		Properties<PropProperties>(p => Singleton<PropManager>.instance.m_properties == p);
 		Create(MakeBuilding<PlayerBuildingAI>(ItemClass.Service.FireDepartment, 2, 2), Ground(600f, -650f));
 		LayRoad(MakeRoad(false), Ground(700f, -700f), Ground(700f, -600f));
-		LayRoad(MakeRoad(false), Ground(800f, -950f), Ground(800f, -350f));
+		LayRoad(MakeRoad(false), Ground(800f, -950f), Ground(800f, -350f), 1);
 		TreeManager tm = Singleton<TreeManager>.instance;
 		PropManager pm = Singleton<PropManager>.instance;
 		TreeTool treeTool = UseTool<TreeTool>();

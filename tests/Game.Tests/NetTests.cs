@@ -118,8 +118,43 @@ public class NetTests : CityObjectTests
 		Assert.NotEqual(road.m_netAI.GetConstructionCost(Vector3.zero, new Vector3(80f, 0f, 80f), 0f, 0f), road.m_netAI.GetConstructionCost(Vector3.zero, new Vector3(length, 0f, 0f), 0f, 0f));
 	}
 
-	// Bulldozing a road, clicked anywhere along it (here a long one, 240 units from its middle): the segment goes with
-	// the nodes it leaves alone and the zoning blocks along it.
+	// A street drawn in one long drag is laid as the fewest equal pieces two zone blocks cover (here four of 100): zone
+	// cells stand all along both its sides, and a station in front of it 150 units from its middle has road access.
+	[Fact]
+	public void LongDragIsLaidInPiecesZonedAllAlongWithRoadAccess()
+	{
+		NetManager nm = Singleton<NetManager>.instance;
+		ZoneManager zm = Singleton<ZoneManager>.instance;
+		NetTool tool = UseTool<NetTool>();
+		tool.Prefab = MakeRoad(true);
+		int segments = nm.m_segmentCount;
+		Assert.Empty(TestSetup.ErrorsDuring(delegate
+		{
+			Assert.Equal(ToolBase.ToolErrors.None, Click(tool, -200f, -400f));
+			Assert.Equal(ToolBase.ToolErrors.None, Click(tool, 200f, -400f));
+		}));
+		Assert.Equal(segments + 4, nm.m_segmentCount);
+		// The zone manager's step, as the simulation's next tick runs it, works out which cells of the new blocks stand.
+		CityFixture.Sim(delegate { zm.SimulationStep(0); });
+		for (float x = -196f; x < 200f; x += 8f)
+		{
+			foreach (float z in new[] { -412f, -388f })
+			{
+				float nearest = 32f;
+				for (int i = 1; i < zm.m_blocks.m_size; i++)
+				{
+					nearest = zm.m_blocks.m_buffer[i].PointDistanceSq(new Vector3(x, 0f, z), nearest);
+				}
+				Assert.True(nearest < 32f, "no zone cell at " + x + ", " + z);
+			}
+		}
+		ushort station = Create(MakeBuilding<PlayerBuildingAI>(ItemClass.Service.FireDepartment, 2, 2, b => b.GetComponent<PlayerBuildingAI>().m_workPlaceCount0 = 10), Ground(150f, -418f));
+		Assert.Empty(TestSetup.ErrorsDuring(() => Step(station)));
+		Assert.Equal(Building.Flags.None, Singleton<BuildingManager>.instance.m_buildings.m_buffer[station].m_flags & Building.Flags.RoadAccessFailed);
+	}
+
+	// Bulldozing a road, clicked anywhere along it (here a long one laid in one piece, as a building's path is, clicked
+	// 240 units from its middle): the segment goes with the nodes it leaves alone and the zoning blocks along it.
 	[Fact]
 	public void BulldozedRoadTakesItsLoneNodesAndZoningBlocksAlong()
 	{
@@ -128,7 +163,7 @@ public class NetTests : CityObjectTests
 		ZoneManager zm = Singleton<ZoneManager>.instance;
 		int nodes = nm.m_nodeCount;
 		int blocks = zm.m_blockCount;
-		ushort segment = LayRoad(road, Ground(-400f, -700f), Ground(-400f, -100f));
+		ushort segment = LayRoad(road, Ground(-400f, -700f), Ground(-400f, -100f), 1);
 		Assert.True(zm.m_blockCount > blocks);
 		Assert.Empty(TestSetup.ErrorsDuring(() => Click(UseTool<BulldozeTool>(), -400f, -160f)));
 		Assert.Equal(NetSegment.Flags.None, nm.m_segments.m_buffer[segment].m_flags);

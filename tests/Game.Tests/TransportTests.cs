@@ -60,12 +60,12 @@ public class TransportTests : CityObjectTests, IDisposable
 		});
 	}
 
-	// A road along z = 900 from x = -300 to 300, laid with the net tool in joined pieces, six unless longer ones are asked.
-	internal static void LayRoad(float piece = 100f)
+	// A road along z = 900 from x = -300 to 300, laid with the net tool in six joined pieces.
+	internal static void LayRoad()
 	{
 		NetTool tool = UseTool<NetTool>();
 		tool.Prefab = MakeRoad(false);
-		for (float x = -300f; x <= 300f; x += piece)
+		for (float x = -300f; x <= 300f; x += 100f)
 		{
 			Click(tool, x, 900f);
 		}
@@ -244,12 +244,13 @@ public class TransportTests : CityObjectTests, IDisposable
 		Assert.Empty(m_errors);
 	}
 
-	// A line's stops near the outer ends of two 300-long road pieces, far from their middles, still find the road: the
-	// way between them is found and a bus drives it to the far stop.
+	// A line's stops near the ends of a 600-long road piece (laid in one, as a building's path is), far from its middle,
+	// still find the road: the way between them is found and a bus drives it to the far stop.
 	[Fact]
-	public void LineOnLongRoadPiecesGetsItsRouteAndItsBusReachesTheFarStop()
+	public void LineOnALongRoadPieceGetsItsRouteAndItsBusReachesTheFarStop()
 	{
-		LayRoad(300f);
+		LayRoad(MakeRoad(false), Ground(-300f, 900f), Ground(300f, 900f), 1);
+		CityFixture.Sim(delegate { Singleton<NetManager>.instance.SimulationStep(0); });
 		TransportTool tool = UseTool<TransportTool>();
 		tool.m_prefab = MakeBusLine();
 		Click(tool, -250f, 900f);

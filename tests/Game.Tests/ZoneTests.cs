@@ -399,15 +399,18 @@ public class ZoneTests : System.IDisposable
 		int after = 0;
 		DistrictTests.Sim(delegate
 		{
+			// The row's pass first takes what other sources added, so only the test's sources are read back.
+			sm.m_currentFrameIndex = row;
+			irm.SimulationStep(1);
 			irm.AddResource(ImmaterialResourceManager.Resource.HealthCare, 100, p, 60f);
 			irm.AddResource(ImmaterialResourceManager.Resource.HealthCare, 100, q, 60f);
-			sm.m_currentFrameIndex = row;
+			sm.m_currentFrameIndex = row + 256;
 			irm.SimulationStep(1);
 			irm.CheckLocalResource(ImmaterialResourceManager.Resource.HealthCare, p, out health);
 			irm.CheckLocalResource(ImmaterialResourceManager.Resource.LandValue, p, out landValue);
 			irm.CheckLocalResource(ImmaterialResourceManager.Resource.LandValue, q, out outside);
 			// A source that doesn't add again before the next pass is gone from the map.
-			sm.m_currentFrameIndex = row + 256;
+			sm.m_currentFrameIndex = row + 512;
 			irm.SimulationStep(1);
 			irm.CheckLocalResource(ImmaterialResourceManager.Resource.HealthCare, p, out after);
 			sm.m_currentFrameIndex = frame;
