@@ -420,6 +420,7 @@ public class NetTool : ToolBase
 				position.m_direction = VectorUtils.NormalizeXZ(bezier.Tangent(travel));
 				position.m_nodeInfo = info;
 				position.m_elevation = Mathf.Lerp(startPoint.m_elevation, endPoint.m_elevation, (float)i / pieces);
+				position.m_position.y = NetSegment.SampleTerrainHeight(info, position.m_position, false, position.m_elevation);
 				nodeBuffer.Add(position);
 			}
 			NodePosition endPosition = default(NodePosition);

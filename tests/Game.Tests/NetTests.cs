@@ -118,7 +118,8 @@ public class NetTests : CityObjectTests
 		Assert.NotEqual(road.m_netAI.GetConstructionCost(Vector3.zero, new Vector3(80f, 0f, 80f), 0f, 0f), road.m_netAI.GetConstructionCost(Vector3.zero, new Vector3(length, 0f, 0f), 0f, 0f));
 	}
 
-	// A street drawn in one long drag is laid as the fewest equal pieces two zone blocks cover (here four of 100): zone
+	// A street drawn in one long drag is laid as the fewest equal pieces two zone blocks cover (here four of 100), the
+	// nodes between its ends on the ground as its clicked ends are, here over ground raised under its middle: zone
 	// cells stand all along both its sides, and a station in front of it 150 units from its middle has road access.
 	[Fact]
 	public void LongDragIsLaidInPiecesZonedAllAlongWithRoadAccess()
@@ -128,12 +129,31 @@ public class NetTests : CityObjectTests
 		NetTool tool = UseTool<NetTool>();
 		tool.Prefab = MakeRoad(true);
 		int segments = nm.m_segmentCount;
+		ushort[] heights = Singleton<TerrainManager>.instance.RawHeights;
+		Action<int> raise = by => CityFixture.Sim(delegate
+		{
+			for (int z = 514; z <= 516; z++)
+			{
+				for (int x = 538; x <= 542; x++)
+				{
+					heights[z * (TerrainManager.RAW_RESOLUTION + 1) + x] += (ushort)by;
+				}
+			}
+			TerrainModify.UpdateArea(-32f, -416f, 32f, -384f, true, false, false);
+		});
+		raise(512);
 		Assert.Empty(TestSetup.ErrorsDuring(delegate
 		{
 			Assert.Equal(ToolBase.ToolErrors.None, Click(tool, -200f, -400f));
 			Assert.Equal(ToolBase.ToolErrors.None, Click(tool, 200f, -400f));
 		}));
 		Assert.Equal(segments + 4, nm.m_segmentCount);
+		foreach (float x in new[] { -100f, 0f, 100f })
+		{
+			NetNode node = Array.Find(nm.m_nodes.m_buffer, n => n.m_flags != NetNode.Flags.None && VectorUtils.LengthSqrXZ(n.m_position - new Vector3(x, 0f, -400f)) < 1f);
+			Assert.Equal(Ground(x, -400f).y, node.m_position.y, 0.01f);
+		}
+		raise(-512);
 		// The zone manager's step, as the simulation's next tick runs it, works out which cells of the new blocks stand.
 		CityFixture.Sim(delegate { zm.SimulationStep(0); });
 		for (float x = -196f; x < 200f; x += 8f)
