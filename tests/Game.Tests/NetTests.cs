@@ -129,19 +129,11 @@ public class NetTests : CityObjectTests
 		NetTool tool = UseTool<NetTool>();
 		tool.Prefab = MakeRoad(true);
 		int segments = nm.m_segmentCount;
-		ushort[] heights = Singleton<TerrainManager>.instance.RawHeights;
-		Action<int> raise = by => CityFixture.Sim(delegate
-		{
-			for (int z = 514; z <= 516; z++)
-			{
-				for (int x = 538; x <= 542; x++)
-				{
-					heights[z * (TerrainManager.RAW_RESOLUTION + 1) + x] += (ushort)by;
-				}
-			}
-			TerrainModify.UpdateArea(-32f, -416f, 32f, -384f, true, false, false);
-		});
-		raise(512);
+		// The ground under the middle, five by three height points, is raised 8 through the mod API's terrain wrapper.
+		TerrainWrapper terrain = Singleton<TerrainManager>.instance.m_TerrainWrapper;
+		ushort[] ground = new ushort[15];
+		terrain.GetHeights(538, 514, 5, 3, ground);
+		CityFixture.Sim(() => terrain.SetHeights(538, 514, 5, 3, Array.ConvertAll(ground, h => (ushort)(h + 512))));
 		Assert.Empty(TestSetup.ErrorsDuring(delegate
 		{
 			Assert.Equal(ToolBase.ToolErrors.None, Click(tool, -200f, -400f));
@@ -153,7 +145,7 @@ public class NetTests : CityObjectTests
 			NetNode node = Array.Find(nm.m_nodes.m_buffer, n => n.m_flags != NetNode.Flags.None && VectorUtils.LengthSqrXZ(n.m_position - new Vector3(x, 0f, -400f)) < 1f);
 			Assert.Equal(Ground(x, -400f).y, node.m_position.y, 0.01f);
 		}
-		raise(-512);
+		CityFixture.Sim(() => terrain.SetHeights(538, 514, 5, 3, ground));
 		// The zone manager's step, as the simulation's next tick runs it, works out which cells of the new blocks stand.
 		CityFixture.Sim(delegate { zm.SimulationStep(0); });
 		for (float x = -196f; x < 200f; x += 8f)
