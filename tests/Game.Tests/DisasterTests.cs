@@ -184,6 +184,9 @@ public class DisasterTests
 				game.Mouse(EventType.MouseDown, 0);
 			}
 			Assert.NotNull(weather.m_properties);
+			// The map's weather doesn't rain by itself, so the rain seen is the storm's whatever frame the test starts at.
+			weather.m_properties.m_rainProbabilityDay = 0;
+			weather.m_properties.m_rainProbabilityNight = 0;
 			id = Newest(disasters, storm);
 			Assert.NotEqual(0, id);
 			Func<DisasterData> data = () => disasters.m_disasters.m_buffer[id];

@@ -84,12 +84,13 @@ public class DistrictTests : IDisposable
 	internal static void LevelReady()
 	{
 		Managers();
+		// A test that made the metadata may take it away again, and leave the relays made with it.
+		if (SimulationManager.instance.m_metaData == null)
+		{
+			SimulationManager.instance.m_metaData = new SimulationMetaData();
+		}
 		if (NaturalResourceManager.instance.m_ResourceWrapper == null)
 		{
-			if (SimulationManager.instance.m_metaData == null)
-			{
-				SimulationManager.instance.m_metaData = new SimulationMetaData();
-			}
 			typeof(LoadingManager).GetMethod("MetaDataLoaded", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(LoadingManager.instance, null);
 		}
 	}

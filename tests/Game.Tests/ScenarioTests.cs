@@ -143,10 +143,12 @@ public class ScenarioTests
 			Assert.Same(unlock.m_scenarioTriggers[0], Assert.Single(unlock.m_scenarioTriggers[1].m_conditions));
 			Assert.IsType<WinEffect>(Assert.Single(unlock.m_scenarioTriggers[1].m_effects));
 
-			// The unlock manager's steps test the triggers every 256 frames.
-			TerrainTestKit.Simulate(4096, unlock);
+			// The unlock manager's steps test the triggers every 256 frames; the terrain's steps keep the water with
+			// them, as the level would otherwise wait for its water to catch up before it unloads.
+			TerrainManager terrain = Singleton<TerrainManager>.instance;
+			TerrainTestKit.Simulate(4096, unlock, terrain);
 			Assert.False(meta.m_scenarioWon);
-			TerrainTestKit.Simulate(1024, unlock);
+			TerrainTestKit.Simulate(1024, unlock, terrain);
 			Assert.True(meta.m_scenarioWon);
 		}
 		finally
