@@ -29,7 +29,8 @@ public class StartTests
 	// Runs the host in its own process with its own data folder, asking it to quit once it logs the line.
 	private static int RunHost(string quitAt, params string[] args)
 	{
-		ProcessStartInfo start = new ProcessStartInfo("dotnet", new[] { typeof(Host).Assembly.Location, "-noWorkshop", "-limitfps=1000" }) { RedirectStandardOutput = true };
+		// Started with Ctrl+C's signal as a terminal gives it, also when this run ignores it (as a background job does).
+		ProcessStartInfo start = new ProcessStartInfo("env", new[] { "--default-signal=INT", "dotnet", typeof(Host).Assembly.Location, "-noWorkshop", "-limitfps=1000" }) { RedirectStandardOutput = true };
 		foreach (string arg in args)
 		{
 			start.ArgumentList.Add(arg);
