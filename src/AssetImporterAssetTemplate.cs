@@ -1558,7 +1558,10 @@ public class AssetImporterAssetTemplate : AssetImporterPanelBase
             }
             else if (p.keycode == KeyCode.Return)
             {
-                m_ContinueButton.SimulateClick();
+                if (m_ContinueButton != null)
+                {
+                    m_ContinueButton.SimulateClick();
+                }
                 p.Use();
 #pragma warning restore CS0252
             }
