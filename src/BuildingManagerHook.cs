@@ -686,12 +686,6 @@ public partial class BuildingManager : SimulationManagerBase<BuildingManager, Bu
                     if (buffer[i].m_flags != Building.Flags.None)
                     {
                         buffer[i].m_frame0.m_fireDamage = fireDamages.Read();
-                        // A fire damage value of 255 marks a building as fully burned, so
-                        // Collapsed is set here. The earlier flag load did not set it.
-                        if (buffer[i].m_frame0.m_fireDamage == 255)
-                        {
-                            buffer[i].m_flags |= Building.Flags.Collapsed;
-                        }
                     }
                     else
                     {

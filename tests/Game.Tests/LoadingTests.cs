@@ -356,6 +356,55 @@ public class LoadingTests
 		}
 	}
 
+	// A building that burned down and that the player moved, which rebuilds it, is saved standing; continued, the
+	// saved game gives it back standing, not fallen again.
+	[Fact]
+	public void RebuiltBurnedBuildingLoadsBackStanding()
+	{
+		BuildingInfo info = null;
+		try
+		{
+			GameLevel.NewGame("Burnville");
+			info = CityObjectTests.MakeBuilding<PlayerBuildingAI>(ItemClass.Service.FireDepartment, 2, 2, delegate (BuildingInfo b)
+			{
+				UnityEngine.Object.DontDestroyOnLoad(b.gameObject);
+				b.GetComponent<PlayerBuildingAI>().m_fireTolerance = 0;
+			});
+			ushort building = CityObjectTests.Create(info, CityObjectTests.Ground(300f, -200f));
+			Building[] buildings = BuildingManager.instance.m_buildings.m_buffer;
+			CityFixture.Sim(delegate { Assert.True(info.m_buildingAI.BurnBuilding(building, ref buildings[building], null, false)); });
+			for (int i = 0; i < 64 && (buildings[building].m_flags & Building.Flags.Collapsed) == Building.Flags.None; i++)
+			{
+				CityObjectTests.Step(building);
+			}
+			Assert.Equal(255, buildings[building].GetLastFrameData().m_fireDamage);
+			CityFixture.Sim(delegate { BuildingManager.instance.RelocateBuilding(building, CityObjectTests.Ground(300f, -100f), 0f); });
+			Assert.Equal(Building.Flags.None, buildings[building].m_flags & Building.Flags.Collapsed);
+			SavePanel panel = BuildSavePanel();
+			Assert.True(panel.SaveGame("Rebuilt"));
+			Assert.True(TestSetup.RunUntil(() => !SavePanel.isSaving, 20f));
+			GameLevel.ToMainMenu();
+			SaveGameMetaData save = SaveHelper.GetLatestSaveGame().Instantiate<SaveGameMetaData>();
+			PrefabCollection<BuildingInfo>.InitializePrefabs("Test", info, null);
+			GameLevel.Load(save.assetRef, new SimulationMetaData { m_CityName = save.cityName, m_updateMode = SimulationManager.UpdateMode.LoadGame });
+
+			buildings = BuildingManager.instance.m_buildings.m_buffer;
+			Assert.Equal(info, buildings[building].Info);
+			Assert.Equal(Building.Flags.None, buildings[building].m_flags & Building.Flags.Collapsed);
+		}
+		finally
+		{
+			CityFixture.Sim(CityObjectTests.ReleaseAll);
+			GameLevel.ToMainMenu();
+			if (info != null)
+			{
+				CityObjectTests.Destroy(info);
+				UnityEngine.Object.DestroyImmediate(info.gameObject);
+			}
+			File.Delete(Path.Combine(DataLocation.saveLocation, "Rebuilt" + PackageManager.packageExtension));
+		}
+	}
+
 	// Closing the window in a game: the first quit is held back while LoadingManager unloads the simulation, then
 	// the game quits again, and that one goes through (here held back by the probe, so the engine lives on).
 	[Fact]
