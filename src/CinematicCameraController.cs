@@ -262,7 +262,7 @@ public class CinematicCameraController : MonoBehaviour
 		// Waits one frame first, so a routine started from inside another does not run any of its
 		// code in the same frame. The wrapper then completes only when the nested routine does.
 		yield return null;
-		yield return(StartCoroutine(routine));
+		while (routine.MoveNext()) yield return routine.Current;
 	}
 	#endregion
 
@@ -1062,7 +1062,7 @@ public class CinematicCameraController : MonoBehaviour
 		float currentDistance = m_DepthOfField.focalLength;
 		// The sign gives the direction in which the value is stepped, at speed units per second.
 		float sign = Mathf.Sign(focusDistance - currentDistance);
-		while (sign < 0 ? currentDistance < focusDistance : currentDistance > focusDistance)
+		while (sign < 0 ? currentDistance > focusDistance : currentDistance < focusDistance)
 		{
 			SetFocusDistance(currentDistance);
 			yield return null;
@@ -1077,7 +1077,7 @@ public class CinematicCameraController : MonoBehaviour
 	{
 		float currentAperture = m_DepthOfField.aperture;
 		float sign = Mathf.Sign(aperture - currentAperture);
-		while (sign < 0 ? currentAperture < aperture : currentAperture > aperture)
+		while (sign < 0 ? currentAperture > aperture : currentAperture < aperture)
 		{
 			SetAperture(currentAperture, enabled: true);
 			yield return null;
