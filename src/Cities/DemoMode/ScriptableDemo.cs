@@ -155,7 +155,7 @@ namespace Cities.DemoMode
             {
                 m_Controller.cameraController.SetTarget(id, 45f, 45f, 0f);
             }
-            return InstanceID.Empty;
+            return id;
 
 
         }
@@ -245,6 +245,10 @@ namespace Cities.DemoMode
                 }
             }
 
+            if (metroLines.Count == 0)
+            {
+                return id;
+            }
             // The int overload of Random.Range excludes the maximum, so the result is a valid list
             // index.
             var randLineID = UnityEngine.Random.Range(0, metroLines.Count);
