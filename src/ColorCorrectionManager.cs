@@ -266,6 +266,8 @@ public class ColorCorrectionManager : SingletonResource<ColorCorrectionManager>
             if (found)
             {
                 PackageManager.ForcePackagesChanged();
+                // Reading items fills the user list that lastSelection searches.
+                _ = items;
                 currentSelection = lastSelection;
             }
         }
