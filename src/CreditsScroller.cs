@@ -334,9 +334,9 @@ public class CreditsScroller : UICustomControl
             if (label != null)
             {
                 UIDynamicFont dynFont = label.font as UIDynamicFont;
-                // Requested size is textScale / font.size, rounded up. For example, textScale 1.5
-                // with size 16 gives ceil(0.09) = 1.
-                dynFont.AddCharacterRequest(label.text, Mathf.CeilToInt(label.textScale / label.font.size), FontStyle.Normal);
+                // Requested size is textScale * font.size, rounded up. For example, textScale 1.5
+                // with size 16 gives ceil(24) = 24.
+                dynFont.AddCharacterRequest(label.text, Mathf.CeilToInt(label.textScale * label.font.size), FontStyle.Normal);
             }
         }
 
