@@ -707,8 +707,8 @@ public class DayNightProperties : MonoBehaviour
 		}
 
 		// While an info view is open, the sun's pitch is held between 50° and 130° so overlays
-		// stay lit. This reads m_SunLight without a null check.
-		if(ColossalFramework.Singleton<InfoManager>.exists && Singleton<InfoManager>.instance.CurrentMode != InfoManager.InfoMode.None) {
+		// stay lit. This is skipped when no sun light is assigned.
+		if(m_SunLight != null && ColossalFramework.Singleton<InfoManager>.exists && Singleton<InfoManager>.instance.CurrentMode != InfoManager.InfoMode.None) {
 			Vector3 localEulerAngles = m_SunLight.localEulerAngles;
             if (localEulerAngles.x < 0f)
             {
