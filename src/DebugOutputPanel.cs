@@ -84,11 +84,11 @@ public class DebugOutputPanel : UICustomControl
         if (UIView.library != null) 
         {
             var comp = UIView.library.Show("DebugOutputPanel");
-            // Under a modal dialog the panel is placed one step below the modal effect layer so it
+            // Under a modal dialog the panel is placed one step above the modal effect layer so it
             // stays visible above the dimmed background.
             if (comp != null && UIView.HasModalInput()) 
             {
-                comp.zOrder = comp.GetUIView().panelsLibraryModalEffect.zOrder - 1;
+                comp.zOrder = comp.GetUIView().panelsLibraryModalEffect.zOrder + 1;
             }
         }
     }
