@@ -92,7 +92,7 @@ public class DecorationPropertiesPanel : ToolsModifierControl
 	private PreviewAnimation m_PreviewAnimation;
 	private SpecialPreviewAnimation m_SpecialPreviewAnimation;
 	
-	private Dictionary<ushort, BuildingInfo.SubInfo> m_SubBuildings;
+	private Dictionary<ushort, BuildingInfo.SubInfo> m_SubBuildings = new Dictionary<ushort, BuildingInfo.SubInfo>();
 	private List<string> m_Milestones;
 
 	private string m_SelectedMilestone;
@@ -268,6 +268,7 @@ public class DecorationPropertiesPanel : ToolsModifierControl
         UITemplateManager.ClearInstances(kPropertyEnumTemplate);
         UITemplateManager.ClearInstances(kPropertyBoolTemplate);
         UITemplateManager.ClearInstances(kPropertyReferenceTemplate);
+        UITemplateManager.ClearInstances(kPropertyBitmaskTemplate);
         UITemplateManager.ClearInstances(kPropertyButtonTemplate);
         UITemplateManager.ClearInstances(kPropertySeparatorTemplate);
 		m_GroupStates.Clear();
