@@ -366,6 +366,11 @@ public class DeveloperUI : MonoBehaviour
 
             foreach (var guide in m_Guides)
             {
+                if (guide == null)
+                {
+                    continue;
+                }
+
                 if (entries >= (kVerticalEntries + 4))
                 {
                     entries = 0;
