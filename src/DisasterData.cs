@@ -162,7 +162,7 @@ public struct DisasterData
 		Vector3 vector5 = ray.b - ray.a;
 		Vector3 vector6 = ray.a - this.m_targetPosition;
 		float num5 = VectorUtils.LengthSqrXZ(vector5);
-		float num6 = VectorUtils.DotXZ(vector5, vector6);
+		float num6 = 2f * VectorUtils.DotXZ(vector5, vector6);
 		float num7 = VectorUtils.LengthSqrXZ(vector6) - maxDistance * maxDistance;
 		float num8 = num6 * num6 - 4f * num5 * num7;
 		// A ray with no horizontal movement, or one that never reaches the side wall, can only hit
