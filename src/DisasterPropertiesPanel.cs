@@ -20,6 +20,8 @@ public class DisasterPropertiesPanel : UICustomControl
 
   private List<DisasterProbabilityPanel> m_DisasterProbabilityPanels;
 
+  private float m_ConversionBase = 1f;
+
   void OnEnable()
   {
     m_Defaults = new ValueStorage();
@@ -70,6 +72,7 @@ public class DisasterPropertiesPanel : UICustomControl
     m_ResetButton.eventClick += this.Reset;
 
     float value2 = CalculateConversionBase(DisasterManager.instance.m_properties.m_disasterSettings);
+    m_ConversionBase = value2;
 
     foreach(var item in DisasterManager.instance.m_properties.m_disasterSettings)
     {
@@ -168,11 +171,11 @@ public class DisasterPropertiesPanel : UICustomControl
 
   void OnProbabilityChanged(DisasterProbabilityPanel source)
   {
-    // Writes the slider value as-is, without undoing the load-time scale, and replaces the whole
+    // Writes the slider value with the load-time scale undone, and replaces the whole
     // settings entry.
     var item = new DisasterProperties.DisasterSettings();
     item.m_disasterName = source.component.stringUserData;
-    item.m_randomProbability = source.probability;
+    item.m_randomProbability = Mathf.RoundToInt(source.probability / m_ConversionBase);
     int index = NameToIndex(item.m_disasterName);
     // NameToIndex returns -1 for an unknown name, and indexing with it throws.
     DisasterManager.instance.m_properties.m_disasterSettings[index] = item;

@@ -75,6 +75,21 @@ public class DisasterTests
 		return disasters;
 	}
 
+	// The map's disaster properties, with the storm's and the sinkhole's odds.
+	private static DisasterProperties MapOdds(int thunderstorm, int sinkhole)
+	{
+		GameObject map = new GameObject("T5 Disaster Properties");
+		map.SetActive(false);
+		DisasterProperties properties = map.AddComponent<DisasterProperties>();
+		properties.m_disasterSettings = new[]
+		{
+			new DisasterProperties.DisasterSettings { m_disasterName = "T5 Thunderstorm", m_randomProbability = thunderstorm },
+			new DisasterProperties.DisasterSettings { m_disasterName = "T5 Sinkhole", m_randomProbability = sinkhole }
+		};
+		map.SetActive(true);
+		return properties;
+	}
+
 	private static DisasterInfo Prefab<T>(GameObject holder, string name) where T : DisasterAI
 	{
 		GameObject prefab = new GameObject(name);
@@ -298,15 +313,8 @@ public class DisasterTests
 		DisasterManager disasters = DisasterWorld();
 		DisasterInfo sinkhole = DisasterManager.FindDisasterInfo<SinkholeAI>();
 		DisasterInfo storm = DisasterManager.FindDisasterInfo<ThunderStormAI>();
-		GameObject map = new GameObject("T5 Disaster Properties");
-		map.SetActive(false);
-		DisasterProperties properties = map.AddComponent<DisasterProperties>();
-		properties.m_disasterSettings = new[]
-		{
-			new DisasterProperties.DisasterSettings { m_disasterName = "T5 Thunderstorm", m_randomProbability = 0 },
-			new DisasterProperties.DisasterSettings { m_disasterName = "T5 Sinkhole", m_randomProbability = 100 }
-		};
-		map.SetActive(true);
+		DisasterProperties properties = MapOdds(0, 100);
+		GameObject map = properties.gameObject;
 		GameObject optionsObject = new GameObject("Options");
 		optionsObject.SetActive(false);
 		OptionsGameplayPanel options = optionsObject.AddComponent<OptionsGameplayPanel>();
@@ -354,6 +362,49 @@ public class DisasterTests
 			EngineHost.RunFrame();
 		}
 		Assert.Null(disasters.m_properties);
+	}
+
+	// The map editor's odds sliders show a map's odds scaled so that the largest is 100; moving one writes its
+	// odds back in the map's own scale, so the others keep their share.
+	[Fact]
+	public void MapEditorOddsSliderWritesBackInTheMapsScale()
+	{
+		DisasterManager disasters = DisasterWorld();
+		DisasterProperties properties = MapOdds(400, 200);
+		GameObject map = properties.gameObject;
+		GameObject templates = new GameObject("T5 Templates");
+		templates.AddComponent<UITemplateManager>();
+		GameObject row = ModTests.AddChild(templates, typeof(UIPanel), "DisasterProbTemplate").gameObject;
+		row.SetActive(false);
+		ModTests.AddChild(row, typeof(UISlider), "Slider");
+		ModTests.AddChild(row, typeof(UITextField), "Prob");
+		ModTests.AddChild(row, typeof(UILabel), "Name");
+		row.AddComponent<DisasterProbabilityPanel>();
+		DisasterPropertiesPanel panel = ModTests.BuildPanel<DisasterPropertiesPanel>("ProbPanels:UIPanel", "Reset:UIButton");
+		try
+		{
+			Assert.True(TestSetup.RunUntil(() => disasters.m_properties == properties, 10f));
+			typeof(DisasterPropertiesPanel).GetMethod("OnLevelLoaded", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(panel, new object[] { SimulationManager.UpdateMode.LoadMap });
+			UISlider slider = null;
+			foreach (UIComponent probability in panel.Find<UIPanel>("ProbPanels").components)
+			{
+				if (probability.stringUserData == "T5 Sinkhole")
+				{
+					slider = probability.Find<UISlider>("Slider");
+				}
+			}
+			Assert.Equal(50f, slider.value);
+			slider.value = 25f;
+			Assert.Equal(100, properties.m_disasterSettings[1].m_randomProbability);
+			Assert.Equal(400, properties.m_disasterSettings[0].m_randomProbability);
+		}
+		finally
+		{
+			UnityEngine.Object.Destroy(panel.gameObject);
+			UnityEngine.Object.Destroy(templates);
+			UnityEngine.Object.Destroy(map);
+			EngineHost.RunFrame();
+		}
 	}
 
 	// A meteor strike sends its meteor from 50 km away straight at the target; the strike activates when it hits,
