@@ -170,6 +170,7 @@ public class DisasterReportPanel : UICustomControl {
       if (selectedIndex < 0) {
         selectedIndex = 0;
       }
+      m_listBox.selectedIndex = selectedIndex;
       OnListBoxIndexChanged(null, selectedIndex);
       Refresh();
     } else {      // Only one report present, so delete it and close the panel
