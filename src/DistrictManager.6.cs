@@ -689,8 +689,8 @@ public partial class DistrictManager : SimulationManagerBase<DistrictManager, Di
 					}
 					// Saves from version 111009 on carry production and worker fields. Before
 					// 111015 the production total was 32 bits, and it is widened to 64 here. Saves
-					// before 111009 have no production fields, and no default is assigned to them
-					// in this branch.
+					// before 111009 have no production fields, and they are reset to defaults
+					// below.
 					if (s.version >= 111009u)
 					{
 						if (s.version >= 111015u)
@@ -738,6 +738,25 @@ public partial class DistrictManager : SimulationManagerBase<DistrictManager, Di
 							parks[i].m_metalsData = default(DistrictAreaResourceData);
 							parks[i].m_luxuryProductsData = default(DistrictAreaResourceData);
 						}
+					}
+					else
+					{
+						parks[i].m_totalProductionAmount = 0uL;
+						parks[i].m_tempWorkerCount = 0;
+						parks[i].m_finalWorkerCount = 0;
+						parks[i].m_grainData = default(DistrictAreaResourceData);
+						parks[i].m_logsData = default(DistrictAreaResourceData);
+						parks[i].m_oreData = default(DistrictAreaResourceData);
+						parks[i].m_oilData = default(DistrictAreaResourceData);
+						parks[i].m_animalProductsData = default(DistrictAreaResourceData);
+						parks[i].m_floursData = default(DistrictAreaResourceData);
+						parks[i].m_paperData = default(DistrictAreaResourceData);
+						parks[i].m_planedTimberData = default(DistrictAreaResourceData);
+						parks[i].m_petroleumData = default(DistrictAreaResourceData);
+						parks[i].m_plasticsData = default(DistrictAreaResourceData);
+						parks[i].m_glassData = default(DistrictAreaResourceData);
+						parks[i].m_metalsData = default(DistrictAreaResourceData);
+						parks[i].m_luxuryProductsData = default(DistrictAreaResourceData);
 					}
 				}
 				else
