@@ -1823,8 +1823,13 @@ public class EconomyManager : SimulationManagerBase<EconomyManager, EconomyPrope
 			return PrivateClassIndex(service, subService, level);
 		}
 		// Public classes follow the 120 private ones in the shared 150-class history. A -1 from
-		// the public lookup becomes 119 here rather than -1.
-		return PublicClassIndex(service, subService) + 120;
+		// the public lookup stays -1 here.
+		int publicIndex = PublicClassIndex(service, subService);
+		if (publicIndex == -1)
+		{
+			return -1;
+		}
+		return publicIndex + 120;
 	}
 
 	public long StartMoney
