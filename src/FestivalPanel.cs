@@ -130,7 +130,7 @@ public class FestivalPanel : EventBuildingWorldInfoPanel
     EventInfo eventInfo = Singleton<EventManager>.instance.m_events.m_buffer[(int) eventIndex].Info;
     ConcertAI eventAi = eventInfo.m_eventAI as ConcertAI;
     eventAi.SetSecurityBudget(eventIndex, ref Singleton<EventManager>.instance.m_events.m_buffer[(int) eventIndex], (int) value);
-    this.securityBudget = value;
+    this.securityBudget = value / 100f;
   }
 
   /// <summary>
