@@ -173,8 +173,8 @@ public abstract class GeneratedScrollPanel : GeneratedPanel
     }
 
     /// <summary>
-    /// The Hide methods call Hide on their field with no null check, so every option panel must be
-    /// assigned before these run.
+    /// The Hide methods skip any option panel that has not been created yet, since panels are
+    /// created lazily.
     /// </summary>
     protected void HideAllOptionPanels()
     {
@@ -230,7 +230,7 @@ public abstract class GeneratedScrollPanel : GeneratedPanel
 
     protected void HidePathsOptionPanel()
     {
-        m_PathsOptionPanel.Hide();
+        if (m_PathsOptionPanel != null) m_PathsOptionPanel.Hide();
     }
 
     protected void ShowRoadsOptionPanel()
@@ -265,7 +265,7 @@ public abstract class GeneratedScrollPanel : GeneratedPanel
 
     protected void HideRoadsOptionPanel()
     {
-        m_RoadsOptionPanel.Hide();
+        if (m_RoadsOptionPanel != null) m_RoadsOptionPanel.Hide();
     }
 
     protected void ShowTracksOptionPanel()
@@ -300,7 +300,7 @@ public abstract class GeneratedScrollPanel : GeneratedPanel
 
     protected void HideTracksOptionPanel()
     {
-        m_TracksOptionPanel.Hide();
+        if (m_TracksOptionPanel != null) m_TracksOptionPanel.Hide();
     }
 
     protected void ShowTunnelsOptionPanel()
@@ -335,7 +335,7 @@ public abstract class GeneratedScrollPanel : GeneratedPanel
 
     protected void HideTunnelsOptionPanel()
     {
-        m_TunnelsOptionPanel.Hide();
+        if (m_TunnelsOptionPanel != null) m_TunnelsOptionPanel.Hide();
     }
 
     protected void ShowCanalsOptionPanel()
@@ -370,7 +370,7 @@ public abstract class GeneratedScrollPanel : GeneratedPanel
 
     protected void HideCanalsOptionPanel()
     {
-        m_CanalsOptionPanel.Hide();
+        if (m_CanalsOptionPanel != null) m_CanalsOptionPanel.Hide();
     }
 
     protected void ShowFloodwallsOptionPanel()
@@ -405,7 +405,7 @@ public abstract class GeneratedScrollPanel : GeneratedPanel
 
     protected void HideFloodwallsOptionPanel()
     {
-        m_FloodWallsOptionPanel.Hide();
+        if (m_FloodWallsOptionPanel != null) m_FloodWallsOptionPanel.Hide();
     }
 
     protected void ShowQuaysOptionPanel()
@@ -440,7 +440,7 @@ public abstract class GeneratedScrollPanel : GeneratedPanel
 
     protected void HideQuaysOptionPanel()
     {
-        m_QuaysOptionPanel.Hide();
+        if (m_QuaysOptionPanel != null) m_QuaysOptionPanel.Hide();
     }
 
     protected void ShowPipesOptionPanel()
@@ -475,7 +475,7 @@ public abstract class GeneratedScrollPanel : GeneratedPanel
 
     protected void HidePipesOptionPanel()
     {
-        m_PipesOptionPanel.Hide();
+        if (m_PipesOptionPanel != null) m_PipesOptionPanel.Hide();
     }
 
     protected void ShowZoningOptionPanel()
@@ -510,7 +510,7 @@ public abstract class GeneratedScrollPanel : GeneratedPanel
 
     protected void HideZoningOptionPanel()
     {
-        m_ZoningOptionPanel.Hide();
+        if (m_ZoningOptionPanel != null) m_ZoningOptionPanel.Hide();
     }
 
     protected void ShowDistrictOptionPanel()
@@ -545,7 +545,7 @@ public abstract class GeneratedScrollPanel : GeneratedPanel
 
     protected void HideDistrictOptionPanel()
     {
-        m_DistrictOptionPanel.Hide();
+        if (m_DistrictOptionPanel != null) m_DistrictOptionPanel.Hide();
     }
 
     protected void ShowLandscapingOptionPanel()
@@ -580,7 +580,7 @@ public abstract class GeneratedScrollPanel : GeneratedPanel
 
     protected void HideLandscapingOptionPanel()
     {
-        m_LandscapingOptionPanel.Hide();
+        if (m_LandscapingOptionPanel != null) m_LandscapingOptionPanel.Hide();
     }
 
     protected void ShowDisastersOptionPanel()
@@ -615,7 +615,7 @@ public abstract class GeneratedScrollPanel : GeneratedPanel
 
     protected void HideDisastersOptionPanel()
     {
-        m_DisastersOptionPanel.Hide();
+        if (m_DisastersOptionPanel != null) m_DisastersOptionPanel.Hide();
     }
 
     protected void ShowCurvedPropsOptionPanel()
@@ -651,7 +651,7 @@ public abstract class GeneratedScrollPanel : GeneratedPanel
 
     protected void HideCurvedPropsOptionPanel()
     {
-        m_CurvedPropsOptionPanel.Hide();
+        if (m_CurvedPropsOptionPanel != null) m_CurvedPropsOptionPanel.Hide();
     }
 
     protected void ShowPowerLinesOptionPanel()
@@ -687,7 +687,7 @@ public abstract class GeneratedScrollPanel : GeneratedPanel
 
     protected void HidePowerLinesOptionPanel()
     {
-        m_PowerLinesOptionPanel.Hide();
+        if (m_PowerLinesOptionPanel != null) m_PowerLinesOptionPanel.Hide();
     }
 
     #endregion
