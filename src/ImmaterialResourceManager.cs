@@ -764,7 +764,7 @@ public class ImmaterialResourceManager : SimulationManagerBase<ImmaterialResourc
 
 	/// <summary>
 	/// Averages final values over the same disc shape used by AddResource. Cells in the falloff add
-	/// value * f to the sum and f * f to the weight. If no cell is in range, the result is 0.
+	/// value * f to the sum and f to the weight. If no cell is in range, the result is 0.
 	/// </summary>
 	public void CheckLocalResource(ImmaterialResourceManager.Resource resource, Vector3 position, float radius, out int local) {
 		float innerRadius = Mathf.Max(0f, Mathf.Min(radius, RESOURCEGRID_CELL_SIZE * 0.5f));
@@ -787,7 +787,7 @@ public class ImmaterialResourceManager : SimulationManagerBase<ImmaterialResourc
 					if (sqrDistance > innerRadius * innerRadius) {
 						float factor = Mathf.Clamp01((outerRadius - Mathf.Sqrt(sqrDistance)) / (outerRadius - innerRadius));
 						total += (float)value * factor;
-						weight += factor * factor;
+						weight += factor;
 					} else {
 						total += (float)value;
 						weight += 1f;
