@@ -78,9 +78,11 @@ public abstract class ImportAssetLodded : ImportAsset
 			if (File.Exists(lodFilename))
 			{
 				LoadLODModel(lodFilename);
+				if (m_LODObject == null)
+					this.CreateEmptyLODObject();
 
 				MeshFilter filter = m_LODObject.GetComponent<MeshFilter>();
-				if (filter != null && filter.sharedMesh != null)
+				if (!this.m_NeedToBuildLODModel && filter != null && filter.sharedMesh != null)
 				{
 					// Untouched copy kept so that ApplyTransform always starts from the original
 					// vertices.
