@@ -38,12 +38,13 @@ public class ImportHeightmapPanel : HeightmapPanel
 	public float m_RotationSpeed = 280.0f;
 
 	/// <summary>
-	/// These three are written by the worker thread and read on the main thread. LoadSelected
+	/// These three are set on the main thread from the worker's result. LoadSelected
 	/// clears them before each load, so at most one of the two buffers is set afterwards.
 	/// </summary>
 	bool m_Rescaled = false;
 	byte[] m_LastHeightmap8 = null;
 	byte[] m_LastHeightmap16 = null;
+	string m_LoadingPath = null;
 
 	UILabel m_LoadingLabel;
 
@@ -301,6 +302,9 @@ public class ImportHeightmapPanel : HeightmapPanel
 	void LoadImageThreaded(string path, uint flags)
 	{
 		System.Diagnostics.Stopwatch timer = new System.Diagnostics.Stopwatch();
+		bool rescaled = false;
+		byte[] heightmap8 = null;
+		byte[] heightmap16 = null;
 
 		try
 		{
@@ -322,7 +326,7 @@ public class ImportHeightmapPanel : HeightmapPanel
 					// path.
 					if (image.Resize(1081, 1081))
 					{
-						m_Rescaled = true;
+						rescaled = true;
 					}
 					else
 					{
@@ -332,7 +336,7 @@ public class ImportHeightmapPanel : HeightmapPanel
 
 				// The raw heights are captured before converting to RGB24. After that conversion
 				// the image is only fit for the preview texture.
-				m_LastHeightmap16 = image.GetPixels();
+				heightmap16 = image.GetPixels();
 
 				image.Convert(TextureFormat.RGB24);
 			}
@@ -345,7 +349,7 @@ public class ImportHeightmapPanel : HeightmapPanel
 				{
 					if (image.Resize(1081, 1081))
 					{
-						m_Rescaled = true;
+						rescaled = true;
 					}
 					else
 					{
@@ -353,7 +357,7 @@ public class ImportHeightmapPanel : HeightmapPanel
 					}
 				}
 
-				m_LastHeightmap8 = image.GetPixels();
+				heightmap8 = image.GetPixels();
 
 				image.Convert(TextureFormat.RGB24);
 			}
@@ -371,7 +375,13 @@ public class ImportHeightmapPanel : HeightmapPanel
 			ThreadHelper.dispatcher.Dispatch(
 			delegate
 			{
-				AssignPreview(image);
+				if (path == m_LoadingPath)
+				{
+					m_Rescaled = rescaled;
+					m_LastHeightmap8 = heightmap8;
+					m_LastHeightmap16 = heightmap16;
+					AssignPreview(image);
+				}
 			});
 		}
 		catch (Exception ex)
@@ -407,6 +417,7 @@ public class ImportHeightmapPanel : HeightmapPanel
 		m_LastHeightmap8 = null;
 		m_LastHeightmap16 = null;
 		m_Rescaled = false;
+		m_LoadingPath = null;
 
 		m_ApplyButton.isEnabled = false;
 
@@ -426,8 +437,11 @@ public class ImportHeightmapPanel : HeightmapPanel
 			m_InfoLabel.opacity = val;
 		}, new AnimatedFloat(1, 0, 0.2f, EasingType.SineEaseIn), () =>
 		{
-			// This only drops the reference. AssignPreview destroys the texture if one is still
-			// assigned.
+			// The texture is destroyed before the reference is dropped.
+			if (m_PreviewSprite.texture != null)
+			{
+				DestroyImmediate(m_PreviewSprite.texture);
+			}
 			m_PreviewSprite.texture = null;
 			m_InfoLabel.Hide();
 		});
@@ -438,6 +452,7 @@ public class ImportHeightmapPanel : HeightmapPanel
 			string path = Path.Combine(HeightmapPanel.heightMapsPath, m_FileList.items[m_FileList.selectedIndex]);
 
 			m_LoadingLabel.Show();
+			m_LoadingPath = path;
 
 			ThreadHelper.taskDistributor.Dispatch(
 			delegate
