@@ -264,6 +264,8 @@ public class IndustryInfoViewPanel : InfoViewPanel
                 m_Tabstrip.eventSelectedIndexChanged -= OnTabstripIndexChanged;
                 m_Tabstrip.selectedIndex = (int)InfoManager.instance.CurrentSubMode;
                 m_Tabstrip.eventSelectedIndexChanged += OnTabstripIndexChanged;
+                RefreshResourceType();
+                AssignResourceIcons();
             }
 
             if (UnlockManager.exists)
