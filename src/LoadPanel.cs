@@ -291,7 +291,10 @@ public class LoadPanel : LoadSavePanelBase<SaveGameMetaData>
 			else if (p.keycode == KeyCode.Return)
 			{
 				p.Use();
-				OnLoad();
+				if (m_LoadButton.isEnabled)
+				{
+					OnLoad();
+				}
 			}
 		}
 	}
