@@ -117,7 +117,10 @@ public class LoadThemePanel : LoadSavePanelBase<MapThemeMetaData>
             if (p.keycode == KeyCode.Return)
             {
                 p.Use();
-                this.OnLoad();
+                if (this.m_SaveList.selectedIndex != -1)
+                {
+                    this.OnLoad();
+                }
             }
         }
     }

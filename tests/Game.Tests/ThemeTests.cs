@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using ColossalFramework.Globalization;
 using ColossalFramework.IO;
 using ColossalFramework.Packaging;
@@ -81,6 +82,26 @@ public class ThemeTests
 			SimulationManager.instance.m_metaData = metaData;
 			File.Delete(package);
 			PackageManager.Update(package);
+		}
+	}
+
+	// With no theme to list, the load-theme panel's Load is off, and Return on the panel loads nothing.
+	[Fact]
+	public void ReturnOnAnEmptyLoadThemePanelLoadsNothing()
+	{
+		GameLevel.ToMainMenu();
+		LoadThemePanel panel = ModTests.BuildPanel<LoadThemePanel>("SaveList:UIListBox", "MapTheme:UILabel", "MapName:UILabel", "SnapShot:UITextureSprite", "Load:UIButton");
+		try
+		{
+			typeof(LoadThemePanel).GetMethod("Refresh", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(panel, null);
+			Assert.Empty(panel.Find<UIListBox>("SaveList").items);
+			Assert.False(panel.Find<UIButton>("Load").isEnabled);
+			panel.OnKeyDown(panel.component, new UIKeyEventParameter(panel.component, KeyCode.Return, EventModifiers.None));
+			Assert.False(LoadingManager.instance.m_currentlyLoading);
+		}
+		finally
+		{
+			UnityEngine.Object.Destroy(panel.gameObject);
 		}
 	}
 
