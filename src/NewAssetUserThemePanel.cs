@@ -217,7 +217,8 @@ public class NewAssetUserThemePanel : LoadSavePanelBase<MapThemeMetaData>
             }
             else if (p.keycode == KeyCode.Return)
             {
-                OnCreate();
+                if (m_Create.isEnabled)
+                    OnCreate();
                 p.Use();
             }
         }
