@@ -298,6 +298,10 @@ public class NewMapUserThemePanel : LoadSavePanelBase<MapThemeMetaData>
 	/// </summary>
 	public void OnCreate()
 	{
+		if (this.GetListingCount() == 0)
+		{
+			return;
+		}
 		MapThemeMetaData selectedMetaData = this.GetListingMetaData(this.selectedIndex);
 		if (selectedMetaData != null && !this.IsListingItemFromWorkshop(this.selectedIndex))
 		{
