@@ -89,7 +89,7 @@ public class NewsFeedPanel : UICustomControl
 		this.m_Prev.eventClick -= new MouseEventHandler(this.OnFeedPrev);
 		this.m_Next.eventClick -= new MouseEventHandler(this.OnFeedNext);
 		Request feedRequest = new Request("get", NewsFeedPanel.steamNewsFeedURL);
-		feedRequest.AddHeader("Accept-Language", "en");
+		feedRequest.AddHeader("Accept-Language", SingletonLite<LocaleManager>.instance.language);
 		// The callback may run after the panel is gone; a null request and a feed that is not
 		// ready both leave the button disabled with an error text.
 		feedRequest.Send(delegate(Request request)
