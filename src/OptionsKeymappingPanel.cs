@@ -82,6 +82,7 @@ public class OptionsKeymappingPanel : UICustomControl
     void OnEnable()
     {
         LocaleManager.eventLocaleChanged += OnLocaleChanged;
+        OnLocaleChanged();
     }
 
     void OnDisable()
