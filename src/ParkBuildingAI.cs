@@ -563,7 +563,7 @@ using UnityEngine;
 				bool flag9 = !base.FindRoadAccess(0, ref building, position2);
 				if (flag9)
 				{
-					toolErrors |= ((park != 0) ? ToolBase.ToolErrors.CampusInaccessible : ToolBase.ToolErrors.ParkInaccessible);
+					toolErrors |= ((park != 0) ? ToolBase.ToolErrors.ParkInaccessible : ToolBase.ToolErrors.CannotConnect);
 				}
 			}
 			return toolErrors;
@@ -2259,7 +2259,7 @@ using UnityEngine;
 			// The seed comes from the building id, so each building always picks the same animal
 			// type.
 			Randomizer randomizer = new Randomizer((int)buildingID);
-			CitizenInfo groupAnimalInfo = instance.GetGroupAnimalInfo(ref randomizer, ItemClass.Service.Garbage, ItemClass.SubService.None);
+			CitizenInfo groupAnimalInfo = instance.GetGroupAnimalInfo(ref randomizer, ItemClass.Service.Beautification, ItemClass.SubService.None);
 			bool flag = groupAnimalInfo != null;
 			if (flag)
 			{

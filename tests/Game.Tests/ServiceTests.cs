@@ -567,6 +567,27 @@ public class ServiceTests
 		Assert.Empty(errors);
 	}
 
+	// A park placed with no road in reach, outside any park area, cannot connect; the park area's error is not told.
+	[Fact]
+	public void ParkWithNoRoadOutsideAParkCannotConnect()
+	{
+		try
+		{
+			GameLevel.NewGame("Parkville");
+			BuildingTool tool = CityObjectTests.UseTool<BuildingTool>();
+			tool.m_prefab = CityObjectTests.MakeBuilding<ParkBuildingAI>(ItemClass.Service.Beautification, 2, 2, b => b.GetComponent<ParkBuildingAI>().m_constructionCost = 0);
+			ToolBase.ToolErrors errors = AssetTests.Click(tool, 300f, -200f);
+			Assert.Equal(ToolBase.ToolErrors.CannotConnect, errors & (ToolBase.ToolErrors.CannotConnect | ToolBase.ToolErrors.ParkInaccessible | ToolBase.ToolErrors.CampusInaccessible));
+		}
+		finally
+		{
+			CityObjectTests.UseTool<DefaultTool>();
+			CityFixture.Sim(CityObjectTests.ReleaseAll);
+			CityObjectTests.DestroyMade();
+			GameLevel.ToMainMenu();
+		}
+	}
+
 	// A hint the game activates (the economy's check, with the game scene's guide controller) shows in the tutorial
 	// panel at its tag with its text, and goes when the player closes it (not straight back) or when the economy panel
 	// switches it off; with hints off none shows.
