@@ -105,8 +105,8 @@ public class IndustryOverviewListItem : ToolsModifierControl
     {
         get
         {
-            // Index 0 is treated as no park here, while the other getters only check for -1.
-            return m_lastParkIndex != 0 && Singleton<DistrictManager>.instance.m_parks.m_buffer[m_lastParkIndex].m_mainGate != 0;
+            // Index 0, like -1, is treated as no park here, while the other getters only check for -1.
+            return m_lastParkIndex > 0 && Singleton<DistrictManager>.instance.m_parks.m_buffer[m_lastParkIndex].m_mainGate != 0;
         }
     }
 

@@ -169,7 +169,7 @@ public class ParksOverviewListItem : ToolsModifierControl
 				get
 				{
 						// Id 0 is never listed by the panel and is treated as having no gate.
-						return !(this.m_lastParkIndex == 0)
+						return this.m_lastParkIndex > 0
 								&& Singleton<DistrictManager>.instance.m_parks.m_buffer[this.m_lastParkIndex].m_mainGate != 0;
 				}
 		}
