@@ -52,7 +52,7 @@ public class PersistentLogic : MonoBehaviour
         // Reads the saved preference on every focus change, so a player who chose windowed mode is
         // never forced back to fullscreen.
         ColossalFramework.SavedBool isFullscreen = new ColossalFramework.SavedBool(Settings.fullscreen, Settings.gameSettingsFile, true);
-        if (isFullscreen && Screen.fullScreen == false)
+        if (focusStatus && isFullscreen && Screen.fullScreen == false)
         {
             Debug.Log("Toggling to Fullscreen mode requested");
             Screen.fullScreen = true;
