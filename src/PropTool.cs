@@ -566,8 +566,8 @@ public class PropTool : ToolBase {
 							quad2.b = a + new Vector2(-8f, 8f);
 							quad2.c = a + new Vector2(8f, 8f);
 							quad2.d = a + new Vector2(8f, -8f);
-							float minY = mousePosition.y;
-							float maxY = mousePosition.y + num26;
+							float minY = vector.y;
+							float maxY = vector.y + num26;
 							ItemClass.CollisionType collisionType = ItemClass.CollisionType.Terrain;
 							// Props are checked over a 16 by 16 square for spacing; trees,
 							// networks and buildings over 9 by 9.
