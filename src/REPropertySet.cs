@@ -63,9 +63,9 @@ public class REPropertySet : UICustomControl
 
     protected void AddToArray(System.Object value)
     {
-        // Checks m_Target rather than the field value for being an array, so the target object
-        // itself must be an array.
-        if (m_Target != null && m_Target.GetType().IsArray)
+        // Checks the bound field, not m_Target, for being an array, so the target object may be
+        // any type that holds an array field.
+        if (m_Target != null && m_TargetField != null && m_TargetField.FieldType.IsArray)
         {
             AssetEditorRoadUtils.AddArrayElement(m_Target, m_TargetField, value);
 
