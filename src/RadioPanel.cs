@@ -105,7 +105,7 @@ public class RadioPanel : ToolsModifierControl {
 		// Read again on every selection, so once the warning has been accepted it no longer
 		// appears.
 		SavedBool hasSeenGoldFMWarning = new SavedBool(Settings.hasSeenStreamingWarningGoldFM, Settings.gameSettingsFile, false);
-		bool show = !hasSeenGoldFMWarning;
+		bool show = station.name == "GoldFM" && !hasSeenGoldFMWarning;
 		if (show) {
 			string fmNameText = System.Environment.NewLine + "- " + Locale.Get("RADIO_CHANNEL_TITLE", "GoldFM");
 			MessageBoxPanel.ShowModal("STREAMINGWARNING", (comp, result) => {
