@@ -192,7 +192,7 @@ public class RainProperties : MonoBehaviour
 
         // Adds the yaw change, scaled by how level the view is. Looking straight down gives a dot
         // of 1 and adds nothing; a level view adds the full change.
-        m_CameraMotionOffset += (cameraYRotation - m_LastCameraY) * (1.0f - Mathf.Abs(Vector3.Dot(cameraForward, Vector3.up)));
+        m_CameraMotionOffset += Mathf.DeltaAngle(m_LastCameraY, cameraYRotation) * (1.0f - Mathf.Abs(Vector3.Dot(cameraForward, Vector3.up)));
         m_LastCameraY = cameraYRotation;
 
         if (Singleton<WeatherManager>.exists)

@@ -102,12 +102,13 @@ namespace UnityEngine
 		}
 
 		public static float Lerp(float a, float b, float t) { return a + (b - a) * Clamp01(t); }
-		public static float LerpAngle(float a, float b, float t)
+		public static float LerpAngle(float a, float b, float t) { return a + DeltaAngle(a, b) * Clamp01(t); }
+		public static float DeltaAngle(float current, float target)
 		{
-			float d = Repeat(b - a, 360f);
+			float d = Repeat(target - current, 360f);
 			if (d > 180f)
 				d -= 360f;
-			return a + d * Clamp01(t);
+			return d;
 		}
 		public static float MoveTowards(float current, float target, float maxDelta)
 		{
