@@ -214,7 +214,9 @@ public class LoadingWrapper : ILoading
 
 	private void GetImplementations()
 	{
-		// The new list replaces the old one and every extension receives OnCreated.
+		// The old extensions receive OnReleased, then the new list replaces them and every extension
+		// receives OnCreated.
+		OnLoadingExtensionsReleased();
 		m_LoadingExtensions = PluginManager.instance.GetImplementations<ILoadingExtension>();
 		OnLoadingExtensionsCreated();
 	}
@@ -390,7 +392,7 @@ public class LoadingWrapper : ILoading
 
 
 	private LoadingManager m_loadingManager; // wrapped manager
-	private List<ILoadingExtension> m_LoadingExtensions; // list of extensions
+	private List<ILoadingExtension> m_LoadingExtensions = new List<ILoadingExtension>(); // list of extensions
 }
 
 
