@@ -243,7 +243,7 @@ public class ParadoxAccountCreate : ParadoxAccountModalPanelBase
                             index = (index + 1) % m_TabFocusList.Length;
                         }
                     }
-                    while (!m_TabFocusList[index].isEnabled && n < m_TabFocusList.Length);
+                    while (!m_TabFocusList[index].isEnabled && ++n < m_TabFocusList.Length);
                     m_TabFocusList[index].Focus();
                 }
                 p.Use();
