@@ -147,7 +147,8 @@ public class RoadAI : RoadBaseAI {
 					} else {
 						flags |= NetSegment.Flags.StopRight;
 					}
-				} else if ((flags2 & NetLane.Flags.Stop2) != NetLane.Flags.None) {
+				}
+				if ((flags2 & NetLane.Flags.Stop2) != NetLane.Flags.None) {
 					if ((m_info.m_lanes[i].m_position < 0f) != invert) {
 						flags |= NetSegment.Flags.StopLeft2;
 					} else {
