@@ -619,8 +619,8 @@ public class RocketLaunchAI : EventAI
         {
             TransferManager.TransferOffer offer = default(TransferManager.TransferOffer);
             offer.Building = data.m_building;
-            Singleton<TransferManager>.instance.RemoveOutgoingOffer(TransferManager.TransferReason.Coal, offer);
-            Singleton<TransferManager>.instance.RemoveOutgoingOffer(TransferManager.TransferReason.Petrol, offer);
+            Singleton<TransferManager>.instance.RemoveIncomingOffer(TransferManager.TransferReason.Coal, offer);
+            Singleton<TransferManager>.instance.RemoveIncomingOffer(TransferManager.TransferReason.Petrol, offer);
         }
         VehicleManager vehicleManager = Singleton<VehicleManager>.instance;
         FindVehicles(eventID, ref data, out ushort crawler, out ushort rocket);
