@@ -40,6 +40,12 @@ public static class RuntimeMeshUtils
             normals[i].Normalize();
         }
 
+        for (int i = 0; i < tangents.Length; ++i)
+        {
+            Vector3 t = trans.MultiplyVector(new Vector3(tangents[i].x, tangents[i].y, tangents[i].z)).normalized;
+            tangents[i] = new Vector4(t.x, t.y, t.z, tangents[i].w);
+        }
+
         // Clearing first lets the new vertex count be set without the old triangles pointing past
         // its end.
         dest.Clear();
@@ -113,7 +119,7 @@ public static class RuntimeMeshUtils
         Vector3 pivotOffset = Vector3.zero;
         // The offset is found on the unscaled mesh, and TRS applies translation after scaling, so
         // it is scaled here too. For example, minY -2 with scale 3 gives a y offset of 6.
-        if (adjustPivot) pivotOffset = CalculatePivotOffset(dest) * scale.x;
+        if (adjustPivot) pivotOffset = Vector3.Scale(CalculatePivotOffset(dest), scale);
 
         // Apply scale and pivot fixing offset
         TransformMesh(dest, dest, Matrix4x4.TRS(pivotOffset, Quaternion.identity, scale));
