@@ -811,6 +811,7 @@ public class SaveAssetPanel : LoadSavePanelBase<CustomAssetMetaData>
 			if (!File.Exists(savePathName))
 			{
 				SaveRoutine(m_SaveName.text, m_AssetName.text, m_AssetDesc.text);
+				CleanStagingArea();
 			}
 			else
 			{
@@ -819,12 +820,11 @@ public class SaveAssetPanel : LoadSavePanelBase<CustomAssetMetaData>
 					if (ret == 1)
 					{
 						SaveRoutine(m_SaveName.text, m_AssetName.text, m_AssetDesc.text);
+						// The staging folder is removed only once the overwrite is confirmed.
+						CleanStagingArea();
 					}
 				});
 			}
-			// Runs right after the confirm modal is shown, before the user answers. The staging
-			// folder is gone by the time an overwrite save runs.
-			CleanStagingArea();
 		}
 	}
 

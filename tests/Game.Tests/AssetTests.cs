@@ -233,6 +233,61 @@ public class AssetTests
 		}
 	}
 
+	// The player saves the edited prop, then saves it again under the same name and cancels the overwrite: the panel
+	// stays open, and paging to the next tooltip shot still writes it to the panel's staging folder.
+	[Fact]
+	public void CancelledOverwriteKeepsTheSavePanelsShots()
+	{
+		List<string> errors = StartAssetEditor();
+		GameObject prop = new GameObject("Overwritten Prop");
+		prop.SetActive(false);
+		prop.AddComponent<MeshFilter>().sharedMesh = Box();
+		prop.AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null);
+		PropInfo info = prop.AddComponent<PropInfo>();
+		info.m_variations = new PropInfo.Variation[0];
+		info.m_class = CityObjectTests.Class(ItemClass.Service.Beautification);
+		ToolsModifierControl.toolController.m_editPrefabInfo = info;
+		string shots = ToolsModifierControl.GetTool<SnapshotTool>().snapShotPath;
+		string path = Path.Combine(DataLocation.assetsPath, "Overwritten.cpk");
+		foreach (string shot in new[] { "snapshot.png", "thumbnail.png", "tooltip.png", "tooltip2.png" })
+		{
+			File.WriteAllBytes(Path.Combine(shots, shot), Picture(64, 64, Color.green).EncodeToPNG());
+		}
+		SaveAssetPanel panel = ModTests.BuildPanel<SaveAssetPanel>("AssetName:UITextField", "AssetDesc:UITextField", "AssetDescLabel:UILabel", "SaveName:UITextField", "TooltipImage:UISprite", "Thumbnail:UIButton", "ThumbnailContainer:UIPanel", "CurrentThumb:UILabel", "CurrentTooltip:UILabel", "SnapShot:UITextureSprite", "CurrentSnapShot:UILabel", "SaveList:UIListBox", "Previous:UIButton", "Next:UIButton", "PreviousThumb:UIButton", "NextThumb:UIButton", "PreviousTooltip:UIButton", "NextTooltip:UIButton", "TooltipImageLabel:UILabel", "Save:UIButton");
+		UIPanel component = panel.GetComponent<UIPanel>();
+		ConfirmPanel confirm = ModTests.BuildPanel<ConfirmPanel>();
+		try
+		{
+			component.Hide();
+			component.eventVisibilityChanged += delegate (UIComponent c, bool visible) { typeof(SaveAssetPanel).GetMethod("OnVisibilityChanged", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(panel, new object[] { c, visible }); };
+			for (int i = 0; i < 2; i++)
+			{
+				component.Hide();
+				component.Show();
+				component.Find<UITextField>("SaveName").text = "Overwritten";
+				Assert.True(TestSetup.RunUntil(() => component.Find<UIButton>("Save").isEnabled, 5f));
+				panel.OnSave();
+				Assert.True(TestSetup.RunUntil(() => File.Exists(path) && !SaveAssetPanel.isSaving, 10f));
+			}
+			Assert.True(confirm.GetComponent<UIPanel>().isVisible);
+			confirm.OnNo();
+			Assert.True(component.isVisible);
+			Assert.Empty(TestSetup.ErrorsDuring(() => component.Find<UIButton>("NextTooltip").SimulateClick()));
+			Assert.Empty(errors);
+		}
+		finally
+		{
+			component.Hide();
+			UnityEngine.Object.Destroy(panel.gameObject);
+			UnityEngine.Object.Destroy(confirm.gameObject);
+			LeaveLevel();
+			UnityEngine.Object.Destroy(prop);
+			Directory.Delete(shots, true);
+			File.Delete(path);
+			PackageManager.Update(path);
+		}
+	}
+
 	// A flat grid of cells x cells quads, as a Wavefront OBJ file with texture coordinates.
 	private static string GridObj(int cells)
 	{
