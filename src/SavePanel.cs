@@ -203,6 +203,7 @@ public class SavePanel : LoadSavePanelBase<SaveGameMetaData> {
           if (num != -1 && this.m_TabFocusList.Length > 0) {
             int num2 = 0;
             do {
+              num2++;
               if (p.shift) {
                 num = (num - 1) % this.m_TabFocusList.Length;
                 if (num < 0) {
@@ -366,6 +367,10 @@ public class SavePanel : LoadSavePanelBase<SaveGameMetaData> {
   }
   
   private void SaveRoutine(string fileName, bool useCloud) {
+    if (m_IsSaving) {
+      CODebugBase<LogChannel>.Warn(LogChannel.Core, "Save already in progress. Ignoring request");
+      return;
+    }
     // Name and cloud choice are kept in static fields, so the next time the panel opens it shows
     // the same values.
     m_LastSaveName = fileName;
