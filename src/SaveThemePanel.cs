@@ -495,11 +495,14 @@ public class SaveThemePanel : LoadSavePanelBase<MapThemeMetaData>
 		if (Singleton<LoadingManager>.exists && !Singleton<LoadingManager>.instance.m_currentlyLoading)
 		{
 			m_IsSaving = true;
-			// Only one package save runs at a time: a new save blocks here until the previous task
-			// finishes, so two writes never race on the same file or on m_PackageSaveTask.
+			// Only one package save runs at a time: a new save waits here, frame by frame, until the
+			// previous task finishes, so two writes never race on the same file or on m_PackageSaveTask.
 			if (m_PackageSaveTask != null)
 			{
-				m_PackageSaveTask.Wait();
+				while (!m_PackageSaveTask.hasEnded)
+				{
+					yield return 0;
+				}
 			}
 			{
 				// The snapshot path is captured on the main thread before the task starts, because
@@ -510,6 +513,7 @@ public class SaveThemePanel : LoadSavePanelBase<MapThemeMetaData>
 				// LoadSaveStatus tracks it through the wrapper created below.
 				m_PackageSaveTask = Task.Create(delegate
 				{
+					bool writeStarted = false;
 					try
 					{
 						string escapedName = PathEscaper.Escape(saveName);
@@ -625,13 +629,15 @@ public class SaveThemePanel : LoadSavePanelBase<MapThemeMetaData>
 						Package.Asset asset = package.AddAsset("LocaleOverride", Locale.LocaleOverride, false, true);
 						mapThemeMetaData.localeOverrideRef = asset;
 						package.AddAsset(saveName, (object)mapThemeMetaData, UserAssetType.MapThemeMetaData, false);
+						writeStarted = true;
 						package.Save(packagePath, false);
 					}
 					catch (Exception ex)
 					{
 						// A partly written package is removed so a failed save leaves no broken
-						// file that would later show up in the listing.
-						if (File.Exists(packagePath))
+						// file that would later show up in the listing; a file not yet written to
+						// is left untouched.
+						if (writeStarted && File.Exists(packagePath))
 						{
 							File.Delete(packagePath);
 						}
