@@ -525,8 +525,8 @@ public class TreeTool : ToolBase
 							treeQuad.b = vector + new Vector2(-8f, 8f);
 							treeQuad.c = vector + new Vector2(8f, 8f);
 							treeQuad.d = vector + new Vector2(8f, -8f);
-							float minY = mousePosition.y;
-							float maxY = mousePosition.y + height;
+							float minY = position.y;
+							float maxY = position.y + height;
 							ItemClass.CollisionType collisionType = ItemClass.CollisionType.Terrain;
 							if (!Singleton<PropManager>.instance.OverlapQuad(quad, minY, maxY, collisionType, 0, 0) && !Singleton<TreeManager>.instance.OverlapQuad(treeQuad, minY, maxY, collisionType, 0, 0u) && !Singleton<NetManager>.instance.OverlapQuad(quad, minY, maxY, collisionType, treeInfo.m_class.m_layer, 0, 0, 0) && !Singleton<BuildingManager>.instance.OverlapQuad(quad, minY, maxY, collisionType, treeInfo.m_class.m_layer, 0, 0, 0) && !Singleton<TerrainManager>.instance.HasWater(vector) && !Singleton<GameAreaManager>.instance.QuadOutOfArea(quad))
 							{
