@@ -110,13 +110,13 @@ public class TriggerPanel : ToolsModifierControl
 			{
 				num = 0;
 			}
-			// Walks from m_size down to 1; index 0 is never visited. The ushort cast truncates
-			// sizes above 65535.
-			for (ushort j = (ushort)num; j > 0; j -= 1)
+			// Walks from m_size - 1 down to 1; index 0 is never visited. The ushort cast on release
+			// truncates indices above 65535.
+			for (int j = num - 1; j > 0; j -= 1)
 			{
-				if ((disasterManager.m_disasters.m_buffer[(int)j].m_flags & DisasterData.Flags.Created) != DisasterData.Flags.None)
+				if ((disasterManager.m_disasters.m_buffer[j].m_flags & DisasterData.Flags.Created) != DisasterData.Flags.None)
 				{
-					disasterManager.ReleaseDisaster(j);
+					disasterManager.ReleaseDisaster((ushort)j);
 				}
 			}
 
