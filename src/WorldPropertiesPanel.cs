@@ -115,7 +115,7 @@ public class WorldPropertiesPanel : UICustomControl
     }
 
     /// <summary>
-    /// Restores only the text of the temperature fields. This method does not write to the weather
+    /// Restores the text of the temperature fields and writes the defaults back to the weather
     /// properties.
     /// </summary>
     public void ResetTemperatures(UIComponent c, UIMouseEventParameter p)
@@ -128,6 +128,14 @@ public class WorldPropertiesPanel : UICustomControl
         m_MaxTemperatureRain.text = m_Defaults.Get<float>("maxTempRain").ToString("0.0");
         m_MinTemperatureFog.text = m_Defaults.Get<float>("minTempFog").ToString("0.0");
         m_MaxTemperatureFog.text = m_Defaults.Get<float>("maxTempFog").ToString("0.0");
+        Singleton<WeatherManager>.instance.m_properties.m_minTemperatureDay = m_Defaults.Get<float>("minTempDay");
+        Singleton<WeatherManager>.instance.m_properties.m_maxTemperatureDay = m_Defaults.Get<float>("maxTempDay");
+        Singleton<WeatherManager>.instance.m_properties.m_minTemperatureNight = m_Defaults.Get<float>("minTempNight");
+        Singleton<WeatherManager>.instance.m_properties.m_maxTemperatureNight = m_Defaults.Get<float>("maxTempNight");
+        Singleton<WeatherManager>.instance.m_properties.m_minTemperatureRain = m_Defaults.Get<float>("minTempRain");
+        Singleton<WeatherManager>.instance.m_properties.m_maxTemperatureRain = m_Defaults.Get<float>("maxTempRain");
+        Singleton<WeatherManager>.instance.m_properties.m_minTemperatureFog = m_Defaults.Get<float>("minTempFog");
+        Singleton<WeatherManager>.instance.m_properties.m_maxTemperatureFog = m_Defaults.Get<float>("maxTempFog");
     }
 
     /// <summary>
@@ -188,7 +196,7 @@ public class WorldPropertiesPanel : UICustomControl
     /// <summary>
     /// Keeps min &lt;= max by overwriting the text of the other field. The field being edited wins,
     /// and equal values are accepted. For example, min "25" with max "20" and minPriority set makes
-    /// max "25.0". Only field text changes; the matching weather property is left as it was. If
+    /// max "25.0". Only field text changes; the handlers then bring the weather property in line. If
     /// either field does not parse as a number, nothing happens.
     /// </summary>
     private static void CheckMinMaxLimits(UITextField minField, UITextField maxField, bool minPriority)
@@ -232,6 +240,7 @@ public class WorldPropertiesPanel : UICustomControl
         // Called after the field is rewritten so the check compares the clamped, formatted value
         // with the other field, not the raw input.
         CheckMinMaxLimits(m_MinTemperatureDay, m_MaxTemperatureDay, minPriority: true);
+        Singleton<WeatherManager>.instance.m_properties.m_maxTemperatureDay = Mathf.Max(Singleton<WeatherManager>.instance.m_properties.m_maxTemperatureDay, Singleton<WeatherManager>.instance.m_properties.m_minTemperatureDay);
     }
 
     /// <summary>
@@ -249,6 +258,7 @@ public class WorldPropertiesPanel : UICustomControl
         m_MaxTemperatureDay.text = Singleton<WeatherManager>.instance.m_properties.m_maxTemperatureDay.ToString("0.0");
 
         CheckMinMaxLimits(m_MinTemperatureDay, m_MaxTemperatureDay, minPriority: false);
+        Singleton<WeatherManager>.instance.m_properties.m_minTemperatureDay = Mathf.Min(Singleton<WeatherManager>.instance.m_properties.m_minTemperatureDay, Singleton<WeatherManager>.instance.m_properties.m_maxTemperatureDay);
     }
 
     /// <summary>
@@ -265,6 +275,7 @@ public class WorldPropertiesPanel : UICustomControl
         m_MinTemperatureNight.text = Singleton<WeatherManager>.instance.m_properties.m_minTemperatureNight.ToString("0.0");
 
         CheckMinMaxLimits(m_MinTemperatureNight, m_MaxTemperatureNight, minPriority: true);
+        Singleton<WeatherManager>.instance.m_properties.m_maxTemperatureNight = Mathf.Max(Singleton<WeatherManager>.instance.m_properties.m_maxTemperatureNight, Singleton<WeatherManager>.instance.m_properties.m_minTemperatureNight);
     }
 
     private void OnMaxTemperatureNightChanged(UIComponent c, string t)
@@ -278,6 +289,7 @@ public class WorldPropertiesPanel : UICustomControl
         m_MaxTemperatureNight.text = Singleton<WeatherManager>.instance.m_properties.m_maxTemperatureNight.ToString("0.0");
 
         CheckMinMaxLimits(m_MinTemperatureNight, m_MaxTemperatureNight, minPriority: false);
+        Singleton<WeatherManager>.instance.m_properties.m_minTemperatureNight = Mathf.Min(Singleton<WeatherManager>.instance.m_properties.m_minTemperatureNight, Singleton<WeatherManager>.instance.m_properties.m_maxTemperatureNight);
     }
 
     /// <summary>
@@ -294,6 +306,7 @@ public class WorldPropertiesPanel : UICustomControl
         m_MinTemperatureRain.text = Singleton<WeatherManager>.instance.m_properties.m_minTemperatureRain.ToString("0.0");
 
         CheckMinMaxLimits(m_MinTemperatureRain, m_MaxTemperatureRain, minPriority: true);
+        Singleton<WeatherManager>.instance.m_properties.m_maxTemperatureRain = Mathf.Max(Singleton<WeatherManager>.instance.m_properties.m_maxTemperatureRain, Singleton<WeatherManager>.instance.m_properties.m_minTemperatureRain);
     }
 
     private void OnMaxTemperatureRainChanged(UIComponent c, string t)
@@ -307,6 +320,7 @@ public class WorldPropertiesPanel : UICustomControl
         m_MaxTemperatureRain.text = Singleton<WeatherManager>.instance.m_properties.m_maxTemperatureRain.ToString("0.0");
 
         CheckMinMaxLimits(m_MinTemperatureRain, m_MaxTemperatureRain, minPriority: false);
+        Singleton<WeatherManager>.instance.m_properties.m_minTemperatureRain = Mathf.Min(Singleton<WeatherManager>.instance.m_properties.m_minTemperatureRain, Singleton<WeatherManager>.instance.m_properties.m_maxTemperatureRain);
     }
 
     /// <summary>
@@ -323,6 +337,7 @@ public class WorldPropertiesPanel : UICustomControl
         m_MinTemperatureFog.text = Singleton<WeatherManager>.instance.m_properties.m_minTemperatureFog.ToString("0.0");
 
         CheckMinMaxLimits(m_MinTemperatureFog, m_MaxTemperatureFog, minPriority: true);
+        Singleton<WeatherManager>.instance.m_properties.m_maxTemperatureFog = Mathf.Max(Singleton<WeatherManager>.instance.m_properties.m_maxTemperatureFog, Singleton<WeatherManager>.instance.m_properties.m_minTemperatureFog);
     }
 
     private void OnMaxTemperatureFogChanged(UIComponent c, string t)
@@ -336,6 +351,7 @@ public class WorldPropertiesPanel : UICustomControl
         m_MaxTemperatureFog.text = Singleton<WeatherManager>.instance.m_properties.m_maxTemperatureFog.ToString("0.0");
 
         CheckMinMaxLimits(m_MinTemperatureFog, m_MaxTemperatureFog, minPriority: false);
+        Singleton<WeatherManager>.instance.m_properties.m_minTemperatureFog = Mathf.Min(Singleton<WeatherManager>.instance.m_properties.m_minTemperatureFog, Singleton<WeatherManager>.instance.m_properties.m_maxTemperatureFog);
     }
 
     /// <summary>

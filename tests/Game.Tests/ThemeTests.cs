@@ -105,6 +105,73 @@ public class ThemeTests
 		}
 	}
 
+	// In the theme editor the world panel's day temperatures are edited (a minimum above the maximum) and reset.
+	[Fact]
+	public void WorldPanelTemperaturesReachTheWeatherAndResetToTheThemes()
+	{
+		GameLevel.ToMainMenu();
+		WorldPropertiesPanel world = null;
+		Func<string, bool> loader = EngineHost.sceneLoader;
+		EngineHost.sceneLoader = delegate (string name)
+		{
+			bool loaded = loader(name);
+			if (name == "InThemeEditor")
+			{
+				world = BuildWorldPanel();
+			}
+			return loaded;
+		};
+		try
+		{
+			SimulationMetaData ngs = new SimulationMetaData { m_gameInstanceIdentifier = Guid.NewGuid().ToString(), m_newMapAppVersion = 180610064u, m_updateMode = SimulationManager.UpdateMode.NewTheme, m_environment = "Sunny" };
+			Assert.NotNull(LoadingManager.instance.LoadLevel(null, "ThemeEditor", "InThemeEditor", ngs, false));
+			Assert.True(TestSetup.RunUntil(() => LoadingManager.instance.m_loadingComplete && !LoadingManager.instance.m_currentlyLoading, 60f));
+			WeatherProperties weather = WeatherManager.instance.m_properties;
+			float minDay = weather.m_minTemperatureDay;
+			float maxDay = weather.m_maxTemperatureDay;
+			UIComponent temperature = world.component.Find("Temperature");
+			UITextField min = temperature.Find("TempDay").Find<UITextField>("ValueMin");
+			min.Focus();
+			min.text = (maxDay + 5f).ToString("0.0");
+			min.Unfocus();
+			Assert.Equal(maxDay + 5f, weather.m_minTemperatureDay);
+			Assert.Equal(maxDay + 5f, weather.m_maxTemperatureDay);
+			temperature.Find<UIButton>("Reset").SimulateClick();
+			Assert.Equal(minDay, weather.m_minTemperatureDay);
+			Assert.Equal(maxDay, weather.m_maxTemperatureDay);
+		}
+		finally
+		{
+			EngineHost.sceneLoader = loader;
+			if (world != null)
+			{
+				UnityEngine.Object.Destroy(world.gameObject);
+			}
+			GameLevel.ToMainMenu();
+		}
+	}
+
+	private static WorldPropertiesPanel BuildWorldPanel()
+	{
+		return ModTests.BuildPanel<WorldPropertiesPanel>(delegate (UIPanel panel)
+		{
+			GameObject temperature = ModTests.AddChild(panel.gameObject, typeof(UIPanel), "Temperature").gameObject;
+			ModTests.AddChild(temperature, typeof(UIButton), "Reset");
+			foreach (string pair in new[] { "TempDay", "TempNight", "TempRain", "TempFog" })
+			{
+				GameObject fields = ModTests.AddChild(temperature, typeof(UIPanel), pair).gameObject;
+				ModTests.AddChild(fields, typeof(UITextField), "ValueMin");
+				ModTests.AddChild(fields, typeof(UITextField), "ValueMax");
+			}
+			GameObject probabilities = ModTests.AddChild(panel.gameObject, typeof(UIPanel), "Weather").gameObject;
+			ModTests.AddChild(probabilities, typeof(UIButton), "Reset");
+			foreach (string slider in new[] { "DayRainProb", "NightRainProb", "DayFogProb", "NightFogProb", "NorthernLightsProb" })
+			{
+				ModTests.AddChild(ModTests.AddChild(probabilities, typeof(UIPanel), slider).gameObject, typeof(UISlider), "Slider");
+			}
+		});
+	}
+
 	private static WaterPropertiesPanel BuildWaterPanel()
 	{
 		return ModTests.BuildPanel<WaterPropertiesPanel>(delegate (UIPanel panel)
