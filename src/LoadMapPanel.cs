@@ -156,7 +156,10 @@ public class LoadMapPanel : LoadSavePanelBase<MapMetaData>
             else if (p.keycode == KeyCode.Return)
 			{
 				p.Use();
-                OnLoad();
+                if (m_LoadButton.isEnabled)
+                {
+                    OnLoad();
+                }
 			}
 		}
 	}

@@ -251,7 +251,10 @@ public class LoadScenarioPanel : LoadSavePanelBase<ScenarioMetaData>
             else if (p.keycode == KeyCode.Return)
             {
                 p.Use();
-                OnLoad();
+                if (m_LoadButton.isEnabled)
+                {
+                    OnLoad();
+                }
             }
         }
     }

@@ -248,7 +248,8 @@ public class NewAssetBuiltinThemePanel : LoadSavePanelBase<SystemMapMetaData>
             }
             else if (p.keycode == KeyCode.Return)
             {
-                OnCreate();
+                if (m_Create.isEnabled)
+                    OnCreate();
                 p.Use();
             }
             else if (p.keycode == KeyCode.Escape)

@@ -746,9 +746,12 @@ public class NewGamePanel : LoadSavePanelBase<MapMetaData>
         }
         else if (p.keycode == KeyCode.Return)
         {
-            // Enter starts the game without checking IsValid, unlike the Start button, which is
+            // Enter needs only a selected map, not IsValid, unlike the Start button, which is
             // enabled only when IsValid holds.
-            this.OnStartNewGame();
+            if (m_FileList.selectedIndex != -1)
+            {
+                this.OnStartNewGame();
+            }
             p.Use();
         }
     }

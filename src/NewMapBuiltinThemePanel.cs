@@ -218,7 +218,10 @@ public class NewMapBuiltinThemePanel : LoadSavePanelBase<SystemMapMetaData>
 			}
 			else if (p.keycode == KeyCode.Return)
 			{
-				this.OnCreate();
+				if (this.m_Create.isEnabled)
+				{
+					this.OnCreate();
+				}
 				p.Use();
 			}
 		}

@@ -579,7 +579,9 @@ public class NewScenarioGamePanel : LoadSavePanelBase<ScenarioMetaData> {
                 p.Use();
             }
             else if (p.keycode == KeyCode.Return) {
-                OnStartNewGame();
+                if (m_FileList.selectedIndex != -1) {
+                    OnStartNewGame();
+                }
                 p.Use();
             }
         }

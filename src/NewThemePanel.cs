@@ -222,7 +222,10 @@ public class NewThemePanel : LoadSavePanelBase<SystemMapMetaData>
             }
             else if (p.keycode == KeyCode.Return)
             {
-                OnCreate();
+                if (m_Create.isEnabled)
+                {
+                    OnCreate();
+                }
                 p.Use();
             }
             else if (p.keycode == KeyCode.Escape)
