@@ -1653,8 +1653,8 @@ public class WaterSimulation: MonoBehaviour
 					result = false;
 					break;
 				}
-				// With waitRendering set, blocks until rendering has come within 4 frames of the
-				// patch frame, so patch maps are not refilled faster than they are drawn.
+				// With waitRendering set, blocks until the frame rendering asks for is more than 4 frames
+				// past the patch frame, so patch maps are not refilled faster than they are drawn.
 				if (m_waterFrameIndex2 + 4u < m_renderingFrameIndex) {
 					result = false;
 					break;
