@@ -457,6 +457,11 @@ public class SaveMapPanel : LoadSavePanelBase<MapMetaData>
 
 	private void SaveRoutine(string fileName, string mapName, bool publish)
 	{
+		if (m_IsSaving)
+		{
+			CODebugBase<LogChannel>.Warn(LogChannel.Core, "Save already in progress. Ignoring request");
+			return;
+		}
 		m_LastSaveName = fileName;
 		m_LastMapName = mapName;
 		m_LastPublished = publish;
@@ -511,6 +516,7 @@ public class SaveMapPanel : LoadSavePanelBase<MapMetaData>
 				string packagePath = PathUtils.AddExtension(Path.Combine(Path.Combine(DataLocation.gameContentPath, "Maps"), "CO"), PackageManager.packageExtension);
 				m_PackageSaveTask = Task.Create(delegate
 				{
+					bool writeStarted = false;
 					try
 					{
 						string text = Singleton<SimulationManager>.instance.m_metaData.m_environment;
@@ -535,6 +541,7 @@ public class SaveMapPanel : LoadSavePanelBase<MapMetaData>
 						}
 						systemMapMetaData.assetRef = package.AddFileAsset(text2 + "_Data", filename3);
 						package.AddAsset(text2, systemMapMetaData, Singleton<SimulationManager>.instance.m_metaData.m_MapThemeTemplate ? UserAssetType.MapThemeMapMetaData : UserAssetType.SystemMapMetaData);
+						writeStarted = true;
 						package.Save(packagePath);
 						File.Delete(filename3);
 						if (Directory.Exists(savePath3))
@@ -544,7 +551,7 @@ public class SaveMapPanel : LoadSavePanelBase<MapMetaData>
 					}
 					catch (Exception ex3)
 					{
-						if (File.Exists(packagePath))
+						if (writeStarted && File.Exists(packagePath))
 						{
 							File.Delete(packagePath);
 						}
@@ -597,6 +604,7 @@ public class SaveMapPanel : LoadSavePanelBase<MapMetaData>
 				string packagePath = GetSavePathName(saveName);
 				m_PackageSaveTask = Task.Create(delegate
 				{
+					bool writeStarted = false;
 					try
 					{
 						Package package = new Package(saveName);
@@ -656,6 +664,7 @@ public class SaveMapPanel : LoadSavePanelBase<MapMetaData>
 						mapMetaData.environment = Singleton<SimulationManager>.instance.m_metaData.m_environment;
 						Package.Asset asset = package.AddAsset(saveName, mapMetaData, UserAssetType.MapMetaData);
 						Singleton<SimulationManager>.instance.m_metaData.m_mapEditorMapPackage = asset.fullName;
+						writeStarted = true;
 						package.Save(packagePath);
 						File.Delete(filename);
 						if (Directory.Exists(savePath2))
@@ -689,7 +698,7 @@ public class SaveMapPanel : LoadSavePanelBase<MapMetaData>
 					}
 					catch (Exception ex)
 					{
-						if (File.Exists(packagePath))
+						if (writeStarted && File.Exists(packagePath))
 						{
 							File.Delete(packagePath);
 						}

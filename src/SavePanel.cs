@@ -406,6 +406,7 @@ public class SavePanel : LoadSavePanelBase<SaveGameMetaData> {
       // If SaveLevel produced no file, nothing is packaged and the saving flag is cleared here.
       if (File.Exists(filename)) {
         this.m_PackageSaveTask = Task.Create(delegate {
+          bool writeStarted = false;
           try {
             object imagesLock = m_ImagesLock;
             lock (imagesLock) {
@@ -431,6 +432,7 @@ public class SavePanel : LoadSavePanelBase<SaveGameMetaData> {
               mainAsset.steamPreviewRef = package.AddAsset(saveName + "_SteamPreview", this.m_SnapshotSteamImage, false, Image.BufferFileFormat.PNG, false, false);
               mainAsset.imageRef = package.AddAsset(saveName + "_Snapshot", this.m_SnapshotImage, false, Image.BufferFileFormat.PNG, false, false);
               package.AddAsset(saveName, mainAsset, UserAssetType.SaveGameMetaData, false);
+              writeStarted = true;
               if (useCloud) {
                 package.SaveToCloud(packagePathName, false);
               }
@@ -450,11 +452,11 @@ public class SavePanel : LoadSavePanelBase<SaveGameMetaData> {
             // A partly written package at the target path is removed, so a broken save does not
             // appear in the list.
             if (useCloud) {
-              if (PlatformService.cloud.Exists(packagePathName)) {
+              if (writeStarted && PlatformService.cloud.Exists(packagePathName)) {
                 PlatformService.cloud.Delete(packagePathName);
               }
             }
-            else if (File.Exists(packagePathName)) {
+            else if (writeStarted && File.Exists(packagePathName)) {
               File.Delete(packagePathName);
             }
             string errorMsg;

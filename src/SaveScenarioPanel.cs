@@ -451,6 +451,11 @@ public class SaveScenarioPanel : LoadSavePanelBase<ScenarioMetaData>
 
 	private void SaveRoutine(string fileName, string scenarioName, string scenarioDescr, bool publish)
 	{
+		if (m_IsSaving)
+		{
+			CODebugBase<LogChannel>.Warn(LogChannel.Core, "Save already in progress. Ignoring request");
+			return;
+		}
 		m_LastSaveName = fileName;
 		m_LastScenarioName = scenarioName;
 		m_LastScenarioDescription = scenarioDescr;
@@ -487,6 +492,7 @@ public class SaveScenarioPanel : LoadSavePanelBase<ScenarioMetaData>
 			{
 				m_PackageSaveTask = Task.Create(delegate
 				{
+					bool writeStarted = false;
 					try
 					{
 						// Taken during packaging, which reads the snapshot list and image files.
@@ -571,6 +577,7 @@ public class SaveScenarioPanel : LoadSavePanelBase<ScenarioMetaData>
 							scenarioMetaData.buildableArea = Mathf.Max(0, Mathf.Min(Mathf.FloorToInt(num4 * 100f), 100));
 							scenarioMetaData.environment = Singleton<SimulationManager>.instance.m_metaData.m_environment;
 							package.AddAsset(saveName, scenarioMetaData, UserAssetType.ScenarioMetaData);
+							writeStarted = true;
 							package.Save(packagePathName);
 							// The temp level file and folder are removed only after the package is
 							// saved; if packaging throws they remain as the backup named in the
@@ -616,7 +623,7 @@ public class SaveScenarioPanel : LoadSavePanelBase<ScenarioMetaData>
 					{
 						// A package half written by the failed save is deleted so it is not listed
 						// later.
-						if (File.Exists(packagePathName))
+						if (writeStarted && File.Exists(packagePathName))
 						{
 							File.Delete(packagePathName);
 						}
