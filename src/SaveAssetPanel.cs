@@ -395,7 +395,7 @@ public class SaveAssetPanel : LoadSavePanelBase<CustomAssetMetaData>
 						index = (index + 1) % m_TabFocusList.Length;
 					}
 				}
-				while (!m_TabFocusList[index].isEnabled && attempts < m_TabFocusList.Length);
+				while (!m_TabFocusList[index].isEnabled && ++attempts < m_TabFocusList.Length);
 				m_TabFocusList[index].Focus();
 			}
 			p.Use();

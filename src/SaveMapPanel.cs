@@ -248,7 +248,7 @@ public class SaveMapPanel : LoadSavePanelBase<MapMetaData>
 							num = (num + 1) % m_TabFocusList.Length;
 						}
 					}
-					while (!m_TabFocusList[num].isEnabled && num2 < m_TabFocusList.Length);
+					while (!m_TabFocusList[num].isEnabled && ++num2 < m_TabFocusList.Length);
 					m_TabFocusList[num].Focus();
 				}
 				p.Use();

@@ -271,7 +271,7 @@ public class SaveScenarioPanel : LoadSavePanelBase<ScenarioMetaData>
 							num += m_TabFocusList.Length;
 						}
 					}
-					while (!m_TabFocusList[num].isEnabled && num2 < m_TabFocusList.Length);
+					while (!m_TabFocusList[num].isEnabled && ++num2 < m_TabFocusList.Length);
 					m_TabFocusList[num].Focus();
 				}
 				p.Use();
