@@ -876,11 +876,14 @@ public class SaveAssetPanel : LoadSavePanelBase<CustomAssetMetaData>
 		{
 			yield return 0;
 		}
-		// Blocks until any earlier package save has finished, because it reads and changes the
-		// same m_editPrefabInfo.
+		// Waits, frame by frame, until any earlier package save has finished, because it reads and
+		// changes the same m_editPrefabInfo.
 		if (m_PackageSaveTask != null)
 		{
-			m_PackageSaveTask.Wait();
+			while (!m_PackageSaveTask.hasEnded)
+			{
+				yield return 0;
+			}
 		}
 		string textureName = null;
 		if (m_CurrentSnapshot >= 0 && m_CurrentSnapshot < m_SnapshotPaths.Count)
