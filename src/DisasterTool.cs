@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using ColossalFramework.Plugins;
 using ColossalFramework.Threading;
 using UnityEngine;
-using MyDisasterTool = DisasterTool;
 
 
 	/// <summary>
@@ -96,7 +95,7 @@ using MyDisasterTool = DisasterTool;
 					float alpha = (Mathf.Cos(m_targetAcceptTimer * 18.849556f) * 0.25f) + 0.25f;
 					toolColor = new Color(1f, 1f, 1f, alpha);
 				}
-				MyDisasterTool.RenderOverlay(cameraInfo, info, m_cachedPosition, m_cachedAngle, toolColor);
+				DisasterTool.RenderOverlay(cameraInfo, info, m_cachedPosition, m_cachedAngle, toolColor);
 			}
 			base.RenderOverlay(cameraInfo);
 		}
@@ -240,7 +239,7 @@ using MyDisasterTool = DisasterTool;
 					disasterManager.m_disasters.m_buffer[(int)disaster].m_flags |= DisasterData.Flags.SelfTrigger;
 					disasterManager.m_disasters.m_buffer[(int)disaster].m_intensity = (byte)m_mouseIntensity;
 					if ((m_toolController.m_mode & ItemClass.Availability.ScenarioEditor) != ItemClass.Availability.None) {
-						MyDisasterTool.DispatchPlacementEffect(m_mousePosition, false);
+						DisasterTool.DispatchPlacementEffect(m_mousePosition, false);
 						if (AddingDisasterPanel.instance.m_currentEffectItem != null) {
 							// UI selection has to run on the main thread, because this coroutine
 							// runs as a simulation action.

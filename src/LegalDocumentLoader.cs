@@ -3,7 +3,6 @@ using PopsApi;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using PopsCoreLanguageManager = ColossalFramework.Globalization.LocaleManager;
 using UnityEngine;
 using ColossalFramework;
 
