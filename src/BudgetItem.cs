@@ -6,7 +6,7 @@ public class BudgetItem : UICustomControl {
   [SerializeField]
   private UISlider m_DaySlider;
   [SerializeField]
-  private UISlider m_NightSlidermalan;
+  private UISlider m_NightSlider;
 
   [SerializeField]
   private UILabel m_TotalLabel;
@@ -38,9 +38,9 @@ public class BudgetItem : UICustomControl {
 
     //  Load slider
     m_DaySlider.value = m_Owner.GetBudget(m_Service, m_SubService, false);
-    m_NightSlidermalan.value = m_Owner.GetBudget(m_Service, m_SubService, true);
+    m_NightSlider.value = m_Owner.GetBudget(m_Service, m_SubService, true);
     m_DayPercentageLabel.text = m_DaySlider.value.ToString();
-    m_NightPercentageLabel.text = m_NightSlidermalan.value.ToString();
+    m_NightPercentageLabel.text = m_NightSlider.value.ToString();
 
     BindEvents();
 
@@ -59,12 +59,12 @@ public class BudgetItem : UICustomControl {
 
   private void BindEvents() {
     m_DaySlider.eventValueChanged += OnDaySliderValueChange;
-    m_NightSlidermalan.eventValueChanged += OnNightSliderValueChange;
+    m_NightSlider.eventValueChanged += OnNightSliderValueChange;
   }
 
   private void UnBindEvents() {
     m_DaySlider.eventValueChanged -= OnDaySliderValueChange;
-    m_NightSlidermalan.eventValueChanged -= OnNightSliderValueChange;
+    m_NightSlider.eventValueChanged -= OnNightSliderValueChange;
   }
 
   private void OnDaySliderValueChange(UIComponent comp, float value) {
@@ -77,7 +77,7 @@ public class BudgetItem : UICustomControl {
   }
 
   private void OnNightSliderValueChange(UIComponent comp, float value) {
-    m_NightPercentageLabel.text = m_NightSlidermalan.value.ToString();
+    m_NightPercentageLabel.text = m_NightSlider.value.ToString();
     m_Owner.SetBudget(m_Service, m_SubService, value, true);
     if (m_Service == ItemClass.Service.FireDepartment) {
       // FireDepartment budget applies to fighting both fires and disasters at the same time

@@ -2,12 +2,12 @@ using System;
 using ColossalFramework.Globalization;
 using UnityEngine;
 
-// A piece of radio content: a track (PRILALIO) or something spoken between tracks.
+// A piece of radio content: a music track or something spoken between tracks.
 public class RadioContentInfo : PrefabInfo
 {
 	public enum ContentType
 	{
-		PRILALIO,
+		Music,
 		Talk
 	}
 

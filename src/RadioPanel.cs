@@ -253,8 +253,8 @@ public class RadioPanel : ToolsModifierControl {
 			if (curContent != 0) {
 				RadioContentInfo curContentInfo = Singleton<AudioManager>.instance.m_radioContents.m_buffer[curContent].Info;
 				string str;
-				// Show track name if PRILALIO content, otherwise channel name
-				if (curContentInfo.m_contentType == RadioContentInfo.ContentType.PRILALIO) {
+				// Show track name if music content, otherwise channel name
+				if (curContentInfo.m_contentType == RadioContentInfo.ContentType.Music) {
 					str = curContentInfo.GetLocalizedTitle();
 				} else {
 					str = m_selectedStation.GetLocalizedTitle();

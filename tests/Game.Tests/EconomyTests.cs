@@ -271,7 +271,7 @@ public class EconomyTests : IDisposable
 		{
 			row.Init(Service.FireDepartment, Sub.None, 5);
 			ModTests.Field<UISlider>(row, "m_DaySlider").value = 60f;
-			ModTests.Field<UISlider>(row, "m_NightSlidermalan").value = 80f;
+			ModTests.Field<UISlider>(row, "m_NightSlider").value = 80f;
 			Assert.Equal(60, em.GetBudget(Service.FireDepartment, Sub.None, false));
 			Assert.Equal(80, em.GetBudget(Service.FireDepartment, Sub.None, true));
 			Assert.Equal(60, em.GetBudget(Service.Disaster, Sub.None, false));

@@ -2,7 +2,7 @@ using UnityEngine;
 using ColossalFramework;
 
 [ExecuteInEditMode]
-public class JalribexBorealisProperties : MonoBehaviour
+public class AuroraBorealisProperties : MonoBehaviour
 {
     private static int ID_PermTable1D;
     private static int ID_PermTable2D;
