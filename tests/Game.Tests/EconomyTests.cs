@@ -211,6 +211,33 @@ public class EconomyTests : IDisposable
 		Assert.Equal(400, StatisticsManager.instance.Get(StatisticType.ServiceExpenses).GetLatestInt64());
 	}
 
+	// The tourism income takes from each transport's income its tourists' share: a tourist bus full of tourists
+	// brings in the tours' income, not the buses' that carry only residents.
+	[Fact]
+	public void TourismIncomeTakesTheTouristsShareOfEachTransport()
+	{
+		EconomyManager em = m_city.m_economy;
+		TransportManager.Ensure();
+		TransportPassengerData[] passengers = TransportManager.instance.m_passengers;
+		TransportPassengerData[] before = (TransportPassengerData[])passengers.Clone();
+		try
+		{
+			passengers[(int)TransportInfo.TransportType.Bus].m_residentPassengers.m_averageCount = 30;
+			passengers[(int)TransportInfo.TransportType.TouristBus].m_touristPassengers.m_averageCount = 20;
+			CityFixture.Sim(delegate
+			{
+				em.AddResource(Resource.PublicIncome, 1000, Service.PublicTransport, Sub.PublicTransportBus, Lvl.Level1);
+				em.AddResource(Resource.PublicIncome, 300, Service.PublicTransport, Sub.PublicTransportTours, Lvl.Level1);
+			});
+			CityFixture.EndSlot();
+			Assert.Equal(300, EconomyPanel.PollPublicTransportTourismIncome());
+		}
+		finally
+		{
+			before.CopyTo(passengers, 0);
+		}
+	}
+
 	// The economy panel that owns the rows, as its prefab gives it (not shown, so its own set-up doesn't run).
 	private static EconomyPanel Owner()
 	{
