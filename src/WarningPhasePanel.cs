@@ -162,7 +162,6 @@ public class WarningPhasePanel: ToolsModifierControl
 					{
 						m_locatedDisasterTypes.Add(disasterInfo.m_disasterAI.GetType());
 					}
-					string localizedTitle = disasterInfo.GetLocalizedTitle();
 					// Intensity is stored in tenths, so 55 becomes "5.5".
 					string text2 = (instance.m_disasters.m_buffer[(int)num].m_intensity / 10f).ToString("F1");
 					string text3 = string.Empty;
@@ -172,7 +171,7 @@ public class WarningPhasePanel: ToolsModifierControl
 						{
 							text3 = StringUtils.SafeFormat(Locale.Get("WARNINGPANEL_INCOMINGDISASTER_CUSTOMNAME", disasterInfo.gameObject.name), new object[]
 							{
-								localizedTitle,
+								instance.GetDisasterName(num),
 								text2
 							});
 						}

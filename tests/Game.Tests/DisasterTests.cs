@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Reflection.Emit;
 using ColossalFramework;
+using ColossalFramework.Globalization;
 using ColossalFramework.IO;
 using ColossalFramework.Plugins;
 using ColossalFramework.UI;
@@ -166,13 +167,18 @@ public class DisasterTests
 	}
 
 	// Placed in the game with the disaster tool, a storm warns (the warning panel lists it as incoming), forces
-	// rain, strikes lightning once active, and when it is over leaves the list and comes up in a report.
-	[Fact]
-	public void StormPlacedInTheGameWarnsRainsStrikesAndIsReportedWhenOver()
+	// rain, strikes lightning once active, and when it is over leaves the list and comes up in a report. Named by the
+	// player, it is warned of by its name.
+	[Theory]
+	[InlineData(null)]
+	[InlineData("Big Blow")]
+	public void StormPlacedInTheGameWarnsRainsStrikesAndIsReportedWhenOver(string name)
 	{
 		DisasterManager disasters = DisasterWorld();
 		WeatherManager weather = Singleton<WeatherManager>.instance;
 		DisasterInfo storm = DisasterManager.FindDisasterInfo<ThunderStormAI>();
+		// The time each case keeps goes back after it, so the storm an earlier case placed doesn't cool this one down.
+		storm.m_lastSpawnFrame = 0;
 		UIView view = new GameObject("T5 View").AddComponent<UIView>();
 		GameObject templates = new GameObject("T5 Templates");
 		templates.AddComponent<UITemplateManager>();
@@ -187,6 +193,7 @@ public class DisasterTests
 		UILabel ticker = warningUi.Find<UILabel>("TickerText");
 		UIPanel incoming = warningUi.Find<UIPanel>("IncomingDisastersPanel");
 		TerrainTestKit.KeepTime time = new TerrainTestKit.KeepTime();
+		Locale localeOverride = Locale.LocaleOverride;
 		ushort id = 0;
 		try
 		{
@@ -209,11 +216,16 @@ public class DisasterTests
 			Assert.Equal(started, data().m_flags & (started | DisasterData.Flags.Active | DisasterData.Flags.Detected));
 			Assert.Equal(60, data().m_intensity);
 			Assert.Equal(data().m_startFrame + 4096u, data().m_activationFrame);
+			if (name != null)
+			{
+				Locale.SetOverriddenLocalizedStrings("WARNINGPANEL_INCOMINGDISASTER_CUSTOMNAME", storm.gameObject.name, new[] { "{0} is coming ({1})" });
+				Singleton<SimulationManager>.instance.AddAction(disasters.SetDisasterName(id, name));
+			}
 
 			// Within the warning time before it strikes: detected, listed as incoming, raining.
 			TerrainTestKit.Simulate((int)(data().m_activationFrame - Singleton<SimulationManager>.instance.m_currentFrameIndex) - 1700, disasters, weather);
 			Assert.Equal(DisasterData.Flags.Detected | DisasterData.Flags.Warning, data().m_flags & (DisasterData.Flags.Detected | DisasterData.Flags.Warning | DisasterData.Flags.Active));
-			Assert.True(TestSetup.RunUntil(() => ticker.text.Contains("WARNINGPANEL_INCOMINGDISASTER"), 5f), ticker.text);
+			Assert.True(TestSetup.RunUntil(() => name == null ? ticker.text.Contains("WARNINGPANEL_INCOMINGDISASTER") : ticker.text == name + " is coming (6.0)", 5f), ticker.text);
 			Assert.Single(incoming.components);
 			Assert.False(incoming.components[0].isEnabled);
 			Assert.Equal(1f, weather.m_targetRain);
@@ -237,6 +249,7 @@ public class DisasterTests
 				Release(disasters, id);
 			}
 			time.Dispose();
+			Locale.LocaleOverride = localeOverride;
 			UnityEngine.Object.Destroy(view.gameObject);
 			UnityEngine.Object.Destroy(templates);
 			EngineHost.RunFrame();
