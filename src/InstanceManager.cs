@@ -88,8 +88,8 @@ public class InstanceManager : SimulationManagerBase<InstanceManager, InstancePr
 				SimulationManager.UpdateMode updateMode = Singleton<SimulationManager>.instance.m_metaData.m_updateMode;
 				// When a scenario is built from a game or map, only names and groups for disasters
 				// are kept from the current state. Everything else is replaced by the loaded
-				// names, and loaded disaster entries are skipped so the kept ones are not
-				// overwritten.
+				// names and groups, and loaded disaster entries are skipped so the kept ones are
+				// not overwritten.
 				if (updateMode == SimulationManager.UpdateMode.UpdateScenarioFromGame || updateMode == SimulationManager.UpdateMode.UpdateScenarioFromMap)
 				{
 					Dictionary<InstanceID, string> dictionary = new Dictionary<InstanceID, string>();
@@ -110,8 +110,8 @@ public class InstanceManager : SimulationManagerBase<InstanceManager, InstancePr
 					}
 					instance.m_names = dictionary;
 					instance.m_groups = dictionary2;
-					// Loaded names with a disaster ID are dropped here, so Add cannot meet a key
-					// already taken by the disaster entries kept above.
+					// Loaded names and groups with a disaster ID are dropped here, so Add cannot meet
+					// a key already taken by the disaster entries kept above.
 					uint num = s.ReadUInt32();
 					for (uint num2 = 0u; num2 < num; num2++)
 					{
@@ -129,12 +129,14 @@ public class InstanceManager : SimulationManagerBase<InstanceManager, InstancePr
 						num = s.ReadUInt32();
 						for (uint num3 = 0u; num3 < num; num3++)
 						{
-							// In this mode the groups are read only to move the stream past them;
-							// they are discarded and the kept disaster groups are left as they
-							// were.
 							InstanceID srcID = default(InstanceID);
 							srcID.Deserialize(s);
-							s.ReadObject<Group>();
+							Group group3 = s.ReadObject<Group>();
+							if (srcID.Disaster == 0)
+							{
+								group3.m_refCount++;
+								instance.m_groups.Add(srcID, group3);
+							}
 						}
 					}
 				}

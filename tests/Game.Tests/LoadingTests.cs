@@ -405,6 +405,66 @@ public class LoadingTests
 		}
 	}
 
+	// A building a structure collapse brought down is saved in the disaster's group; the scenario editor's update
+	// of a scenario from that save keeps it in the group the disaster owns.
+	[Fact]
+	public void ScenarioUpdatedFromASaveKeepsTheDisastersGroup()
+	{
+		BuildingInfo info = null;
+		DisasterInfo collapse = null;
+		try
+		{
+			GameLevel.NewGame("Fallville");
+			info = CityObjectTests.MakeBuilding<PlayerBuildingAI>(ItemClass.Service.FireDepartment, 2, 2, b => UnityEngine.Object.DontDestroyOnLoad(b.gameObject));
+			collapse = CityObjectTests.Make<DisasterInfo>(delegate (DisasterInfo d) { UnityEngine.Object.DontDestroyOnLoad(d.gameObject); d.gameObject.AddComponent<StructureCollapseAI>(); });
+			ushort building = CityObjectTests.Create(info, CityObjectTests.Ground(300f, -200f));
+			ushort disaster = 0;
+			// As the disaster manager starts a random one.
+			CityFixture.Sim(delegate
+			{
+				DisasterManager dm = DisasterManager.instance;
+				Assert.True(dm.CreateDisaster(out disaster, collapse));
+				dm.m_disasters.m_buffer[disaster].m_targetPosition = CityObjectTests.Ground(310f, -200f);
+				dm.m_disasters.m_buffer[disaster].m_intensity = 50;
+				dm.m_disasters.m_buffer[disaster].m_flags |= DisasterData.Flags.SelfTrigger;
+				collapse.m_disasterAI.StartNow(disaster, ref dm.m_disasters.m_buffer[disaster]);
+			});
+			Assert.NotEqual(Building.Flags.None, BuildingManager.instance.m_buildings.m_buffer[building].m_flags & Building.Flags.Collapsed);
+			Assert.True(BuildSavePanel().SaveGame("Fallen"));
+			Assert.True(TestSetup.RunUntil(() => !SavePanel.isSaving, 20f));
+			GameLevel.ToMainMenu();
+			SaveGameMetaData save = SaveHelper.GetLatestSaveGame().Instantiate<SaveGameMetaData>();
+			PrefabCollection<BuildingInfo>.InitializePrefabs("Test", info, null);
+			PrefabCollection<DisasterInfo>.InitializePrefabs("Test", collapse, null);
+			Assert.Empty(TestSetup.ErrorsDuring(delegate
+			{
+				// NewScenarioPanel.LoadFromSaveGame, updating the scenario.
+				Assert.NotNull(LoadingManager.instance.LoadLevel(save.assetRef, "ScenarioEditor", "InScenarioEditor", new SimulationMetaData { m_CityName = save.cityName, m_updateMode = SimulationManager.UpdateMode.UpdateScenarioFromGame }, false));
+				Assert.True(TestSetup.RunUntil(() => LoadingManager.instance.m_loadingComplete && !LoadingManager.instance.m_currentlyLoading, 60f));
+			}));
+
+			InstanceID id = InstanceID.Empty;
+			id.Building = building;
+			InstanceManager.Group group = InstanceManager.instance.GetGroup(id);
+			Assert.NotNull(group);
+			Assert.Equal(disaster, group.m_ownerInstance.Disaster);
+		}
+		finally
+		{
+			CityFixture.Sim(CityObjectTests.ReleaseAll);
+			GameLevel.ToMainMenu();
+			foreach (PrefabInfo made in new PrefabInfo[] { info, collapse })
+			{
+				if (made != null)
+				{
+					CityObjectTests.Destroy(made);
+					UnityEngine.Object.DestroyImmediate(made.gameObject);
+				}
+			}
+			File.Delete(Path.Combine(DataLocation.saveLocation, "Fallen" + PackageManager.packageExtension));
+		}
+	}
+
 	// Closing the window in a game: the first quit is held back while LoadingManager unloads the simulation, then
 	// the game quits again, and that one goes through (here held back by the probe, so the engine lives on).
 	[Fact]
