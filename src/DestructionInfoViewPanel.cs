@@ -52,7 +52,8 @@ public class DestructionInfoViewPanel : InfoViewPanel
 
     protected override void UpdatePanel()
     {
-        // If no LoadingManager exists, setup runs at once without the colouring.
+        // Setup waits for a LoadingManager and a completed load; an unfinished load returns and
+        // setup runs again on a later update.
         if (!this.m_initialized && LoadingManager.exists)
         {
             if (LoadingManager.instance.m_loadingComplete)
@@ -72,6 +73,10 @@ public class DestructionInfoViewPanel : InfoViewPanel
                     // marked done.
                     return;
                 }
+            }
+            else
+            {
+                return;
             }
             // Labels are set once at setup and later only through the locale-change event.
             OnLocaleChanged();

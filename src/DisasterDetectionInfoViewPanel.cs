@@ -40,8 +40,8 @@ public class DisasterDetectionInfoViewPanel : InfoViewPanel
 
     protected override void UpdatePanel()
     {
-        // Unlike the destruction panel, an unfinished load does not return early, so setup is
-        // marked done on the first update even if loading is still running.
+        // An unfinished load returns before setup is marked done, so setup runs again on a later
+        // update once loading has completed.
         if (!this.m_initialized && LoadingManager.exists)
         {
             if (LoadingManager.instance.m_loadingComplete)
@@ -60,6 +60,10 @@ public class DisasterDetectionInfoViewPanel : InfoViewPanel
                     this.m_CoverageGradient.renderMaterial.SetFloat("_Scalar", 1.1f);
                     this.m_CoverageGradient.renderMaterial.SetFloat("_Offset", 0f);
                 }
+            }
+            else
+            {
+                return;
             }
             OnLocaleChanged();
             this.m_initialized = true;

@@ -508,4 +508,47 @@ public class DisasterTests
 			time.Dispose();
 		}
 	}
+
+	// The info views panel the info view panels open beside; its buttons play no part here.
+	private class T5InfoViews : InfoViewsPanel
+	{
+	}
+
+	// The disaster info views of a level's UI, first updated while the level is still loading, colour their legend
+	// with their mode's colours once it has loaded.
+	[Theory]
+	[InlineData(typeof(DisasterDetectionInfoViewPanel), "Gradient", InfoManager.InfoMode.DisasterDetection)]
+	[InlineData(typeof(DestructionInfoViewPanel), "CoverageGradient", InfoManager.InfoMode.Destruction)]
+	public void InfoViewFirstUpdatedWhileLoadingColoursItsLegendOnceLoaded(Type panelType, string gradient, InfoManager.InfoMode mode)
+	{
+		GameLevel.ToMainMenu();
+		UIView view = null;
+		UIPanel ui = null;
+		try
+		{
+			Assert.Empty(TestSetup.ErrorsDuring(delegate
+			{
+				Assert.NotNull(LoadingManager.instance.LoadLevel(null, "Game", "InGame", GameLevel.NewGameMetaData("T5 City"), false));
+				Assert.True(TestSetup.RunUntil(() => ToolsModifierControl.toolController != null, 60f));
+				view = new GameObject("T5 View").AddComponent<UIView>();
+				TerrainTestKit.Ui((UIPanel)view.AddUIComponent(typeof(UIPanel)), "InfoViewsPanel").gameObject.AddComponent<T5InfoViews>();
+				ui = TerrainTestKit.Ui((UIPanel)view.AddUIComponent(typeof(UIPanel)), panelType.Name, "Caption:UIPanel", "Close:UIButton:Caption", gradient + ":UITextureSprite", "Label:UILabel", "DestructionLabel:UILabel", "Building:UILabel", "ColorActive:UISprite", "ColorInactive:UISprite");
+				ui.Find<UITextureSprite>(gradient).material = new Material((Shader)null);
+				ui.gameObject.AddComponent(panelType);
+				EngineHost.RunFrame();
+				Assert.False(LoadingManager.instance.m_loadingComplete);
+				Assert.True(TestSetup.RunUntil(() => LoadingManager.instance.m_loadingComplete && !LoadingManager.instance.m_currentlyLoading, 60f));
+				EngineHost.RunFrame();
+			}));
+			Assert.Equal((Color32)InfoManager.instance.m_properties.m_modeProperties[(int)mode].m_activeColor, ui.Find<UISprite>("ColorActive").color);
+		}
+		finally
+		{
+			if (view != null)
+			{
+				UnityEngine.Object.Destroy(view.gameObject);
+			}
+			GameLevel.ToMainMenu();
+		}
+	}
 }
