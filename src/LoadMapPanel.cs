@@ -189,7 +189,6 @@ public class LoadMapPanel : LoadSavePanelBase<MapMetaData>
 	{
 		using (AutoProfile.Start("LoadMapPanel.Refresh()"))
 		{
-			// The theme dictionary is rebuilt only after the listing has been refilled.
 			ClearListing();
 			foreach (Package.Asset current in PackageManager.FilterAssets(new Package.AssetType[]
 			{
@@ -294,6 +293,8 @@ public class LoadMapPanel : LoadSavePanelBase<MapMetaData>
                 AddToListing("<color red>" + current2.name + "</color>",
                     current2, data);
 			}
+			// Rebuilt before the selection below, whose handler picks the theme override from it.
+			RebuildThemeDictionary();
 			m_SaveList.items = GetListingItems();
 			if (GetListingCount() > 0)
 			{
@@ -307,8 +308,6 @@ public class LoadMapPanel : LoadSavePanelBase<MapMetaData>
 			{
 				m_LoadButton.isEnabled = false;
 			}
-
-            RebuildThemeDictionary();
         }
 	}
 

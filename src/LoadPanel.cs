@@ -358,6 +358,7 @@ public class LoadPanel : LoadSavePanelBase<SaveGameMetaData>
 				};
 				AddToListing("<color red>" + item2.name + "</color>", item2, save);
 			}
+			RebuildThemeDictionary();
 			m_SaveList.items = GetListingItems();
 			// With an empty list the Load button is disabled, since OnLoad reads the selected
 			// entry without checking for -1.
@@ -373,7 +374,6 @@ public class LoadPanel : LoadSavePanelBase<SaveGameMetaData>
 			{
 				m_LoadButton.isEnabled = false;
 			}
-			RebuildThemeDictionary();
 		}
 	}
 

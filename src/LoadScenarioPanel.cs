@@ -312,6 +312,7 @@ public class LoadScenarioPanel : LoadSavePanelBase<ScenarioMetaData>
                 }
             }
 
+            RebuildThemeDictionary();
             m_SaveList.items = GetListingItems();
 
             if (m_SaveList.items.Length > 0)
@@ -327,8 +328,6 @@ public class LoadScenarioPanel : LoadSavePanelBase<ScenarioMetaData>
                 // Load is disabled on an empty list, since OnLoad reads the selected index.
                 m_LoadButton.isEnabled = false;
             }
-
-            RebuildThemeDictionary();
         }
     }
 

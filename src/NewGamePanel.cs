@@ -495,6 +495,10 @@ public class NewGamePanel : LoadSavePanelBase<MapMetaData>
                 }
             }
 
+            // The theme dictionary is rebuilt before the list is filled, so the selection handler
+            // fired below sees the current themes.
+            RebuildThemeDictionary();
+
             m_FileList.items = base.GetListingItems();
 
             // Selecting the first entry triggers the selection handler, which fills in the
@@ -505,10 +509,6 @@ public class NewGamePanel : LoadSavePanelBase<MapMetaData>
             }
 
             m_StartButton.isEnabled = IsValid();
-
-            // The theme dictionary is rebuilt after the listing, so the selection handler fired
-            // above may see the previous dictionary.
-            RebuildThemeDictionary();
         }
     }
 

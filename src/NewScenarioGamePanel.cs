@@ -421,6 +421,9 @@ public class NewScenarioGamePanel : LoadSavePanelBase<ScenarioMetaData> {
                     }
                 }
             }
+            // Themes are rebuilt before the list is filled, so the selection handler fired below
+            // sees the current ones on every panel refresh.
+            RebuildThemeDictionary();
             m_FileList.items = GetListingItems();
             // Selecting index 0 raises the selection-changed event, which fills the preview for
             // the first entry; an empty list leaves the preview untouched.
@@ -428,9 +431,6 @@ public class NewScenarioGamePanel : LoadSavePanelBase<ScenarioMetaData> {
                 m_FileList.selectedIndex = 0;
             }
             m_StartButton.isEnabled = IsValid();
-            // Themes are rebuilt after the listing, so theme data is refreshed on every panel
-            // refresh.
-            RebuildThemeDictionary();
         }
     }
 

@@ -85,6 +85,49 @@ public class ThemeTests
 		}
 	}
 
+	// A map saved with a theme override, as the save-map panel packs it, and that theme in the themes folder: the
+	// load-map panel's first showing selects the map, and its override list offers the theme and has it chosen, with no
+	// missing-theme warning.
+	[Fact]
+	public void LoadMapPanelShownFirstChoosesTheThemeAMapWasSavedWith()
+	{
+		ModTests.EnsureSettings();
+		Package themePackage = new Package("Greentheme");
+		Package.Asset themeAsset = themePackage.AddAsset("Greentheme", new MapThemeMetaData { name = "Green", environment = "Sunny", timeStamp = DateTime.Now, mods = new ModInfo[0] }, UserAssetType.MapThemeMetaData);
+		string theme = Path.Combine(DataLocation.mapThemesPath, "Greentheme" + PackageManager.packageExtension);
+		themePackage.Save(theme);
+		Package mapPackage = new Package("Greenmap");
+		mapPackage.AddAsset("Greenmap", new MapMetaData { mapName = "Green map", environment = "Sunny", mapThemeRef = themeAsset.fullName, timeStamp = DateTime.Now, mods = new ModInfo[0] }, UserAssetType.MapMetaData);
+		string map = Path.Combine(DataLocation.mapLocation, "Greenmap" + PackageManager.packageExtension);
+		mapPackage.Save(map);
+		// Newest first, so the new map is the one the first showing selects whatever other maps are listed.
+		LoadMapPanel panel = ModTests.BuildPanel<LoadMapPanel>(delegate (UIPanel p)
+		{
+			UIDropDown sortBy = p.Find<UIDropDown>("SortBy");
+			sortBy.items = new[] { Locale.Get("PANEL_SORT_NAME"), Locale.Get("PANEL_SORT_MODIFIED") };
+			sortBy.selectedIndex = 1;
+		}, "SortBy:UIDropDown", "SaveList:UIListBox", "MapTheme:UILabel", "MapName:UILabel", "SnapShot:UITextureSprite", "Load:UIButton", "OverridePanel:UIPanel", "OverrideMapTheme:UIDropDown");
+		UIPanel component = panel.GetComponent<UIPanel>();
+		try
+		{
+			component.Hide();
+			component.eventVisibilityChanged += delegate (UIComponent c, bool visible) { typeof(LoadMapPanel).GetMethod("OnVisibilityChanged", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(panel, new object[] { c, visible }); };
+			Assert.Empty(TestSetup.ErrorsDuring(component.Show));
+			Assert.Equal("Green map", component.Find<UILabel>("MapName").text);
+			Assert.Equal("Green", component.Find<UIDropDown>("OverrideMapTheme").selectedValue);
+			Assert.False(panel.showMissingThemeWarning);
+		}
+		finally
+		{
+			panel.gameObject.SetActive(false);
+			UnityEngine.Object.Destroy(panel.gameObject);
+			File.Delete(theme);
+			File.Delete(map);
+			PackageManager.Update(theme);
+			PackageManager.Update(map);
+		}
+	}
+
 	// With no theme to list, the load-theme panel's Load is off, and Return on the panel loads nothing.
 	[Fact]
 	public void ReturnOnAnEmptyLoadThemePanelLoadsNothing()
