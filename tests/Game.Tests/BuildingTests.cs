@@ -455,10 +455,14 @@ public class BuildingTests : CityObjectTests
 		Assert.Equal(cash - info.m_buildingAI.GetConstructionCost() / 5, m_city.m_economy.LastCashAmount);
 	}
 
-	// A disaster that starts by itself at a place, as the disaster manager starts a random one.
 	private ushort SelfTrigger<TAI>(Vector3 position) where TAI : DisasterAI
 	{
-		DisasterInfo info = Make<DisasterInfo>(d => d.gameObject.AddComponent<TAI>());
+		return SelfTrigger(Make<DisasterInfo>(d => d.gameObject.AddComponent<TAI>()), position);
+	}
+
+	// A disaster that starts by itself at a place, as the disaster manager starts a random one.
+	internal static ushort SelfTrigger(DisasterInfo info, Vector3 position)
+	{
 		ushort disaster = 0;
 		CityFixture.Sim(delegate
 		{

@@ -418,17 +418,7 @@ public class LoadingTests
 			info = CityObjectTests.MakeBuilding<PlayerBuildingAI>(ItemClass.Service.FireDepartment, 2, 2, b => UnityEngine.Object.DontDestroyOnLoad(b.gameObject));
 			collapse = CityObjectTests.Make<DisasterInfo>(delegate (DisasterInfo d) { UnityEngine.Object.DontDestroyOnLoad(d.gameObject); d.gameObject.AddComponent<StructureCollapseAI>(); });
 			ushort building = CityObjectTests.Create(info, CityObjectTests.Ground(300f, -200f));
-			ushort disaster = 0;
-			// As the disaster manager starts a random one.
-			CityFixture.Sim(delegate
-			{
-				DisasterManager dm = DisasterManager.instance;
-				Assert.True(dm.CreateDisaster(out disaster, collapse));
-				dm.m_disasters.m_buffer[disaster].m_targetPosition = CityObjectTests.Ground(310f, -200f);
-				dm.m_disasters.m_buffer[disaster].m_intensity = 50;
-				dm.m_disasters.m_buffer[disaster].m_flags |= DisasterData.Flags.SelfTrigger;
-				collapse.m_disasterAI.StartNow(disaster, ref dm.m_disasters.m_buffer[disaster]);
-			});
+			ushort disaster = BuildingTests.SelfTrigger(collapse, CityObjectTests.Ground(310f, -200f));
 			Assert.NotEqual(Building.Flags.None, BuildingManager.instance.m_buildings.m_buffer[building].m_flags & Building.Flags.Collapsed);
 			Assert.True(BuildSavePanel().SaveGame("Fallen"));
 			Assert.True(TestSetup.RunUntil(() => !SavePanel.isSaving, 20f));
